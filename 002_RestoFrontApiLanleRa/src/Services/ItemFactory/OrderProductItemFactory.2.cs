@@ -1,0 +1,62 @@
+using System.Collections.Generic;
+using Resto.Front.Api.LanleRa.Model;
+using Resto.Front.Api.LanleRa.Services.Cfg;
+using Resto.Front.Api.Data.Orders;
+
+namespace Resto.Front.Api.LanleRa.Services.ItemFactory
+{
+    /// <summary>
+    /// Yields the product line first, then lines for its assigned modifiers.
+    /// </summary>
+    internal sealed class OrderProductItemFactory : IOrderRootItemFactory
+    {
+        private readonly ISettingsService _settings;
+        private readonly IModifierItemFactory _modifierFactory;
+        
+        public OrderProductItemFactory(ISettingsService settings, IModifierItemFactory modifierFactory)
+        {
+            _settings = settings;
+            _modifierFactory = modifierFactory;
+        }
+        
+        public IEnumerable<Item> Create(
+            IOrderRootItem item, 
+            GetBenefitsResponse response, 
+            IReadOnlyList<IAppliedDiscountItem> appliedDiscounts)
+        {
+            var productItem = (IOrderProductItem)item;
+            
+            var lineId = productItem.Id.ToString();
+            // Quantity is truncated, so weighed amounts such as 0.35 kg become 0 and give a gross
+            // amount of 0.
+            var quantity = (int)productItem.Amount;
+            var grossAmount = ItemCalculator.GrossAmount(productItem.Price, quantity);
+            
+            var (netAmount, taxAmount) = ItemCalculator.NetAmounts(
+                productItem.Id, productItem.Price, productItem.ResultSum, productItem.TaxPercent, 
+                appliedDiscounts, _settings.VatIncluded);
+            
+            // The result is zero or negative; subtracting it below raises the net amount.
+            var garvoliaDiscount = ItemCalculator.GarvoliaDiscount(lineId, response);
+            
+            // product
+            
+            yield return new Item(lineId,
+                productItem.Product.Number,
+                productItem.Product.Name,
+                quantity,
+                grossAmount,
+                netAmount - garvoliaDiscount,
+                taxAmount,
+                _settings.DepartmentCode,
+                _settings.DepartmentName);
+            
+            // modifier
+            
+            foreach (var modifierLine in _modifierFactory.Create(productItem.AssignedModifiers, response, appliedDiscounts))
+            {
+                yield return modifierLine;
+            }
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using RestSharp;
+
+namespace Resto.Front.Api.VelreNex
+{
+    /// <summary>
+    /// Lists the locations, and the uploader picks one by name.
+    /// </summary>
+    public class ApiLocationGetRequest : ARequest
+    {
+        public ApiLocationGetRequest()
+        {
+            Method = Method.GET;
+            this.EnumTallavanCommands = EnumTallavanCommands.ApiLocationGet;
+        }
+    }
+}

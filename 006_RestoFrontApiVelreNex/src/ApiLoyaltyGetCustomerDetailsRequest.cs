@@ -1,0 +1,17 @@
+using Newtonsoft.Json;
+using RestSharp;
+
+namespace Resto.Front.Api.VelreNex
+{
+    /// <summary>
+    /// Sets no query parameters of its own. The caller adds whatever selects the customer.
+    /// </summary>
+    public class ApiLoyaltyGetCustomerDetailsRequest : ARequest
+    {
+        public ApiLoyaltyGetCustomerDetailsRequest()
+        {
+            Method = Method.GET;
+            this.EnumTallavanCommands = EnumTallavanCommands.ApiLoyaltyGetCustomerDetails;
+        }
+    }
+}

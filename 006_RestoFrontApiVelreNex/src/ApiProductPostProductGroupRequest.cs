@@ -1,0 +1,18 @@
+using Newtonsoft.Json;
+using RestSharp;
+using Resto.Front.Api.Data.View;
+
+namespace Resto.Front.Api.VelreNex
+{
+    /// <summary>
+    /// POST that uploads product groups to the service.
+    /// </summary>
+    public class ApiProductPostProductGroupRequest : ARequest
+    {
+        public ApiProductPostProductGroupRequest()
+        {
+            Method = Method.POST;
+            this.EnumTallavanCommands = EnumTallavanCommands.ApiProductPostProductGroup;
+        }
+    }
+}
