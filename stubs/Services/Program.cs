@@ -1,0 +1,25 @@
+// Stand-ins of the outside web services the plug-ins call: one console program starts any of them.
+using System;
+
+namespace Services
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length != 2 || Type.GetType("Services." + args[0]) == null || !int.TryParse(args[1], out var port))
+            {
+                Console.Error.WriteLine("usage: Services.exe NAME PORT (NAME: a class of namespace Services)");
+                return 2;
+            }
+            using ((IDisposable)Activator.CreateInstance(Type.GetType("Services." + args[0]), port))
+            {
+                Console.WriteLine($"{args[0]} listening on http://127.0.0.1:{port}/ (end of input stops it)");
+                while (Console.ReadLine() != null)
+                {
+                }
+            }
+            return 0;
+        }
+    }
+}
