@@ -11,7 +11,7 @@ namespace Plugins.Tests.StandIn
         [Fact]
         public void PluginContextPointsAtTheHost()
         {
-            using (var host = new StandInHost(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())))
+            using (var host = new StandInHost(Harness.NewDataFolder()))
             {
                 PluginContext.Log.Info("hello");
                 Assert.Contains("log info: hello", host.Output);
