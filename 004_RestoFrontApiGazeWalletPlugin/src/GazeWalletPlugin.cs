@@ -152,11 +152,6 @@ namespace Resto.Front.Api.GazeWalletPlugin
         {
             try
             {
-                // The dispatcher must exist before the Application.Current.Dispatcher call below
-                // creates the CardButton. When the host already runs WPF, that dispatcher is
-                // reused.
-                InitializeUiDispatcher();
-
                 subscriptions = new Stack<IDisposable>();
                 processor = new GazeWalletPaymentProcessor();
                 discount_processor = new GazeWalletDiscountProcessor();
@@ -172,15 +167,25 @@ namespace Resto.Front.Api.GazeWalletPlugin
                 PluginContext.Notifications.SubscribeOnNavigatingToPaymentScreen(PaymentScreen);
                 PluginContext.Integration.AddButton("GazeWallet: Синхронизация меню", SendMenu);
 
-                Application.Current.Dispatcher.Invoke(() =>
-                {
-                    card = new CardButton();
-                });
+                StartUi();
             }
             catch (Exception ex)
             {
                 PluginContext.Log.Error(ex.ToString());
             }
+        }
+
+        private void StartUi()
+        {
+            // The dispatcher must exist before the Application.Current.Dispatcher call below
+            // creates the CardButton. When the host already runs WPF, that dispatcher is
+            // reused.
+            InitializeUiDispatcher();
+
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                card = new CardButton();
+            });
         }
 
         private void SendMenu(IViewManager vm, IReceiptPrinter rp)
