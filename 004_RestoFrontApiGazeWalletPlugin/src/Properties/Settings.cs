@@ -2,7 +2,7 @@ using System.Configuration;
 
 namespace Resto.Front.Api.GazeWalletPlugin.Properties
 {
-    internal sealed class Settings : ApplicationSettingsBase
+    public sealed class Settings : ApplicationSettingsBase
     {
         public static Settings Default { get; } = (Settings)Synchronized(new Settings());
 
