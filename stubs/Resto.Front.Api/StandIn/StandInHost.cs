@@ -4,10 +4,26 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
+using System.Xml.Linq;
+using Resto.Front.Api.Data.Assortment;
+using Resto.Front.Api.Data.Brd;
+using Resto.Front.Api.Data.Cheques;
+using Resto.Front.Api.Data.Common;
+using Resto.Front.Api.Data.Device;
+using Resto.Front.Api.Data.Device.Results;
+using Resto.Front.Api.Data.Device.Tasks;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Data.Payments;
+using Resto.Front.Api.Data.Print;
+using Resto.Front.Api.Data.Screens;
+using Resto.Front.Api.Data.View;
+using Resto.Front.Api.Devices;
+using Resto.Front.Api.UI;
 
 namespace Resto.Front.Api.StandIn
 {
-    public sealed class StandInHost : IDisposable, ILog, IOperationService, INotificationService, IIntegrationService
+    public sealed partial class StandInHost : IDisposable
     {
         private readonly string dataStorageDirectory;
 
@@ -15,18 +31,40 @@ namespace Resto.Front.Api.StandIn
         {
             this.dataStorageDirectory = dataStorageDirectory;
             Directory.CreateDirectory(dataStorageDirectory);
+            View = new ViewManager(this);
+            Users.Add(Cashier);
             PluginContext.Log = this;
             PluginContext.Operations = this;
             PluginContext.Notifications = this;
             PluginContext.Integration = this;
         }
 
-        /// <summary>What the host shows and writes: log lines, messages, popups, printed documents.</summary>
+        /// <summary>What the host shows and writes: log lines, messages, popups, dialogs, printed documents.</summary>
         public List<string> Output { get; } = new List<string>();
-
         public event Action<string> Shown;
-
         public IFrontPlugin Plugin { get; private set; }
+        public ViewManager View { get; }
+
+        // The host's own data, open to the driver.
+        public Entity Cashier { get; } = new Entity { Name = "Cashier", Pin = "1111" };
+        public List<Entity> Users { get; } = new List<Entity>();
+        public Entity Restaurant { get; } = new Entity { Name = "Restaurant", CrmId = Guid.NewGuid() };
+        public Entity Terminal { get; } = new Entity { Name = "Terminal", TerminalsGroup = new Entity { Name = "Terminals" } };
+        public Entity PointOfSale { get; } = new Entity { Name = "Point of sale" };
+        public Entity Printer { get; } = new Entity { Name = "Printer" };
+        public Entity CashRegister { get; } = new Entity { Name = "Cash register" };
+        public List<ProductGroup> Groups { get; } = new List<ProductGroup>();
+        public List<Product> Products { get; } = new List<Product>();
+        public List<PaymentType> PaymentTypes { get; } = new List<PaymentType>();
+        public List<DiscountType> DiscountTypes { get; } = new List<DiscountType>();
+        public List<Order> Orders { get; } = new List<Order>();
+        public List<Client> Clients { get; } = new List<Client>();
+        public Dictionary<string, string> CustomData { get; } = new Dictionary<string, string>();
+        public Queue<string> Answers { get; } = new Queue<string>();
+        public Screen CurrentScreen { get; private set; } = new Screen { Kind = "main" };
+
+        /// <summary>The PIN of the host's cashier; AuthenticateByPin accepts it and refuses any other.</summary>
+        public string Pin { get => Cashier.Pin; set => Cashier.Pin = value; }
 
         /// <summary>Constructs the plug-in class found in the assembly, as the host does.</summary>
         public IFrontPlugin Start(Assembly assembly)
@@ -49,10 +87,293 @@ namespace Resto.Front.Api.StandIn
             Shown?.Invoke(line);
         }
 
-        public string GetDataStorageDirectoryPath() => dataStorageDirectory;
+        internal string NextAnswer()
+        {
+            lock (Answers)
+                return Answers.Count > 0 ? Answers.Dequeue() : null;
+        }
 
-        void ILog.Info(string message) => Show("log info: " + message);
-        void ILog.Warn(string message) => Show("log warn: " + message);
-        void ILog.Error(string message) => Show("log error: " + message);
+        // ---- Driver: the host's data ----
+
+        public void Answer(params string[] answers)
+        {
+            lock (Answers)
+                foreach (var a in answers) Answers.Enqueue(a);
+        }
+
+        public Product AddProduct(string name, decimal price, string groupName = null)
+        {
+            var product = new Product { Name = name, Price = price, Number = (Products.Count + 1).ToString() };
+            if (groupName != null)
+            {
+                var group = Groups.FirstOrDefault(g => g.Name == groupName);
+                if (group == null) Groups.Add(group = new ProductGroup { Name = groupName, Number = (Groups.Count + 1).ToString() });
+                group.Products.Add(product);
+                product.Group = group;
+                product.Category = group;
+            }
+            Products.Add(product);
+            return product;
+        }
+
+        public Product AddModifier(string productName, string name, decimal price)
+        {
+            var modifier = new Product { Name = name, Price = price, Type = ProductType.Modifier, Number = "M" + (Products.Count + 1) };
+            Products.Add(modifier);
+            FindProduct(productName).Modifiers.Add(modifier);
+            return modifier;
+        }
+
+        public PaymentType AddPaymentType(string name, PaymentTypeKind kind = PaymentTypeKind.Cash, string paymentSystemKey = null)
+        {
+            var type = new PaymentType { Name = name, Kind = paymentSystemKey == null ? kind : PaymentTypeKind.External, PaymentSystemKey = paymentSystemKey };
+            PaymentTypes.Add(type);
+            return type;
+        }
+
+        public DiscountType AddDiscountType(string name, decimal percent = 0)
+        {
+            var type = new DiscountType { Name = name, Percent = percent };
+            DiscountTypes.Add(type);
+            return type;
+        }
+
+        public Client AddClient(string name, string phone = null, string cardNumber = null)
+        {
+            var client = new Client { Name = name, CardNumber = cardNumber };
+            if (phone != null) client.Phones.Add(phone);
+            Clients.Add(client);
+            return client;
+        }
+
+        // ---- Driver: orders ----
+
+        public Order CreateOrder(int table = 1, int guests = 1)
+        {
+            var order = new Order { Number = Orders.Count + 1, Waiter = Cashier, Cashier = Cashier, OrderType = new Entity { Name = "Common" } };
+            order.TableList.Add(new Entity { Number = table, RestaurantSection = new Entity { Name = "Hall" } });
+            for (var i = 1; i <= guests; i++) order.GuestList.Add(new Entity { Name = "Guest " + i });
+            Orders.Add(order);
+            Changed(order, EntityEventType.Created);
+            ChangeScreen("order", order);
+            return order;
+        }
+
+        public Order CreateDeliveryOrder(string phone, string externalNumber = null)
+        {
+            var order = CreateOrder(0, 1);
+            order.TableList.Clear();
+            order.IsDelivery = true;
+            order.Phone = phone;
+            order.ExternalNumber = externalNumber;
+            order.OrderType = new Entity { Name = "Delivery" };
+            return order;
+        }
+
+        public Item AddItem(Order order, string productName, decimal amount = 1, params string[] modifiers)
+        {
+            var product = FindProduct(productName);
+            var item = new Item { Product = product, Amount = amount, Price = product.Price };
+            foreach (var m in modifiers)
+                item.Modifiers.Add(new Item { Product = FindProduct(m), Amount = amount, Price = FindProduct(m).Price });
+            order.ItemList.Add(item);
+            order.Recalculate();
+            Changed(order, EntityEventType.Changed);
+            return item;
+        }
+
+        public Order FindOrder(int number) => Orders.First(o => o.Number == number);
+
+        private Product FindProduct(string name) => Products.FirstOrDefault(p => p.Name == name) ?? throw new ArgumentException("no product " + name);
+
+        private Order Find(IOrder order) => Orders.FirstOrDefault(o => o.Id == order?.Id) ?? throw new InvalidOperationException("Order not found");
+
+        internal void Changed(Order order, EntityEventType type)
+        {
+            order.Recalculate();
+            orderChanged.Raise(new EntityChangedEventArgs<IOrder>(order, type));
+            if (order.IsDelivery) deliveryOrderChanged.Raise(new EntityChangedEventArgs<IDeliveryOrder>(order, type));
+        }
+
+        // ---- Driver: screens and buttons ----
+
+        /// <summary>Screens: "order" (order edit), "payment", "delivery", any other name is a plain screen.</summary>
+        public void ChangeScreen(string kind, Order order = null)
+        {
+            CurrentScreen = kind == "order" ? new OrderEditScreen { Kind = kind, Order = order }
+                : kind == "payment" ? new PaymentScreen { Kind = kind, Order = order }
+                : new Screen { Kind = kind, Order = order };
+            screenChanged.Raise(CurrentScreen);
+        }
+
+        public void NavigateToPayment(Order order)
+        {
+            navigatingToPaymentScreen.Raise((order, PointOfSale, this, View, PointOfSale));
+            foreach (var h in oldNavigatingHandlers.ToList()) h(order, PointOfSale, this, View);
+            ChangeScreen("payment", order);
+        }
+
+        /// <summary>Presses a registered button by its caption; order buttons act on the given order (or the current one).</summary>
+        public void PressButton(string caption, Order order = null)
+        {
+            var button = buttons.FirstOrDefault(b => b.Caption == caption && (order == null || b.Place != "plugins"))
+                ?? buttons.FirstOrDefault(b => b.Caption == caption) ?? throw new ArgumentException("no button " + caption);
+            button.Press(order ?? CurrentScreen.Order as Order);
+        }
+
+        public IEnumerable<string> ButtonCaptions => buttons.Select(b => b.Place + ": " + b.Caption);
+
+        // ---- Driver: payments ----
+
+        /// <summary>The cashier adds a payment of a type; a type of a registered payment system asks its processor as the host does.</summary>
+        public PaymentItem AddPayment(Order order, string typeName, decimal sum)
+        {
+            var type = PaymentTypes.First(t => t.Name == typeName);
+            var system = type.PaymentSystemKey == null ? null : paymentSystems.FirstOrDefault(s => s.Key == type.PaymentSystemKey);
+            system?.CollectData(order.Id, type.Id, Cashier, Printer, View, CashRegister);
+            var item = new PaymentItem { Sum = sum, Type = type };
+            order.PaymentList.Add(item);
+            system?.OnPaymentAdded(order, item, Cashier, this, Printer, View, CashRegister);
+            Show("payment added: " + type.Name + " " + item.Sum);
+            Changed(order, EntityEventType.Changed);
+            return item;
+        }
+
+        public void DeletePayment(Order order, PaymentItem item)
+        {
+            paymentSystems.FirstOrDefault(s => s.Key == item.Type.PaymentSystemKey)?.OnPaymentDeleting(order, item, Cashier, this, Printer, View, CashRegister);
+            order.PaymentList.Remove(item);
+            Show("payment deleted: " + item.Type.Name + " " + item.Sum);
+            Changed(order, EntityEventType.Changed);
+        }
+
+        /// <summary>Processes the payments of registered payment systems (Pay), as the host does before closing.</summary>
+        public void Pay(Order order)
+        {
+            foreach (var item in order.PaymentList.Where(p => !p.IsProcessed).ToList())
+            {
+                var system = paymentSystems.FirstOrDefault(s => s.Key == item.Type.PaymentSystemKey);
+                system?.Pay(item.Sum, order, item, Guid.NewGuid(), PointOfSale, Cashier, this, Printer, View, CashRegister);
+                item.IsProcessed = true;
+                Show("paid: " + item.Type.Name + " " + item.Sum);
+            }
+        }
+
+        /// <summary>Returns a processed payment through its payment system.</summary>
+        public void ReturnPayment(Order order, PaymentItem item)
+        {
+            paymentSystems.FirstOrDefault(s => s.Key == item.Type.PaymentSystemKey)?.ReturnPayment(item.Sum, order.Id, item.Type.Id, Guid.NewGuid(), PointOfSale, Cashier, Printer, View, CashRegister);
+            Show("payment returned: " + item.Type.Name + " " + item.Sum);
+        }
+
+        // ---- Driver: cheques and order life ----
+
+        public void PrintBill(Order order)
+        {
+            beforeOrderBill.Raise((order, Cashier, this, View));
+            foreach (var cheque in billChequePrinting.Raise(order.Id).Where(c => c != null))
+            {
+                PrintDocument("bill before footer", cheque.BeforeFooter);
+                PrintDocument("bill after footer", cheque.AfterFooter);
+            }
+            order.Status = OrderStatus.Bill;
+            Show("bill printed: order " + order.Number + " sum " + order.ResultSum);
+            Changed(order, EntityEventType.Changed);
+        }
+
+        public void PrintServiceCheque(Order order)
+        {
+            serviceChequePrinted.Raise((order, this, View));
+            Show("service cheque printed: order " + order.Number);
+        }
+
+        /// <summary>The fiscal cheque: cheque task processors and the cash cheque notification add their documents.</summary>
+        public void PrintCashCheque(Order order, bool refund = false)
+        {
+            var task = new ChequeTask { OrderId = order.Id, OrderNumber = order.Number, IsRefund = refund };
+            foreach (var p in chequeProcessors.ToList())
+                foreach (var doc in p.BeforeDoCheckAction(task, CashRegister, new CashRegisterChequeExtensions(), View)?.AfterCheque ?? new List<Document>())
+                    PrintDocument("after cheque", doc?.Markup);
+            if (!refund)
+            {
+                foreach (var cheque in cashChequePrinting.Raise(order.Id).Where(c => c != null))
+                    PrintDocument("after cheque", cheque.AfterCheque);
+                foreach (var h in oldCashChequeHandlers.ToList())
+                    PrintDocument("after cheque", h(order.Id)?.AfterCheque);
+            }
+            order.ChequeNumbers.Add(order.ChequeNumbers.Count + 1);
+            foreach (var p in chequeProcessors.ToList())
+                p.AfterDoCheckAction(task, new PostResult(), CashRegister, View);
+            Show((refund ? "refund" : "cash") + " cheque printed: order " + order.Number + " sum " + order.ResultSum);
+        }
+
+        /// <summary>Closes the order: processes the payments, prints the cash cheque, status Closed.</summary>
+        public void CloseOrder(Order order)
+        {
+            Pay(order);
+            PrintCashCheque(order);
+            order.Status = OrderStatus.Closed;
+            Show("order closed: " + order.Number);
+            Changed(order, EntityEventType.Changed);
+            ChangeScreen("main");
+        }
+
+        public void DeleteOrder(Order order)
+        {
+            order.Status = OrderStatus.Deleted;
+            Show("order deleted: " + order.Number);
+            Changed(order, EntityEventType.Removed);
+        }
+
+        public void StornOrder(Order order)
+        {
+            PrintCashCheque(order, true);
+            orderStorned.Raise((order, this, View));
+            Show("order storned: " + order.Number);
+        }
+
+        /// <summary>Splits the order by cash registers; the new orders copy its items.</summary>
+        public List<Order> SplitOrder(Order order, int parts = 2)
+        {
+            var created = new List<Order>();
+            for (var i = 0; i < parts; i++)
+            {
+                var part = CreateOrder(order.Tables.FirstOrDefault()?.Number ?? 0, order.Guests.Count);
+                part.ItemList.AddRange(order.ItemList);
+                created.Add(part);
+            }
+            orderSplittedByCashRegisters.Raise((order, created.Select(o => o.Id).ToList()));
+            return created;
+        }
+
+        public void CloseCafeSession()
+        {
+            cafeSessionClosing.Raise((Printer, View));
+            Show("cafe session closed");
+        }
+
+        /// <summary>A card swiped on the order edit screen; true when a plug-in handled it.</summary>
+        public bool SwipeCard(Order order, string track2)
+        {
+            var handled = orderEditCardSlided.Raise((new CardInputDialogResult { Track2 = track2 }, order, this, View)).Any(h => h);
+            Show("card swiped: " + track2 + (handled ? " (handled)" : ""));
+            return handled;
+        }
+
+        public void ChangeDiscountCard(Client card) => discountCardChanged.Raise(new EntityChangedEventArgs<IDiscountCard>(card, EntityEventType.Changed));
+
+        /// <summary>Calls a plug-in's external operation as another terminal or a service would; the request and answer are text.</summary>
+        public string CallExternalOperation(string serviceName, string operationName, string request)
+        {
+            if (!externalOperations.TryGetValue(serviceName + "/" + operationName, out var operation))
+                throw new InvalidOperationException("External operation not found: " + serviceName + "/" + operationName);
+            return operation(request, Terminal.Id);
+        }
+
+        private void PrintDocument(string where, XElement markup)
+        {
+            if (markup != null)
+                Show("print " + where + ": " + markup.ToString(SaveOptions.DisableFormatting));
+        }
     }
 }
