@@ -52,18 +52,26 @@ namespace Resto.Front.Api.StandIn
         private sealed class EditSession : IEditSession
         {
             public readonly List<Action> Changes = new List<Action>();
+            public readonly HashSet<Order> Orders = new HashSet<Order>();
             private readonly StandInHost host;
             public EditSession(StandInHost host) { this.host = host; }
             public INewPaymentItemStub AddPaymentItem(decimal sum, IPaymentItemAdditionalData additionalData, IPaymentType paymentType, IOrder order, string a = null, string b = null)
             {
                 var item = new PaymentItem { Sum = sum, Type = (PaymentType)paymentType };
+                Orders.Add(host.Find(order));
                 Changes.Add(() => host.Find(order).PaymentList.Add(item));
                 return item;
             }
             public void ChangePaymentItemSum(decimal sum, decimal? minSum, decimal? maxSum, IPaymentItem paymentItem, IOrder order)
-                => Changes.Add(() => ((PaymentItem)paymentItem).Sum = sum);
+            {
+                Orders.Add(host.Find(order));
+                Changes.Add(() => ((PaymentItem)paymentItem).Sum = sum);
+            }
             public void DeletePaymentItem(IPaymentItem paymentItem, IOrder order)
-                => Changes.Add(() => host.Find(order).PaymentList.RemoveAll(p => p.Id == paymentItem.Id));
+            {
+                Orders.Add(host.Find(order));
+                Changes.Add(() => host.Find(order).PaymentList.RemoveAll(p => p.Id == paymentItem.Id));
+            }
         }
 
         private readonly List<Button> buttons = new List<Button>();
@@ -264,9 +272,10 @@ namespace Resto.Front.Api.StandIn
         public void SubmitChanges(IEditSession session, ICredentials credentials)
         {
             Check(credentials);
-            foreach (var change in ((EditSession)session).Changes) change();
-            Show("changes submitted");
-            foreach (var o in Orders.Where(o => o.Status != OrderStatus.Closed).ToList()) o.Recalculate();
+            var edit = (EditSession)session;
+            foreach (var change in edit.Changes) change();
+            Show("changes submitted: " + string.Join(", ", edit.Orders.SelectMany(o => o.PaymentList).Select(p => p.Type.Name + " " + p.Sum)));
+            foreach (var o in edit.Orders) Changed(o, EntityEventType.Changed);
         }
 
         // ---- IOperationService: clients ----
