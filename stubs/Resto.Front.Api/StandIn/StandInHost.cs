@@ -213,12 +213,22 @@ namespace Resto.Front.Api.StandIn
             ChangeScreen("payment", order);
         }
 
-        /// <summary>Presses a registered button by its caption; order buttons act on the given order (or the current one).</summary>
-        public void PressButton(string caption, Order order = null)
+        /// <summary>Presses a registered button by its caption: the plugins menu without an order, else the button of the
+        /// screen the order is on (delivery, payment or order edit), or the one given by place.</summary>
+        public void PressButton(string caption, Order order = null, string place = null)
         {
-            var button = buttons.FirstOrDefault(b => b.Caption == caption && (order == null || b.Place != "plugins"))
+            order = order ?? CurrentScreen.Order as Order;
+            place = place ?? (order == null ? "plugins" : order.IsDelivery ? "delivery" : CurrentScreen.Kind == "payment" ? "payment" : "order");
+            var button = buttons.FirstOrDefault(b => b.Caption == caption && b.Place == place)
                 ?? buttons.FirstOrDefault(b => b.Caption == caption) ?? throw new ArgumentException("no button " + caption);
-            button.Press(order ?? CurrentScreen.Order as Order);
+            button.Press(order);
+        }
+
+        public void ChangeCulture(string name)
+        {
+            var culture = new System.Globalization.CultureInfo(name);
+            Terminal.Culture = Terminal.UICulture = culture;
+            currentCultureChanged.Raise((culture, culture));
         }
 
         public IEnumerable<string> ButtonCaptions => buttons.Select(b => b.Place + ": " + b.Caption);
