@@ -198,24 +198,29 @@ namespace Resto.Front.Api.GazeWalletPlugin
             GazeWallet.SendMenu(groups);
         }
 
-        CardButton card;
+        // Held as object: a field of a WPF type keeps the plug-in class from loading where WPF can't.
+        object card;
 
         public void OnNext(IScreen screen)
         {
             try
             {
-                // CardButton is a WPF object, so screen changes are marshalled to its dispatcher
-                // thread. If construction failed before card was set, this throws and the error is
-                // logged.
-                Application.Current.Dispatcher.Invoke(() =>
-                {
-                    card.OrderScreen(screen);
-                });
+                ShowCard(screen);
             }
             catch (Exception ex)
             {
                 PluginContext.Log.Error(ex.ToString());
             }
+        }
+        private void ShowCard(IScreen screen)
+        {
+            // CardButton is a WPF object, so screen changes are marshalled to its dispatcher
+            // thread. If construction failed before card was set, this throws and the error is
+            // logged.
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                ((CardButton)card).OrderScreen(screen);
+            });
         }
         public void PaymentScreen(IOrder order, IPointOfSale pos,IOperationService operations, IViewManager vm)
         {

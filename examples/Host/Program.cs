@@ -15,6 +15,7 @@ namespace Host
     {
         private static readonly Dictionary<string, string> Parts = new Dictionary<string, string>
         {
+            { "004", "Resto.Front.Api.GazeWalletPlugin" },
         };
 
         public static int Main(string[] args)
@@ -29,7 +30,7 @@ namespace Host
                 return 2;
             }
             var assembly = Assembly.Load(Parts[args[0]]);
-            var settings = (SettingsBase)assembly.GetTypes().FirstOrDefault(t => t.FullName.EndsWith(".Properties.Settings"))
+            var settings = (SettingsBase)StandInHost.Types(assembly).FirstOrDefault(t => t.FullName.EndsWith(".Properties.Settings"))
                 ?.GetProperty("Default", BindingFlags.Public | BindingFlags.Static).GetValue(null);
             foreach (var pair in args.Skip(1).Select(a => a.Split(new[] { '=' }, 2)))
                 settings[pair[0]] = Convert.ChangeType(pair[1], settings.Properties[pair[0]].PropertyType);
@@ -75,7 +76,7 @@ namespace Host
                             case "card": host.SwipeCard(order, rest); break;
                             case "external": Console.WriteLine(host.CallExternalOperation(a[0], a[1], a.Length > 2 ? rest.Split(new[] { ' ' }, 3)[2] : "")); break;
                             case "buttons": Console.WriteLine(string.Join(Environment.NewLine, host.ButtonCaptions)); break;
-                            case "show": Console.WriteLine(order == null ? "no order" : "order " + order.Number + " " + order.Status + " full " + order.FullSum + " result " + order.ResultSum
+                            case "show": Console.WriteLine(order == null ? "no order" : "order " + order.Number + " " + order.Id + " " + order.Status + " full " + order.FullSum + " result " + order.ResultSum
                                 + " payments: " + string.Join(", ", order.PaymentList.Select(p => p.Type.Name + " " + p.Sum))
                                 + " discounts: " + string.Join(", ", order.DiscountList.Select(d => d.DiscountType.Name + " " + d.DiscountSum))); break;
                             default:

@@ -69,14 +69,22 @@ namespace Resto.Front.Api.StandIn
         /// <summary>Constructs the plug-in class found in the assembly, as the host does.</summary>
         public IFrontPlugin Start(Assembly assembly)
         {
-            var type = assembly.GetTypes().Single(t => typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract);
+            var type = Types(assembly).Single(t => { try { return typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract; } catch (TypeLoadException) { return false; } });
             Plugin = (IFrontPlugin)Activator.CreateInstance(type);
             return Plugin;
         }
 
+        /// <summary>The assembly's types that load here (WPF windows don't under Mono).</summary>
+        public static IEnumerable<Type> Types(Assembly assembly)
+        {
+            try { return assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
+        }
+
         public void Dispose()
         {
-            Plugin?.Dispose();
+            try { Plugin?.Dispose(); }
+            catch (Exception e) { Show("log error: plug-in stop failed: " + e.Message); }
             Plugin = null;
         }
 
