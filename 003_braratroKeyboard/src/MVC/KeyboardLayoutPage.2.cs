@@ -11,7 +11,7 @@ namespace braratro.Keyboard.MVC
 	/// 
 	/// Это общий класс для страниц.
 	/// </summary>
-	internal sealed class KeyboardLayoutPage
+	internal sealed partial class KeyboardLayoutPage
 	{
 		#region Fields
 		/// <summary>
