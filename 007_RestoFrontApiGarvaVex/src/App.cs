@@ -128,6 +128,7 @@ namespace Resto.Front.Api.GarvaVex
         public Bonuses bonuses { get; set; }
         public List<Row> rows { get; set; }
         public PromocodeResult promocode { get; set; }
+        public decimal total { get; set; }
     }
 
     /// <summary>
@@ -295,6 +296,25 @@ namespace Resto.Front.Api.GarvaVex
         public int? errorCode { get; set; }
         public string hint { get; set; }
         public string description { get; set; }
+    }
+
+    public class ReturnResponse : BaseResponse
+    {
+        public Confirmation Confirmation { get; set; }
+    }
+
+    public class Confirmation
+    {
+        public decimal refundAmount { get; set; }
+    }
+
+    public class CashOperationData
+    {
+        public string cardString { get; set; }
+        public decimal collectBonuses { get; set; }
+        public DateTime dateTime { get; set; }
+        public string deviceId { get; set; }
+        public decimal sum { get; set; }
     }
 
     /// <summary>

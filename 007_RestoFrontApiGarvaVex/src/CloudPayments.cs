@@ -207,7 +207,7 @@ namespace Resto.Front.Api.GarvaVex
                         purchaseId = orderId.Value.ToString(),
                         shopCode = Settings.Default.shop_code,
                         shopName = Settings.Default.shop_name,
-                        items = data.items.Select((Row a) => new Item
+                        items = data.rows.Select((Row a) => new Item
                         {
                             sku = a.product.sku,
                             itemCount = a.qty,

@@ -6,6 +6,8 @@ using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
+using Resto.Front.Api.Data.View;
+using Resto.Front.Api.UI;
 using Client = Resto.Front.Api.GarvaVex.Client;
 using Resto.Front.Api.GarvaVex.Logger;
 
@@ -76,6 +78,47 @@ namespace Resto.Front.Api.GarvaVex.Helpers {
 			Storage.Sync(order.Id);
 
 			return data;
+		}
+
+		/// <summary>
+		/// Looks the guest up by phone (asked for when not given) or by a scanned card; an unknown
+		/// phone is registered when register is set. Returns the order recalculated for the guest,
+		/// or null.
+		/// </summary>
+		public static CloudData FindClient(IOrder order, string caption, IViewManager viewManager, bool register, string phone) {
+			string card = null;
+			if(string.IsNullOrEmpty(phone)) {
+				var input = viewManager.ShowExtendedInputDialog(caption, "Введите номер телефона или отсканируйте карту", new ExtendedInputDialogSettings {
+					NumericInputMode = NumericInputMode.NumericString,
+					TabTitleNumericString = "Телефон",
+					EnableCardSlider = true,
+					EnableBarcode = true,
+					TabTitleBarcode = "Карта"
+				});
+				phone = (input as StringInputDialogResult)?.Result;
+				card = (input as BarcodeInputDialogResult)?.Barcode ?? (input as CardInputDialogResult)?.Track2;
+			}
+			if(string.IsNullOrEmpty(phone) && string.IsNullOrEmpty(card)) {
+				return null;
+			}
+
+			var balance = CloudApi.Balance(new BalanceRequest { phoneNumber = phone, card = card });
+			BaseResponse error = balance;
+			var client = balance?.client;
+			if(client == null && balance != null && register && !string.IsNullOrEmpty(phone)) {
+				var registered = CloudApi.Register(new RegisterRequest {
+					phoneNumber = phone,
+					shop = new Shop() { code = Settings.Default.shop_code, name = Settings.Default.shop_name }
+				});
+				error = registered;
+				client = registered?.client;
+			}
+			if(client == null) {
+				PluginContext.Operations.AddErrorMessage(error == null ? "Отсутствие интернета на кассе. Обратитесь к администратору" : (error.hint ?? error.description ?? "Клиент не найден"), "GarvaVex");
+				return null;
+			}
+
+			return SendPurchase(order, client, Storage.GetData(order.Id));
 		}
 
 		internal static CashOperationData GetCashOperationData(CloudData cloud_data) {

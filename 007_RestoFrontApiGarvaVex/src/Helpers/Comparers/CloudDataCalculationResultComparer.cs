@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Resto.Front.Api.GarvaVex.External;
-using Resto.Front.Api.GarvaVex.Models.Cloud.Data;
 
 namespace Resto.Front.Api.GarvaVex.Helpers.Comparers
 {

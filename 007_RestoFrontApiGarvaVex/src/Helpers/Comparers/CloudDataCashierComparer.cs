@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Resto.Front.Api.GarvaVex.External;
-using Resto.Front.Api.GarvaVex.Models.Cloud.Data;
 
 namespace Resto.Front.Api.GarvaVex.Helpers.Comparers
 {

@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json;
+
+namespace Resto.Front.Api.GarvaVex
+{
+    /// <summary>
+    /// Loyalty data per order, kept as JSON in the host's data-storage folder. Save writes the
+    /// whole list; the setters write it through Sync.
+    /// </summary>
+    public static class Storage
+    {
+        private static string path;
+        private static List<CloudData> data;
+        private static readonly object _lock = new object();
+
+        private static List<CloudData> Data
+        {
+            get
+            {
+                lock (_lock)
+                {
+                    string file = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "GarvaVex.json");
+                    if (data == null || path != file)
+                    {
+                        path = file;
+                        data = (File.Exists(file) ? JsonConvert.DeserializeObject<List<CloudData>>(File.ReadAllText(file)) : null) ?? new List<CloudData>();
+                    }
+                    return data;
+                }
+            }
+        }
+
+        public static CloudData GetData(Guid orderId)
+        {
+            return Data.FirstOrDefault(a => a.orderId == orderId);
+        }
+
+        public static void AddData(CloudData item)
+        {
+            Data.Add(item);
+        }
+
+        public static void RemoveData(Guid orderId)
+        {
+            Data.RemoveAll(a => a.orderId == orderId);
+        }
+
+        public static void Save()
+        {
+            List<CloudData> items = Data;
+            lock (_lock)
+            {
+                File.WriteAllText(path, JsonConvert.SerializeObject(items));
+            }
+        }
+
+        /// <summary>
+        /// Writes the order's changed data to the file; an unknown order writes nothing.
+        /// </summary>
+        public static void Sync(Guid orderId)
+        {
+            if (GetData(orderId) != null)
+                Save();
+        }
+
+        public static void SetProcessed(Guid orderId, bool processed)
+        {
+            var item = GetData(orderId);
+            if (item != null)
+                item.processed = processed;
+            Sync(orderId);
+        }
+
+        public static void SetProcessed(Guid orderId, bool processed, List<Row> rows)
+        {
+            var item = GetData(orderId);
+            if (item != null)
+                item.rows = rows;
+            SetProcessed(orderId, processed);
+        }
+
+        public static void SetPurchase(Guid orderId, PurchaseResponse purchase, string promocode, int bonus)
+        {
+            var item = GetData(orderId);
+            if (item != null)
+            {
+                item.purchase = purchase;
+                item.promocode = promocode;
+                item.bonus = bonus;
+            }
+            Sync(orderId);
+        }
+
+        public static void SetPaid(Guid orderId)
+        {
+            var item = GetData(orderId);
+            if (item != null)
+                item.paid = true;
+            Sync(orderId);
+        }
+    }
+}
