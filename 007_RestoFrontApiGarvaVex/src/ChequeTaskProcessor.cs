@@ -4,6 +4,7 @@ using Resto.Front.Api.Data.Device.Results;
 using Resto.Front.Api.Data.Device.Tasks;
 using Resto.Front.Api.Data.Print;
 using Resto.Front.Api.Data.Security;
+using Resto.Front.Api.Devices;
 using Resto.Front.Api.Devices.CashRegisterStateProcessor;
 using Resto.Front.Api.Devices.ChequeTaskProcessor;
 using Resto.Front.Api.Exceptions;
@@ -172,6 +173,26 @@ namespace Resto.Front.Api.GarvaVex
         }
 
         public void BeforeZReport(ICashRegisterInfo device, decimal cashRest, IUser authUser, IViewManager viewManager)
+        {
+        }
+
+        public void AfterDoFfd11CorrectionOnPaymentOrderAction(Ffd11CorrectionTask correctionTask, PostResult result, ICashRegisterInfo device, IOperationService operationService, IViewManager viewManager)
+        {
+        }
+
+        public void BeforePayIn(ICashRegisterInfo device, decimal sumToPayIn, bool isCloseSession, IUser cashier, IViewManager viewManager)
+        {
+        }
+
+        public void BeforePayOut(ICashRegisterInfo device, decimal availableSum, ref decimal sumToPayOut, bool isCloseSession, IUser cashier, IViewManager viewManager)
+        {
+        }
+
+        public void AfterOpenSession(ICashRegisterInfo device, PostResult result, IViewManager viewManager)
+        {
+        }
+
+        public void BeforeOpenSession(ICashRegisterInfo device, IUser authUser, IViewManager viewManager)
         {
         }
     }
