@@ -69,16 +69,18 @@ namespace Resto.Front.Api.StandIn
         /// <summary>Constructs the plug-in class found in the assembly, as the host does.</summary>
         public IFrontPlugin Start(Assembly assembly)
         {
-            var type = Types(assembly).Single(t => { try { return typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract; } catch (TypeLoadException) { return false; } });
+            var type = LoadableTypes(assembly).Single(t => { try { return typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract; } catch (TypeLoadException) { return false; } });
             Plugin = (IFrontPlugin)Activator.CreateInstance(type);
             return Plugin;
         }
 
-        /// <summary>The assembly's types that load here (WPF windows don't under Mono).</summary>
-        public static IEnumerable<Type> Types(Assembly assembly)
+        /// <summary>The assembly's top-level types but those that need WPF, which does not load here.</summary>
+        public static Type[] LoadableTypes(Assembly assembly)
         {
-            try { return assembly.GetTypes(); }
-            catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
+            Type[] types;
+            try { types = assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { types = e.Types; }
+            return types.Where(t => t != null && !t.IsNested).ToArray();
         }
 
         public void Dispose()
