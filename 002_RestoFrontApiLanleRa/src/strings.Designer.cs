@@ -1,4 +1,4 @@
-namespace Resto.Front.Api.LanleRa {
+namespace Resto.Front.Api.LanleRa.Resources {
     /// <summary>
     ///   A strongly-typed resource class, for looking up localized strings, etc.
     /// </summary>
@@ -296,6 +296,15 @@ namespace Resto.Front.Api.LanleRa {
         public static string Points {
             get {
                 return ResourceManager.GetString("Points", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Printer for QR code not found.
+        /// </summary>
+        public static string QRPrinterNotFound {
+            get {
+                return ResourceManager.GetString("QRPrinterNotFound", resourceCulture);
             }
         }
         

@@ -8,6 +8,8 @@ namespace Resto.Front.Api.LanleRa.Storages
     {
         void AddOrUpdateData(GarvoliaData item);
 
+        void AddDefaultData(Guid orderId);
+
         void UpdateMembershipData(Guid orderId);
 
         void UpdateMembershipDataByPhone(Guid orderId, string phoneNumber);

@@ -1,13 +1,10 @@
-using Resto.Front.Api.LanleRa.DAL;
 using Resto.Front.Api.LanleRa.DAL.Entities;
 using Resto.Front.Api.LanleRa.Extensions;
 using Resto.Front.Api.LanleRa.Model;
 using Resto.Front.Api.LanleRa.Services.Cfg;
 using System;
-using System.Data.Entity.Validation;
 using System.Linq;
 using System.Collections.Generic;
-using System.Data.Entity.Migrations;
 
 namespace Resto.Front.Api.LanleRa.Storages
 {
@@ -26,6 +23,20 @@ namespace Resto.Front.Api.LanleRa.Storages
             _settings = settings;
         }
 
+        /// <summary>
+        /// Records live in the host's custom data under "requestData_" plus the order id, flags included.
+        /// </summary>
+        private static GarvoliaDataEntity Find(Guid id)
+        {
+            var entity = new GarvoliaDataEntity { Id = id };
+            return entity.BytesData is null ? null : entity;
+        }
+
+        private static IEnumerable<GarvoliaDataEntity> Entities() => PluginContext.Operations.GetAllCustomData().Keys
+            .Where(k => k.StartsWith(GarvoliaDataEntity.RequestDataKeyPrefix))
+            .Select(k => new GarvoliaDataEntity { Id = Guid.Parse(k.Substring(GarvoliaDataEntity.RequestDataKeyPrefix.Length)) })
+            .ToList();
+
         private T ExecuteDatabaseOperation<T>(Func<T> func)
         {
             try
@@ -36,22 +47,6 @@ namespace Resto.Front.Api.LanleRa.Storages
                 { 
                     return func();
                 }
-            }
-            catch (DbEntityValidationException ex)
-            {
-                // Flattens every property error of every invalid entity into one comma-separated
-                // line for the log.
-                var errorMessages = ex.EntityValidationErrors
-                    .SelectMany(x => x.ValidationErrors)
-                    .Select(x => x.ErrorMessage);
-
-                var fullErrorMessage = string.Join(",", errorMessages);
-
-                _log.DebugError(fullErrorMessage, ex);
-
-                // Throws a new exception that carries the same EntityValidationErrors, so callers
-                // still see which entities failed.
-                throw new DbEntityValidationException(ex.Message, ex.EntityValidationErrors);
             }
             catch (Exception ex)
             {
@@ -82,11 +77,8 @@ namespace Resto.Front.Api.LanleRa.Storages
             
             ExecuteDatabaseOperation(() =>
             {
-                using (var _context = new PluginDbContext())
                 {
-                    // The Canceled and Processed columns repeat values that are also inside
-                    // BytesData, so that GetData(processed) can filter in the query without
-                    // deserializing.
+                    // Setting BytesData writes the body, flags included, to the host's custom data.
                     var newEntity = new GarvoliaDataEntity
                     {
                         Id = item.orderId,
@@ -95,7 +87,7 @@ namespace Resto.Front.Api.LanleRa.Storages
                         BytesData = item?.AsString()
                     };
                         
-                    var existingEntity = _context.GarvoliaData.FirstOrDefault(x => x.Id == item.orderId);
+                    var existingEntity = Find(item.orderId);
                     
                     if (existingEntity != null)
                     {
@@ -103,12 +95,7 @@ namespace Resto.Front.Api.LanleRa.Storages
                         existingEntity.Processed = newEntity?.Processed;
                         existingEntity.BytesData = newEntity?.BytesData;
                     }
-                    else
-                    {                        
-                        _context.GarvoliaData.Add(newEntity);
-                    }
 
-                    _context.SaveChanges();
                 }
             });
 
@@ -120,9 +107,8 @@ namespace Resto.Front.Api.LanleRa.Storages
             _log.StartMethod();
             ExecuteDatabaseOperation(() =>
             {
-                using (var _context = new PluginDbContext())
                 {
-                    var existingEntity = _context.GarvoliaData.FirstOrDefault(x => x.Id == orderId);
+                    var existingEntity = Find(orderId);
 
                     // Inserts only when no row exists. An existing record is left untouched, so
                     // repeat calls change nothing.
@@ -146,9 +132,6 @@ namespace Resto.Front.Api.LanleRa.Storages
                             Processed = item.processed,
                             BytesData = item.AsString()
                         };
-
-                        _context.GarvoliaData.Add(newEntity);
-                        _context.SaveChanges();
                     }
                 }
             });
@@ -160,9 +143,8 @@ namespace Resto.Front.Api.LanleRa.Storages
             _log.StartMethod();
             ExecuteDatabaseOperation(() =>
             {
-                using (var _context = new PluginDbContext())
                 {
-                    var entity = _context.GarvoliaData.FirstOrDefault(x => x.Id == orderId);
+                    var entity = Find(orderId);
                     if (entity == null)
                         return;
 
@@ -176,7 +158,6 @@ namespace Resto.Front.Api.LanleRa.Storages
                     garvoliaData.clients[0].main = true;
                     entity.BytesData = garvoliaData.AsString();
 
-                    _context.SaveChanges();
                 }
             });
             _log.FinishMethod();
@@ -187,9 +168,8 @@ namespace Resto.Front.Api.LanleRa.Storages
             _log.StartMethod();
             ExecuteDatabaseOperation(() =>
             {
-                using (var _context = new PluginDbContext())
                 {
-                    var entity = _context.GarvoliaData.FirstOrDefault(x => x.Id == orderId);
+                    var entity = Find(orderId);
                     if (entity == null)
                         return;
 
@@ -206,7 +186,6 @@ namespace Resto.Front.Api.LanleRa.Storages
                     garvoliaData.clients[index].main = true;
                     entity.BytesData = garvoliaData.AsString();
 
-                    _context.SaveChanges();
                 }
             });
             _log.FinishMethod();
@@ -217,14 +196,12 @@ namespace Resto.Front.Api.LanleRa.Storages
             _log.StartMethod();
             ExecuteDatabaseOperation(() =>
             {
-                using (var _context = new PluginDbContext())
                 {
-                    var entity = _context.GarvoliaData.FirstOrDefault(x => x.Id == orderId);
+                    var entity = Find(orderId);
                     if (entity == null)
                         return;
 
-                    _context.GarvoliaData.Remove(entity);
-                    _context.SaveChanges();
+                    entity.RemoveBytesData();
                 }
             });
 
@@ -236,10 +213,9 @@ namespace Resto.Front.Api.LanleRa.Storages
             _log.StartMethod();
             return ExecuteDatabaseOperation<GarvoliaData>(() =>
             {
-                using (var _context = new PluginDbContext())
                 {
                     // Returns null when no row exists for the order.
-                    return _context.GarvoliaData.FirstOrDefault(x => x.Id == orderId)?.AsGarvoliaData();
+                    return Find(orderId)?.AsGarvoliaData();
                 }
             });
         }
@@ -249,14 +225,12 @@ namespace Resto.Front.Api.LanleRa.Storages
             _log.StartMethod();
             return ExecuteDatabaseOperation<List<GarvoliaData>>(() =>
             {
-                using (var _context = new PluginDbContext())
                 {
                     // With processed null, every row is returned. With a value, rows whose
-                    // Processed column is null are never returned.
-                    return _context.GarvoliaData
-                        .Where(x => !processed.HasValue || (x.Processed.HasValue && x.Processed.Value == processed.Value))
-                        .AsEnumerable()
+                    // processed flag is null are never returned.
+                    return Entities()
                         .Select(x => x.AsGarvoliaData())
+                        .Where(x => !processed.HasValue || (x.processed.HasValue && x.processed.Value == processed.Value))
                         .ToList();
                 }
             });
@@ -267,12 +241,9 @@ namespace Resto.Front.Api.LanleRa.Storages
             _log.StartMethod();
             ExecuteDatabaseOperation(() =>
             {
-                using (var _context = new PluginDbContext())
                 {
-                    // Loads every row into the context and then deletes them one by one on
-                    // SaveChanges.
-                    _context.GarvoliaData.RemoveRange(_context.GarvoliaData);
-                    _context.SaveChanges();
+                    foreach (var entity in Entities())
+                        entity.RemoveBytesData();
                 }
             });
 
@@ -284,15 +255,13 @@ namespace Resto.Front.Api.LanleRa.Storages
             _log.StartMethod();
             ExecuteDatabaseOperation(() =>
             {
-                using (var _context = new PluginDbContext())
                 {
-                    var entity = _context.GarvoliaData.FirstOrDefault(x => x.Id == id);
+                    var entity = Find(id);
                     if (entity != null)
                     {
-                        // Only the column changes. The processed value serialized inside BytesData
-                        // keeps whatever it held before.
-                        entity.Processed = processed;
-                        _context.SaveChanges();
+                        var garvoliaData = entity.AsGarvoliaData();
+                        garvoliaData.processed = processed;
+                        entity.BytesData = garvoliaData.AsString();
                     }
                 }
             });
@@ -305,9 +274,8 @@ namespace Resto.Front.Api.LanleRa.Storages
             _log.StartMethod();
             ExecuteDatabaseOperation(() =>
             {
-                using (var _context = new PluginDbContext())
                 {
-                    var entity = _context.GarvoliaData.FirstOrDefault(x => x.Id == id);
+                    var entity = Find(id);
                     if (entity != null)
                     {
                         var garvoliaData = entity.AsGarvoliaData();
@@ -316,7 +284,6 @@ namespace Resto.Front.Api.LanleRa.Storages
                         garvoliaData.codes = codes;
                         garvoliaData.giftCodes = giftCodes;
                         entity.BytesData = garvoliaData.AsString();
-                        _context.SaveChanges();
                     }
                 }
             });
@@ -329,9 +296,8 @@ namespace Resto.Front.Api.LanleRa.Storages
             _log.StartMethod();
             ExecuteDatabaseOperation(() =>
             {
-                using (var _context = new PluginDbContext())
                 {
-                    var entity = _context.GarvoliaData.FirstOrDefault(x => x.Id == id);
+                    var entity = Find(id);
                     if (entity != null)
                     {
                         var garvoliaData = entity.AsGarvoliaData();
@@ -345,7 +311,6 @@ namespace Resto.Front.Api.LanleRa.Storages
                             garvoliaData.giftCodes.Clear();
                         }
                         entity.BytesData = garvoliaData.AsString();
-                        _context.SaveChanges();
                     }
                 }
             });
@@ -358,9 +323,8 @@ namespace Resto.Front.Api.LanleRa.Storages
             _log.StartMethod();
             ExecuteDatabaseOperation(() =>
             {
-                using (var _context = new PluginDbContext())
                 {
-                    var entity = _context.GarvoliaData.FirstOrDefault(x => x.Id == id);
+                    var entity = Find(id);
                     if (entity == null) 
                         return;
 
@@ -372,7 +336,6 @@ namespace Resto.Front.Api.LanleRa.Storages
                     garvoliaData.payments.AddRange(response);
                     entity.BytesData = garvoliaData.AsString();
 
-                    _context.SaveChanges();
                 }
             });
 
@@ -384,9 +347,8 @@ namespace Resto.Front.Api.LanleRa.Storages
             _log.StartMethod();
             ExecuteDatabaseOperation(() =>
             {
-                using (var _context = new PluginDbContext())
                 {
-                    var entity = _context.GarvoliaData.FirstOrDefault(x => x.Id == id);
+                    var entity = Find(id);
                     if (entity == null)
                         return;
 
@@ -394,7 +356,6 @@ namespace Resto.Front.Api.LanleRa.Storages
                     // Overwrites any earlier payments, including ones added through AddPayment.
                     garvoliaData.payments = response;
                     entity.BytesData = garvoliaData.AsString();
-                    _context.SaveChanges();
                 }
             });
 
@@ -406,9 +367,8 @@ namespace Resto.Front.Api.LanleRa.Storages
             _log.StartMethod();
             ExecuteDatabaseOperation(() =>
             {
-                using (var _context = new PluginDbContext())
                 {
-                    var entity = _context.GarvoliaData.FirstOrDefault(x => x.Id == id);
+                    var entity = Find(id);
                     if (entity == null)
                         return;
 
@@ -416,7 +376,6 @@ namespace Resto.Front.Api.LanleRa.Storages
                     garvoliaData.response = response;
                     entity.BytesData = garvoliaData.AsString();
 
-                    _context.SaveChanges();
                 }
             });
 
@@ -428,9 +387,8 @@ namespace Resto.Front.Api.LanleRa.Storages
             _log.StartMethod();
             ExecuteDatabaseOperation(() =>
             {
-                using (var _context = new PluginDbContext())
                 {
-                    var entity = _context.GarvoliaData.FirstOrDefault(x => x.Id == id);
+                    var entity = Find(id);
                     if (entity == null)
                         return;
 
@@ -441,7 +399,6 @@ namespace Resto.Front.Api.LanleRa.Storages
                     garvoliaData.canceled = canceled;                    
                     entity.BytesData = garvoliaData.AsString();
 
-                    _context.SaveChanges();
                 }
             });
 
@@ -453,9 +410,8 @@ namespace Resto.Front.Api.LanleRa.Storages
             _log.StartMethod();
             ExecuteDatabaseOperation(() =>
             {
-                using (var _context = new PluginDbContext())
                 {
-                    var entity = _context.GarvoliaData.FirstOrDefault(x => x.Id == id);
+                    var entity = Find(id);
                     if (entity == null)
                         return;
 
@@ -463,7 +419,6 @@ namespace Resto.Front.Api.LanleRa.Storages
                     garvoliaData.request = request;
                     entity.BytesData = garvoliaData.AsString();
 
-                    _context.SaveChanges();
                 }
             });
 

@@ -10,7 +10,7 @@ namespace Resto.Front.Api.LanleRa.Services.ItemFactory
     /// All amounts are in minor units (price × 100), truncated toward zero unless rounded
     /// explicitly.
     /// </summary>
-    internal static class ItemCalculator
+    internal static partial class ItemCalculator
     {
         internal static int GrossAmount(decimal price, int quantity)
         {

@@ -6,13 +6,6 @@ using Resto.Front.Api.Data.Orders;
 
 namespace Resto.Front.Api.LanleRa.Services.ItemFactory
 {
-    internal interface IOrderItemsFactory
-    {
-        IEnumerable<Item> GetOrderItems(
-            IOrder order,
-            GetBenefitsResponse response);
-    }
-    
     /// <summary>
     /// Turns the order's items that are not deleted into flat purchase lines, keeping order-item
     /// order.
