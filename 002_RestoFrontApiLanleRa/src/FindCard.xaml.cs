@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using Resto.Front.Api.LanleRa.Exceptions;
 using Resto.Front.Api.LanleRa.Services;
 using Resto.Front.Api.LanleRa.Extensions;
 

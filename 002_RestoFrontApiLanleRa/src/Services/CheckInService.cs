@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Windows;
 using Resto.Front.Api.LanleRa.Extensions;
-using Resto.Front.Api.LanleRa.Helper;
 using Resto.Front.Api.LanleRa.Model;
 using Resto.Front.Api.LanleRa.Services.Cfg;
 using Resto.Front.Api.LanleRa.Storages;

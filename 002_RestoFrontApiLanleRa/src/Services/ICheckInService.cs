@@ -8,6 +8,6 @@ namespace Resto.Front.Api.LanleRa.Services
 		/// <summary>
 		/// Takes the order, the operation service and the view manager as one tuple.
 		/// </summary>
-		void Invoke((IOrder, IOperationService, IViewManager) ctx);
+		void Invoke((IOrder order, IOperationService operation, IViewManager) ctx);
 	}
 }

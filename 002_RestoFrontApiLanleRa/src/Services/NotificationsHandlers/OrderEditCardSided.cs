@@ -3,16 +3,13 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Resto.Front.Api;
-using Resto.Front.Api.LanleRa.Services.Notifications;
 using Microsoft.Extensions.Hosting;
 using Resto.Front.Api.LanleRa.Model;
-using Resto.Front.Api.LanleRa.Moves;
 using Resto.Front.Api.LanleRa.Services.ItemFactory;
 using Resto.Front.Api.LanleRa.Storages;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.View;
 using Resto.Front.Api.Exceptions;
-using Resto.Front.Api.LanleRa.Services.Logging;
 using Resto.Front.Api.UI;
 
 namespace Resto.Front.Api.LanleRa.Services.NotificationsHandlers
