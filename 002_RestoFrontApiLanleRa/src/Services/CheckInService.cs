@@ -69,6 +69,19 @@ namespace Resto.Front.Api.LanleRa.Services
                     }
                 }
                 
+                ShowMemberScreen(ctx, garvoliaData);
+            }
+            catch (System.Exception e)
+            {
+                // Errors are logged and swallowed, so FinishMethod is still logged.
+                PluginContext.Log.DebugError(e);
+            }
+
+            PluginContext.Log.FinishMethod();
+        }
+
+        private void ShowMemberScreen((IOrder order, IOperationService operation, IViewManager) ctx, GarvoliaData garvoliaData)
+        {
                 // Invoke blocks until the dialog closes and any redeem codes are stored, so the
                 // method finishes only after that.
                 Application.Current.Dispatcher.Invoke(() =>
@@ -92,14 +105,6 @@ namespace Resto.Front.Api.LanleRa.Services
                         _storage.AddRedeem(ctx.order.Id, c, c2);
                     }
                 });
-            }
-            catch (System.Exception e)
-            {
-                // Errors are logged and swallowed, so FinishMethod is still logged.
-                PluginContext.Log.DebugError(e);
-            }
-
-            PluginContext.Log.FinishMethod();
         }
     }
 }

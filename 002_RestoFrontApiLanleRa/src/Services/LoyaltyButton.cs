@@ -186,13 +186,7 @@ namespace Resto.Front.Api.LanleRa.Services
             if (errors.Count > 0)
             {
                 PluginLog.DebugError(PluginContext.Log, $"errors.Count: {errors.Count}");
-                // The error window is WPF, so it is created and shown on the application
-                // dispatcher thread.
-                System.Windows.Application.Current.Dispatcher.Invoke(() =>
-                {
-                    var r = new RedeemError(_settingsService, errors);
-                    r.ShowDialog();
-                });
+                ShowRedeemError(errors);
             }
 
             data = _storage.GetData(ctx.Order.Id);
@@ -206,6 +200,17 @@ namespace Resto.Front.Api.LanleRa.Services
                 ctx.ViewManager.ShowOkPopup("Success", success.Aggregate((a, b) => $"{a}\r\n{b}"), null);
             }
             PluginLog.FinishMethod(PluginContext.Log);
+        }
+
+        private void ShowRedeemError(Dictionary<string, string> errors)
+        {
+                // The error window is WPF, so it is created and shown on the application
+                // dispatcher thread.
+                System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                {
+                    var r = new RedeemError(_settingsService, errors);
+                    r.ShowDialog();
+                });
         }
 
         /// <summary>

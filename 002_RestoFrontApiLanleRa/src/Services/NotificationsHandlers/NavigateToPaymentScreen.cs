@@ -73,6 +73,23 @@ namespace Resto.Front.Api.LanleRa.Services.NotificationsHandlers
             {
                 PluginLog.DebugWarn(PluginContext.Log, string.Format("data == null || data.clients == null || data.clients.Count == 0, check_identification is {0}", check_identification));
 
+                AskIdentification(ctx);
+            }
+
+            // Discounts are applied every time, whether or not a member was identified.
+            _setDiscounts.Invoke(ctx.order, ctx.operationService, out var errors, out var notRedeemAssets);
+
+            // Redeem errors are shown only when the setting allows it; otherwise they are dropped.
+            if (errors.Count > 0 && _settings.ShowViolationOfAssetsWindow)
+            {
+                ShowRedeemError(errors);
+            }
+
+            PluginLog.FinishMethod(PluginContext.Log);
+        }
+
+        private void AskIdentification((Data.Orders.IOrder order, Data.Organization.IPointOfSale source, IOperationService operationService, UI.IViewManager viewManager, INavigatingToPaymentScreenOperationContext context) ctx)
+        {
                 // Windows must be created on the WPF dispatcher thread; Invoke blocks until the
                 // dialog closes, so check-in completes before discounts are applied.
                 Application.Current.Dispatcher.Invoke(
@@ -97,14 +114,10 @@ namespace Resto.Front.Api.LanleRa.Services.NotificationsHandlers
                             }
                         }
                 ));
-            }
+        }
 
-            // Discounts are applied every time, whether or not a member was identified.
-            _setDiscounts.Invoke(ctx.order, ctx.operationService, out var errors, out var notRedeemAssets);
-
-            // Redeem errors are shown only when the setting allows it; otherwise they are dropped.
-            if (errors.Count > 0 && _settings.ShowViolationOfAssetsWindow)
-            {
+        private void ShowRedeemError(System.Collections.Generic.Dictionary<string, string> errors)
+        {
                 Application.Current.Dispatcher.Invoke(
                     new System.Action(
                         () =>
@@ -113,9 +126,6 @@ namespace Resto.Front.Api.LanleRa.Services.NotificationsHandlers
                             window.ShowDialog();
                         }
                 ));
-            }
-
-            PluginLog.FinishMethod(PluginContext.Log);
         }
     }
 }
