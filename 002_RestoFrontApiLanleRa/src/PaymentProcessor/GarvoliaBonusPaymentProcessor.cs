@@ -84,19 +84,7 @@ namespace Resto.Front.Api.LanleRa.PaymentProcessor
 			PluginLog.StartMethod(PluginContext.Log);
 			try {
 				var data = _storage.GetData(order.Id);
-				var state = StateType.Close;
-				var response = new List<PaymentResponse>();
-				// The payment screen is a WPF window, so it must be built and shown on the UI
-				// dispatcher thread; Invoke blocks until the dialog closes.
-				Application.Current.Dispatcher.Invoke(() => {
-					var screen = new PaymentScreen(_settings, _storage, _bonusPayment, _garvoliaOps, data.clients, PluginContext.Operations.GetOrderById(order.Id), viewManager);
-					// A screen that already starts in the Payment state is not shown, and its
-					// state and payments are taken as they stand.
-					if (screen.State != StateType.Payment) screen.ShowDialog();
-					state = screen.State;
-					// Payments marked skip are left out of the sum applied to the payment item.
-					response = screen.Payments.Where(a => a.skip == false).ToList();
-				});
+				var (state, response) = ShowPaymentScreen(order, viewManager, data);
 				PluginLog.DebugInfo(PluginContext.Log, "state is ", state);
 				// Close removes the payment item; Payment sets its sum; any other state leaves the
 				// item unchanged.
@@ -115,6 +103,23 @@ namespace Resto.Front.Api.LanleRa.PaymentProcessor
 			}
 			PluginLog.FinishMethod(PluginContext.Log);
         }
+
+		private (StateType, List<PaymentResponse>) ShowPaymentScreen(IOrder order, UI.IViewManager viewManager, GarvoliaData data) {
+				var state = StateType.Close;
+				var response = new List<PaymentResponse>();
+				// The payment screen is a WPF window, so it must be built and shown on the UI
+				// dispatcher thread; Invoke blocks until the dialog closes.
+				Application.Current.Dispatcher.Invoke(() => {
+					var screen = new PaymentScreen(_settings, _storage, _bonusPayment, _garvoliaOps, data.clients, PluginContext.Operations.GetOrderById(order.Id), viewManager);
+					// A screen that already starts in the Payment state is not shown, and its
+					// state and payments are taken as they stand.
+					if (screen.State != StateType.Payment) screen.ShowDialog();
+					state = screen.State;
+					// Payments marked skip are left out of the sum applied to the payment item.
+					response = screen.Payments.Where(a => a.skip == false).ToList();
+				});
+				return (state, response);
+		}
 
 		public override void OnPaymentDeleting(IOrder order, Data.Payments.IPaymentItem paymentItem, Data.Security.IUser cashier, IOperationService operationService, IReceiptPrinter printer, UI.IViewManager viewManager, IPaymentDataContext context) {
 			// Deleting the payment cancels the bonuses for the whole order, not just this item.
