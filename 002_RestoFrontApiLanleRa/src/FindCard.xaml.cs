@@ -84,7 +84,7 @@ namespace Resto.Front.Api.LanleRa
                 {
                     // Only the phone field shows the phone hint in the number pad; the current
                     // text is passed so the pad can start from it.
-                    var window = new NumberWindow(_settings, textBox == phoneNumber ? _settings.PhoneDescription : "", text: textBox.Text);
+                    var window = new NumberWindow(_settings, textBox == phoneNumber ? _settings.PhoneDescription : "", default_text: textBox.Text);
                     window.ShowDialog();
                     var number = window.Number;
                     if (number != null)

@@ -1,5 +1,6 @@
 using System;
 using System.Reactive.Disposables;
+using Resto.Front.Api.Attributes;
 using Resto.Front.Api.LanleRa.Extensions;
 using Resto.Front.Api.LanleRa.Services;
 using Resto.Front.Api.LanleRa.Services.Cfg;

@@ -13,7 +13,7 @@ namespace Resto.Front.Api.LanleRa
 
         public string Number { get; set; }
 
-        internal NumberWindow(ISettingsService settings, string description, int? max, string default_text = "")
+        internal NumberWindow(ISettingsService settings, string description, int? max = null, string default_text = "")
         {
             _settings = settings;
             InitializeComponent();

@@ -53,7 +53,7 @@ namespace Resto.Front.Api.LanleRa.ChequeTaskProcessors
 		public Resto.Front.Api.Data.Device.BeforeDoCheckActionResult BeforeDoCheckAction(Resto.Front.Api.Data.Device.Tasks.ChequeTask chequeTask, Resto.Front.Api.Data.Device.ICashRegisterInfo device, Resto.Front.Api.Data.Device.CashRegisterChequeExtensions chequeExtensions, Resto.Front.Api.UI.IViewManager viewManager)
 		{
 			PluginContext.Log.StartMethod();
-			var orderId = chequeTask.OrderId;
+			var orderId = chequeTask.OrderId.Value;
 			// Refunds only cancel bonus payments. They never submit the purchase and never print
 			// the QR code.
 			if (chequeTask.IsRefund)

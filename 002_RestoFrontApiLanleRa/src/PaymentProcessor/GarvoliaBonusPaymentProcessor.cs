@@ -90,7 +90,7 @@ namespace Resto.Front.Api.LanleRa.PaymentProcessor
 				// item unchanged.
 				switch (state) {
 					case StateType.Close:
-						operationService.DeletePaymentItem(paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin("PIN_PLACEHOLDER"));
+						operationService.DeletePaymentItem(paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin(SettingsService.DefaultPin));
 						break;
 					case StateType.Payment:
 						Payment(order, paymentItem, operationService, data, response);
@@ -99,7 +99,7 @@ namespace Resto.Front.Api.LanleRa.PaymentProcessor
 			} catch (Exception e) {
 				PluginLog.DebugError(PluginContext.Log, e);
 				PluginContext.Operations.AddErrorMessage(e.Message, "Garvolia");
-				operationService.DeletePaymentItem(paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin("PIN_PLACEHOLDER"));
+				operationService.DeletePaymentItem(paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin(SettingsService.DefaultPin));
 			}
 			PluginLog.FinishMethod(PluginContext.Log);
         }
@@ -134,7 +134,7 @@ namespace Resto.Front.Api.LanleRa.PaymentProcessor
 			// -150 give a sum of 4.00.
 			var sum = (decimal)response.Sum(a => a.payments.Sum(b => -b.amount)) / 100;
 			// The same sum is used for all three sum arguments of the payment item.
-			operationService.ChangePaymentItemSum(sum, sum, sum, paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin("PIN_PLACEHOLDER"));
+			operationService.ChangePaymentItemSum(sum, sum, sum, paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin(SettingsService.DefaultPin));
 			if (data != null) {
 				// Clears the canceled flag; if that fails, the processed flag is cleared instead.
 				try {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Resto.Front.Api.LanleRa.Extensions;
+using Resto.Front.Api.LanleRa.Services.NotificationsHandlers;
 
 namespace Resto.Front.Api.LanleRa.Services
 {

@@ -69,9 +69,18 @@ namespace Resto.Front.Api.StandIn
         /// <summary>Constructs the plug-in class found in the assembly, as the host does.</summary>
         public IFrontPlugin Start(Assembly assembly)
         {
-            var type = assembly.GetTypes().Single(t => typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract);
+            var type = LoadableTypes(assembly).Single(t => typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract);
             Plugin = (IFrontPlugin)Activator.CreateInstance(type);
             return Plugin;
+        }
+
+        /// <summary>The assembly's top-level types but those that need WPF, which does not load here.</summary>
+        public static Type[] LoadableTypes(Assembly assembly)
+        {
+            Type[] types;
+            try { types = assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { types = e.Types; }
+            return types.Where(t => t != null && !t.IsNested).ToArray();
         }
 
         public void Dispose()
@@ -332,7 +341,7 @@ namespace Resto.Front.Api.StandIn
         {
             order.Status = OrderStatus.Deleted;
             Show("order deleted: " + order.Number);
-            Changed(order, EntityEventType.Removed);
+            Changed(order, EntityEventType.Changed);
         }
 
         public void StornOrder(Order order)
