@@ -23,7 +23,7 @@ namespace Host
             if (args.Length == 0 || !Parts.ContainsKey(args[0]))
             {
                 Console.Error.WriteLine("usage: Host.exe PART [setting=value ...]   PART: " + string.Join(", ", Parts.Keys));
-                Console.Error.WriteLine("actions (one a line): product NAME PRICE [GROUP] | modifier PRODUCT NAME PRICE | paytype NAME [SYSTEMKEY] | discounttype NAME [PERCENT]"
+                Console.Error.WriteLine("actions (one a line): product NAME PRICE [GROUP] | modifier PRODUCT NAME PRICE | paytype NAME [SYSTEM KEY] | discounttype NAME [PERCENT]"
                     + " | client NAME [PHONE] [CARD] | pin PIN | answer TEXT | order [TABLE] [GUESTS] | delivery PHONE | select NUMBER | item PRODUCT [AMOUNT] [MODIFIER...]"
                     + " | button CAPTION | screen order|payment|NAME | payscreen | pay TYPE SUM | bill | service | cheque | close | storn | split | delete | sessionclose"
                     + " | card TRACK2 | external SERVICE OPERATION REQUEST | buttons | show");
@@ -52,7 +52,7 @@ namespace Host
                         {
                             case "product": host.AddProduct(a[0], decimal.Parse(a[1]), a.Length > 2 ? a[2] : null); break;
                             case "modifier": host.AddModifier(a[0], a[1], decimal.Parse(a[2])); break;
-                            case "paytype": host.AddPaymentType(a[0], PaymentTypeKind.Cash, a.Length > 1 ? a[1] : null); break;
+                            case "paytype": host.AddPaymentType(a[0], PaymentTypeKind.Cash, a.Length > 1 ? rest.Substring(rest.IndexOf(a[0]) + a[0].Length).Trim() : null); break;
                             case "discounttype": host.AddDiscountType(a[0], a.Length > 1 ? decimal.Parse(a[1]) : 0); break;
                             case "client": host.AddClient(a[0], a.Length > 1 ? a[1] : null, a.Length > 2 ? a[2] : null); break;
                             case "pin": host.Pin = rest; break;
