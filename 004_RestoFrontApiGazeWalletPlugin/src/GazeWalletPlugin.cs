@@ -152,11 +152,6 @@ namespace Resto.Front.Api.GazeWalletPlugin
         {
             try
             {
-                // The dispatcher must exist before the Application.Current.Dispatcher call below
-                // creates the CardButton. When the host already runs WPF, that dispatcher is
-                // reused.
-                InitializeUiDispatcher();
-
                 subscriptions = new Stack<IDisposable>();
                 processor = new GazeWalletPaymentProcessor();
                 discount_processor = new GazeWalletDiscountProcessor();
@@ -172,15 +167,25 @@ namespace Resto.Front.Api.GazeWalletPlugin
                 PluginContext.Notifications.SubscribeOnNavigatingToPaymentScreen(PaymentScreen);
                 PluginContext.Integration.AddButton("GazeWallet: Синхронизация меню", SendMenu);
 
-                Application.Current.Dispatcher.Invoke(() =>
-                {
-                    card = new CardButton();
-                });
+                StartUi();
             }
             catch (Exception ex)
             {
                 PluginContext.Log.Error(ex.ToString());
             }
+        }
+
+        private void StartUi()
+        {
+            // The dispatcher must exist before the Application.Current.Dispatcher call below
+            // creates the CardButton. When the host already runs WPF, that dispatcher is
+            // reused.
+            InitializeUiDispatcher();
+
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                card = new CardButton();
+            });
         }
 
         private void SendMenu(IViewManager vm, IReceiptPrinter rp)
@@ -193,24 +198,29 @@ namespace Resto.Front.Api.GazeWalletPlugin
             GazeWallet.SendMenu(groups);
         }
 
-        CardButton card;
+        // Held as object: a field of a WPF type keeps the plug-in class from loading where WPF can't.
+        object card;
 
         public void OnNext(IScreen screen)
         {
             try
             {
-                // CardButton is a WPF object, so screen changes are marshalled to its dispatcher
-                // thread. If construction failed before card was set, this throws and the error is
-                // logged.
-                Application.Current.Dispatcher.Invoke(() =>
-                {
-                    card.OrderScreen(screen);
-                });
+                ShowCard(screen);
             }
             catch (Exception ex)
             {
                 PluginContext.Log.Error(ex.ToString());
             }
+        }
+        private void ShowCard(IScreen screen)
+        {
+            // CardButton is a WPF object, so screen changes are marshalled to its dispatcher
+            // thread. If construction failed before card was set, this throws and the error is
+            // logged.
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                ((CardButton)card).OrderScreen(screen);
+            });
         }
         public void PaymentScreen(IOrder order, IPointOfSale pos,IOperationService operations, IViewManager vm)
         {
