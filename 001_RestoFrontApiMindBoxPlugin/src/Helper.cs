@@ -111,9 +111,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                     if (!string.IsNullOrEmpty(data?.promocode) && response?.order.couponsInfo?.FirstOrDefault()?.coupon?.status != "CanBeUsed")
                     {
                         // Invoke blocks the calling thread until the dialog is closed.
-                        Application.Current.Dispatcher.Invoke(() => {
-                            new OkWindow("Ошибка", GetError(response?.order?.couponsInfo?.FirstOrDefault()?.coupon?.status)).ShowDialog();
-                        });
+                        ShowPromocodeError(response);
                         // Clearing promocode changes the caller's StorageData, so later requests
                         // built from it carry no coupon.
                         data.promocode = null;
@@ -135,6 +133,13 @@ namespace Resto.Front.Api.MindBoxPlugin
                 _logger.ErrorOrder("Error on update precheque", order, e, nameof(UpdatePrecheque));
             }
             return null;
+        }
+
+        private static void ShowPromocodeError(PrechequeResponse response)
+        {
+            Application.Current.Dispatcher.Invoke(() => {
+                new OkWindow("Ошибка", GetError(response?.order?.couponsInfo?.FirstOrDefault()?.coupon?.status)).ShowDialog();
+            });
         }
 
         internal static void Rollback(Guid orderId)
@@ -1502,6 +1507,56 @@ namespace Resto.Front.Api.MindBoxPlugin
             {
                 _logger.ErrorOrder("Error on set payment types", orderId, e, nameof(SetPaymentTypes));
             }
+        }
+
+        public static void SetPaymentTypes(IOperationService operations, IDiscountType discountType, IPaymentType bonusType, Guid orderId, IViewManager vm = null) {
+            try {
+                PluginContext.Log.Info("SetPaymentTypes " + orderId);
+                var data = Storage.GetData(orderId);
+                PluginContext.Log.Info(data == null ? "Data is null" : JsonConvert.SerializeObject(data));
+                var order = operations.GetOrderById(orderId);
+                // Promo-code errors are shown only when a view manager is passed in, so background
+                // calls run without dialogs.
+                var response = UpdatePrecheque(data, order, vm != null);
+                if (vm != null) {
+                    if (response?.order != null && response.order.placeholders != null) {
+                        var ph = response.order.placeholders.FirstOrDefault();
+                        if (ph != null && ph.content?.FirstOrDefault()?.message != null) {
+                            vm.ShowOkPopup("Mindbox", ph.content?.FirstOrDefault()?.message);
+                        }
+                    }
+                }
+                // Only promotions of type mindbox with type discount count toward the discount set
+                // on the order. With no response, the sum is 0, so the discount is cleared.
+                decimal discount = response?.order?.lines.Sum(x => x.appliedPromotions?.Where(y => y.promotion.type == "mindbox" && y.type == "discount")?.Sum(a => a.amount) ?? 0) ?? 0;
+                decimal withdraw = data?.withdraw == true ? data.withdrawamount : 0;
+                if (discount >= 0) {
+                    // Every line id from the platform is parsed as a Guid; that holds because
+                    // GetLines sends the POS item ids as lineIds.
+                    SetType(discountType, order.Id, discount, discount, discount, operations, response?.order?.lines?.Select(x => (Guid.Parse(x.lineId), x.appliedPromotions?.Where(y => y.promotion.type == "mindbox" && y.type == "discount")?.Sum(a => a.amount) ?? 0))?.ToList());
+                }
+                if (withdraw >= 0) {
+                    // A withdraw of 0 deletes any bonus payment that is there.
+                    SetType(bonusType, order.Id, withdraw, withdraw, withdraw, operations);
+                }
+
+                // Orders with no customer still get stored data, so the anonymous Payment can run.
+                if (data == null) {
+                    Storage.AddData(new StorageData {
+                        customer = null,
+                        orderId = orderId,
+                        response = response,
+                        state = State.New
+                    });
+                }
+                PluginContext.Log.Info(JsonConvert.SerializeObject(PluginContext.Operations.GetOrderById(orderId).Payments, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore }));
+            } catch (Exception ex) {
+                PluginContext.Log.Error(ex.ToString());
+            }
+        }
+
+        private static void SetType(IDiscountType discountType, Guid orderId, decimal discount1, decimal discount2, decimal discount3, IOperationService operations, List<(Guid, decimal)> itemsIdWithSum) {
+            SetDiscount(discount1, PluginContext.Operations.GetOrderById(orderId), operations, itemsIdWithSum);
         }
 
         public static void SetDiscount(decimal discount_sum, IOrder order, IOperationService os, List<(Guid itemId, decimal sum)> itemsIdWithSum)

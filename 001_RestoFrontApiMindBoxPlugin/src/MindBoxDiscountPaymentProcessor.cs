@@ -70,6 +70,10 @@ namespace Resto.Front.Api.MindBoxPlugin
         {
         }
 
+        public void OnPaymentDeleting(IOrder order, IPaymentItem paymentItem, IUser cashier, IOperationService operationService, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
+        {
+        }
+
         public bool OnPreliminaryPaymentEditing(IOrder order, IPaymentItem paymentItem, IUser cashier, IOperationService operationService, IReceiptPrinter printer,
             IViewManager viewManager, IPaymentDataContext context)
         {
@@ -110,6 +114,12 @@ namespace Resto.Front.Api.MindBoxPlugin
             IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
         {
             // Reverses the operation on refund; throws if no order id is given.
+            Helper.ReturnPayment(orderId.Value);
+        }
+
+        public void ReturnPaymentSilently(decimal sum, Guid? orderId, Guid paymentTypeId, Guid transactionId, IPointOfSale pointOfSale, IUser cashier,
+            IReceiptPrinter printer, IPaymentDataContext context)
+        {
             Helper.ReturnPayment(orderId.Value);
         }
 

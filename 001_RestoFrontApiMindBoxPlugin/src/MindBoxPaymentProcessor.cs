@@ -55,7 +55,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                     {
                         throw new PaymentActionFailedException("Гость не привязан, пожалуйста, привяжите гостя в заказ и повторите попытку");
                     }
-                    if (!Helper.FindClient(orderId, viewManager))
+                    if (!Helper.FindClient(orderId, viewManager, PluginContext.Operations))
                     {
                         throw new PaymentActionFailedException("Не найден клиент");
                     }

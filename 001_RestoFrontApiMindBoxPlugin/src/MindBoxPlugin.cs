@@ -1,5 +1,5 @@
 using Resto.Front.Api.MindBoxPlugin.Helpers;
-using Resto.Front.Api.MindBoxPlugin.waiter;
+using Resto.Front.Api.GarvaVex;
 using Newtonsoft.Json;
 using Resto.Front.Api.Attributes;
 using Resto.Front.Api.Data.Common;
@@ -33,7 +33,7 @@ using Resto.Front.Api.UI.Templated;
 namespace Resto.Front.Api.MindBoxPlugin
 {
     [PluginLicenseModuleId(21044018)]
-    public class MindBoxPlugin : IFrontPlugin, IObserver<IScreen>, IObserver<EntityChangedEventArgs<IOrder>>
+    public class MindBoxPlugin : IFrontPlugin, IObserver<IScreen>, IObserver<EntityChangedEventArgs<IDeliveryOrder>>, IObserver<EntityChangedEventArgs<IOrder>>
     {
         private static MindBoxPaymentProcessor bonusPaymentProcessor;
 
@@ -49,7 +49,14 @@ namespace Resto.Front.Api.MindBoxPlugin
 
         public MindBoxPlugin()
         {
-            InitializeUiDispatcher();
+            try
+            {
+                InitializeUiDispatcher();
+            }
+            catch (Exception ex)
+            {
+                _logger.Error("Error on UI dispatcher initialization", ex);
+            }
             subscriptions = new Stack<IDisposable>();
 
             LogSettings();
@@ -60,6 +67,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                 subscriptions.Push(PluginContext.Operations.AddButtonToPluginsMenu("Mindbox - поиск пользователя", FindClient));
                 subscriptions.Push(PluginContext.Operations.AddButtonToPluginsMenu("Mindbox - выгрузка меню", SendMenu));
                 subscriptions.Push(PluginContext.Notifications.ScreenChanged.Subscribe(this));
+                subscriptions.Push(PluginContext.Notifications.DeliveryOrderChanged.Subscribe(this));
                 subscriptions.Push(PluginContext.Notifications.OrderChanged.Subscribe(this));
                 subscriptions.Push(PluginContext.Notifications.CafeSessionClosing.Subscribe(ctx =>
                 {
@@ -132,6 +140,7 @@ namespace Resto.Front.Api.MindBoxPlugin
 
                 bonusPaymentProcessor = new MindBoxPaymentProcessor();
                 subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(bonusPaymentProcessor));
+                subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(new MindBoxDiscountPaymentProcessor()));
                 subscriptions.Push(PluginContext.Notifications.CashChequePrinting.Subscribe(CashChequePrinting));
                 subscriptions.Push(PluginContext.Notifications.BillChequePrinting.Subscribe(BillChequePrinting));
 
@@ -351,6 +360,20 @@ namespace Resto.Front.Api.MindBoxPlugin
             foreach (var group in productGroups)
             {
                 Sync(group.TryGetChildGroups(), group.TryGetChildProducts(), group, textQualifier, columnDelimiter, ref lines);
+            }
+        }
+
+        private void Sync(IReadOnlyList<IProductGroup> productGroups, IReadOnlyList<IProduct> products, IProductGroup parent_group, ref List<string> lines)
+        {
+            foreach (var product in products) 
+            {
+                lines.Add(string.Format("{0};{1};{2};{3};{4}", Helper.GetIds(product).First().Value, product.Name.Replace('\n', ' ').Replace('\r', ' '),  product.Description.Replace('\n', ' ').Replace('\r', ' '),
+                    product.Category?.Name.Replace('\n', ' ').Replace('\r', ' '), product.Price));
+            }
+
+            foreach(var group in productGroups)
+            {
+                Sync(group.TryGetChildGroups(), group.TryGetChildProducts(), group, ref lines);
             }
         }
 
@@ -1031,7 +1054,14 @@ namespace Resto.Front.Api.MindBoxPlugin
         {
             while(subscriptions.Count>0)
                 subscriptions.Pop().Dispose();
-            ShutdownUiDispatcher();
+            try
+            {
+                ShutdownUiDispatcher();
+            }
+            catch (Exception ex)
+            {
+                _logger.Error("Error on UI dispatcher shutdown", ex);
+            }
         }
 
         /// <summary>
@@ -1095,6 +1125,13 @@ namespace Resto.Front.Api.MindBoxPlugin
             _logger.Info("Screen changed subscription completed", nameof(IObserver<IScreen>.OnCompleted));
         }
 
+
+        public void OnError(Exception error) { } 
+        public void OnCompleted() { }
+
+        public void OnNext(EntityChangedEventArgs<IDeliveryOrder> value)
+        {
+        }
 
         public void OnNext(EntityChangedEventArgs<IOrder> ctx)
         {
