@@ -82,6 +82,7 @@ namespace Resto.Front.Api
         IDisposable RegisterChequeTaskProcessor(IChequeTaskProcessor processor);
         IDisposable RegisterExternalOperation(string serviceName, string operationName, Func<(byte[] request, string language, int apiVersion, Guid deviceId), byte[]> handler);
         IDisposable RegisterExternalOperation<TRequest, TResponse>(string serviceName, string operationName, Func<(TRequest request, string language, int apiVersion, Guid deviceId), TResponse> handler);
+        TResponse CallExternalOperation<TRequest, TResponse>(ITerminal terminal, string serviceName, string operationName, TRequest request);
 
         void AddNotificationMessage(string message, string source, TimeSpan? timeout = null);
         void AddWarningMessage(string message, string source, TimeSpan? timeout = null);
@@ -138,6 +139,7 @@ namespace Resto.Front.Api
         IRestaurant GetHostRestaurant();
         ITerminal GetHostTerminal();
         ITerminal GetTerminalById(Guid terminalId);
+        IReadOnlyList<ITerminal> GetTerminals();
         ITerminalSettings GetHostTerminalSettings();
         ITerminalsGroup GetHostTerminalsGroup();
 

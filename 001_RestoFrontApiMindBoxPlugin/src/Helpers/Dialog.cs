@@ -62,7 +62,7 @@ namespace Resto.Front.Api.MindBoxPlugin.Helpers
 
         public static bool ShowYesNoPopup(IViewManager vm, string title, string text)
         {
-            return vm != null && vm.ShowOkCancelPopup(title, text, "Да", "Нет");
+            return vm != null && vm.ShowYesNoPopup(title, text);
         }
     }
 }

@@ -172,6 +172,13 @@ namespace Resto.Front.Api.StandIn
             return new Disposer(() => externalOperations.Remove(key));
         }
 
+        /// <summary>Other terminals are not simulated: a call to one is recorded and answers nothing.</summary>
+        public TResponse CallExternalOperation<TRequest, TResponse>(ITerminal terminal, string serviceName, string operationName, TRequest request)
+        {
+            Show("external operation on " + terminal.Name + ": " + serviceName + "/" + operationName + " " + request);
+            return default(TResponse);
+        }
+
         // ---- IOperationService: messages ----
         public void AddNotificationMessage(string message, string source, TimeSpan? timeout = null) => Show("notification: " + source + ": " + message);
         public void AddWarningMessage(string message, string source, TimeSpan? timeout = null) => Show("warning: " + source + ": " + message);
@@ -317,7 +324,8 @@ namespace Resto.Front.Api.StandIn
         public IReadOnlyList<IMenuSection> GetIncludedInMenuSectionsByProduct(IProduct product) => new List<IMenuSection> { new Entity { Name = "Menu", TerminalsGroup = Terminal.TerminalsGroup } };
         public IRestaurant GetHostRestaurant() => Restaurant;
         public ITerminal GetHostTerminal() => Terminal;
-        public ITerminal GetTerminalById(Guid terminalId) => terminalId == Terminal.Id ? Terminal : new Entity { Id = terminalId, Name = "Terminal " + terminalId };
+        public ITerminal GetTerminalById(Guid terminalId) => terminalId == Terminal.Id ? Terminal : OtherTerminals.FirstOrDefault(t => t.Id == terminalId) ?? new Entity { Id = terminalId, Name = "Terminal " + terminalId };
+        public IReadOnlyList<ITerminal> GetTerminals() => new[] { Terminal }.Concat(OtherTerminals).ToList();
         public ITerminalSettings GetHostTerminalSettings() => Terminal;
         public ITerminalsGroup GetHostTerminalsGroup() => Terminal.TerminalsGroup;
         public IReceiptPrinter TryGetBillPrinter() => Printer;

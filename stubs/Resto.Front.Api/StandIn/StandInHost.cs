@@ -50,6 +50,8 @@ namespace Resto.Front.Api.StandIn
         public List<Entity> Users { get; } = new List<Entity>();
         public Entity Restaurant { get; } = new Entity { Name = "Restaurant", CrmId = Guid.NewGuid() };
         public Entity Terminal { get; } = new Entity { Name = "Terminal", TerminalsGroup = new Entity { Name = "Terminals" } };
+        /// <summary>The other terminals of the group, for plug-ins that call their external operations.</summary>
+        public List<Entity> OtherTerminals { get; } = new List<Entity>();
         public Entity PointOfSale { get; } = new Entity { Name = "Point of sale" };
         public Entity Printer { get; } = new Entity { Name = "Printer" };
         public Entity CashRegister { get; } = new Entity { Name = "Cash register" };
