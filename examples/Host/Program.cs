@@ -15,6 +15,7 @@ namespace Host
     {
         private static readonly Dictionary<string, string> Parts = new Dictionary<string, string>
         {
+            { "001", "Resto.Front.Api.MindBoxPlugin" },
         };
 
         public static int Main(string[] args)
@@ -29,7 +30,7 @@ namespace Host
                 return 2;
             }
             var assembly = Assembly.Load(Parts[args[0]]);
-            var settings = (SettingsBase)assembly.GetTypes().FirstOrDefault(t => t.FullName.EndsWith(".Properties.Settings"))
+            var settings = (SettingsBase)StandInHost.LoadableTypes(assembly).FirstOrDefault(t => t.FullName.EndsWith(".Properties.Settings"))
                 ?.GetProperty("Default", BindingFlags.Public | BindingFlags.Static).GetValue(null);
             foreach (var pair in args.Skip(1).Select(a => a.Split(new[] { '=' }, 2)))
                 settings[pair[0]] = Convert.ChangeType(pair[1], settings.Properties[pair[0]].PropertyType);

@@ -41,6 +41,8 @@ namespace Services
         public Dictionary<string, Purchase> Orders { get; } = new Dictionary<string, Purchase>();
         /// <summary>The last SMS code sent to each phone.</summary>
         public Dictionary<string, string> Codes { get; } = new Dictionary<string, string>();
+        /// <summary>The code the next SMS carries; a random one when not set.</summary>
+        public string NextCode { get; set; }
         /// <summary>Rows of the last product import, header first.</summary>
         public List<string[]> Products { get; } = new List<string[]>();
         private readonly Random random = new Random();
@@ -265,7 +267,7 @@ namespace Services
 
         private void SendCode(string phone, string kind)
         {
-            Codes[phone] = random.Next(1000, 10000).ToString();
+            Codes[phone] = NextCode ?? random.Next(1000, 10000).ToString();
             Console.WriteLine($"SMS to +{phone}: {kind} code {Codes[phone]}");
         }
 

@@ -47,6 +47,10 @@ namespace Resto.Front.Api.StandIn
             { if (P != null) P.Pay(sum, o, i, t, pos, u, s, r, v, c); else E.Pay(sum, o, i.Type.Id, t, pos, u, s, r, v, c); }
             public void ReturnPayment(decimal sum, Guid? orderId, Guid typeId, Guid t, IPointOfSale pos, IUser u, IReceiptPrinter r, IViewManager v, IPaymentDataContext c)
             { if (P != null) P.ReturnPayment(sum, orderId, typeId, t, pos, u, r, v, c); else E.ReturnPayment(sum, orderId, typeId, t, pos, u, r, v, c); }
+            public bool PaySilently(decimal sum, IOrder o, IPaymentItem i, Guid t, IPointOfSale pos, IUser u, IReceiptPrinter r, IPaymentDataContext c)
+            { if (P == null || !P.CanPaySilently(sum, o.Id, i.Type.Id, c)) return false; P.PaySilently(sum, o, i, t, pos, u, r, c); return true; }
+            public void EmergencyCancelPayment(decimal sum, Guid? orderId, Guid typeId, Guid t, IPointOfSale pos, IUser u, IReceiptPrinter r, IViewManager v, IPaymentDataContext c)
+            { if (P != null) P.EmergencyCancelPayment(sum, orderId, typeId, t, pos, u, r, v, c); else E.EmergencyCancelPayment(sum, orderId, typeId, t, pos, u, r, v, c); }
         }
 
         private sealed class EditSession : IEditSession

@@ -71,9 +71,18 @@ namespace Resto.Front.Api.StandIn
         /// <summary>Constructs the plug-in class found in the assembly, as the host does.</summary>
         public IFrontPlugin Start(Assembly assembly)
         {
-            var type = assembly.GetTypes().Single(t => typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract);
+            var type = LoadableTypes(assembly).Single(t => typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract);
             Plugin = (IFrontPlugin)Activator.CreateInstance(type);
             return Plugin;
+        }
+
+        /// <summary>The assembly's top-level types but those that need WPF, which does not load here.</summary>
+        public static Type[] LoadableTypes(Assembly assembly)
+        {
+            Type[] types;
+            try { types = assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { types = e.Types; }
+            return types.Where(t => t != null && !t.IsNested).ToArray();
         }
 
         public void Dispose()
@@ -259,6 +268,28 @@ namespace Resto.Front.Api.StandIn
                 item.IsProcessed = true;
                 Show("paid: " + item.Type.Name + " " + item.Sum);
             }
+        }
+
+        /// <summary>Processes the payments without dialogs where their payment system allows it (CanPaySilently); false when one does not.</summary>
+        public bool PaySilently(Order order)
+        {
+            foreach (var item in order.PaymentList.Where(p => !p.IsProcessed).ToList())
+            {
+                var system = paymentSystems.FirstOrDefault(s => s.Key == item.Type.PaymentSystemKey);
+                if (system != null && !system.PaySilently(item.Sum, order, item, Guid.NewGuid(), PointOfSale, Cashier, Printer, CashRegister))
+                    return false;
+                item.IsProcessed = true;
+                Show("paid silently: " + item.Type.Name + " " + item.Sum);
+            }
+            return true;
+        }
+
+        /// <summary>Cancels a processed payment through its payment system, as the host does when a payment goes wrong.</summary>
+        public void CancelPayment(Order order, PaymentItem item)
+        {
+            paymentSystems.FirstOrDefault(s => s.Key == item.Type.PaymentSystemKey)?.EmergencyCancelPayment(item.Sum, order.Id, item.Type.Id, Guid.NewGuid(), PointOfSale, Cashier, Printer, View, CashRegister);
+            item.IsProcessed = false;
+            Show("payment cancelled: " + item.Type.Name + " " + item.Sum);
         }
 
         /// <summary>Returns a processed payment through its payment system.</summary>
