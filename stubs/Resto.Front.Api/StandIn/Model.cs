@@ -159,7 +159,7 @@ namespace Resto.Front.Api.StandIn
         public List<Item> ItemList { get; } = new List<Item>();
         public IReadOnlyList<IOrderRootItem> Items => ItemList;
         public List<PaymentItem> PaymentList { get; } = new List<PaymentItem>();
-        public IReadOnlyList<IPaymentItem> Payments => PaymentList;
+        public IReadOnlyList<IPaymentItem> Payments => PaymentList.ToList();
         public List<AppliedDiscount> DiscountList { get; } = new List<AppliedDiscount>();
         public IReadOnlyList<IDiscountItem> Discounts => DiscountList;
         public IReadOnlyList<IAppliedDiscountItem> AppliedDiscounts => DiscountList;

@@ -321,7 +321,7 @@ namespace Resto.Front.Api.StandIn
         public IReadOnlyDictionary<string, string> GetAllCustomData() => new Dictionary<string, string>(CustomData);
 
         // ---- IOperationService: menu and organization ----
-        public HierarchicalMenu GetHierarchicalMenu() => new HierarchicalMenu { Products = Products, ProductGroups = Groups };
+        public HierarchicalMenu GetHierarchicalMenu() => new HierarchicalMenu { Products = Products.Where(p => p.Group == null).ToList(), ProductGroups = Groups };
         public IReadOnlyList<ISimpleModifier> GetSimpleModifiersByProduct(IProduct product) => ((Product)product).Modifiers;
         public IReadOnlyList<IGroupModifier> GetGroupModifiersByProduct(IProduct product) => new List<IGroupModifier>();
         public IReadOnlyList<IProduct> TryGetChildProductsByProductGroup(IProductGroup productGroup) => ((ProductGroup)productGroup).Products;
