@@ -16,6 +16,7 @@ namespace Host
         private static readonly Dictionary<string, string> Parts = new Dictionary<string, string>
         {
             { "001", "Resto.Front.Api.MindBoxPlugin" },
+            { "007", "Resto.Front.Api.GarvaVex" },
         };
 
         public static int Main(string[] args)
