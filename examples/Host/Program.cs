@@ -16,6 +16,7 @@ namespace Host
         private static readonly Dictionary<string, string> Parts = new Dictionary<string, string>
         {
             { "001", "Resto.Front.Api.MindBoxPlugin" },
+            { "004", "Resto.Front.Api.GazeWalletPlugin" },
             { "007", "Resto.Front.Api.GarvaVex" },
         };
 
@@ -77,7 +78,7 @@ namespace Host
                             case "card": host.SwipeCard(order, rest); break;
                             case "external": Console.WriteLine(host.CallExternalOperation(a[0], a[1], a.Length > 2 ? rest.Split(new[] { ' ' }, 3)[2] : "")); break;
                             case "buttons": Console.WriteLine(string.Join(Environment.NewLine, host.ButtonCaptions)); break;
-                            case "show": Console.WriteLine(order == null ? "no order" : "order " + order.Number + " " + order.Status + " full " + order.FullSum + " result " + order.ResultSum
+                            case "show": Console.WriteLine(order == null ? "no order" : "order " + order.Number + " " + order.Id + " " + order.Status + " full " + order.FullSum + " result " + order.ResultSum
                                 + " payments: " + string.Join(", ", order.PaymentList.Select(p => p.Type.Name + " " + p.Sum))
                                 + " discounts: " + string.Join(", ", order.DiscountList.Select(d => d.DiscountType.Name + " " + d.DiscountSum))); break;
                             default:
