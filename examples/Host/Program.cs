@@ -15,6 +15,7 @@ namespace Host
     {
         private static readonly Dictionary<string, string> Parts = new Dictionary<string, string>
         {
+            { "001", "Resto.Front.Api.MindBoxPlugin" },
             { "002", "Resto.Front.Api.LanleRa" },
             { "004", "Resto.Front.Api.GazeWalletPlugin" },
             { "007", "Resto.Front.Api.GarvaVex" },

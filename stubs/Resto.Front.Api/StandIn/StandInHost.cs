@@ -50,6 +50,8 @@ namespace Resto.Front.Api.StandIn
         public List<Entity> Users { get; } = new List<Entity>();
         public Entity Restaurant { get; } = new Entity { Name = "Restaurant", CrmId = Guid.NewGuid() };
         public Entity Terminal { get; } = new Entity { Name = "Terminal", TerminalsGroup = new Entity { Name = "Terminals" } };
+        /// <summary>The other terminals of the group, for plug-ins that call their external operations.</summary>
+        public List<Entity> OtherTerminals { get; } = new List<Entity>();
         public Entity PointOfSale { get; } = new Entity { Name = "Point of sale" };
         public Entity Printer { get; } = new Entity { Name = "Printer" };
         public Entity CashRegister { get; } = new Entity { Name = "Cash register" };
@@ -277,6 +279,28 @@ namespace Resto.Front.Api.StandIn
                 item.IsProcessed = true;
                 Show("paid: " + item.Type.Name + " " + item.Sum);
             }
+        }
+
+        /// <summary>Processes the payments without dialogs where their payment system allows it (CanPaySilently); false when one does not.</summary>
+        public bool PaySilently(Order order)
+        {
+            foreach (var item in order.PaymentList.Where(p => !p.IsProcessed).ToList())
+            {
+                var system = paymentSystems.FirstOrDefault(s => s.Key == item.Type.PaymentSystemKey);
+                if (system != null && !system.PaySilently(item.Sum, order, item, Guid.NewGuid(), PointOfSale, Cashier, Printer, CashRegister))
+                    return false;
+                item.IsProcessed = true;
+                Show("paid silently: " + item.Type.Name + " " + item.Sum);
+            }
+            return true;
+        }
+
+        /// <summary>Cancels a processed payment through its payment system, as the host does when a payment goes wrong.</summary>
+        public void CancelPayment(Order order, PaymentItem item)
+        {
+            paymentSystems.FirstOrDefault(s => s.Key == item.Type.PaymentSystemKey)?.EmergencyCancelPayment(item.Sum, order.Id, item.Type.Id, Guid.NewGuid(), PointOfSale, Cashier, Printer, View, CashRegister);
+            item.IsProcessed = false;
+            Show("payment cancelled: " + item.Type.Name + " " + item.Sum);
         }
 
         /// <summary>Returns a processed payment through its payment system.</summary>
