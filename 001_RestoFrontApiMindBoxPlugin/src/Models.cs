@@ -149,6 +149,8 @@ namespace Resto.Front.Api.MindBoxPlugin
         public BalanceType balanceType { get; set; }
         public decimal availableAmountForCurrentOrder { get; set; }
         public decimal spentAmountForCurrentOrder { get; set; }
+        // The payment processor prints it as the maximum amount to spend.
+        public override string ToString() => availableAmountForCurrentOrder.ToString();
     }
 
     public class BonusPointsChange
