@@ -23,6 +23,7 @@ using Resto.Front.Api.Extensions;
 using Resto.Front.Api.ElveZo.Properties;
 using Resto.Front.Api.OperationContexts;
 using Resto.Front.Api.UI;
+using HttpServer = Resto.Front.Api.GarvaVex.HttpServer;
 
 namespace Resto.Front.Api.ElveZo
 {
@@ -62,8 +63,8 @@ namespace Resto.Front.Api.ElveZo
                     PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(NavigatingToPaymentScreen));
                 subscriptions.Push(PluginContext.Notifications.ScreenChanged.Subscribe(this));
                 subscriptions.Push(PluginContext.Notifications.CashChequePrinting.Subscribe(CashChequePrinting));
-                InitializeUiDispatcher();
                 http_server.Start(Settings.Default.port);
+                InitializeUiDispatcher();
             }
             catch (Exception ex)
             {
@@ -111,7 +112,7 @@ namespace Resto.Front.Api.ElveZo
                 if (button == null) Application.Current.Dispatcher.Invoke(new Action(() => { button = new CardButton(); }));
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
-                    
+                    button.Show(((IOrderEditScreen)value).Order);
                 }));
             }
             else
