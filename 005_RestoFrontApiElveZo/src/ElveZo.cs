@@ -33,7 +33,7 @@ namespace Resto.Front.Api.ElveZo
         public static Dictionary<Guid, PCard29Info> Data { get; set; } = new Dictionary<Guid, PCard29Info>();
         public static Dictionary<Guid, PaymentInfo> Payments { get; set; } = new Dictionary<Guid, PaymentInfo>();
 
-        private CardButton button;
+        private dynamic button;
 
         public void Dispose()
         {

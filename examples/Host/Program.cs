@@ -15,6 +15,7 @@ namespace Host
     {
         private static readonly Dictionary<string, string> Parts = new Dictionary<string, string>
         {
+            { "005", "Resto.Front.Api.ElveZo" },
         };
 
         public static int Main(string[] args)
@@ -25,11 +26,13 @@ namespace Host
                 Console.Error.WriteLine("actions (one a line): product NAME PRICE [GROUP] | modifier PRODUCT NAME PRICE | paytype NAME [SYSTEMKEY] | discounttype NAME [PERCENT]"
                     + " | client NAME [PHONE] [CARD] | pin PIN | answer TEXT | order [TABLE] [GUESTS] | delivery PHONE | select NUMBER | item PRODUCT [AMOUNT] [MODIFIER...]"
                     + " | button CAPTION | screen order|payment|NAME | payscreen | pay TYPE SUM | bill | service | cheque | close | storn | split | delete | sessionclose"
-                    + " | card TRACK2 | external SERVICE OPERATION REQUEST | buttons | show");
+                    + " | card TRACK2 | cardbutton NUMBER (005) | external SERVICE OPERATION REQUEST | buttons | show");
                 return 2;
             }
             var assembly = Assembly.Load(Parts[args[0]]);
-            var settings = (SettingsBase)assembly.GetTypes().FirstOrDefault(t => t.FullName.EndsWith(".Properties.Settings"))
+            Type[] types;
+            try { types = assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+            var settings = (SettingsBase)types.FirstOrDefault(t => t.FullName.EndsWith(".Properties.Settings"))
                 ?.GetProperty("Default", BindingFlags.Public | BindingFlags.Static).GetValue(null);
             foreach (var pair in args.Skip(1).Select(a => a.Split(new[] { '=' }, 2)))
                 settings[pair[0]] = Convert.ChangeType(pair[1], settings.Properties[pair[0]].PropertyType);
@@ -74,6 +77,7 @@ namespace Host
                             case "sessionclose": host.CloseCafeSession(); break;
                             case "card": host.SwipeCard(order, rest); break;
                             case "external": Console.WriteLine(host.CallExternalOperation(a[0], a[1], a.Length > 2 ? rest.Split(new[] { ' ' }, 3)[2] : "")); break;
+                            case "cardbutton": Console.WriteLine(assembly.GetType("Resto.Front.Api.ElveZo.CardClient").GetMethod("LoadCard").Invoke(null, new object[] { order.Id, rest }) == null ? "card not found" : "card loaded"); break;
                             case "buttons": Console.WriteLine(string.Join(Environment.NewLine, host.ButtonCaptions)); break;
                             case "show": Console.WriteLine(order == null ? "no order" : "order " + order.Number + " " + order.Status + " full " + order.FullSum + " result " + order.ResultSum
                                 + " payments: " + string.Join(", ", order.PaymentList.Select(p => p.Type.Name + " " + p.Sum))

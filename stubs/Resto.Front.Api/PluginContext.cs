@@ -117,7 +117,7 @@ namespace Resto.Front.Api
         IEditSession CreateEditSession();
         void SubmitChanges(IEditSession session, ICredentials credentials);
 
-        IClient CreateClient(Guid id, string name, List<PhoneDto> phones, string cardNumber, DateTime dateCreated, ICredentials credentials);
+        IClient CreateClient(Guid id, string name, List<PhoneDto> phones, string cardNumber, DateTime? dateCreated, ICredentials credentials);
         IClient GetClientById(Guid clientId);
         IClient TryGetClientByPhone(string phone, ICredentials credentials);
         IReadOnlyList<IClient> SearchClients(string text, ICredentials credentials, SearchType searchType, ClientFields fields);

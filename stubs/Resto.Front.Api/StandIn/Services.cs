@@ -279,7 +279,7 @@ namespace Resto.Front.Api.StandIn
         }
 
         // ---- IOperationService: clients ----
-        public IClient CreateClient(Guid id, string name, List<PhoneDto> phones, string cardNumber, DateTime dateCreated, ICredentials credentials)
+        public IClient CreateClient(Guid id, string name, List<PhoneDto> phones, string cardNumber, DateTime? dateCreated, ICredentials credentials)
         {
             Check(credentials);
             var client = new Client { Id = id, Name = name, CardNumber = cardNumber };

@@ -69,14 +69,17 @@ namespace Resto.Front.Api.StandIn
         /// <summary>Constructs the plug-in class found in the assembly, as the host does.</summary>
         public IFrontPlugin Start(Assembly assembly)
         {
-            var type = assembly.GetTypes().Single(t => typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract);
+            Type[] types;
+            try { types = assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+            var type = types.Single(t => t.IsPublic && typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract);
             Plugin = (IFrontPlugin)Activator.CreateInstance(type);
             return Plugin;
         }
 
         public void Dispose()
         {
-            Plugin?.Dispose();
+            try { Plugin?.Dispose(); }
+            catch (Exception e) { Error("plug-in dispose: " + e.Message); }
             Plugin = null;
         }
 
@@ -203,7 +206,8 @@ namespace Resto.Front.Api.StandIn
             CurrentScreen = kind == "order" ? new OrderEditScreen { Kind = kind, Order = order }
                 : kind == "payment" ? new PaymentScreen { Kind = kind, Order = order }
                 : new Screen { Kind = kind, Order = order };
-            screenChanged.Raise(CurrentScreen);
+            try { screenChanged.Raise(CurrentScreen); }
+            catch (Exception e) { Error("screen changed: " + e.Message); }
         }
 
         public void NavigateToPayment(Order order)
