@@ -83,7 +83,7 @@ namespace Plugins.Tests.ElveZo
             Assert.Equal("Не найдена скидка Нет такой", (string)unknownDiscount.Attribute("ErrorText"));
             Assert.Empty(order.DiscountList);
         }
-    
+
         [Fact]
         public void CardEntryLoadsTheCardForTheOrder()
         {
