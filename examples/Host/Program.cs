@@ -16,6 +16,7 @@ namespace Host
         private static readonly Dictionary<string, string> Parts = new Dictionary<string, string>
         {
             { "005", "Resto.Front.Api.ElveZo" },
+            { "007", "Resto.Front.Api.GarvaVex" },
         };
 
         public static int Main(string[] args)
@@ -30,9 +31,7 @@ namespace Host
                 return 2;
             }
             var assembly = Assembly.Load(Parts[args[0]]);
-            Type[] types;
-            try { types = assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
-            var settings = (SettingsBase)types.FirstOrDefault(t => t.FullName.EndsWith(".Properties.Settings"))
+            var settings = (SettingsBase)StandInHost.LoadableTypes(assembly).FirstOrDefault(t => t.FullName.EndsWith(".Properties.Settings"))
                 ?.GetProperty("Default", BindingFlags.Public | BindingFlags.Static).GetValue(null);
             foreach (var pair in args.Skip(1).Select(a => a.Split(new[] { '=' }, 2)))
                 settings[pair[0]] = Convert.ChangeType(pair[1], settings.Properties[pair[0]].PropertyType);
