@@ -15,6 +15,7 @@ namespace Host
     {
         private static readonly Dictionary<string, string> Parts = new Dictionary<string, string>
         {
+            { "004", "Resto.Front.Api.GazeWalletPlugin" },
             { "005", "Resto.Front.Api.ElveZo" },
             { "007", "Resto.Front.Api.GarvaVex" },
         };
@@ -78,7 +79,7 @@ namespace Host
                             case "external": Console.WriteLine(host.CallExternalOperation(a[0], a[1], a.Length > 2 ? rest.Split(new[] { ' ' }, 3)[2] : "")); break;
                             case "cardbutton": Console.WriteLine(assembly.GetType("Resto.Front.Api.ElveZo.CardClient").GetMethod("LoadCard").Invoke(null, new object[] { order.Id, rest }) == null ? "card not found" : "card loaded"); break;
                             case "buttons": Console.WriteLine(string.Join(Environment.NewLine, host.ButtonCaptions)); break;
-                            case "show": Console.WriteLine(order == null ? "no order" : "order " + order.Number + " " + order.Status + " full " + order.FullSum + " result " + order.ResultSum
+                            case "show": Console.WriteLine(order == null ? "no order" : "order " + order.Number + " " + order.Id + " " + order.Status + " full " + order.FullSum + " result " + order.ResultSum
                                 + " payments: " + string.Join(", ", order.PaymentList.Select(p => p.Type.Name + " " + p.Sum))
                                 + " discounts: " + string.Join(", ", order.DiscountList.Select(d => d.DiscountType.Name + " " + d.DiscountSum))); break;
                             default:

@@ -69,7 +69,7 @@ namespace Resto.Front.Api.StandIn
         /// <summary>Constructs the plug-in class found in the assembly, as the host does.</summary>
         public IFrontPlugin Start(Assembly assembly)
         {
-            var type = LoadableTypes(assembly).Single(t => typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract);
+            var type = LoadableTypes(assembly).Single(t => { try { return typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract; } catch (TypeLoadException) { return false; } });
             Plugin = (IFrontPlugin)Activator.CreateInstance(type);
             return Plugin;
         }
@@ -86,7 +86,7 @@ namespace Resto.Front.Api.StandIn
         public void Dispose()
         {
             try { Plugin?.Dispose(); }
-            catch (Exception e) { Error("plug-in dispose: " + e.Message); }
+            catch (Exception e) { Show("log error: plug-in stop failed: " + e.Message); }
             Plugin = null;
         }
 
