@@ -343,7 +343,7 @@ namespace Resto.Front.Api.StandIn
         {
             order.Status = OrderStatus.Deleted;
             Show("order deleted: " + order.Number);
-            Changed(order, EntityEventType.Removed);
+            Changed(order, EntityEventType.Changed);
         }
 
         public void StornOrder(Order order)
