@@ -215,7 +215,8 @@ namespace Resto.Front.Api.StandIn
             CurrentScreen = kind == "order" ? new OrderEditScreen { Kind = kind, Order = order }
                 : kind == "payment" ? new PaymentScreen { Kind = kind, Order = order }
                 : new Screen { Kind = kind, Order = order };
-            screenChanged.Raise(CurrentScreen);
+            try { screenChanged.Raise(CurrentScreen); }
+            catch (Exception e) { Error("screen changed: " + e.Message); }
         }
 
         public void NavigateToPayment(Order order)
