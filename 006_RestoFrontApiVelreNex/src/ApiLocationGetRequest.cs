@@ -5,7 +5,7 @@ namespace Resto.Front.Api.VelreNex
     /// <summary>
     /// Lists the locations, and the uploader picks one by name.
     /// </summary>
-    public class ApiLocationGetRequest : ARequest
+    public partial class ApiLocationGetRequest : ARequest
     {
         public ApiLocationGetRequest()
         {

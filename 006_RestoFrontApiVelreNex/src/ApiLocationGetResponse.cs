@@ -6,18 +6,13 @@ namespace Resto.Front.Api.VelreNex
     /// <summary>
     /// The list of locations. Suspended ones are included and flagged.
     /// </summary>
-    public class ApiLocationGetResponse : DefaultResponse<List<string>>
+    public class ApiLocationGetResponse : DefaultResponse<List<object>>
     {
         /// <summary>
         /// ApiLocationGetRequest
         /// </summary>
         [JsonProperty("Locations")]
         public List<Location> Locations { get; set; }
-        /// <summary>
-        /// Errors are kept untyped, as raw JSON objects.
-        /// </summary>
-        [JsonProperty("Error")]
-        public List<object> Error { get; set; }
     }
 
     public class Location

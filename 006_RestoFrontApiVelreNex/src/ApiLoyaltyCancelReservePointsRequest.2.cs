@@ -5,7 +5,7 @@ namespace Resto.Front.Api.VelreNex
     /// <summary>
     /// Releases a points reservation made earlier, identified by its reservation code.
     /// </summary>
-    public class ApiLoyaltyCancelReservePointsRequest : ARequest
+    public partial class ApiLoyaltyCancelReservePointsRequest : ARequest
     {
         [JsonProperty("PointsReservationCode")]
         public long PointsReservationCode { get; set; }
@@ -25,6 +25,7 @@ namespace Resto.Front.Api.VelreNex
             : this()
         {
             PointsReservationCode = pointsReservedCode;
+            ReservationCode = pointsReservedCode;
         }
     }
 }

@@ -5,7 +5,7 @@ namespace Resto.Front.Api.VelreNex
     /// <summary>
     /// Reads a customer's point and cash balance. The id goes in the query string.
     /// </summary>
-    public class ApiLoyaltyGetBalanceRequest : ARequest
+    public partial class ApiLoyaltyGetBalanceRequest : ARequest
     {
         public ApiLoyaltyGetBalanceRequest()
             : base()

@@ -4,21 +4,7 @@ using RestSharp;
 
 namespace Resto.Front.Api.VelreNex
 {
-    public class ApiLoyaltyGetBalanceRequest : ARequest
+    public partial class ApiLoyaltyGetBalanceRequest : ARequest
     {
-        public ApiLoyaltyGetBalanceRequest()
-        {
-            Method = Method.GET;
-            this.EnumTallavanCommands = EnumTallavanCommands.ApiLoyaltyGetBalance;
-        }
-
-        /// <summary>
-        /// The contact ID is sent as the CtcID query parameter.
-        /// </summary>
-        public ApiLoyaltyGetBalanceRequest(long ctcId):this()
-        {
-            QueryParams = new Dictionary<string, string>
-                {{"CtcID", Convert.ToString(ctcId)}};
-        }
     }
 }

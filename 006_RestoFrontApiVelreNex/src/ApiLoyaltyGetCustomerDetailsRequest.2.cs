@@ -6,7 +6,7 @@ namespace Resto.Front.Api.VelreNex
     /// Reads customer details. The id is passed in the query string under the same key as the
     /// balance lookup.
     /// </summary>
-    public class ApiLoyaltyGetCustomerDetailsRequest : ARequest
+    public partial class ApiLoyaltyGetCustomerDetailsRequest : ARequest
     {
         public ApiLoyaltyGetCustomerDetailsRequest()
             : base()

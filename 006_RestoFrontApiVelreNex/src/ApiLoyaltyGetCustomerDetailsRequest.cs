@@ -6,12 +6,7 @@ namespace Resto.Front.Api.VelreNex
     /// <summary>
     /// Sets no query parameters of its own. The caller adds whatever selects the customer.
     /// </summary>
-    public class ApiLoyaltyGetCustomerDetailsRequest : ARequest
+    public partial class ApiLoyaltyGetCustomerDetailsRequest : ARequest
     {
-        public ApiLoyaltyGetCustomerDetailsRequest()
-        {
-            Method = Method.GET;
-            this.EnumTallavanCommands = EnumTallavanCommands.ApiLoyaltyGetCustomerDetails;
-        }
     }
 }

@@ -1,3 +1,4 @@
+using System.Linq;
 using Newtonsoft.Json;
 using Resto.Front.Api.Data.Orders;
 
@@ -6,7 +7,7 @@ namespace Resto.Front.Api.VelreNex
     /// <summary>
     /// Reserves loyalty points worth a money amount against one order.
     /// </summary>
-    public class ApiLoyaltyReservePointsByAmountRequest : ARequest
+    public partial class ApiLoyaltyReservePointsByAmountRequest : ARequest
     {
         [JsonProperty("Amount")]
         public decimal Amount { get; set; }
@@ -37,8 +38,11 @@ namespace Resto.Front.Api.VelreNex
             ExternalTransactionId = order.Id;
             // Uses only the first table. For example, section "Terrace" and table 5 give "Terrace
             // # 5". With no section, it gives "Table # 5".
-            Description = $"{order.Tables[0]?.RestaurantSection?.Name ?? "Table"} # {order?.Tables[0]?.Number ?? default(int)}";
+            Description = $"{order.Tables.FirstOrDefault()?.RestaurantSection?.Name ?? "Table"} # {order?.Tables.FirstOrDefault()?.Number ?? default(int)}";
             CustomerId = ctcId;
+            CtcId = ctcId;
+            OrderId = order.Id;
+            Date = System.DateTimeOffset.Now;
         }
     }
 }

@@ -6,7 +6,7 @@ namespace Resto.Front.Api.VelreNex
     /// <summary>
     /// Lists product groups for the configured brand, filtered by group name when one is given.
     /// </summary>
-    public class ApiProductGetProductGroupsRequest : ARequest
+    public partial class ApiProductGetProductGroupsRequest : ARequest
     {
         /// <summary>
         /// Booking brand id(not in body)

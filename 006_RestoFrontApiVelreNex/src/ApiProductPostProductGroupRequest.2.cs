@@ -6,7 +6,7 @@ namespace Resto.Front.Api.VelreNex
     /// Creates a product group. Null members, such as an unset GroupName, are left out of the body.
     /// </summary>
     [JsonObject(ItemNullValueHandling = NullValueHandling.Ignore)]
-    public class ApiProductPostProductGroupRequest : ARequest
+    public partial class ApiProductPostProductGroupRequest : ARequest
     {
         [JsonProperty("GroupName")]
         public string GroupName { get; set; }

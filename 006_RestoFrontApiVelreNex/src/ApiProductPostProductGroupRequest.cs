@@ -7,12 +7,7 @@ namespace Resto.Front.Api.VelreNex
     /// <summary>
     /// POST that uploads product groups to the service.
     /// </summary>
-    public class ApiProductPostProductGroupRequest : ARequest
+    public partial class ApiProductPostProductGroupRequest : ARequest
     {
-        public ApiProductPostProductGroupRequest()
-        {
-            Method = Method.POST;
-            this.EnumTallavanCommands = EnumTallavanCommands.ApiProductPostProductGroup;
-        }
     }
 }

@@ -7,7 +7,7 @@ namespace Resto.Front.Api.VelreNex
     /// Uploads products for the configured brand. Null members are omitted.
     /// </summary>
     [JsonObject(ItemNullValueHandling = NullValueHandling.Ignore)]
-    public class ApiProductPostRequest : ARequest
+    public partial class ApiProductPostRequest : ARequest
     {
         [JsonProperty("ProductsList")]
         public List<ProductsList> ProductsList { get; set; }

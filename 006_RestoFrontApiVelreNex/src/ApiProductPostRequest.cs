@@ -7,12 +7,7 @@ namespace Resto.Front.Api.VelreNex
     /// <summary>
     /// POST that uploads product data to the service.
     /// </summary>
-    public class ApiProductPostRequest : ARequest
+    public partial class ApiProductPostRequest : ARequest
     {
-        public ApiProductPostRequest()
-        {
-            Method = Method.POST;
-            this.EnumTallavanCommands = EnumTallavanCommands.ApiProductPostProduct;
-        }
     }
 }

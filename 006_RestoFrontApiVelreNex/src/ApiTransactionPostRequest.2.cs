@@ -10,7 +10,7 @@ namespace Resto.Front.Api.VelreNex
     /// when unset.
     /// </summary>
     [JsonObject(ItemNullValueHandling = NullValueHandling.Ignore)]
-    public class ApiTransactionPostRequest : ARequest
+    public partial class ApiTransactionPostRequest : ARequest
     {
         /// <summary>
         /// The misspelling with three e's is the wire name and must be kept as is.

@@ -5,7 +5,7 @@ namespace Resto.Front.Api.VelreNex
     /// <summary>
     /// Checks a voucher. The code is sent in the query string under "vouchercode".
     /// </summary>
-    public class ApiVoucherGetRequest : ARequest
+    public partial class ApiVoucherGetRequest : ARequest
     {
         public ApiVoucherGetRequest() : base()
         {

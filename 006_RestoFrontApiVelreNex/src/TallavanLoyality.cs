@@ -20,6 +20,7 @@ using Resto.Front.Api.Data.Screens;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.Extensions;
 using Resto.Front.Api.UI;
+using SQLCompact;
 using Application = System.Windows.Application;
 using Environment = System.Environment;
 #pragma warning disable 1591
@@ -116,7 +117,8 @@ namespace Resto.Front.Api.VelreNex
             }
             PluginContext.Log.Info(@"Loyality system '" + TallavanPaymentProcessor.name + @"': has registered.");
             PluginContext.Log.Info(@"Loyality system '" + TallavanDiscountProcessor.name + @"': has registered.");
-            InitializeUiDispatcher();
+            try { InitializeUiDispatcher(); }
+            catch (Exception ex) { PluginContext.Log.Warn(@"UI dispatcher not started: " + ex.Message); }
         }
         #endregion
 
@@ -128,7 +130,8 @@ namespace Resto.Front.Api.VelreNex
         /// </summary>
         public void Dispose()
         {
-            ShutdownUiDispatcher();
+            try { ShutdownUiDispatcher(); }
+            catch (Exception ex) { PluginContext.Log.Warn(@"UI dispatcher not stopped: " + ex.Message); }
             subscriptions?.Dispose();
         }
         #endregion

@@ -1,0 +1,6 @@
+namespace Resto.Front.Api.VelreNex
+{
+    public class ApiProductPostResponse : DefaultResponse<string>
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using Newtonsoft.Json;
+
+namespace Resto.Front.Api.VelreNex
+{
+    public class ApiVoucherGetResponse : DefaultResponse<string>
+    {
+        [JsonProperty("VoucherCode")]
+        public string VoucherCode { get; set; }
+        [JsonProperty("Description")]
+        public string Description { get; set; }
+        [JsonProperty("ImageUrl")]
+        public string ImageUrl { get; set; }
+    }
+}
