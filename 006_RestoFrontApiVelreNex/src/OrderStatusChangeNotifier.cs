@@ -41,7 +41,7 @@ namespace Resto.Front.Api.VelreNex
                     ReceiptCode = order.Number.ToString(),
                     OrderDate = order.OpenTime,
                     OpenDateTime = order.OpenTime,
-                    CloseDateTime = order.CloseTime,
+                    CloseDateTime = DateTimeOffset.Now,
                     OrderStatusId = EnumOrderStatus.Completed,
                     OrderTypeId = PluginHelpers.OrderTypes.FirstOrDefault(t => t.Name == order.OrderType?.Name)?.Id ?? PluginHelpers.DefaultOrderTypes,
                     TableNumber = order.Tables.FirstOrDefault()?.Number.ToString(),
@@ -68,7 +68,7 @@ namespace Resto.Front.Api.VelreNex
                 {
                     request.PaymentItems.Add(new PaymentItem
                     {
-                        PaymentDate = order.CloseTime,
+                        PaymentDate = DateTimeOffset.Now,
                         PaymentMethodId = PluginHelpers.PaymentMethod.FirstOrDefault(t => t.Name == payment.Type.Name)?.Id ?? PluginHelpers.DefaultPaymentMethod,
                         AmountPaid = payment.Sum,
                         PaymentDesc = payment.Type.Name,

@@ -21,9 +21,16 @@ namespace Resto.Front.Api.VelreNex
         /// <summary>
         ///     Элемент перечисления по имени или числу, иначе значение по умолчанию.
         /// </summary>
-        public static T ToEnum<T>(this string value, T defaultValue) where T : struct
+        public static T ToEnum<T>(this string value, T defaultValue)
         {
-            return Enum.TryParse(value, true, out T result) ? result : defaultValue;
+            try
+            {
+                return (T)Enum.Parse(typeof(T), value, true);
+            }
+            catch (Exception)
+            {
+                return defaultValue;
+            }
         }
 
         public static int ToInt(this string value)

@@ -15,6 +15,7 @@ namespace Host
     {
         private static readonly Dictionary<string, string> Parts = new Dictionary<string, string>
         {
+            ["006"] = "Resto.Front.Api.VelreNex",
         };
 
         public static int Main(string[] args)

@@ -69,7 +69,7 @@ namespace Resto.Front.Api.StandIn
         /// <summary>Constructs the plug-in class found in the assembly, as the host does.</summary>
         public IFrontPlugin Start(Assembly assembly)
         {
-            var type = assembly.GetTypes().Single(t => typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract);
+            var type = assembly.GetTypes().Single(t => !t.IsNested && typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract);
             Plugin = (IFrontPlugin)Activator.CreateInstance(type);
             return Plugin;
         }
