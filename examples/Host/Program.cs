@@ -15,7 +15,10 @@ namespace Host
     {
         private static readonly Dictionary<string, string> Parts = new Dictionary<string, string>
         {
-            ["006"] = "Resto.Front.Api.VelreNex",
+            { "002", "Resto.Front.Api.LanleRa" },
+            { "004", "Resto.Front.Api.GazeWalletPlugin" },
+            { "006", "Resto.Front.Api.VelreNex" },
+            { "007", "Resto.Front.Api.GarvaVex" },
         };
 
         public static int Main(string[] args)
@@ -23,14 +26,14 @@ namespace Host
             if (args.Length == 0 || !Parts.ContainsKey(args[0]))
             {
                 Console.Error.WriteLine("usage: Host.exe PART [setting=value ...]   PART: " + string.Join(", ", Parts.Keys));
-                Console.Error.WriteLine("actions (one a line): product NAME PRICE [GROUP] | modifier PRODUCT NAME PRICE | paytype NAME [SYSTEMKEY] | discounttype NAME [PERCENT]"
+                Console.Error.WriteLine("actions (one a line): product NAME PRICE [GROUP] | modifier PRODUCT NAME PRICE | paytype NAME [SYSTEM KEY] | discounttype NAME [PERCENT]"
                     + " | client NAME [PHONE] [CARD] | pin PIN | answer TEXT | order [TABLE] [GUESTS] | delivery PHONE | select NUMBER | item PRODUCT [AMOUNT] [MODIFIER...]"
                     + " | button CAPTION | screen order|payment|NAME | payscreen | pay TYPE SUM | bill | service | cheque | close | storn | split | delete | sessionclose"
                     + " | card TRACK2 | external SERVICE OPERATION REQUEST | buttons | show");
                 return 2;
             }
             var assembly = Assembly.Load(Parts[args[0]]);
-            var settings = (SettingsBase)assembly.GetTypes().FirstOrDefault(t => t.FullName.EndsWith(".Properties.Settings"))
+            var settings = (SettingsBase)StandInHost.LoadableTypes(assembly).FirstOrDefault(t => t.FullName.EndsWith(".Properties.Settings"))
                 ?.GetProperty("Default", BindingFlags.Public | BindingFlags.Static).GetValue(null);
             foreach (var pair in args.Skip(1).Select(a => a.Split(new[] { '=' }, 2)))
                 settings[pair[0]] = Convert.ChangeType(pair[1], settings.Properties[pair[0]].PropertyType);
@@ -52,7 +55,7 @@ namespace Host
                         {
                             case "product": host.AddProduct(a[0], decimal.Parse(a[1]), a.Length > 2 ? a[2] : null); break;
                             case "modifier": host.AddModifier(a[0], a[1], decimal.Parse(a[2])); break;
-                            case "paytype": host.AddPaymentType(a[0], PaymentTypeKind.Cash, a.Length > 1 ? a[1] : null); break;
+                            case "paytype": host.AddPaymentType(a[0], PaymentTypeKind.Cash, a.Length > 1 ? rest.Substring(rest.IndexOf(a[0]) + a[0].Length).Trim() : null); break;
                             case "discounttype": host.AddDiscountType(a[0], a.Length > 1 ? decimal.Parse(a[1]) : 0); break;
                             case "client": host.AddClient(a[0], a.Length > 1 ? a[1] : null, a.Length > 2 ? a[2] : null); break;
                             case "pin": host.Pin = rest; break;
@@ -76,7 +79,7 @@ namespace Host
                             case "card": host.SwipeCard(order, rest); break;
                             case "external": Console.WriteLine(host.CallExternalOperation(a[0], a[1], a.Length > 2 ? rest.Split(new[] { ' ' }, 3)[2] : "")); break;
                             case "buttons": Console.WriteLine(string.Join(Environment.NewLine, host.ButtonCaptions)); break;
-                            case "show": Console.WriteLine(order == null ? "no order" : "order " + order.Number + " " + order.Status + " full " + order.FullSum + " result " + order.ResultSum
+                            case "show": Console.WriteLine(order == null ? "no order" : "order " + order.Number + " " + order.Id + " " + order.Status + " full " + order.FullSum + " result " + order.ResultSum
                                 + " payments: " + string.Join(", ", order.PaymentList.Select(p => p.Type.Name + " " + p.Sum))
                                 + " discounts: " + string.Join(", ", order.DiscountList.Select(d => d.DiscountType.Name + " " + d.DiscountSum))); break;
                             default:

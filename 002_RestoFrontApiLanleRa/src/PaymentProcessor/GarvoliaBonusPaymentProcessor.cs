@@ -84,6 +84,27 @@ namespace Resto.Front.Api.LanleRa.PaymentProcessor
 			PluginLog.StartMethod(PluginContext.Log);
 			try {
 				var data = _storage.GetData(order.Id);
+				var (state, response) = ShowPaymentScreen(order, viewManager, data);
+				PluginLog.DebugInfo(PluginContext.Log, "state is ", state);
+				// Close removes the payment item; Payment sets its sum; any other state leaves the
+				// item unchanged.
+				switch (state) {
+					case StateType.Close:
+						operationService.DeletePaymentItem(paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin(SettingsService.DefaultPin));
+						break;
+					case StateType.Payment:
+						Payment(order, paymentItem, operationService, data, response);
+						break;
+				}
+			} catch (Exception e) {
+				PluginLog.DebugError(PluginContext.Log, e);
+				PluginContext.Operations.AddErrorMessage(e.Message, "Garvolia");
+				operationService.DeletePaymentItem(paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin(SettingsService.DefaultPin));
+			}
+			PluginLog.FinishMethod(PluginContext.Log);
+        }
+
+		private (StateType, List<PaymentResponse>) ShowPaymentScreen(IOrder order, UI.IViewManager viewManager, GarvoliaData data) {
 				var state = StateType.Close;
 				var response = new List<PaymentResponse>();
 				// The payment screen is a WPF window, so it must be built and shown on the UI
@@ -97,24 +118,8 @@ namespace Resto.Front.Api.LanleRa.PaymentProcessor
 					// Payments marked skip are left out of the sum applied to the payment item.
 					response = screen.Payments.Where(a => a.skip == false).ToList();
 				});
-				PluginLog.DebugInfo(PluginContext.Log, "state is ", state);
-				// Close removes the payment item; Payment sets its sum; any other state leaves the
-				// item unchanged.
-				switch (state) {
-					case StateType.Close:
-						operationService.DeletePaymentItem(paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin("PIN_PLACEHOLDER"));
-						break;
-					case StateType.Payment:
-						Payment(order, paymentItem, operationService, data, response);
-						break;
-				}
-			} catch (Exception e) {
-				PluginLog.DebugError(PluginContext.Log, e);
-				PluginContext.Operations.AddErrorMessage(e.Message, "Garvolia");
-				operationService.DeletePaymentItem(paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin("PIN_PLACEHOLDER"));
-			}
-			PluginLog.FinishMethod(PluginContext.Log);
-        }
+				return (state, response);
+		}
 
 		public override void OnPaymentDeleting(IOrder order, Data.Payments.IPaymentItem paymentItem, Data.Security.IUser cashier, IOperationService operationService, IReceiptPrinter printer, UI.IViewManager viewManager, IPaymentDataContext context) {
 			// Deleting the payment cancels the bonuses for the whole order, not just this item.
@@ -129,7 +134,7 @@ namespace Resto.Front.Api.LanleRa.PaymentProcessor
 			// -150 give a sum of 4.00.
 			var sum = (decimal)response.Sum(a => a.payments.Sum(b => -b.amount)) / 100;
 			// The same sum is used for all three sum arguments of the payment item.
-			operationService.ChangePaymentItemSum(sum, sum, sum, paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin("PIN_PLACEHOLDER"));
+			operationService.ChangePaymentItemSum(sum, sum, sum, paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin(SettingsService.DefaultPin));
 			if (data != null) {
 				// Clears the canceled flag; if that fails, the processed flag is cleared instead.
 				try {
