@@ -6,7 +6,7 @@ using Resto.Front.Api.Data.Orders;
 namespace Resto.Front.Api.VelreNex
 {
     /// <summary>
-    /// Null fields are omitted. OrderLocationID is filled in by the uploader after construction.
+    /// Null fields are omitted. LocationID is filled in by the uploader after construction.
     /// </summary>
     [JsonObject(ItemNullValueHandling = NullValueHandling.Ignore)]
     public partial class ApiLoyaltyReservePointsByAmountRequest : ARequest
