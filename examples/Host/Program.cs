@@ -15,8 +15,10 @@ namespace Host
     {
         private static readonly Dictionary<string, string> Parts = new Dictionary<string, string>
         {
+            { "001", "Resto.Front.Api.MindBoxPlugin" },
             { "002", "Resto.Front.Api.LanleRa" },
             { "004", "Resto.Front.Api.GazeWalletPlugin" },
+            { "005", "Resto.Front.Api.ElveZo" },
             { "006", "Resto.Front.Api.VelreNex" },
             { "007", "Resto.Front.Api.GarvaVex" },
         };
@@ -29,7 +31,7 @@ namespace Host
                 Console.Error.WriteLine("actions (one a line): product NAME PRICE [GROUP] | modifier PRODUCT NAME PRICE | paytype NAME [SYSTEM KEY] | discounttype NAME [PERCENT]"
                     + " | client NAME [PHONE] [CARD] | pin PIN | answer TEXT | order [TABLE] [GUESTS] | delivery PHONE | select NUMBER | item PRODUCT [AMOUNT] [MODIFIER...]"
                     + " | button CAPTION | screen order|payment|NAME | payscreen | pay TYPE SUM | bill | service | cheque | close | storn | split | delete | sessionclose"
-                    + " | card TRACK2 | external SERVICE OPERATION REQUEST | buttons | show");
+                    + " | card TRACK2 | cardbutton NUMBER (005) | external SERVICE OPERATION REQUEST | buttons | show");
                 return 2;
             }
             var assembly = Assembly.Load(Parts[args[0]]);
@@ -78,6 +80,7 @@ namespace Host
                             case "sessionclose": host.CloseCafeSession(); break;
                             case "card": host.SwipeCard(order, rest); break;
                             case "external": Console.WriteLine(host.CallExternalOperation(a[0], a[1], a.Length > 2 ? rest.Split(new[] { ' ' }, 3)[2] : "")); break;
+                            case "cardbutton": Console.WriteLine(assembly.GetType("Resto.Front.Api.ElveZo.CardClient").GetMethod("LoadCard").Invoke(null, new object[] { order.Id, rest }) == null ? "card not found" : "card loaded"); break;
                             case "buttons": Console.WriteLine(string.Join(Environment.NewLine, host.ButtonCaptions)); break;
                             case "show": Console.WriteLine(order == null ? "no order" : "order " + order.Number + " " + order.Id + " " + order.Status + " full " + order.FullSum + " result " + order.ResultSum
                                 + " payments: " + string.Join(", ", order.PaymentList.Select(p => p.Type.Name + " " + p.Sum))

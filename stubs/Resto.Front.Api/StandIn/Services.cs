@@ -47,6 +47,10 @@ namespace Resto.Front.Api.StandIn
             { if (P != null) P.Pay(sum, o, i, t, pos, u, s, r, v, c); else E.Pay(sum, o, i.Type.Id, t, pos, u, s, r, v, c); }
             public void ReturnPayment(decimal sum, Guid? orderId, Guid typeId, Guid t, IPointOfSale pos, IUser u, IReceiptPrinter r, IViewManager v, IPaymentDataContext c)
             { if (P != null) P.ReturnPayment(sum, orderId, typeId, t, pos, u, r, v, c); else E.ReturnPayment(sum, orderId, typeId, t, pos, u, r, v, c); }
+            public bool PaySilently(decimal sum, IOrder o, IPaymentItem i, Guid t, IPointOfSale pos, IUser u, IReceiptPrinter r, IPaymentDataContext c)
+            { if (P == null || !P.CanPaySilently(sum, o.Id, i.Type.Id, c)) return false; P.PaySilently(sum, o, i, t, pos, u, r, c); return true; }
+            public void EmergencyCancelPayment(decimal sum, Guid? orderId, Guid typeId, Guid t, IPointOfSale pos, IUser u, IReceiptPrinter r, IViewManager v, IPaymentDataContext c)
+            { if (P != null) P.EmergencyCancelPayment(sum, orderId, typeId, t, pos, u, r, v, c); else E.EmergencyCancelPayment(sum, orderId, typeId, t, pos, u, r, v, c); }
         }
 
         private sealed class EditSession : IEditSession
@@ -172,6 +176,13 @@ namespace Resto.Front.Api.StandIn
             return new Disposer(() => externalOperations.Remove(key));
         }
 
+        /// <summary>Other terminals are not simulated: a call to one is recorded and answers nothing.</summary>
+        public TResponse CallExternalOperation<TRequest, TResponse>(ITerminal terminal, string serviceName, string operationName, TRequest request)
+        {
+            Show("external operation on " + terminal.Name + ": " + serviceName + "/" + operationName + " " + request);
+            return default(TResponse);
+        }
+
         // ---- IOperationService: messages ----
         public void AddNotificationMessage(string message, string source, TimeSpan? timeout = null) => Show("notification: " + source + ": " + message);
         public void AddWarningMessage(string message, string source, TimeSpan? timeout = null) => Show("warning: " + source + ": " + message);
@@ -279,7 +290,7 @@ namespace Resto.Front.Api.StandIn
         }
 
         // ---- IOperationService: clients ----
-        public IClient CreateClient(Guid id, string name, List<PhoneDto> phones, string cardNumber, DateTime dateCreated, ICredentials credentials)
+        public IClient CreateClient(Guid id, string name, List<PhoneDto> phones, string cardNumber, DateTime? dateCreated, ICredentials credentials)
         {
             Check(credentials);
             var client = new Client { Id = id, Name = name, CardNumber = cardNumber };
@@ -310,14 +321,15 @@ namespace Resto.Front.Api.StandIn
         public IReadOnlyDictionary<string, string> GetAllCustomData() => new Dictionary<string, string>(CustomData);
 
         // ---- IOperationService: menu and organization ----
-        public HierarchicalMenu GetHierarchicalMenu() => new HierarchicalMenu { Products = Products, ProductGroups = Groups };
+        public HierarchicalMenu GetHierarchicalMenu() => new HierarchicalMenu { Products = Products.Where(p => p.Group == null).ToList(), ProductGroups = Groups };
         public IReadOnlyList<ISimpleModifier> GetSimpleModifiersByProduct(IProduct product) => ((Product)product).Modifiers;
         public IReadOnlyList<IGroupModifier> GetGroupModifiersByProduct(IProduct product) => new List<IGroupModifier>();
         public IReadOnlyList<IProduct> TryGetChildProductsByProductGroup(IProductGroup productGroup) => ((ProductGroup)productGroup).Products;
         public IReadOnlyList<IMenuSection> GetIncludedInMenuSectionsByProduct(IProduct product) => new List<IMenuSection> { new Entity { Name = "Menu", TerminalsGroup = Terminal.TerminalsGroup } };
         public IRestaurant GetHostRestaurant() => Restaurant;
         public ITerminal GetHostTerminal() => Terminal;
-        public ITerminal GetTerminalById(Guid terminalId) => terminalId == Terminal.Id ? Terminal : new Entity { Id = terminalId, Name = "Terminal " + terminalId };
+        public ITerminal GetTerminalById(Guid terminalId) => terminalId == Terminal.Id ? Terminal : OtherTerminals.FirstOrDefault(t => t.Id == terminalId) ?? new Entity { Id = terminalId, Name = "Terminal " + terminalId };
+        public IReadOnlyList<ITerminal> GetTerminals() => new[] { Terminal }.Concat(OtherTerminals).ToList();
         public ITerminalSettings GetHostTerminalSettings() => Terminal;
         public ITerminalsGroup GetHostTerminalsGroup() => Terminal.TerminalsGroup;
         public IReceiptPrinter TryGetBillPrinter() => Printer;
