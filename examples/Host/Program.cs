@@ -19,6 +19,7 @@ namespace Host
             { "002", "Resto.Front.Api.LanleRa" },
             { "004", "Resto.Front.Api.GazeWalletPlugin" },
             { "005", "Resto.Front.Api.ElveZo" },
+            { "006", "Resto.Front.Api.VelreNex" },
             { "007", "Resto.Front.Api.GarvaVex" },
         };
 
