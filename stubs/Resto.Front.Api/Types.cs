@@ -278,7 +278,7 @@ namespace Resto.Front.Api.Data.View
     public class StringInputDialogResult : IInputDialogResult { public string Result { get; set; } }
     public class NumberInputDialogResult : IInputDialogResult { public double Number { get; set; } }
     public class BarcodeInputDialogResult : IInputDialogResult { public string Barcode { get; set; } }
-    public class CardInputDialogResult : IInputDialogResult { public string Track1 { get; set; } public string Track2 { get; set; } public string Track3 { get; set; } }
+    public class CardInputDialogResult : IInputDialogResult { public string Track2 { get; set; } }
 }
 
 namespace Resto.Front.Api.Data.Kitchen
