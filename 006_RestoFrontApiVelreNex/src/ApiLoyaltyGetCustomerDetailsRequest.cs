@@ -3,9 +3,6 @@ using RestSharp;
 
 namespace Resto.Front.Api.VelreNex
 {
-    /// <summary>
-    /// Sets no query parameters of its own. The caller adds whatever selects the customer.
-    /// </summary>
     public partial class ApiLoyaltyGetCustomerDetailsRequest : ARequest
     {
     }

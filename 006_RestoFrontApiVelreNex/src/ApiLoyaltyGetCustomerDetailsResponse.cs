@@ -10,7 +10,5 @@ namespace Resto.Front.Api.VelreNex
         public string FirstName { get; set; }
         [JsonProperty("LastName")]
         public string LastName { get; set; }
-        [JsonProperty("MemberNumber")]
-        public string MemberNumber { get; set; }
     }
 }

@@ -4,8 +4,6 @@ namespace Resto.Front.Api.VelreNex
 {
     public class ApiVoucherGetResponse : DefaultResponse<string>
     {
-        [JsonProperty("VoucherCode")]
-        public string VoucherCode { get; set; }
         [JsonProperty("Description")]
         public string Description { get; set; }
         [JsonProperty("ImageUrl")]

@@ -8,6 +8,7 @@ using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.StandIn;
 using Resto.Front.Api.VelreNex;
+using Resto.Front.Api.VelreNex.Sql;
 using Services;
 using Xunit;
 
@@ -121,6 +122,7 @@ namespace Plugins.Tests.VelreNex
 
                 r.Loyalty("1", "VOUCH10", "yes");
                 r.Loyalty("0", "yes");
+                Assert.True(r.Shown("Guest 1001 removed"));
                 r.Host.NavigateToPayment(r.Order);
                 Assert.Empty(r.Order.PaymentList);
                 Assert.Empty(r.Service.Redemptions);
@@ -277,9 +279,12 @@ namespace Plugins.Tests.VelreNex
                 Assert.True(r.Shown("queued"));
                 Assert.Empty(r.Service.Transactions);
 
+                // An emptied queue leaves nothing to the timers of earlier plug-ins, which outlive their tests.
+                var queue = (QueueContext)typeof(TallavanLoyality).Assembly.GetType("Resto.Front.Api.VelreNex.PluginHelpers").GetProperty("QueueStorage").GetValue(null);
                 r.Service.Locations["101"] = "Main";
-                for (var i = 0; i < 50 && !r.Service.Transactions.Any(); i++)
+                for (var i = 0; i < 50 && queue.OperationsExist(); i++)
                     Thread.Sleep(500);
+                Assert.False(queue.OperationsExist());
                 Assert.Single(r.Service.Transactions);
             }
         }
