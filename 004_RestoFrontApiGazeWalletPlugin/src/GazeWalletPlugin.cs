@@ -159,13 +159,11 @@ namespace Resto.Front.Api.GazeWalletPlugin
                 subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(processor, false));
                 subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(discount_processor, false));
 
-                // These subscriptions and the button are not pushed onto the stack, so Dispose
-                // does not release them.
-                PluginContext.Notifications.ScreenChanged.Subscribe(this);
-                PluginContext.Notifications.OrderChanged.Subscribe(this);
-                PluginContext.Notifications.SubscribeOnCashChequePrinting(CashChequePrinting);
-                PluginContext.Notifications.SubscribeOnNavigatingToPaymentScreen(PaymentScreen);
-                PluginContext.Integration.AddButton("GazeWallet: Синхронизация меню", SendMenu);
+                subscriptions.Push(PluginContext.Notifications.ScreenChanged.Subscribe(this));
+                subscriptions.Push(PluginContext.Notifications.OrderChanged.Subscribe(this));
+                subscriptions.Push(PluginContext.Notifications.SubscribeOnCashChequePrinting(CashChequePrinting));
+                subscriptions.Push(PluginContext.Notifications.SubscribeOnNavigatingToPaymentScreen(PaymentScreen));
+                subscriptions.Push(PluginContext.Integration.AddButton("GazeWallet: Синхронизация меню", SendMenu));
 
                 StartUi();
             }
@@ -650,11 +648,7 @@ namespace Resto.Front.Api.GazeWalletPlugin
         public string article { get; set; }
         public decimal? tax { get; set; }
         public Scale scale { get; set; }
-        /// <summary>
-        /// Because this property is internal, serializers that only look at public members may
-        /// leave food_value out of the uploaded menu.
-        /// </summary>
-        internal FootValue food_value { get; set; }
+        public FootValue food_value { get; set; }
         public string type { get; set; }
         public bool image_exists { get; set; }
     }
@@ -683,7 +677,7 @@ namespace Resto.Front.Api.GazeWalletPlugin
         public string name { get; set; }
         public string size { get; set; }
     }
-    class FootValue
+    public class FootValue
     {
         public decimal caloricity { get; set; }
         public decimal carbohydrate { get; set; }

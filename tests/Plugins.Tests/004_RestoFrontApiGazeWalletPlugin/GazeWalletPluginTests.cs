@@ -49,9 +49,11 @@ namespace Plugins.Tests.GazeWallet
         public void MenuButtonSendsTheMenuTreeWithoutEmptyBranches()
         {
             host.Products.Single(p => p.Name == "Tea").IsActive = false;
+            host.Products.Single(p => p.Name == "Water").FoodValueCaloricity = 5;
             host.PressButton("GazeWallet: Синхронизация меню");
             var menu = service.Menus.Single();
             Assert.Equal("Water", (string)menu["items"].Single()["name"]);
+            Assert.Equal(5, (decimal)menu["items"].Single()["food_value"]["caloricity"]);
             var kitchen = menu["categories"].Single();
             Assert.Equal("Kitchen", (string)kitchen["name"]);
             Assert.Equal("Bread", (string)kitchen["items"].Single()["simpleModificators"].Single()["name"]);
@@ -74,6 +76,16 @@ namespace Plugins.Tests.GazeWallet
         {
             host.NavigateToPayment(order);
             Assert.Empty(order.PaymentList);
+        }
+
+        [Fact]
+        public void StoppedPluginLeavesNoHandlersOrButton()
+        {
+            Bind("BONUS", "1001", 100);
+            host.Dispose();
+            host.NavigateToPayment(order);
+            Assert.Empty(order.PaymentList);
+            Assert.Empty(host.ButtonCaptions);
         }
 
         [Theory]
