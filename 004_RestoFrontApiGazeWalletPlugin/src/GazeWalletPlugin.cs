@@ -196,8 +196,8 @@ namespace Resto.Front.Api.GazeWalletPlugin
             GazeWallet.SendMenu(groups);
         }
 
-        // Held as object: a field of a WPF type keeps the plug-in class from loading where WPF can't.
-        object card;
+        // Not typed CardButton: a field of a WPF type keeps the plug-in class from loading where WPF can't.
+        dynamic card;
 
         public void OnNext(IScreen screen)
         {
@@ -217,7 +217,7 @@ namespace Resto.Front.Api.GazeWalletPlugin
             // logged.
             Application.Current.Dispatcher.Invoke(() =>
             {
-                ((CardButton)card).OrderScreen(screen);
+                card.OrderScreen(screen);
             });
         }
         public void PaymentScreen(IOrder order, IPointOfSale pos,IOperationService operations, IViewManager vm)
