@@ -111,6 +111,12 @@ namespace Plugins.Tests.ElveZo
             var payment = order.PaymentList.Single();
             Assert.Equal(("Бонусы", 700m, "100"), (payment.Type.Name, payment.Sum, payment.CardNumber));
             Assert.Equal("Иван", order.Clients.Single().Name);
+
+            var again = host.CreateOrder();
+            host.AddItem(again, "Суп");
+            CardClient.LoadCard(again.Id, "100");
+            host.NavigateToPayment(again);
+            Assert.Same(order.Clients.Single(), again.Clients.Single());
         }
 
         [Fact]
