@@ -53,7 +53,10 @@ namespace Resto.Front.Api.GarvaVex
             else if (!string.IsNullOrEmpty(data.promocode) && purchase.calculationResult?.promocode?.applied == false)
                 ErrorMessage = purchase.calculationResult.promocode.error?.description ?? "Промокод не применен";
             else
+            {
                 Response = purchase;
+                Storage.SetPurchase(orderId, purchase, data.promocode, data.bonus);
+            }
             Close();
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.GarvaVex;
@@ -96,7 +97,7 @@ namespace Plugins.Tests.GarvaVex
         }
 
         [Fact]
-        public void ReturnRefundsProcessedPurchaseAndDropsUnprocessedData()
+        public void ReturnRefundsProcessedPurchaseAndCancelDropsUnprocessedData()
         {
             var client = Bind(500);
             var item = AddBonusPayment(300);
@@ -111,7 +112,7 @@ namespace Plugins.Tests.GarvaVex
             host.AddItem(second, "Coffee");
             host.Answer(Phone);
             TorvazaHelper.FindClient(second, "Поиск", host.View, true, null);
-            host.ReturnPayment(second, new PaymentItem { Sum = 50, Type = item.Type });
+            host.CancelPayment(second, new PaymentItem { Sum = 50, Type = item.Type });
             Assert.Null(Storage.GetData(second.Id));
             Assert.Single(service.Returns);
         }
@@ -174,9 +175,10 @@ namespace Plugins.Tests.GarvaVex
         }
 
         [Fact]
-        public void PaymentTypeIsAddedChangedAndRemoved()
+        public void PaymentAndDiscountTypesAreSetChangedAndRemoved()
         {
             var bonus = CloudPayments.Bonus;
+            var itemId = order.ItemList.Single().Id;
 
             CloudPayments.AddPaymentTypeToOrder(bonus, order.Id, 100, 0, 300, host);
             Assert.Equal(100, order.PaymentList.Single().Sum);
@@ -186,6 +188,12 @@ namespace Plugins.Tests.GarvaVex
 
             CloudPayments.AddPaymentTypeToOrder(bonus, order.Id, 0, 0, 0, host);
             Assert.Empty(order.PaymentList);
+
+            CloudPayments.AddDiscountTypeToOrder(CloudPayments.Discount, order.Id, 30, 30, 30, host, new List<(Guid, decimal)> { (itemId, 30) });
+            CloudPayments.AddDiscountTypeToOrder(CloudPayments.Discount, order.Id, 20, 20, 20, host, new List<(Guid, decimal)> { (itemId, 20) });
+            Assert.Equal(280, order.ResultSum);
+            CloudPayments.AddDiscountTypeToOrder(CloudPayments.Discount, order.Id, 0, 0, 0, host, new List<(Guid, decimal)>());
+            Assert.Empty(order.DiscountList);
         }
     }
 }
