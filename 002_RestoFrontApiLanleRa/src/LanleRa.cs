@@ -32,6 +32,17 @@ namespace Resto.Front.Api.LanleRa
 
 		private static void InitializeUiDispatcher() => UiDispatcher.InitializeUiDispatcher();
 
-		public void Dispose() => _subscriptions.Unsubscribe();
+		public void Dispose()
+		{
+			_subscriptions.Unsubscribe();
+			try
+			{
+				UiDispatcher.ShutdownUiDispatcher();
+			}
+			catch (Exception e)
+			{
+				PluginContext.Log.DebugError(e);
+			}
+		}
 	}
 }

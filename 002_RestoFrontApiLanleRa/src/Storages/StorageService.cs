@@ -41,8 +41,7 @@ namespace Resto.Front.Api.LanleRa.Storages
         {
             try
             { 
-                // The lock covers the whole operation, including creating the context and calling
-                // SaveChanges, so only one database operation runs at a time.
+                // The lock covers the whole operation, so only one storage operation runs at a time.
                 lock(_lock)
                 { 
                     return func();
@@ -393,8 +392,7 @@ namespace Resto.Front.Api.LanleRa.Storages
                         return;
 
                     var garvoliaData = entity.AsGarvoliaData();
-                    // The column and the serialized copy are set together so they agree after this
-                    // call.
+                    // The flag is kept in the serialized copy.
                     entity.Canceled = canceled;
                     garvoliaData.canceled = canceled;                    
                     entity.BytesData = garvoliaData.AsString();
