@@ -258,7 +258,6 @@ namespace Resto.Front.Api.MindBoxPlugin
                 }
                 Helper.FindClient(request.orderId, null, PluginContext.Operations, false, send, number);
                 var data = Storage.GetData(request.orderId);
-                var precheque = Helper.UpdatePrecheque(data, PluginContext.Operations.GetOrderById(request.orderId), false) ?? data.response;
                 if (data == null)
                 {
                     return JsonConvert.SerializeObject(new
@@ -267,6 +266,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                         error_message = ""
                     });
                 }
+                var precheque = Helper.UpdatePrecheque(data, PluginContext.Operations.GetOrderById(request.orderId), false) ?? data.response;
                 Task.Run(() =>
                 {
                     try

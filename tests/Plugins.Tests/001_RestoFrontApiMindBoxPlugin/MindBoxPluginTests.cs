@@ -124,6 +124,10 @@ namespace Plugins.Tests.Part001
             Assert.Throws<FileNotFoundException>(() => host.PressButton("MINDBOX", order)); // UserWindow is WPF
             Assert.Equal("1", Data().customer.ids.mindboxId);
             Assert.Equal("Петров Иван", order.Clients.Single().Name);
+            var delivery = host.CreateDeliveryOrder("+" + Phone);
+            Assert.Contains("delivery: MINDBOX", host.ButtonCaptions);
+            Assert.Throws<FileNotFoundException>(() => host.PressButton("MINDBOX", delivery)); // no dialog: the delivery's phone
+            Assert.Equal("1", Data(delivery).customer.ids.mindboxId);
         }
 
         [Fact]
@@ -239,6 +243,8 @@ namespace Plugins.Tests.Part001
             Assert.Equal(Phone, (string)answer["client"]["phone"]);
             Assert.Equal(1000m, (decimal)answer["balance"]["bonus"]);
             Assert.Equal(300m, (decimal)answer["balance"]["max_to_apply"]);
+            var unknown = JObject.Parse(host.CallExternalOperation("LoyaltyExchange", "Checkin", $"{{\"orderId\":\"{host.CreateOrder().Id}\",\"type\":\"phone\",\"identifier\":\"79990009999\"}}"));
+            Assert.Equal("", (string)unknown["error_message"]);
         }
 
         // Job 7: local HTTP API.
