@@ -142,7 +142,7 @@ namespace Resto.Front.Api.StandIn
         public List<string> Phones { get; } = new List<string>();
     }
 
-    public class Order : IDeliveryOrder, IKitchenOrder
+    public class Order : IOrder, IKitchenOrder
     {
         public Guid Id { get; set; } = Guid.NewGuid();
         public int Number { get; set; }
@@ -168,9 +168,7 @@ namespace Resto.Front.Api.StandIn
         public List<Client> Clients { get; } = new List<Client>();
         public bool HasFixedCardDiscounts { get; set; }
         public object BraratroCard51Info { get; set; }
-        public bool IsDelivery { get; set; }
-        public string Phone { get; set; }
-        public string ExternalNumber { get; set; }
+        public bool IsDelivery => this is DeliveryOrder;
         public IEnumerable<Item> Lines => ItemList.Where(i => !i.Deleted).SelectMany(i => new[] { i }.Concat(i.Modifiers.Where(m => !m.Deleted)));
         public decimal FullSum => Lines.Sum(i => i.Cost);
         public decimal ResultSum => FullSum - DiscountList.Sum(d => d.DiscountSum);
@@ -181,6 +179,12 @@ namespace Resto.Front.Api.StandIn
             foreach (var line in Lines)
                 line.ResultSum = line.Cost - DiscountList.Sum(d => d.ByItem.TryGetValue(line.Id, out var s) ? s : 0);
         }
+    }
+
+    public class DeliveryOrder : Order, IDeliveryOrder
+    {
+        public string Phone { get; set; }
+        public string ExternalNumber { get; set; }
     }
 
     public class Screen : IScreen

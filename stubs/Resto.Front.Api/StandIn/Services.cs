@@ -148,7 +148,7 @@ namespace Resto.Front.Api.StandIn
         public (Guid buttonId, IDisposable subscription) AddButtonToDeliveryOrderEditScreen(string caption, bool isChecked, bool isEnabled, Action<(IDeliveryOrder order, IOperationService operationService, IViewManager viewManager, (Guid buttonId, string caption, bool isChecked, string iconGeometry) state)> callback, string iconGeometry = null)
         {
             var id = Guid.NewGuid();
-            return (id, Register(buttons, new Button { Place = "delivery", Caption = caption, Press = o => callback((o, this, View, (id, caption, isChecked, iconGeometry))) }));
+            return (id, Register(buttons, new Button { Place = "delivery", Caption = caption, Press = o => callback(((DeliveryOrder)o, this, View, (id, caption, isChecked, iconGeometry))) }));
         }
 
         public (Guid buttonId, IDisposable subscription) AddButtonToPaymentScreen(string caption, bool isChecked, bool isEnabled, Action<(IOrder order, IOperationService operationService, IViewManager viewManager, (Guid buttonId, string caption, bool isChecked, string iconGeometry) state)> callback, string iconGeometry = null)
@@ -205,7 +205,7 @@ namespace Resto.Front.Api.StandIn
         // ---- IOperationService: orders ----
         public IOrder GetOrderById(Guid orderId) => Orders.FirstOrDefault(o => o.Id == orderId) ?? throw new InvalidOperationException("Order not found: " + orderId);
         public IOrder TryGetOrderById(Guid orderId) => Orders.FirstOrDefault(o => o.Id == orderId);
-        public IDeliveryOrder GetDeliveryOrderById(Guid orderId) => Orders.FirstOrDefault(o => o.Id == orderId && o.IsDelivery) ?? throw new InvalidOperationException("Delivery order not found: " + orderId);
+        public IDeliveryOrder GetDeliveryOrderById(Guid orderId) => Orders.OfType<DeliveryOrder>().FirstOrDefault(o => o.Id == orderId) ?? throw new InvalidOperationException("Delivery order not found: " + orderId);
         public IReadOnlyList<IOrder> GetOrders(bool includeDeleted = false, bool includeClosed = true)
             => Orders.Where(o => (includeDeleted || o.Status != OrderStatus.Deleted) && (includeClosed || o.Status != OrderStatus.Closed)).ToList();
 

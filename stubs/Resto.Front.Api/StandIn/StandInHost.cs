@@ -160,25 +160,20 @@ namespace Resto.Front.Api.StandIn
 
         // ---- Driver: orders ----
 
-        public Order CreateOrder(int table = 1, int guests = 1)
+        public Order CreateOrder(int table = 1, int guests = 1) => Open(new Order { OrderType = new Entity { Name = "Common" } }, table, guests);
+
+        public DeliveryOrder CreateDeliveryOrder(string phone, string externalNumber = null) =>
+            (DeliveryOrder)Open(new DeliveryOrder { Phone = phone, ExternalNumber = externalNumber, OrderType = new Entity { Name = "Delivery" } }, null, 1);
+
+        private Order Open(Order order, int? table, int guests)
         {
-            var order = new Order { Number = Orders.Count + 1, Waiter = Cashier, Cashier = Cashier, OrderType = new Entity { Name = "Common" } };
-            order.TableList.Add(new Entity { Number = table, RestaurantSection = new Entity { Name = "Hall" } });
+            order.Number = Orders.Count + 1;
+            order.Waiter = order.Cashier = Cashier;
+            if (table != null) order.TableList.Add(new Entity { Number = table.Value, RestaurantSection = new Entity { Name = "Hall" } });
             for (var i = 1; i <= guests; i++) order.GuestList.Add(new Entity { Name = "Guest " + i });
             Orders.Add(order);
             Changed(order, EntityEventType.Created);
             ChangeScreen("order", order);
-            return order;
-        }
-
-        public Order CreateDeliveryOrder(string phone, string externalNumber = null)
-        {
-            var order = CreateOrder(0, 1);
-            order.TableList.Clear();
-            order.IsDelivery = true;
-            order.Phone = phone;
-            order.ExternalNumber = externalNumber;
-            order.OrderType = new Entity { Name = "Delivery" };
             return order;
         }
 
@@ -204,7 +199,7 @@ namespace Resto.Front.Api.StandIn
         {
             order.Recalculate();
             orderChanged.Raise(new EntityChangedEventArgs<IOrder>(order, type));
-            if (order.IsDelivery) deliveryOrderChanged.Raise(new EntityChangedEventArgs<IDeliveryOrder>(order, type));
+            if (order is DeliveryOrder delivery) deliveryOrderChanged.Raise(new EntityChangedEventArgs<IDeliveryOrder>(delivery, type));
         }
 
         // ---- Driver: screens and buttons ----
