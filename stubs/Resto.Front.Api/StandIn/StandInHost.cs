@@ -232,13 +232,6 @@ namespace Resto.Front.Api.StandIn
             button.Press(order);
         }
 
-        public void ChangeCulture(string name)
-        {
-            var culture = new System.Globalization.CultureInfo(name);
-            Terminal.Culture = Terminal.UICulture = culture;
-            currentCultureChanged.Raise((culture, culture));
-        }
-
         public IEnumerable<string> ButtonCaptions => buttons.Select(b => b.Place + ": " + b.Caption);
 
         // ---- Driver: payments ----
@@ -399,8 +392,6 @@ namespace Resto.Front.Api.StandIn
             Show("card swiped: " + track2 + (handled ? " (handled)" : ""));
             return handled;
         }
-
-        public void ChangeDiscountCard(Client card) => discountCardChanged.Raise(new EntityChangedEventArgs<IDiscountCard>(card, EntityEventType.Changed));
 
         /// <summary>Calls a plug-in's external operation as another terminal or a service would; the request and answer are text.</summary>
         public string CallExternalOperation(string serviceName, string operationName, string request)
