@@ -71,7 +71,7 @@ namespace Resto.Front.Api.StandIn
         /// <summary>Constructs the plug-in class found in the assembly, as the host does.</summary>
         public IFrontPlugin Start(Assembly assembly)
         {
-            var type = LoadableTypes(assembly).Single(t => { try { return typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract; } catch (TypeLoadException) { return false; } });
+            var type = LoadableTypes(assembly).Single(t => typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract);
             Plugin = (IFrontPlugin)Activator.CreateInstance(type);
             return Plugin;
         }
