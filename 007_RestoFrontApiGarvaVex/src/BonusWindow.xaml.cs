@@ -1,13 +1,12 @@
 using System;
 using System.Windows;
-using Resto.Front.Api.GarvaVex.Helpers;
 using Resto.Front.Api.UI;
 
 namespace Resto.Front.Api.GarvaVex
 {
     /// <summary>
     /// Bonuses to write off (tab 0) or a promocode (tab 1) for the order; Apply recalculates the
-    /// order and leaves the result in Response, or the refusal in ErrorMessage.
+    /// order and leaves the result in Response, or shows the refusal (kept in ErrorMessage).
     /// </summary>
     public partial class BonusWindow : Window
     {
@@ -32,31 +31,23 @@ namespace Resto.Front.Api.GarvaVex
 
         private void ApplyBonus_Click(object sender, RoutedEventArgs e)
         {
-            data.bonus = string.IsNullOrEmpty(Card.Text) ? 0 : int.Parse(Card.Text);
-            Recalculate();
+            Recalculate(string.IsNullOrEmpty(Card.Text) ? 0 : int.Parse(Card.Text), data.promocode);
         }
 
         private void ApplyPromocode_Click(object sender, RoutedEventArgs e)
         {
-            data.promocode = Promocode.Text;
-            Recalculate();
+            Recalculate(data.bonus, Promocode.Text);
         }
 
-        private void Recalculate()
+        // A refusal is shown and the window stays open, so the cashier can correct the amount or
+        // the code, or cancel.
+        private void Recalculate(int bonus, string promocode)
         {
-            var result = TorvazaHelper.SendPurchase(PluginContext.Operations.GetOrderById(orderId), data.client, data);
-            var purchase = result?.purchase;
-            if (purchase == null)
-                ErrorMessage = "Сервис недоступен";
-            else if (purchase.errorCode != null)
-                ErrorMessage = purchase.hint ?? purchase.description;
-            else if (!string.IsNullOrEmpty(data.promocode) && purchase.calculationResult?.promocode?.applied == false)
-                ErrorMessage = purchase.calculationResult.promocode.error?.description ?? "Промокод не применен";
-            else
-            {
-                Response = purchase;
-                Storage.SetPurchase(orderId, purchase, data.promocode, data.bonus);
-            }
+            ErrorMessage = Storage.Recalculate(orderId, data, bonus, promocode);
+            ErrorText.Text = ErrorMessage ?? "";
+            if (ErrorMessage != null)
+                return;
+            Response = Storage.GetData(orderId).purchase;
             Close();
         }
 

@@ -3,12 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
+using Resto.Front.Api.GarvaVex.Helpers;
 
 namespace Resto.Front.Api.GarvaVex
 {
     /// <summary>
     /// Loyalty data per order, kept as JSON in the host's data-storage folder. Save writes the
-    /// whole list; the setters write it through Sync.
+    /// whole list; the setters write it through Sync, RemoveData at once.
     /// </summary>
     public static class Storage
     {
@@ -46,6 +47,7 @@ namespace Resto.Front.Api.GarvaVex
         public static void RemoveData(Guid orderId)
         {
             Data.RemoveAll(a => a.orderId == orderId);
+            Save();
         }
 
         public static void Save()
@@ -92,6 +94,33 @@ namespace Resto.Front.Api.GarvaVex
                 item.bonus = bonus;
             }
             Sync(orderId);
+        }
+
+        /// <summary>
+        /// Recalculates the order with the bonus and promocode the guest asked for and returns the
+        /// refusal text, or null when the calculation was stored. A refusal puts the order's data
+        /// as it was before the attempt back in the file.
+        /// </summary>
+        public static string Recalculate(Guid orderId, CloudData data, int bonus, string promocode)
+        {
+            var before = (data.purchase, data.bonus, data.promocode);
+            data.bonus = bonus;
+            data.promocode = promocode;
+            var purchase = TorvazaHelper.SendPurchase(PluginContext.Operations.GetOrderById(orderId), data.client, data)?.purchase;
+            string error = purchase == null ? "Сервис недоступен"
+                : purchase.errorCode != null ? purchase.hint ?? purchase.description ?? "Расчет отклонен"
+                : !string.IsNullOrEmpty(promocode) && purchase.calculationResult?.promocode?.applied == false ? purchase.calculationResult.promocode.error?.description ?? "Промокод не применен"
+                : null;
+            if (error == null)
+            {
+                SetPurchase(orderId, purchase, promocode, bonus);
+                return null;
+            }
+            (data.purchase, data.bonus, data.promocode) = before;
+            Data.RemoveAll(a => a.orderId == orderId);
+            AddData(data);
+            Save();
+            return error;
         }
 
         public static void SetPaid(Guid orderId)

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using Newtonsoft.Json;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.GarvaVex;
 using Resto.Front.Api.GarvaVex.Helpers;
@@ -107,6 +109,7 @@ namespace Plugins.Tests.GarvaVex
             Assert.Equal(500, client.Bonuses);
             Assert.True(service.Purchases[order.Id.ToString()].Refunded);
             Assert.Null(Storage.GetData(order.Id));
+            Assert.DoesNotContain(order.Id.ToString(), File.ReadAllText(Path.Combine(host.GetDataStorageDirectoryPath(), "GarvaVex.json")));
 
             var second = host.CreateOrder();
             host.AddItem(second, "Coffee");
@@ -115,6 +118,25 @@ namespace Plugins.Tests.GarvaVex
             host.CancelPayment(second, new PaymentItem { Sum = 50, Type = item.Type });
             Assert.Null(Storage.GetData(second.Id));
             Assert.Single(service.Returns);
+        }
+
+        // BonusWindow's Apply: a refused amount or promocode leaves the order's stored data as it was.
+        [Fact]
+        public void RefusedRecalculationKeepsTheStoredData()
+        {
+            Bind(50);
+            var data = Storage.GetData(order.Id);
+            var before = JsonConvert.SerializeObject(data);
+
+            Assert.Equal("Доступно для списания 50 бон.", Storage.Recalculate(order.Id, data, 5000, null));
+            Assert.Equal(before, JsonConvert.SerializeObject(Storage.GetData(order.Id)));
+            Assert.Equal("Промокод не найден", Storage.Recalculate(order.Id, data, 0, "NOPE"));
+            Assert.Equal(before, JsonConvert.SerializeObject(Storage.GetData(order.Id)));
+            Assert.Contains(before, File.ReadAllText(Path.Combine(host.GetDataStorageDirectoryPath(), "GarvaVex.json")));
+
+            Assert.Null(Storage.Recalculate(order.Id, data, 30, null));
+            Assert.Equal(30, Storage.GetData(order.Id).purchase.calculationResult.bonuses.applied);
+            Assert.Equal(30, Storage.GetData(order.Id).bonus);
         }
 
         [Fact]
