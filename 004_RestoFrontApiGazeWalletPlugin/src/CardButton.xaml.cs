@@ -16,6 +16,8 @@ namespace Resto.Front.Api.GazeWalletPlugin
         public CardButton()
         {
             InitializeComponent();
+            // Closed by the cashier it only hides, so the next order screen can show it again.
+            Closing += (sender, e) => { e.Cancel = true; Hide(); };
         }
 
         public void OrderScreen(IScreen screen)

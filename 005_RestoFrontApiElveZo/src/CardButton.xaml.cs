@@ -11,6 +11,8 @@ namespace Resto.Front.Api.ElveZo
         public CardButton()
         {
             InitializeComponent();
+            // Closed by the cashier it only hides, so the next order screen can show it again.
+            Closing += (sender, e) => { e.Cancel = true; Hide(); };
         }
 
         public void Show(IOrder order)

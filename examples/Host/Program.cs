@@ -2,6 +2,7 @@
 // then reads one cashier action a line from standard input and prints what the host shows.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Configuration;
 using System.IO;
 using System.Linq;
@@ -38,7 +39,7 @@ namespace Host
             var settings = (SettingsBase)StandInHost.LoadableTypes(assembly).FirstOrDefault(t => t.FullName.EndsWith(".Properties.Settings"))
                 ?.GetProperty("Default", BindingFlags.Public | BindingFlags.Static).GetValue(null);
             foreach (var pair in args.Skip(1).Select(a => a.Split(new[] { '=' }, 2)))
-                settings[pair[0]] = Convert.ChangeType(pair[1], settings.Properties[pair[0]].PropertyType);
+                settings[pair[0]] = TypeDescriptor.GetConverter(settings.Properties[pair[0]].PropertyType).ConvertFromInvariantString(pair[1]);
 
             using (var host = new StandInHost(Path.Combine(Path.GetTempPath(), "standin-" + args[0])))
             {

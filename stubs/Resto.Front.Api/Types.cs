@@ -394,14 +394,10 @@ namespace Resto.Front.Api.Editors.Stubs
 }
 
 namespace Resto.Front.Api.Extensions { public static class Placeholder { } }
-namespace Resto.Front.Api.Native { public static class Placeholder { } }
 namespace Resto.Front.Api.Data.Olap { public static class Placeholder { } }
-namespace Resto.Front.Api.Data.Card { public static class Placeholder { } }
 namespace Resto.Front.Api.Data.DataTransferObjects { public static class Placeholder { } }
 namespace Resto.Front.Api.Data.Orders.Fields { public static class Placeholder { } }
 namespace Resto.Front.Api.Devices.CashRegisterStateProcessor { public static class Placeholder { } }
 namespace Resto.Front.Api.Devices.ChequeTaskProcessor { public static class Placeholder { } }
-namespace Resto.Front.Api.Exceptions.ReportingApi { public static class Placeholder { } }
 namespace Resto.Front.Api.UI.Assortment { public static class Placeholder { } }
 namespace Resto.Front.Api.UI.Templated { public static class Placeholder { } }
-namespace Resto.Front.Api.Editors.Extended { public static class Placeholder { } }

@@ -79,8 +79,8 @@ namespace Services
                 case "Offline.CheckCustomer":
                     return Ok(new { status = "Success", customer = CustomerJson(customer, "Found"), balances = Balances(customer) });
                 case "Offline.RegisterCustomer":
-                    var phone = (string)request["customer"]?["mobilePhone"];
-                    if (string.IsNullOrEmpty(phone) || !phone.All(char.IsDigit))
+                    var phone = Phone((string)request["customer"]?["mobilePhone"]);
+                    if (string.IsNullOrEmpty(phone))
                         return Ok(new { status = "ValidationError", validationMessages = new[] { new { message = "Некорректный телефон" } } });
                     if (customer != null)
                         return Ok(new { status = "Success", customer = CustomerJson(customer, "AlreadyExists") });
@@ -260,9 +260,16 @@ namespace Services
         {
             var customer = request["customer"];
             var id = (string)customer?["ids"]?["mindboxId"];
-            var phone = (string)customer?["mobilePhone"];
+            var phone = Phone((string)customer?["mobilePhone"]);
             var card = (string)customer?["discountCard"]?["ids"]?["number"];
             return Customers.FirstOrDefault(x => id != null ? x.Id == id : phone != null ? x.Phone == phone : card != null && x.Card == card);
+        }
+
+        /// <summary>Phones are kept and looked up in one form: digits only, 7 for a leading 8 or a missing country code.</summary>
+        private static string Phone(string phone)
+        {
+            var digits = phone == null ? null : new string(phone.Where(char.IsDigit).ToArray());
+            return digits?.Length == 10 ? "7" + digits : digits?.Length == 11 && digits[0] == '8' ? "7" + digits.Substring(1) : digits;
         }
 
         private void SendCode(string phone, string kind)

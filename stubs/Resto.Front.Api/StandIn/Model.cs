@@ -34,8 +34,7 @@ namespace Resto.Front.Api.StandIn
         public IRestaurantSection RestaurantSection { get; set; }
         public ITerminalsGroup TerminalsGroup { get; set; }
         public IProductSize DefaultSize { get; set; }
-        public string InfoForReports { get; set; }
-        public void SetInfoForReports(string info, string source) => InfoForReports = source + ": " + info;
+        public void SetInfoForReports(string info, string source) { }
         public override string ToString() => Name;
     }
 
@@ -72,7 +71,6 @@ namespace Resto.Front.Api.StandIn
     public class ProductGroup : Entity, IProductGroup, IGroupModifier
     {
         public new string Number { get; set; }
-        public ProductGroup Parent { get; set; }
         public List<ProductGroup> Groups { get; } = new List<ProductGroup>();
         public List<Product> Products { get; } = new List<Product>();
         public IReadOnlyList<IProductGroup> TryGetChildGroups() => Groups;

@@ -72,7 +72,7 @@ namespace Plugins.Tests.Part001
         public void RegistrationConfirmsThePhoneAndAsksAgainAfterAWrongCode()
         {
             service.NextCode = "1234";
-            host.Answer("79990000123", "0000", "yes", "1234");
+            host.Answer("89990000123", "0000", "yes", "1234");
             host.PressButton("Mindbox - регистрация пользователя");
             Assert.True(service.Customers.Single(c => c.Phone == "79990000123").Confirmed);
             Assert.Contains(host.Output, l => l.StartsWith("popup: Неверный код"));
@@ -244,7 +244,8 @@ namespace Plugins.Tests.Part001
             Assert.Equal(1000m, (decimal)answer["balance"]["bonus"]);
             Assert.Equal(300m, (decimal)answer["balance"]["max_to_apply"]);
             var unknown = JObject.Parse(host.CallExternalOperation("LoyaltyExchange", "Checkin", $"{{\"orderId\":\"{host.CreateOrder().Id}\",\"type\":\"phone\",\"identifier\":\"79990009999\"}}"));
-            Assert.Equal("", (string)unknown["error_message"]);
+            Assert.True((bool)unknown["error"]);
+            Assert.Null(unknown["client"]);
         }
 
         // Job 7: local HTTP API.

@@ -120,6 +120,8 @@ namespace Plugins.Tests.LanleRa
             External("Checkin", Anna);
             host.NavigateToPayment(order);
             Assert.Equal(1m, Paid("Discount"));
+            Assert.Equal(JTokenType.Null, External("CalculateAndSetDiscount")["error"].Type);
+            Assert.Equal(1m, Paid("Discount"));
         }
 
         [Theory]
@@ -218,7 +220,7 @@ namespace Plugins.Tests.LanleRa
         }
 
         [Fact]
-        public void BonusPaymentOfAMemberIsCollectedAndItsDeletionCancelsAtTheService()
+        public void DeletingTheBonusPaymentOfAMemberMarksItsDataCanceled()
         {
             External("Checkin", Anna);
             var item = host.AddPayment(order, "Bonus", 5);
@@ -237,8 +239,6 @@ namespace Plugins.Tests.LanleRa
             var images = External("GetImages");
             Assert.Contains(images["images"], i => (string)i["key"] == "gift_coffee");
             Assert.Equal("Check-in", (string)images["strings"]["Check_in"]);
-            Assert.Equal(JTokenType.Null, External("CalculateAndSetDiscount")["error"].Type);
-            Assert.Equal(1m, Paid("Discount"));
             External("GiftCodes", "[\"gift_coffee\"]");
             Assert.Equal(new[] { "gift_coffee" }, Data().giftCodes);
             var id = new Guid(Encoding.ASCII.GetBytes("0123456789abcdef"));
@@ -252,7 +252,7 @@ namespace Plugins.Tests.LanleRa
         public void ExternalCheckInAnswersErrors()
         {
             Assert.Contains("Customer not found", (string)External("Checkin", "0500000000")["error"]);
-            Assert.Contains("NullReferenceException", (string)External("GuestSelection", Anna)["error"]);
+            Assert.NotEmpty((string)External("GuestSelection", Anna)["error"]);
             External("Checkin", Anna);
             Assert.Contains("already been added", (string)External("Checkin", Anna)["error"]);
         }

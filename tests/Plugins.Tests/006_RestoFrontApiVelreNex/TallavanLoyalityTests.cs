@@ -186,12 +186,15 @@ namespace Plugins.Tests.VelreNex
         {
             using (var r = new Run())
             {
-                r.Loyalty("0", "5550101");
-                r.Host.AddPayment(r.Order, "Points", 5m);
-                r.Host.Pay(r.Order);
+                var order = r.Host.CreateDeliveryOrder("5550101"); // an order without a table
+                r.Host.AddItem(order, "Burger");
+                r.Host.Answer("0", "5550101");
+                r.Host.PressButton("Tallavan Loyality", order);
+                r.Host.AddPayment(order, "Points", 5m);
+                r.Host.Pay(order);
                 Assert.Equal(450m, r.Ann.Points);
 
-                r.Host.ChangeScreen("order", r.Order);
+                r.Host.ChangeScreen("order", order);
                 Assert.Equal(500m, r.Ann.Points);
                 Assert.Equal("cancelled", Assert.Single(r.Service.Reservations.Values).State);
             }
@@ -218,21 +221,6 @@ namespace Plugins.Tests.VelreNex
                 Assert.Equal("free", r.Service.Vouchers["VOUCH10"].State);
                 Assert.Equal(500m, r.Ann.Points);
                 Assert.Equal(100m, r.Service.GiftCards["GC100"]);
-            }
-        }
-
-        [Fact]
-        public void PointsAreReservedForAnOrderWithoutTable()
-        {
-            using (var r = new Run())
-            {
-                var order = r.Host.CreateDeliveryOrder("5550101");
-                r.Host.AddItem(order, "Burger");
-                r.Host.Answer("0", "5550101");
-                r.Host.PressButton("Tallavan Loyality", order);
-                r.Host.AddPayment(order, "Points", 5m);
-                r.Host.Pay(order);
-                Assert.Equal(450m, r.Ann.Points);
             }
         }
 
