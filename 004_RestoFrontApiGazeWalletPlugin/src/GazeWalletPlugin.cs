@@ -26,7 +26,7 @@ namespace Resto.Front.Api.GazeWalletPlugin
     /// Registered as a payment system so that its payment type can be added automatically from the
     /// payment screen. Cashiers cannot add it by hand, and returns always fail.
     /// </summary>
-    sealed class GazeWalletPaymentProcessor : MarshalByRefObject, IExternalPaymentProcessor
+    class GazeWalletPaymentProcessor : MarshalByRefObject, IExternalPaymentProcessor
     {
         private const string paymentSystemKey = "GazeWallet";
 
@@ -97,7 +97,7 @@ namespace Resto.Front.Api.GazeWalletPlugin
             return false;
         }
 
-        public string PaymentSystemKey
+        public virtual string PaymentSystemKey
         {
             get
             {
@@ -105,7 +105,7 @@ namespace Resto.Front.Api.GazeWalletPlugin
             }
         }
 
-        public string PaymentSystemName
+        public virtual string PaymentSystemName
         {
             get
             {

@@ -103,7 +103,7 @@ namespace Resto.Front.Api.GarvaVex
         /// </summary>
         public static string Recalculate(Guid orderId, CloudData data, int bonus, string promocode)
         {
-            var before = (data.purchase, data.bonus, data.promocode);
+            var before = (data.bonus, data.promocode);
             data.bonus = bonus;
             data.promocode = promocode;
             var purchase = TorvazaHelper.SendPurchase(PluginContext.Operations.GetOrderById(orderId), data.client, data)?.purchase;
@@ -116,7 +116,7 @@ namespace Resto.Front.Api.GarvaVex
                 SetPurchase(orderId, purchase, promocode, bonus);
                 return null;
             }
-            (data.purchase, data.bonus, data.promocode) = before;
+            (data.bonus, data.promocode) = before;
             Data.RemoveAll(a => a.orderId == orderId);
             AddData(data);
             Save();
