@@ -7,7 +7,6 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.StandIn;
 
 namespace Host
@@ -36,8 +35,8 @@ namespace Host
                 return 2;
             }
             var assembly = Assembly.Load(Parts[args[0]]);
-            var settings = (SettingsBase)StandInHost.LoadableTypes(assembly).FirstOrDefault(t => t.FullName.EndsWith(".Properties.Settings"))
-                ?.GetProperty("Default", BindingFlags.Public | BindingFlags.Static).GetValue(null);
+            var settings = (SettingsBase)assembly.GetType(Parts[args[0]] + ".Properties.Settings")
+                .GetProperty("Default", BindingFlags.Public | BindingFlags.Static).GetValue(null);
             foreach (var pair in args.Skip(1).Select(a => a.Split(new[] { '=' }, 2)))
                 settings[pair[0]] = TypeDescriptor.GetConverter(settings.Properties[pair[0]].PropertyType).ConvertFromInvariantString(pair[1]);
 
@@ -58,7 +57,7 @@ namespace Host
                         {
                             case "product": host.AddProduct(a[0], decimal.Parse(a[1]), a.Length > 2 ? a[2] : null); break;
                             case "modifier": host.AddModifier(a[0], a[1], decimal.Parse(a[2])); break;
-                            case "paytype": host.AddPaymentType(a[0], PaymentTypeKind.Cash, a.Length > 1 ? rest.Substring(rest.IndexOf(a[0]) + a[0].Length).Trim() : null); break;
+                            case "paytype": host.AddPaymentType(a[0], a.Length > 1 ? rest.Substring(rest.IndexOf(a[0]) + a[0].Length).Trim() : null); break;
                             case "discounttype": host.AddDiscountType(a[0], a.Length > 1 ? decimal.Parse(a[1]) : 0); break;
                             case "client": host.AddClient(a[0], a.Length > 1 ? a[1] : null, a.Length > 2 ? a[2] : null); break;
                             case "pin": host.Pin = rest; break;
@@ -81,7 +80,7 @@ namespace Host
                             case "sessionclose": host.CloseCafeSession(); break;
                             case "card": host.SwipeCard(order, rest); break;
                             case "external": Console.WriteLine(host.CallExternalOperation(a[0], a[1], a.Length > 2 ? rest.Split(new[] { ' ' }, 3)[2] : "")); break;
-                            case "cardbutton": Console.WriteLine(assembly.GetType("Resto.Front.Api.ElveZo.CardClient").GetMethod("LoadCard").Invoke(null, new object[] { order.Id, rest }) == null ? "card not found" : "card loaded"); break;
+                            case "cardbutton": Console.WriteLine(Resto.Front.Api.ElveZo.CardClient.LoadCard(order.Id, rest) == null ? "card not found" : "card loaded"); break;
                             case "buttons": Console.WriteLine(string.Join(Environment.NewLine, host.ButtonCaptions)); break;
                             case "show": Console.WriteLine(order == null ? "no order" : "order " + order.Number + " " + order.Id + " " + order.Status + " full " + order.FullSum + " result " + order.ResultSum
                                 + " payments: " + string.Join(", ", order.PaymentList.Select(p => p.Type.Name + " " + p.Sum))

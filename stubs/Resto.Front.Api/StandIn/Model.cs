@@ -164,7 +164,6 @@ namespace Resto.Front.Api.StandIn
         public List<int> ChequeNumbers { get; } = new List<int>();
         public IReadOnlyList<int> FiscalChequeNumbers => ChequeNumbers;
         public List<Client> Clients { get; } = new List<Client>();
-        public bool HasFixedCardDiscounts { get; set; }
         public object BraratroCard51Info { get; set; }
         public bool IsDelivery => this is DeliveryOrder;
         public IEnumerable<Item> Lines => ItemList.Where(i => !i.Deleted).SelectMany(i => new[] { i }.Concat(i.Modifiers.Where(m => !m.Deleted)));

@@ -62,8 +62,9 @@ namespace Resto.Front.Api.StandIn
             public INewPaymentItemStub AddPaymentItem(decimal sum, IPaymentItemAdditionalData additionalData, IPaymentType paymentType, IOrder order, string a = null, string b = null)
             {
                 var item = new PaymentItem { Sum = sum, Type = (PaymentType)paymentType };
-                Orders.Add(host.Find(order));
-                Changes.Add(() => host.Find(order).PaymentList.Add(item));
+                var o = host.Find(order);
+                Orders.Add(o);
+                Changes.Add(() => o.PaymentList.Add(item));
                 return item;
             }
             public void ChangePaymentItemSum(decimal sum, decimal? minSum, decimal? maxSum, IPaymentItem paymentItem, IOrder order)
@@ -73,8 +74,9 @@ namespace Resto.Front.Api.StandIn
             }
             public void DeletePaymentItem(IPaymentItem paymentItem, IOrder order)
             {
-                Orders.Add(host.Find(order));
-                Changes.Add(() => host.Find(order).PaymentList.RemoveAll(p => p.Id == paymentItem.Id));
+                var o = host.Find(order);
+                Orders.Add(o);
+                Changes.Add(() => o.PaymentList.RemoveAll(p => p.Id == paymentItem.Id));
             }
         }
 
@@ -82,8 +84,6 @@ namespace Resto.Front.Api.StandIn
         private readonly List<PaymentSystem> paymentSystems = new List<PaymentSystem>();
         private readonly List<IChequeTaskProcessor> chequeProcessors = new List<IChequeTaskProcessor>();
         private readonly Dictionary<string, Func<string, Guid, string>> externalOperations = new Dictionary<string, Func<string, Guid, string>>();
-        private readonly List<Func<Guid, CashCheque>> oldCashChequeHandlers = new List<Func<Guid, CashCheque>>();
-        private readonly List<Action<IOrder, IPointOfSale, IOperationService, IViewManager>> oldNavigatingHandlers = new List<Action<IOrder, IPointOfSale, IOperationService, IViewManager>>();
 
         private readonly Notification<IScreen> screenChanged = new Notification<IScreen>();
         private readonly Notification<EntityChangedEventArgs<IOrder>> orderChanged = new Notification<EntityChangedEventArgs<IOrder>>();
@@ -124,8 +124,9 @@ namespace Resto.Front.Api.StandIn
         public Handlers<Guid, ChequeExtensions> BillChequePrinting => billChequePrinting;
         public Handlers<(CardInputDialogResult result, IOrder order, IOperationService operationService, IViewManager viewManager), bool> OrderEditCardSlided => orderEditCardSlided;
 
-        public IDisposable SubscribeOnCashChequePrinting(Func<Guid, CashCheque> handler) => Register(oldCashChequeHandlers, handler);
-        public IDisposable SubscribeOnNavigatingToPaymentScreen(Action<IOrder, IPointOfSale, IOperationService, IViewManager> handler) => Register(oldNavigatingHandlers, handler);
+        public IDisposable SubscribeOnCashChequePrinting(Func<Guid, CashCheque> handler) => cashChequePrinting.Subscribe(handler);
+        public IDisposable SubscribeOnNavigatingToPaymentScreen(Action<IOrder, IPointOfSale, IOperationService, IViewManager> handler)
+            => navigatingToPaymentScreen.Subscribe(x => handler(x.order, x.pointOfSale, x.operationService, x.viewManager));
 
         private static IDisposable Register<T>(List<T> list, T item)
         {
@@ -269,7 +270,7 @@ namespace Resto.Front.Api.StandIn
             => Edit(order, credentials, "discount deleted " + discount?.DiscountType.Name, o => o.DiscountList.RemoveAll(d => d.Id == discount.Id));
 
         public void SetOrderHasFixedBraratroCardDiscounts(bool value, IOrder order, ICredentials credentials)
-            => Edit(order, credentials, "fixed card discounts " + value, o => o.HasFixedCardDiscounts = value);
+            => Edit(order, credentials, "fixed card discounts " + value, o => { });
 
         private static AppliedDiscount Spread(Order order, DiscountType type, decimal sum)
         {

@@ -136,9 +136,9 @@ namespace Resto.Front.Api.StandIn
             return modifier;
         }
 
-        public PaymentType AddPaymentType(string name, PaymentTypeKind kind = PaymentTypeKind.Cash, string paymentSystemKey = null)
+        public PaymentType AddPaymentType(string name, string paymentSystemKey = null)
         {
-            var type = new PaymentType { Name = name, Kind = paymentSystemKey == null ? kind : PaymentTypeKind.External, PaymentSystemKey = paymentSystemKey };
+            var type = new PaymentType { Name = name, Kind = paymentSystemKey == null ? PaymentTypeKind.Cash : PaymentTypeKind.External, PaymentSystemKey = paymentSystemKey };
             PaymentTypes.Add(type);
             return type;
         }
@@ -162,8 +162,8 @@ namespace Resto.Front.Api.StandIn
 
         public Order CreateOrder(int table = 1, int guests = 1) => Open(new Order { OrderType = new Entity { Name = "Common" } }, table, guests);
 
-        public DeliveryOrder CreateDeliveryOrder(string phone, string externalNumber = null) =>
-            (DeliveryOrder)Open(new DeliveryOrder { Phone = phone, ExternalNumber = externalNumber, OrderType = new Entity { Name = "Delivery" } }, null, 1);
+        public DeliveryOrder CreateDeliveryOrder(string phone) =>
+            (DeliveryOrder)Open(new DeliveryOrder { Phone = phone, OrderType = new Entity { Name = "Delivery" } }, null, 1);
 
         private Order Open(Order order, int? table, int guests)
         {
@@ -182,9 +182,11 @@ namespace Resto.Front.Api.StandIn
             var product = FindProduct(productName);
             var item = new Item { Product = product, Amount = amount, Price = product.Price };
             foreach (var m in modifiers)
-                item.Modifiers.Add(new Item { Product = FindProduct(m), Amount = amount, Price = FindProduct(m).Price });
+            {
+                var modifier = FindProduct(m);
+                item.Modifiers.Add(new Item { Product = modifier, Amount = amount, Price = modifier.Price });
+            }
             order.ItemList.Add(item);
-            order.Recalculate();
             Changed(order, EntityEventType.Changed);
             return item;
         }
@@ -192,6 +194,8 @@ namespace Resto.Front.Api.StandIn
         public Order FindOrder(int number) => Orders.First(o => o.Number == number);
 
         private Product FindProduct(string name) => Products.FirstOrDefault(p => p.Name == name) ?? throw new ArgumentException("no product " + name);
+
+        private PaymentSystem SystemOf(PaymentType type) => paymentSystems.FirstOrDefault(s => s.Key == type.PaymentSystemKey);
 
         private Order Find(IOrder order) => Orders.FirstOrDefault(o => o.Id == order?.Id) ?? throw new InvalidOperationException("Order not found");
 
@@ -217,16 +221,15 @@ namespace Resto.Front.Api.StandIn
         public void NavigateToPayment(Order order)
         {
             navigatingToPaymentScreen.Raise((order, PointOfSale, this, View, PointOfSale));
-            foreach (var h in oldNavigatingHandlers.ToList()) h(order, PointOfSale, this, View);
             ChangeScreen("payment", order);
         }
 
         /// <summary>Presses a registered button by its caption: the plugins menu without an order, else the button of the
-        /// screen the order is on (delivery, payment or order edit), or the one given by place.</summary>
-        public void PressButton(string caption, Order order = null, string place = null)
+        /// screen the order is on (delivery, payment or order edit).</summary>
+        public void PressButton(string caption, Order order = null)
         {
             order = order ?? CurrentScreen.Order as Order;
-            place = place ?? (order == null ? "plugins" : order.IsDelivery ? "delivery" : CurrentScreen.Kind == "payment" ? "payment" : "order");
+            var place = (order == null ? "plugins" : order.IsDelivery ? "delivery" : CurrentScreen.Kind == "payment" ? "payment" : "order");
             var button = buttons.FirstOrDefault(b => b.Caption == caption && b.Place == place)
                 ?? buttons.FirstOrDefault(b => b.Caption == caption) ?? throw new ArgumentException("no button " + caption);
             button.Press(order);
@@ -240,7 +243,7 @@ namespace Resto.Front.Api.StandIn
         public PaymentItem AddPayment(Order order, string typeName, decimal sum)
         {
             var type = PaymentTypes.First(t => t.Name == typeName);
-            var system = type.PaymentSystemKey == null ? null : paymentSystems.FirstOrDefault(s => s.Key == type.PaymentSystemKey);
+            var system = SystemOf(type);
             system?.CollectData(order.Id, type.Id, Cashier, Printer, View, CashRegister);
             var item = new PaymentItem { Sum = sum, Type = type };
             order.PaymentList.Add(item);
@@ -252,7 +255,7 @@ namespace Resto.Front.Api.StandIn
 
         public void DeletePayment(Order order, PaymentItem item)
         {
-            paymentSystems.FirstOrDefault(s => s.Key == item.Type.PaymentSystemKey)?.OnPaymentDeleting(order, item, Cashier, this, Printer, View, CashRegister);
+            SystemOf(item.Type)?.OnPaymentDeleting(order, item, Cashier, this, Printer, View, CashRegister);
             order.PaymentList.Remove(item);
             Show("payment deleted: " + item.Type.Name + " " + item.Sum);
             Changed(order, EntityEventType.Changed);
@@ -263,8 +266,7 @@ namespace Resto.Front.Api.StandIn
         {
             foreach (var item in order.PaymentList.Where(p => !p.IsProcessed).ToList())
             {
-                var system = paymentSystems.FirstOrDefault(s => s.Key == item.Type.PaymentSystemKey);
-                system?.Pay(item.Sum, order, item, Guid.NewGuid(), PointOfSale, Cashier, this, Printer, View, CashRegister);
+                SystemOf(item.Type)?.Pay(item.Sum, order, item, Guid.NewGuid(), PointOfSale, Cashier, this, Printer, View, CashRegister);
                 item.IsProcessed = true;
                 Show("paid: " + item.Type.Name + " " + item.Sum);
             }
@@ -275,7 +277,7 @@ namespace Resto.Front.Api.StandIn
         {
             foreach (var item in order.PaymentList.Where(p => !p.IsProcessed).ToList())
             {
-                var system = paymentSystems.FirstOrDefault(s => s.Key == item.Type.PaymentSystemKey);
+                var system = SystemOf(item.Type);
                 if (system != null && !system.PaySilently(item.Sum, order, item, Guid.NewGuid(), PointOfSale, Cashier, Printer, CashRegister))
                     return false;
                 item.IsProcessed = true;
@@ -287,7 +289,7 @@ namespace Resto.Front.Api.StandIn
         /// <summary>Cancels a processed payment through its payment system, as the host does when a payment goes wrong.</summary>
         public void CancelPayment(Order order, PaymentItem item)
         {
-            paymentSystems.FirstOrDefault(s => s.Key == item.Type.PaymentSystemKey)?.EmergencyCancelPayment(item.Sum, order.Id, item.Type.Id, Guid.NewGuid(), PointOfSale, Cashier, Printer, View, CashRegister);
+            SystemOf(item.Type)?.EmergencyCancelPayment(item.Sum, order.Id, item.Type.Id, Guid.NewGuid(), PointOfSale, Cashier, Printer, View, CashRegister);
             item.IsProcessed = false;
             Show("payment cancelled: " + item.Type.Name + " " + item.Sum);
         }
@@ -295,7 +297,7 @@ namespace Resto.Front.Api.StandIn
         /// <summary>Returns a processed payment through its payment system.</summary>
         public void ReturnPayment(Order order, PaymentItem item)
         {
-            paymentSystems.FirstOrDefault(s => s.Key == item.Type.PaymentSystemKey)?.ReturnPayment(item.Sum, order.Id, item.Type.Id, Guid.NewGuid(), PointOfSale, Cashier, Printer, View, CashRegister);
+            SystemOf(item.Type)?.ReturnPayment(item.Sum, order.Id, item.Type.Id, Guid.NewGuid(), PointOfSale, Cashier, Printer, View, CashRegister);
             Show("payment returned: " + item.Type.Name + " " + item.Sum);
         }
 
@@ -331,8 +333,6 @@ namespace Resto.Front.Api.StandIn
             {
                 foreach (var cheque in cashChequePrinting.Raise(order.Id).Where(c => c != null))
                     PrintDocument("after cheque", cheque.AfterCheque);
-                foreach (var h in oldCashChequeHandlers.ToList())
-                    PrintDocument("after cheque", h(order.Id)?.AfterCheque);
             }
             order.ChequeNumbers.Add(order.ChequeNumbers.Count + 1);
             foreach (var p in chequeProcessors.ToList())
@@ -366,10 +366,10 @@ namespace Resto.Front.Api.StandIn
         }
 
         /// <summary>Splits the order by cash registers; the new orders copy its items.</summary>
-        public List<Order> SplitOrder(Order order, int parts = 2)
+        public List<Order> SplitOrder(Order order)
         {
             var created = new List<Order>();
-            for (var i = 0; i < parts; i++)
+            for (var i = 0; i < 2; i++)
             {
                 var part = CreateOrder(order.Tables.FirstOrDefault()?.Number ?? 0, order.Guests.Count);
                 part.ItemList.AddRange(order.ItemList);

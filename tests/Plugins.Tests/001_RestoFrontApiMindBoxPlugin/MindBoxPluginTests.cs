@@ -61,10 +61,11 @@ namespace Plugins.Tests.Part001
         }
 
         /// <summary>Attaches the customer through the plug-in's own Checkin operation, which leaves him not authorized.</summary>
-        private void CheckinByPhone()
+        private string CheckinByPhone()
         {
-            host.CallExternalOperation("LoyaltyExchange", "Checkin", $"{{\"orderId\":\"{order.Id}\",\"type\":\"phone\",\"identifier\":\"{Phone}\"}}");
+            var answer = host.CallExternalOperation("LoyaltyExchange", "Checkin", $"{{\"orderId\":\"{order.Id}\",\"type\":\"phone\",\"identifier\":\"{Phone}\"}}");
             Thread.Sleep(1500);
+            return answer;
         }
 
         // Job 1: plugins menu.
@@ -238,8 +239,7 @@ namespace Plugins.Tests.Part001
         [Fact]
         public void CheckinOperationAnswersTheCustomerAndHisBalance()
         {
-            var answer = JObject.Parse(host.CallExternalOperation("LoyaltyExchange", "Checkin", $"{{\"orderId\":\"{order.Id}\",\"type\":\"phone\",\"identifier\":\"{Phone}\"}}"));
-            Thread.Sleep(1500);
+            var answer = JObject.Parse(CheckinByPhone());
             Assert.Equal(Phone, (string)answer["client"]["phone"]);
             Assert.Equal(1000m, (decimal)answer["balance"]["bonus"]);
             Assert.Equal(300m, (decimal)answer["balance"]["max_to_apply"]);

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Resto.Front.Api;
-using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.StandIn;
 using Resto.Front.Api.VelreNex;
@@ -35,9 +34,9 @@ namespace Plugins.Tests.VelreNex
                 s[pair[0]] = pair[1];
             Host = new StandInHost(Harness.NewDataFolder());
             Host.AddPaymentType("Cash");
-            Host.AddPaymentType("Points", PaymentTypeKind.External, "TallavanPoints");
-            Host.AddPaymentType("Vouchers", PaymentTypeKind.External, "TallavanVouchers");
-            Host.AddPaymentType("Gift", PaymentTypeKind.External, "TallavanGiftCard");
+            Host.AddPaymentType("Points", "TallavanPoints");
+            Host.AddPaymentType("Vouchers", "TallavanVouchers");
+            Host.AddPaymentType("Gift", "TallavanGiftCard");
             Host.AddProduct("Burger", 12.5m, "Food");
             Host.Start(typeof(TallavanLoyality).Assembly);
             Order = Host.CreateOrder(5);
@@ -88,12 +87,12 @@ namespace Plugins.Tests.VelreNex
         {
             using (var r = new Run())
             {
-                r.Host.PressButton("Tallavan : Load products", null, "plugins");
+                r.Host.PressButton("Tallavan : Load products");
                 Assert.Equal(new[] { "(1) Food", "Menu" }, r.Service.Groups.Values);
                 Assert.Equal("Burger", (string)r.Service.Products["1"]["Description"]);
 
                 r.Service.Users["till"] = "changed";
-                r.Host.PressButton("Tallavan : Reconnect", null, "plugins");
+                r.Host.PressButton("Tallavan : Reconnect");
                 Assert.True(r.Shown("The user name or password is incorrect."));
             }
         }
@@ -104,7 +103,7 @@ namespace Plugins.Tests.VelreNex
             using (var r = new Run())
             {
                 r.Service.Dispose();
-                r.Host.PressButton("Tallavan : Load products", null, "plugins");
+                r.Host.PressButton("Tallavan : Load products");
                 Assert.True(r.Shown("error popup: Products were not loaded"));
             }
         }
