@@ -9,7 +9,7 @@ namespace Resto.Front.Api.GarvaVex
 {
     /// <summary>
     /// Loyalty data per order, kept as JSON in the host's data-storage folder. Save writes the
-    /// whole list; the setters write it through Sync, RemoveData at once.
+    /// whole list; the setters and RemoveData write it at once.
     /// </summary>
     public static class Storage
     {
@@ -71,29 +71,28 @@ namespace Resto.Front.Api.GarvaVex
         public static void SetProcessed(Guid orderId, bool processed)
         {
             var item = GetData(orderId);
-            if (item != null)
-                item.processed = processed;
-            Sync(orderId);
+            if (item == null) return;
+            item.processed = processed;
+            Save();
         }
 
         public static void SetProcessed(Guid orderId, bool processed, List<Row> rows)
         {
             var item = GetData(orderId);
-            if (item != null)
-                item.rows = rows;
-            SetProcessed(orderId, processed);
+            if (item == null) return;
+            item.rows = rows;
+            item.processed = processed;
+            Save();
         }
 
         public static void SetPurchase(Guid orderId, PurchaseResponse purchase, string promocode, int bonus)
         {
             var item = GetData(orderId);
-            if (item != null)
-            {
-                item.purchase = purchase;
-                item.promocode = promocode;
-                item.bonus = bonus;
-            }
-            Sync(orderId);
+            if (item == null) return;
+            item.purchase = purchase;
+            item.promocode = promocode;
+            item.bonus = bonus;
+            Save();
         }
 
         /// <summary>
@@ -126,9 +125,9 @@ namespace Resto.Front.Api.GarvaVex
         public static void SetPaid(Guid orderId)
         {
             var item = GetData(orderId);
-            if (item != null)
-                item.paid = true;
-            Sync(orderId);
+            if (item == null) return;
+            item.paid = true;
+            Save();
         }
     }
 }
