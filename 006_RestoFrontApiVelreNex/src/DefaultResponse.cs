@@ -11,9 +11,5 @@ namespace Resto.Front.Api.VelreNex
         public bool Response { get; set; }
         [JsonProperty("Error")]
         public T Error { get; set; }
-
-        public DefaultResponse()
-        {
-        }
     }
 }

@@ -32,7 +32,7 @@ namespace Resto.Front.Api.VelreNex
             try
             {
                 var client = PluginHelpers.TallavanStorage.GetClient(order.Id);
-                var vouchers = PluginHelpers.TallavanStorage.GetAllVouchersInOrder(order.Id);
+                var redeemed = PluginHelpers.TallavanStorage.GetAllVouchersInOrder(order.Id).FirstOrDefault(v => !string.IsNullOrEmpty(v.RedemptionID));
                 var request = new ApiTransactionPostRequest
                 {
                     OrderId = order.Id,
@@ -47,8 +47,8 @@ namespace Resto.Front.Api.VelreNex
                     TableNumber = order.Tables.FirstOrDefault()?.Number.ToString(),
                     TotalAmount = order.ResultSum,
                     PaidAmount = order.Payments.Sum(p => p.Sum),
-                    ApplyRedeeemVoucher = vouchers.Any(v => !string.IsNullOrEmpty(v.RedemptionID)),
-                    VoucherCode = vouchers.FirstOrDefault(v => !string.IsNullOrEmpty(v.RedemptionID))?.Voucher
+                    ApplyRedeeemVoucher = redeemed != null,
+                    VoucherCode = redeemed?.Voucher
                 };
 
                 foreach (var item in order.Items.OfType<IOrderProductItem>().Where(i => !i.Deleted))
@@ -64,6 +64,7 @@ namespace Resto.Front.Api.VelreNex
                     });
                 }
 
+                var pointsTypeId = TallavanPaymentProcessor.paymentType?.Id;
                 foreach (var payment in order.Payments)
                 {
                     request.PaymentItems.Add(new PaymentItem
@@ -72,7 +73,7 @@ namespace Resto.Front.Api.VelreNex
                         PaymentMethodId = PluginHelpers.PaymentMethod.FirstOrDefault(t => t.Name == payment.Type.Name)?.Id ?? PluginHelpers.DefaultPaymentMethod,
                         AmountPaid = payment.Sum,
                         PaymentDesc = payment.Type.Name,
-                        PointsReservationCode = payment.Type.Id == TallavanPaymentProcessor.paymentType?.Id ? client?.PointsReservationCode : null
+                        PointsReservationCode = payment.Type.Id == pointsTypeId ? client?.PointsReservationCode : null
                     });
                 }
 

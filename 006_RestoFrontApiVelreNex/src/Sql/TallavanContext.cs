@@ -81,7 +81,8 @@ namespace Resto.Front.Api.VelreNex.Sql
             lock (this)
             {
                 var vouchers = Vouchers.Where(v => v.OrderId == orderId).ToList();
-                vouchers.ForEach(v => v.Clients = Clients.FirstOrDefault(c => c.OrderId == orderId));
+                var client = GetClient(orderId);
+                vouchers.ForEach(v => v.Clients = client);
                 return vouchers;
             }
         }
