@@ -20,7 +20,7 @@ namespace Resto.Front.Api.LanleRa
 			PluginContext.Log.StartMethod();
 			try
 			{
-				InitializeUiDispatcher();
+				UiDispatcher.InitializeUiDispatcher();
 			}
 			catch (Exception e)
 			{
@@ -29,8 +29,6 @@ namespace Resto.Front.Api.LanleRa
 			_subscriptions.Subscribe();
 			PluginContext.Log.FinishMethod();
 		}
-
-		private static void InitializeUiDispatcher() => UiDispatcher.InitializeUiDispatcher();
 
 		public void Dispose()
 		{
