@@ -18,8 +18,8 @@ using Newtonsoft.Json;
 namespace Resto.Front.Api.GarvaVex
 {
     /// <summary>
-    /// Cheque hook that confirms the stored loyalty purchase before a receipt prints and adds a
-    /// loyalty block or a join invitation after the cheque.
+    /// Cheque hook that confirms the stored loyalty purchase before a sale receipt prints and adds
+    /// a loyalty block or a join invitation after the cheque.
     /// </summary>
     public class ChequeTaskProcessor : MarshalByRefObject, IChequeTaskProcessor
     {
@@ -61,8 +61,8 @@ namespace Resto.Front.Api.GarvaVex
                 PluginContext.Log.Info("BeforeDoCheckAction " + chequeTask.OrderId);
                 PluginContext.Log.Info("OrderNumber: " + chequeTask.OrderNumber);
 
-                // Если заказ есть
-                if (chequeTask.OrderId != null)
+                // Если заказ есть и чек не на возврат
+                if (chequeTask.OrderId != null && !chequeTask.IsRefund)
                 {
                     // Получаем его идентификатор
                     Guid orderId = chequeTask.OrderId.Value;
@@ -163,8 +163,8 @@ namespace Resto.Front.Api.GarvaVex
                 PluginContext.Log.Error(ex.ToString());
             }
 
-            // This is also reached when the task has no OrderId, and after any caught exception. A
-            // null result adds nothing to the cheque.
+            // This is also reached when the task has no OrderId or is a refund, and after any caught
+            // exception. A null result adds nothing to the cheque.
             return null;
         }
 

@@ -164,6 +164,18 @@ namespace Plugins.Tests.GarvaVex
         }
 
         [Fact]
+        public void RefundChequeNeitherConfirmsThePurchaseNorPrints()
+        {
+            Bind(500);
+
+            host.PrintCashCheque(order, refund: true);
+
+            Assert.False(service.Purchases[order.Id.ToString()].Confirmed);
+            Assert.False(Storage.GetData(order.Id).processed);
+            Assert.DoesNotContain(host.Output, l => l.StartsWith("print after cheque"));
+        }
+
+        [Fact]
         public void ChequeWithUnreachableServiceLeavesOrderUnprocessed()
         {
             Bind(500);
