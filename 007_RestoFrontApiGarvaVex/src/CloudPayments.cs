@@ -188,10 +188,9 @@ namespace Resto.Front.Api.GarvaVex
             {
                 _logger.SignedInfo($"Order '{orderId}'", nameof(ReturnPayment));
                 var data = Storage.GetData(orderId.Value);
-                // If the purchase was never confirmed there is nothing to refund remotely, so only
-                // the local data is cleared. data is dereferenced here without a null check, so a
-                // missing record ends in the generic catch.
-                if (data.processed == null || !data.processed.Value)
+                // If the purchase was never confirmed, or its data is gone, there is nothing to
+                // refund remotely, so only the local data is cleared.
+                if (data?.processed == null || !data.processed.Value)
                 {
                     Storage.RemoveData(orderId.Value);
                     _logger.SignedInfo("Data is not processed", nameof(ReturnPayment));

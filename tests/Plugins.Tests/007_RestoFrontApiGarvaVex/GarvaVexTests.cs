@@ -120,6 +120,17 @@ namespace Plugins.Tests.GarvaVex
             Assert.Single(service.Returns);
         }
 
+        // A payment refused for want of loyalty data (removed by the failure) can still be cancelled.
+        [Fact]
+        public void CancelAfterFailedPaymentSucceeds()
+        {
+            var item = AddBonusPayment(300);
+            Assert.Throws<PaymentActionFailedException>(() => host.Pay(order));
+
+            host.CancelPayment(order, item);
+            Assert.Contains(host.Output, l => l == "payment cancelled: GarvaVexBonus 300");
+        }
+
         // BonusWindow's Apply: a refused amount or promocode leaves the order's stored data as it was.
         [Fact]
         public void RefusedRecalculationKeepsTheStoredData()
