@@ -73,7 +73,7 @@ namespace Resto.Front.Api.GarvaVex.Helpers.Comparers {
 			if(!base.Equals(x, y))
 				return false;
 
-			if(x.executedAt != y.executedAt)
+			if(x?.executedAt != y?.executedAt)
 				return false;
 
 			return true;

@@ -31,6 +31,12 @@ namespace Resto.Front.Api.GarvaVex.Helpers.Comparers
             if (x.ticket != y.ticket)
                 return false;
 
+            if (!CompareReceiptInfoLists(x.receiptInfo, y.receiptInfo))
+                return false;
+
+            if (!clientBonusesComparer.Equals(x.clientBonuses, y.clientBonuses))
+                return false;
+
             // Delegates to the calculation result rules: bonuses plus rows compared independently
             // of order. Null on both sides counts as equal.
             if (!calculationResultComparer.Equals(x.calculationResult, y.calculationResult))
