@@ -19,9 +19,13 @@ namespace Resto.Front.Api.GarvaVex.Helpers {
 		}
 
 		public void Delay(Action action) {
-			// CompareExchange installs the new timer only when none exists; a period of -1 ms
-			// makes it fire once.
-			Interlocked.CompareExchange(ref timer, new Timer(_ => Execute(action), null, this.delay, TimeSpan.FromMilliseconds(-1)), null);
+			// CompareExchange installs the new timer only when none exists, and only an installed
+			// timer is started; a period of -1 ms makes it fire once.
+			var newTimer = new Timer(_ => Execute(action));
+			if(Interlocked.CompareExchange(ref timer, newTimer, null) == null)
+				newTimer.Change(this.delay, TimeSpan.FromMilliseconds(-1));
+			else
+				newTimer.Dispose();
 		}
 
 		public void Dispose() {
