@@ -121,7 +121,7 @@ namespace Resto.Front.Api.GarvaVex
             // Only offer, rounding and promocode discounts are summed here; manual and auto
             // discounts are left out.
             var discountsum = response?.calculationResult?.rows?.Sum(a => a.discounts.offer + a.discounts.rounding + a.discounts.promocode) ?? 0;
-            var discounts = response.calculationResult.rows.Select((a, index) => (rows[index].Id.Value, a.discounts.offer + a.discounts.rounding + a.discounts.promocode)).Where(a => a.Item2 > 0).ToList();
+            var discounts = response.calculationResult?.rows?.Select((a, index) => (rows[index].Id.Value, a.discounts.offer + a.discounts.rounding + a.discounts.promocode)).Where(a => a.Item2 > 0).ToList() ?? new List<(Guid, decimal)>();
 
             CloudPayments.SetType(CloudPayments.Discount, orderId, discountsum, discountsum, discountsum, operations, discounts);
 

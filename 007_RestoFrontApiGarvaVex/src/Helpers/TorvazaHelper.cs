@@ -175,7 +175,7 @@ namespace Resto.Front.Api.GarvaVex.Helpers {
 			var discountSum = response?.calculationResult?.rows.Sum(a => (a.discounts.offer + a.discounts.rounding + a.discounts.promocode)) ?? 0;
             // Only rows with a positive discount are passed on, each paired with its order item
             // id.
-            var discounts = response.calculationResult.rows.Select((a, index) => (rows[index].Id.Value, (a.discounts.offer + a.discounts.rounding + a.discounts.promocode))).Where(a => a.Item2 > 0).ToList();
+            var discounts = response.calculationResult?.rows?.Select((a, index) => (rows[index].Id.Value, (a.discounts.offer + a.discounts.rounding + a.discounts.promocode))).Where(a => a.Item2 > 0).ToList() ?? new List<(Guid, decimal)>();
             CloudPayments.AddDiscountTypeToOrder(CloudPayments.Discount, orderId, discountSum, discountSum, discountSum, operations, discounts);
 
 			CloudPayments.AddPaymentTypeToOrder(CloudPayments.Promocode, orderId, 0, 0, 0, operations);
