@@ -64,10 +64,12 @@ namespace Resto.Front.Api.GarvaVex
         public void Stop()
         {
             _stop.Set();
-            _listenerThread.Join();
+            if (_listenerThread.IsAlive)
+                _listenerThread.Join();
             foreach (Thread worker in _workers)
-                worker.Join();
-            _listener.Stop();
+                worker?.Join();
+            if (_listener.IsListening)
+                _listener.Stop();
 
 
         }
@@ -127,12 +129,14 @@ namespace Resto.Front.Api.GarvaVex
                 try
                 {
                     // Runs outside the lock so one slow request does not hold up the other
-                    // workers; an exception is logged and the worker continues.
+                    // workers; an exception is logged, the connection is dropped and the worker
+                    // continues.
                     ProcessRequest(context);
                 }
                 catch (Exception e)
                 {
                     _logger.SignedError("Error on process request", e);
+                    context.Response.Abort();
                 }
 
             }
