@@ -105,7 +105,7 @@ namespace Resto.Front.Api.VelreNex
         /// </summary>
         public static EnumOrderTypes DefaultOrderTypes
         {
-            get { return Settings.Default.PaymentTypesDefault.ToEnum(EnumOrderTypes.InStore); }
+            get { return Settings.Default.OrderTypesDefault.ToEnum(EnumOrderTypes.InStore); }
         }
 
         /// <summary>
@@ -270,9 +270,9 @@ namespace Resto.Front.Api.VelreNex
 
                 if (item is IOrderCompoundItem compoundItem)
                 {
-                    // A compound item with only a primary component is sent with quantity 0.5.
-                    // When both components are present, each is sent with quantity 1.
-                    decimal size = compoundItem.SecondaryComponent == null ? 0.5m : 1m;
+                    // A compound item with only a primary component is sent with quantity 1.
+                    // When both components (halves) are present, each is sent with quantity 0.5.
+                    decimal size = compoundItem.SecondaryComponent == null ? 1m : 0.5m;
                     if (compoundItem.PrimaryComponent != null)
                     {
                         var comp = compoundItem.PrimaryComponent;

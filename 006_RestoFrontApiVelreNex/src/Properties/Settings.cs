@@ -50,5 +50,8 @@ namespace Resto.Front.Api.VelreNex.Properties
 
         [UserScopedSetting, DefaultSettingValue("Other")]
         public string PaymentTypesDefault { get { return (string)this["PaymentTypesDefault"]; } set { this["PaymentTypesDefault"] = value; } }
+
+        [UserScopedSetting, DefaultSettingValue("InStore")]
+        public string OrderTypesDefault { get { return (string)this["OrderTypesDefault"]; } set { this["OrderTypesDefault"] = value; } }
     }
 }

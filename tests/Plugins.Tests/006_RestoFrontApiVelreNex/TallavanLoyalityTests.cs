@@ -257,6 +257,16 @@ namespace Plugins.Tests.VelreNex
         }
 
         [Fact]
+        public void ClosedOrderWithoutOrderTypeIsPostedWithTheDefaultOrderType()
+        {
+            using (var r = new Run("OrderTypesDefault=TakeAway"))
+            {
+                r.Host.CloseOrder(r.Order);
+                Assert.Equal(2, (int)Assert.Single(r.Service.Transactions)["OrderTypeID"]);
+            }
+        }
+
+        [Fact]
         public void RefusedTransactionIsQueuedAndSentByTheQueueTimer()
         {
             using (var r = new Run())
