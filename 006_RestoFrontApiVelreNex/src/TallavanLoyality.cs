@@ -141,6 +141,11 @@ namespace Resto.Front.Api.VelreNex
         #region InitializeUiDispatcher
 
         /// <summary>
+        /// Set when InitializeUiDispatcher created the Application, so only that one is shut down.
+        /// </summary>
+        static bool uiDispatcherStarted;
+
+        /// <summary>
         /// Запускает поток диспетчера WPF, если приложение ещё не создано.
         /// </summary>
         static void InitializeUiDispatcher()
@@ -176,6 +181,7 @@ namespace Resto.Front.Api.VelreNex
                 uiThread.SetApartmentState(ApartmentState.STA);
                 uiThread.Start();
                 uiThreadStartedSignal.WaitOne();
+                uiDispatcherStarted = true;
             }
         }
 
@@ -185,11 +191,11 @@ namespace Resto.Front.Api.VelreNex
 
         static void ShutdownUiDispatcher()
         {
-            if (Application.Current == null)
+            // An Application that belongs to the host, not created here, is left running.
+            if (!uiDispatcherStarted || Application.Current == null)
                 return;
 
-            // Join waits for the dispatcher thread to exit. This runs even if the Application
-            // belongs to the host and was not created here.
+            // Join waits for the dispatcher thread to exit.
             Application.Current.Dispatcher.InvokeShutdown();
             Application.Current.Dispatcher.Thread.Join();
         }
