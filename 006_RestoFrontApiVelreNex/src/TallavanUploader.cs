@@ -123,7 +123,7 @@ namespace Resto.Front.Api.VelreNex
                 {
                     // Stops the timer for the whole pass, because one pass can take longer than
                     // the period when each request retries with sleeps.
-                    sendQueueTimer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+                    sendQueueTimer?.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
 
                     foreach (var item in PluginHelpers.QueueStorage.GetQueue())
                     {
@@ -147,7 +147,7 @@ namespace Resto.Front.Api.VelreNex
                     Monitor.Exit(lockQueue);
                     // Re-arms the timer in finally, so an exception during the pass does not leave
                     // the queue stopped.
-                    sendQueueTimer.Change(TimeSpan.FromSeconds(15.48), TimeSpan.FromSeconds(15.48));
+                    sendQueueTimer?.Change(TimeSpan.FromSeconds(15.48), TimeSpan.FromSeconds(15.48));
                 }
                 PluginContext.Log.Info("Uploader.SendToTallavanQueue finished.");
             }
@@ -678,6 +678,8 @@ namespace Resto.Front.Api.VelreNex
         {
             this.TimeExperied = DateTime.MinValue;
             this.Token = string.Empty;
+            sendQueueTimer?.Dispose();
+            sendQueueTimer = null;
         }
     }
 }

@@ -276,7 +276,7 @@ namespace Plugins.Tests.VelreNex
                 Assert.True(r.Shown("queued"));
                 Assert.Empty(r.Service.Transactions);
 
-                // An emptied queue leaves nothing to the timers of earlier plug-ins, which outlive their tests.
+                // The queue timer sends the queued transaction once the location is known again.
                 var queue = (QueueContext)typeof(TallavanLoyality).Assembly.GetType("Resto.Front.Api.VelreNex.PluginHelpers").GetProperty("QueueStorage").GetValue(null);
                 r.Service.Locations["101"] = "Main";
                 for (var i = 0; i < 50 && queue.OperationsExist(); i++)
@@ -284,6 +284,19 @@ namespace Plugins.Tests.VelreNex
                 Assert.False(queue.OperationsExist());
                 Assert.Single(r.Service.Transactions);
             }
+        }
+
+        [Fact]
+        public void DisposedPluginSendsNoMoreQueuedTransactions()
+        {
+            var r = new Run();
+            r.Service.Locations.Clear();
+            r.Host.CloseOrder(r.Order);
+            r.Host.Dispose();
+            r.Service.Locations["101"] = "Main";
+            Thread.Sleep(17000); // the queue timer's period is 15.48 s
+            r.Service.Dispose();
+            Assert.Empty(r.Service.Transactions);
         }
 
         [Fact]
