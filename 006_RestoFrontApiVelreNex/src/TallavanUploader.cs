@@ -337,6 +337,7 @@ namespace Resto.Front.Api.VelreNex
             if (System.IO.File.Exists(tempFile))
                 return tempFile;
 
+            IRestResponse response;
             using (var fs = System.IO.File.OpenWrite(tempFile))
             {
                 var request = new RestRequest(url);
@@ -350,7 +351,13 @@ namespace Resto.Front.Api.VelreNex
                         PluginContext.Log.Debug("Saved to : " + tempFile);
                     }
                 };
-                restClient.DownloadData(request);
+                response = restClient.Execute(request);
+            }
+            // A failed or timed-out download leaves no file behind, so the next call tries again.
+            if (response.StatusCode != HttpStatusCode.OK)
+            {
+                System.IO.File.Delete(tempFile);
+                return null;
             }
             return tempFile;
         }
@@ -600,9 +607,9 @@ namespace Resto.Front.Api.VelreNex
         {
             if (!isLogin)
             {
-                // Signs in again only once the stored expiry is more than five minutes in the
+                // Signs in again once the stored expiry is less than five minutes away or
                 // past.
-                if (TimeExperied < DateTimeOffset.Now.AddMinutes(-5).UtcDateTime)
+                if (TimeExperied < DateTimeOffset.Now.AddMinutes(5).UtcDateTime)
                 {
                     if (!Login())
                     {

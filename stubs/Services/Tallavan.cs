@@ -18,7 +18,7 @@ namespace Services
 
         public class Contact { public long Id; public string Mobile, FirstName, LastName; public decimal Points; }
         public class Reservation { public long Code, ContactId; public decimal Points; public string State = "held"; }
-        public class Voucher { public string Code, Description; public decimal Value; public string State = "free"; }
+        public class Voucher { public string Code, Description, ImageUrl; public decimal Value; public string State = "free"; }
         public class Redemption { public string Id, Voucher; public decimal Amount; public string State = "pending"; }
 
         public Dictionary<string, string> Users { get; } = new Dictionary<string, string> { ["till"] = "till" };
@@ -34,7 +34,10 @@ namespace Services
         public Dictionary<string, decimal> Withdrawals { get; } = new Dictionary<string, decimal>();
         public List<JObject> Transactions { get; } = new List<JObject>();
 
-        private readonly HashSet<string> tokens = new HashSet<string>();
+        /// <summary>How long a token given at login is accepted.</summary>
+        public TimeSpan TokenLifetime { get; set; } = TimeSpan.FromHours(1);
+
+        private readonly Dictionary<string, DateTimeOffset> tokens = new Dictionary<string, DateTimeOffset>();
         private long lastCode = 7000;
 
         public Tallavan(int port) : base(port)
@@ -50,7 +53,7 @@ namespace Services
             if (path.StartsWith("images/"))
                 return Image(path.Substring(7));
             var auth = headers["Authorization"] ?? "";
-            if (!auth.StartsWith("Bearer ") || !tokens.Contains(auth.Substring(7)))
+            if (!auth.StartsWith("Bearer ") || !tokens.TryGetValue(auth.Substring(7), out var expires) || expires <= DateTimeOffset.UtcNow)
                 return (401, "{\"Message\":\"Authorization has been denied for this request.\"}");
             var b = string.IsNullOrEmpty(body) ? new JObject() : JObject.Parse(body);
             switch (path)
@@ -114,9 +117,9 @@ namespace Services
             if (form["grant_type"] != "password" || !Users.TryGetValue(form["username"] ?? "", out var password) || password != form["password"])
                 return (400, "{\"error\":\"invalid_grant\",\"error_description\":\"The user name or password is incorrect.\"}");
             var token = Guid.NewGuid().ToString("N");
-            tokens.Add(token);
             var now = DateTimeOffset.UtcNow;
-            return (200, new JObject { ["access_token"] = token, ["token_type"] = "bearer", ["expires_in"] = 3600, ["userName"] = form["username"], [".issued"] = now, [".expires"] = now.AddHours(1) }.ToString(Formatting.None));
+            tokens[token] = now + TokenLifetime;
+            return (200, new JObject { ["access_token"] = token, ["token_type"] = "bearer", ["expires_in"] = (long)TokenLifetime.TotalSeconds, ["userName"] = form["username"], [".issued"] = now, [".expires"] = tokens[token] }.ToString(Formatting.None));
         }
 
         private Contact FindContact(string id) => Contacts.FirstOrDefault(c => c.Id.ToString() == id);
@@ -167,7 +170,7 @@ namespace Services
                 return Fail("Unknown voucher");
             if (voucher.State != "free")
                 return Fail("Voucher already used");
-            return Ok(new JObject { ["VoucherCode"] = code, ["Description"] = voucher.Description, ["ImageUrl"] = $"http://127.0.0.1:{Port}/images/{code}.png" });
+            return Ok(new JObject { ["VoucherCode"] = code, ["Description"] = voucher.Description, ["ImageUrl"] = voucher.ImageUrl ?? $"http://127.0.0.1:{Port}/images/{code}.png" });
         }
 
         /// <summary>The voucher's picture, drawn as SVG text (the listener answers text only).</summary>

@@ -141,6 +141,31 @@ namespace Plugins.Tests.VelreNex
         }
 
         [Fact]
+        public void VoucherWhosePictureIsMissingLeavesNoImageFile()
+        {
+            using (var r = new Run())
+            {
+                r.Service.Vouchers["VOUCH10"].ImageUrl = $"http://127.0.0.1:{r.Service.Port}/images/gone.png";
+                r.Loyalty("1", "VOUCH10");
+                Assert.True(r.Shown("Voucher VOUCH10 added. 10.00 off"));
+                Assert.False(File.Exists(Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "VOUCH10.png")));
+            }
+        }
+
+        [Fact]
+        public void TokenAboutToExpireIsRenewedBeforeARequest()
+        {
+            using (var r = new Run())
+            {
+                r.Service.TokenLifetime = TimeSpan.FromSeconds(2);
+                r.Host.PressButton("Tallavan : Reconnect");
+                Thread.Sleep(2500);
+                r.Loyalty("0", "5550101");
+                Assert.True(r.Shown("popup: Tallavan Loyality: Guest: Ann Lee"));
+            }
+        }
+
+        [Fact]
         public void NavigatingToPaymentRedeemsVouchersIntoOneDiscountPayment()
         {
             using (var r = new Run())
