@@ -19,7 +19,7 @@ namespace Resto.Front.Api.VelreNex
             {
                 // For a List<string> property, a new list is created. This means any earlier value
                 // is replaced by a one-element list, not added to.
-                var list = prop.PropertyType == typeof(string) ? null : System.Activator.CreateInstance(prop.PropertyType);
+                var list = prop.PropertyType == typeof(List<string>) ? System.Activator.CreateInstance(prop.PropertyType) : null;
                 if (prop.PropertyType == typeof(string))
                 {
                     prop.SetValue(obj, value, null);

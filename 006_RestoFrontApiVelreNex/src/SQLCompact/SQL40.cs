@@ -44,9 +44,10 @@ namespace SQLCompact
                             break;
                         }
                     }
-                    // Column order is Name, InvariantName, Description, AssemblyQualifiedName. A
-                    // second call throws ConstraintException because the invariant name already
-                    // exists, and the catch below handles that.
+                    // Column order is Name, Description, InvariantName, AssemblyQualifiedName, so
+                    // the 4.0 factory is registered under the old 3.5 invariant name. A second call
+                    // throws ConstraintException because the invariant name already exists, and the
+                    // catch below handles that.
                     dataTable.Rows.Add(invariantName, description, oldInvariantName, assemblyQualifiedName);
                 }
                 Resto.Front.Api.PluginContext.Log.Info(@"Microsoft SQL Server Compact Data Provider 4.0 connected");
