@@ -123,7 +123,7 @@ namespace Resto.Front.Api.VelreNex
                 {
                     // Stops the timer for the whole pass, because one pass can take longer than
                     // the period when each request retries with sleeps.
-                    sendQueueTimer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+                    sendQueueTimer?.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
 
                     foreach (var item in PluginHelpers.QueueStorage.GetQueue())
                     {
@@ -147,7 +147,7 @@ namespace Resto.Front.Api.VelreNex
                     Monitor.Exit(lockQueue);
                     // Re-arms the timer in finally, so an exception during the pass does not leave
                     // the queue stopped.
-                    sendQueueTimer.Change(TimeSpan.FromSeconds(15.48), TimeSpan.FromSeconds(15.48));
+                    sendQueueTimer?.Change(TimeSpan.FromSeconds(15.48), TimeSpan.FromSeconds(15.48));
                 }
                 PluginContext.Log.Info("Uploader.SendToTallavanQueue finished.");
             }
@@ -337,6 +337,7 @@ namespace Resto.Front.Api.VelreNex
             if (System.IO.File.Exists(tempFile))
                 return tempFile;
 
+            IRestResponse response;
             using (var fs = System.IO.File.OpenWrite(tempFile))
             {
                 var request = new RestRequest(url);
@@ -350,7 +351,13 @@ namespace Resto.Front.Api.VelreNex
                         PluginContext.Log.Debug("Saved to : " + tempFile);
                     }
                 };
-                restClient.DownloadData(request);
+                response = restClient.Execute(request);
+            }
+            // A failed or timed-out download leaves no file behind, so the next call tries again.
+            if (response.StatusCode != HttpStatusCode.OK)
+            {
+                System.IO.File.Delete(tempFile);
+                return null;
             }
             return tempFile;
         }
@@ -600,9 +607,9 @@ namespace Resto.Front.Api.VelreNex
         {
             if (!isLogin)
             {
-                // Signs in again only once the stored expiry is more than five minutes in the
+                // Signs in again once the stored expiry is less than five minutes away or
                 // past.
-                if (TimeExperied < DateTimeOffset.Now.AddMinutes(-5).UtcDateTime)
+                if (TimeExperied < DateTimeOffset.Now.AddMinutes(5).UtcDateTime)
                 {
                     if (!Login())
                     {
@@ -678,6 +685,8 @@ namespace Resto.Front.Api.VelreNex
         {
             this.TimeExperied = DateTime.MinValue;
             this.Token = string.Empty;
+            sendQueueTimer?.Dispose();
+            sendQueueTimer = null;
         }
     }
 }

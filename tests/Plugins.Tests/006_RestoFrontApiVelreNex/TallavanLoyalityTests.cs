@@ -141,6 +141,31 @@ namespace Plugins.Tests.VelreNex
         }
 
         [Fact]
+        public void VoucherWhosePictureIsMissingLeavesNoImageFile()
+        {
+            using (var r = new Run())
+            {
+                r.Service.Vouchers["VOUCH10"].ImageUrl = $"http://127.0.0.1:{r.Service.Port}/images/gone.png";
+                r.Loyalty("1", "VOUCH10");
+                Assert.True(r.Shown("Voucher VOUCH10 added. 10.00 off"));
+                Assert.False(File.Exists(Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "VOUCH10.png")));
+            }
+        }
+
+        [Fact]
+        public void TokenAboutToExpireIsRenewedBeforeARequest()
+        {
+            using (var r = new Run())
+            {
+                r.Service.TokenLifetime = TimeSpan.FromSeconds(2);
+                r.Host.PressButton("Tallavan : Reconnect");
+                Thread.Sleep(2500);
+                r.Loyalty("0", "5550101");
+                Assert.True(r.Shown("popup: Tallavan Loyality: Guest: Ann Lee"));
+            }
+        }
+
+        [Fact]
         public void NavigatingToPaymentRedeemsVouchersIntoOneDiscountPayment()
         {
             using (var r = new Run())
@@ -257,6 +282,16 @@ namespace Plugins.Tests.VelreNex
         }
 
         [Fact]
+        public void ClosedOrderWithoutOrderTypeIsPostedWithTheDefaultOrderType()
+        {
+            using (var r = new Run("OrderTypesDefault=TakeAway"))
+            {
+                r.Host.CloseOrder(r.Order);
+                Assert.Equal(2, (int)Assert.Single(r.Service.Transactions)["OrderTypeID"]);
+            }
+        }
+
+        [Fact]
         public void RefusedTransactionIsQueuedAndSentByTheQueueTimer()
         {
             using (var r = new Run())
@@ -266,7 +301,7 @@ namespace Plugins.Tests.VelreNex
                 Assert.True(r.Shown("queued"));
                 Assert.Empty(r.Service.Transactions);
 
-                // An emptied queue leaves nothing to the timers of earlier plug-ins, which outlive their tests.
+                // The queue timer sends the queued transaction once the location is known again.
                 var queue = (QueueContext)typeof(TallavanLoyality).Assembly.GetType("Resto.Front.Api.VelreNex.PluginHelpers").GetProperty("QueueStorage").GetValue(null);
                 r.Service.Locations["101"] = "Main";
                 for (var i = 0; i < 50 && queue.OperationsExist(); i++)
@@ -274,6 +309,19 @@ namespace Plugins.Tests.VelreNex
                 Assert.False(queue.OperationsExist());
                 Assert.Single(r.Service.Transactions);
             }
+        }
+
+        [Fact]
+        public void DisposedPluginSendsNoMoreQueuedTransactions()
+        {
+            var r = new Run();
+            r.Service.Locations.Clear();
+            r.Host.CloseOrder(r.Order);
+            r.Host.Dispose();
+            r.Service.Locations["101"] = "Main";
+            Thread.Sleep(17000); // the queue timer's period is 15.48 s
+            r.Service.Dispose();
+            Assert.Empty(r.Service.Transactions);
         }
 
         [Fact]
