@@ -19,6 +19,7 @@ using Resto.Front.Api.Data.Screens;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Data.DataTransferObjects;
+using Resto.Front.Api.GazeWalletPlugin.Properties;
 
 namespace Resto.Front.Api.GazeWalletPlugin
 {
@@ -235,9 +236,9 @@ namespace Resto.Front.Api.GazeWalletPlugin
                     {
                         if (data.sum > 0)
                         {
-                            // Payment items are added under a user authenticated by PIN rather
-                            // than the cashier in the current session.
-                            operations.AddPaymentItem(data.sum, null, this.PaymentType as IPaymentType, order, operations.AuthenticateByPin("YOUR_PIN"));
+                            // Payment items are added under a user authenticated by the PIN of
+                            // the Pin setting rather than the cashier in the current session.
+                            operations.AddPaymentItem(data.sum, null, this.PaymentType as IPaymentType, order, operations.AuthenticateByPin(Settings.Default.Pin));
                         }
                     }
                     // Every type except plain BONUS gets a discount computed by the service on
@@ -264,7 +265,7 @@ namespace Resto.Front.Api.GazeWalletPlugin
                         // A zero or negative discount from the service adds no payment item.
                         if (data.discount_sum > 0)
                         {
-                            operations.AddPaymentItem(data.discount_sum, null, this.DiscountPaymentType, order, operations.AuthenticateByPin("YOUR_PIN"));
+                            operations.AddPaymentItem(data.discount_sum, null, this.DiscountPaymentType, order, operations.AuthenticateByPin(Settings.Default.Pin));
                         }
                     }
                 }

@@ -15,5 +15,15 @@ namespace Resto.Front.Api.GazeWalletPlugin.Properties
             get { return (string)this["Url"]; }
             set { this["Url"] = value; }
         }
+
+        /// <summary>
+        /// PIN of the user under whom the payment screen adds the wallet payments.
+        /// </summary>
+        [UserScopedSetting, DefaultSettingValue("YOUR_PIN")]
+        public string Pin
+        {
+            get { return (string)this["Pin"]; }
+            set { this["Pin"] = value; }
+        }
     }
 }

@@ -20,6 +20,7 @@ namespace Plugins.Tests.GazeWallet
         public GazeWalletPluginTests()
         {
             Settings.Default.Url = "http://127.0.0.1:" + service.Port + "/";
+            Settings.Default.Pin = host.Pin;
             host.AddPaymentType("GazeWallet", paymentSystemKey: "GazeWallet");
             host.AddPaymentType("GazeWalletDiscount", paymentSystemKey: "GazeWalletDiscount");
             host.AddPaymentType("Cash");
@@ -69,6 +70,15 @@ namespace Plugins.Tests.GazeWallet
             Bind(type, card, sum);
             host.NavigateToPayment(order);
             Assert.Equal(payments, string.Join(", ", order.PaymentList.Select(p => p.Type.Name + " " + p.Sum.ToString("0.##"))));
+        }
+
+        [Fact]
+        public void PaymentScreenAuthenticatesByThePinSetting()
+        {
+            host.Pin = Settings.Default.Pin = "2468";
+            Bind("BONUS", "1001", 100);
+            host.NavigateToPayment(order);
+            Assert.Equal(100, order.PaymentList.Single().Sum);
         }
 
         [Fact]
