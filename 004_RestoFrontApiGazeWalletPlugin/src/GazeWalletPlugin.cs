@@ -231,10 +231,10 @@ namespace Resto.Front.Api.GazeWalletPlugin
                 if (data != null)
                 {
                     // A bonus payment of the stored sum is added for BONUS and BONUS_DISCOUNT
-                    // clients, and only when that sum is positive.
+                    // clients, only when that sum is positive and the order holds none yet.
                     if (data.client.type == "BONUS" || data.client.type == "BONUS_DISCOUNT")
                     {
-                        if (data.sum > 0)
+                        if (data.sum > 0 && !order.Payments.Any(a => a.Type.Id == this.PaymentType.Id))
                         {
                             // Payment items are added under a user authenticated by the PIN of
                             // the Pin setting rather than the cashier in the current session.
@@ -262,8 +262,9 @@ namespace Resto.Front.Api.GazeWalletPlugin
                             Storage.Save();
                         }
 
-                        // A zero or negative discount from the service adds no payment item.
-                        if (data.discount_sum > 0)
+                        // A zero or negative discount from the service adds no payment item, nor
+                        // does a later visit once the order holds one.
+                        if (data.discount_sum > 0 && !order.Payments.Any(a => a.Type.Id == this.DiscountPaymentType.Id))
                         {
                             operations.AddPaymentItem(data.discount_sum, null, this.DiscountPaymentType, order, operations.AuthenticateByPin(Settings.Default.Pin));
                         }

@@ -73,6 +73,15 @@ namespace Plugins.Tests.GazeWallet
         }
 
         [Fact]
+        public void PaymentScreenAddsTheWalletPaymentsOnceWhenVisitedAgain()
+        {
+            Bind("BONUS_DISCOUNT", "1002", 100);
+            host.NavigateToPayment(order);
+            host.NavigateToPayment(order);
+            Assert.Equal("GazeWallet 100, GazeWalletDiscount 40", string.Join(", ", order.PaymentList.Select(p => p.Type.Name + " " + p.Sum.ToString("0.##"))));
+        }
+
+        [Fact]
         public void PaymentScreenAuthenticatesByThePinSetting()
         {
             host.Pin = Settings.Default.Pin = "2468";
