@@ -190,10 +190,10 @@ namespace Resto.Front.Api.GazeWalletPlugin
         private void SendMenu(IViewManager vm, IReceiptPrinter rp)
         {
             HierarchicalMenu menu = PluginContext.Operations.GetHierarchicalMenu();
-            // Only products with no category are passed as root items; everything else is reached
-            // through the product group recursion. Images are never sent here because with_image
-            // is false.
-            MenuGroup groups = GetMenuGroup(menu.Products.Where(a => a.Category == null).ToList(), menu.ProductGroups.ToList(),false);
+            // The menu's root products (those in no product group) are passed as root items;
+            // everything else is reached through the product group recursion. Images are never
+            // sent here because with_image is false.
+            MenuGroup groups = GetMenuGroup(menu.Products.ToList(), menu.ProductGroups.ToList(),false);
             GazeWallet.SendMenu(groups);
         }
 

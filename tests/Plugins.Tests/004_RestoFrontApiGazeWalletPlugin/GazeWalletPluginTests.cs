@@ -60,6 +60,14 @@ namespace Plugins.Tests.GazeWallet
             Assert.Equal("Bread", (string)kitchen["items"].Single()["simpleModificators"].Single()["name"]);
         }
 
+        [Fact]
+        public void MenuButtonSendsARootProductThatHasACategory()
+        {
+            host.Products.Single(p => p.Name == "Water").Category = new Entity { Name = "Drinks" };
+            host.PressButton("GazeWallet: Синхронизация меню");
+            Assert.Equal("Water", (string)service.Menus.Single()["items"].Single()["name"]);
+        }
+
         [Theory]
         [InlineData("BONUS_DISCOUNT", "1002", 100, "GazeWallet 100, GazeWalletDiscount 40")]
         [InlineData("BONUS", "1001", 100, "GazeWallet 100")]
