@@ -523,6 +523,8 @@ namespace Resto.Front.Api.GazeWalletPlugin
         public void OnCompleted()
         {
         }
+        private static bool ownsUiDispatcher;
+
         /// <summary>
         /// Блокирующий метод, запускающий в отдельном потоке диспатчер и ожидающий полной его загрузки.
         /// Если на компьютере уже запущен диспатчер (в который могут попадать вызовы BeginInvoke и Invoke),
@@ -534,6 +536,7 @@ namespace Resto.Front.Api.GazeWalletPlugin
             {
                 return;
             }
+            ownsUiDispatcher = true;
 
             // Blocks the calling thread until the new Application has raised Startup, so
             // Application.Current is ready when the constructor continues.
@@ -564,9 +567,11 @@ namespace Resto.Front.Api.GazeWalletPlugin
         /// </summary>
         private static void ShutdownUiDispatcher()
         {
-            // This shuts down the dispatcher even when it belongs to an Application the host
-            // started and this plugin did not create.
-            Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
+            // Only the dispatcher this plugin started is shut down; one the host runs is left alone.
+            if (ownsUiDispatcher)
+            {
+                Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
+            }
         }
 
         
