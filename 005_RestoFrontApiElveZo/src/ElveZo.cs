@@ -72,9 +72,12 @@ namespace Resto.Front.Api.ElveZo
             }
         }
         
+        private static bool ownsUiDispatcher;
+
         private static void InitializeUiDispatcher()
         {
             if (Application.Current != null) return;
+            ownsUiDispatcher = true;
 
             using (var uiThreadStartedSignal = new ManualResetEvent(false))
             {
@@ -101,6 +104,8 @@ namespace Resto.Front.Api.ElveZo
         
         private static void ShutdownUiDispatcher()
         {
+            // останавливается только диспатчер, запущенный плагином, а не диспатчер хоста
+            if (!ownsUiDispatcher) return;
             Application.Current.Dispatcher.InvokeShutdown();
             Application.Current.Dispatcher.Thread.Join();
         }
