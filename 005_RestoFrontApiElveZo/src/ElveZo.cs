@@ -168,7 +168,7 @@ namespace Resto.Front.Api.ElveZo
                             operations.AddDiscount(discount_type, order,
                                 operations.AuthenticateByPin(Settings.Default.default_pin));
                             if (Payments.ContainsKey(order.Id)) Payments.Remove(order.Id);
-                            var final_sum = order.AppliedDiscounts.FirstOrDefault(a => a.Discount.DiscountType.Id == discount_type.Id)?.DiscountSum ?? 0;
+                            var final_sum = operations.GetOrderById(order.Id).AppliedDiscounts.FirstOrDefault(a => a.Discount.DiscountType.Id == discount_type.Id)?.DiscountSum ?? 0;
                             
                             Payments.Add(order.Id, new PaymentInfo
                             {

@@ -104,6 +104,15 @@ namespace Plugins.Tests.ElveZo
         }
 
         [Fact]
+        public void BillRecordsTheCardDiscountAddedAfterTheOrderWasHandedOver()
+        {
+            CardClient.LoadCard(order.Id, "200");
+            // the host hands its handlers the order as it stood, without the discount they add
+            ((Plugin)host.Plugin).BeforeBill(new Order { Id = order.Id }, host);
+            Assert.Equal(70m, Plugin.Payments[order.Id].sum);
+        }
+
+        [Fact]
         public void PaymentScreenAddsTheCardSumCappedAndAttachesTheClient()
         {
             CardClient.LoadCard(order.Id, "100");
