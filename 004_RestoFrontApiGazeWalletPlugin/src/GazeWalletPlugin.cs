@@ -19,6 +19,7 @@ using Resto.Front.Api.Data.Screens;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Data.DataTransferObjects;
+using Resto.Front.Api.GazeWalletPlugin.Properties;
 
 namespace Resto.Front.Api.GazeWalletPlugin
 {
@@ -189,10 +190,10 @@ namespace Resto.Front.Api.GazeWalletPlugin
         private void SendMenu(IViewManager vm, IReceiptPrinter rp)
         {
             HierarchicalMenu menu = PluginContext.Operations.GetHierarchicalMenu();
-            // Only products with no category are passed as root items; everything else is reached
-            // through the product group recursion. Images are never sent here because with_image
-            // is false.
-            MenuGroup groups = GetMenuGroup(menu.Products.Where(a => a.Category == null).ToList(), menu.ProductGroups.ToList(),false);
+            // The menu's root products (those in no product group) are passed as root items;
+            // everything else is reached through the product group recursion. Images are never
+            // sent here because with_image is false.
+            MenuGroup groups = GetMenuGroup(menu.Products.ToList(), menu.ProductGroups.ToList(),false);
             GazeWallet.SendMenu(groups);
         }
 
@@ -230,14 +231,14 @@ namespace Resto.Front.Api.GazeWalletPlugin
                 if (data != null)
                 {
                     // A bonus payment of the stored sum is added for BONUS and BONUS_DISCOUNT
-                    // clients, and only when that sum is positive.
+                    // clients, only when that sum is positive and the order holds none yet.
                     if (data.client.type == "BONUS" || data.client.type == "BONUS_DISCOUNT")
                     {
-                        if (data.sum > 0)
+                        if (data.sum > 0 && !order.Payments.Any(a => a.Type.Id == this.PaymentType.Id))
                         {
-                            // Payment items are added under a user authenticated by PIN rather
-                            // than the cashier in the current session.
-                            operations.AddPaymentItem(data.sum, null, this.PaymentType as IPaymentType, order, operations.AuthenticateByPin("YOUR_PIN"));
+                            // Payment items are added under a user authenticated by the PIN of
+                            // the Pin setting rather than the cashier in the current session.
+                            operations.AddPaymentItem(data.sum, null, this.PaymentType as IPaymentType, order, operations.AuthenticateByPin(Settings.Default.Pin));
                         }
                     }
                     // Every type except plain BONUS gets a discount computed by the service on
@@ -261,10 +262,11 @@ namespace Resto.Front.Api.GazeWalletPlugin
                             Storage.Save();
                         }
 
-                        // A zero or negative discount from the service adds no payment item.
-                        if (data.discount_sum > 0)
+                        // A zero or negative discount from the service adds no payment item, nor
+                        // does a later visit once the order holds one.
+                        if (data.discount_sum > 0 && !order.Payments.Any(a => a.Type.Id == this.DiscountPaymentType.Id))
                         {
-                            operations.AddPaymentItem(data.discount_sum, null, this.DiscountPaymentType, order, operations.AuthenticateByPin("YOUR_PIN"));
+                            operations.AddPaymentItem(data.discount_sum, null, this.DiscountPaymentType, order, operations.AuthenticateByPin(Settings.Default.Pin));
                         }
                     }
                 }
@@ -521,6 +523,8 @@ namespace Resto.Front.Api.GazeWalletPlugin
         public void OnCompleted()
         {
         }
+        private static bool ownsUiDispatcher;
+
         /// <summary>
         /// Блокирующий метод, запускающий в отдельном потоке диспатчер и ожидающий полной его загрузки.
         /// Если на компьютере уже запущен диспатчер (в который могут попадать вызовы BeginInvoke и Invoke),
@@ -532,6 +536,7 @@ namespace Resto.Front.Api.GazeWalletPlugin
             {
                 return;
             }
+            ownsUiDispatcher = true;
 
             // Blocks the calling thread until the new Application has raised Startup, so
             // Application.Current is ready when the constructor continues.
@@ -562,9 +567,11 @@ namespace Resto.Front.Api.GazeWalletPlugin
         /// </summary>
         private static void ShutdownUiDispatcher()
         {
-            // This shuts down the dispatcher even when it belongs to an Application the host
-            // started and this plugin did not create.
-            Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
+            // Only the dispatcher this plugin started is shut down; one the host runs is left alone.
+            if (ownsUiDispatcher)
+            {
+                Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
+            }
         }
 
         

@@ -72,9 +72,12 @@ namespace Resto.Front.Api.ElveZo
             }
         }
         
+        private static bool ownsUiDispatcher;
+
         private static void InitializeUiDispatcher()
         {
             if (Application.Current != null) return;
+            ownsUiDispatcher = true;
 
             using (var uiThreadStartedSignal = new ManualResetEvent(false))
             {
@@ -101,6 +104,8 @@ namespace Resto.Front.Api.ElveZo
         
         private static void ShutdownUiDispatcher()
         {
+            // останавливается только диспатчер, запущенный плагином, а не диспатчер хоста
+            if (!ownsUiDispatcher) return;
             Application.Current.Dispatcher.InvokeShutdown();
             Application.Current.Dispatcher.Thread.Join();
         }
@@ -163,7 +168,7 @@ namespace Resto.Front.Api.ElveZo
                             operations.AddDiscount(discount_type, order,
                                 operations.AuthenticateByPin(Settings.Default.default_pin));
                             if (Payments.ContainsKey(order.Id)) Payments.Remove(order.Id);
-                            var final_sum = order.AppliedDiscounts.FirstOrDefault(a => a.Discount.DiscountType.Id == discount_type.Id)?.DiscountSum ?? 0;
+                            var final_sum = operations.GetOrderById(order.Id).AppliedDiscounts.FirstOrDefault(a => a.Discount.DiscountType.Id == discount_type.Id)?.DiscountSum ?? 0;
                             
                             Payments.Add(order.Id, new PaymentInfo
                             {

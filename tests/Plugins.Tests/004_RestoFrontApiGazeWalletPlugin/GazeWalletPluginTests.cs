@@ -20,6 +20,7 @@ namespace Plugins.Tests.GazeWallet
         public GazeWalletPluginTests()
         {
             Settings.Default.Url = "http://127.0.0.1:" + service.Port + "/";
+            Settings.Default.Pin = host.Pin;
             host.AddPaymentType("GazeWallet", paymentSystemKey: "GazeWallet");
             host.AddPaymentType("GazeWalletDiscount", paymentSystemKey: "GazeWalletDiscount");
             host.AddPaymentType("Cash");
@@ -59,6 +60,14 @@ namespace Plugins.Tests.GazeWallet
             Assert.Equal("Bread", (string)kitchen["items"].Single()["simpleModificators"].Single()["name"]);
         }
 
+        [Fact]
+        public void MenuButtonSendsARootProductThatHasACategory()
+        {
+            host.Products.Single(p => p.Name == "Water").Category = new Entity { Name = "Drinks" };
+            host.PressButton("GazeWallet: Синхронизация меню");
+            Assert.Equal("Water", (string)service.Menus.Single()["items"].Single()["name"]);
+        }
+
         [Theory]
         [InlineData("BONUS_DISCOUNT", "1002", 100, "GazeWallet 100, GazeWalletDiscount 40")]
         [InlineData("BONUS", "1001", 100, "GazeWallet 100")]
@@ -69,6 +78,24 @@ namespace Plugins.Tests.GazeWallet
             Bind(type, card, sum);
             host.NavigateToPayment(order);
             Assert.Equal(payments, string.Join(", ", order.PaymentList.Select(p => p.Type.Name + " " + p.Sum.ToString("0.##"))));
+        }
+
+        [Fact]
+        public void PaymentScreenAddsTheWalletPaymentsOnceWhenVisitedAgain()
+        {
+            Bind("BONUS_DISCOUNT", "1002", 100);
+            host.NavigateToPayment(order);
+            host.NavigateToPayment(order);
+            Assert.Equal("GazeWallet 100, GazeWalletDiscount 40", string.Join(", ", order.PaymentList.Select(p => p.Type.Name + " " + p.Sum.ToString("0.##"))));
+        }
+
+        [Fact]
+        public void PaymentScreenAuthenticatesByThePinSetting()
+        {
+            host.Pin = Settings.Default.Pin = "2468";
+            Bind("BONUS", "1001", 100);
+            host.NavigateToPayment(order);
+            Assert.Equal(100, order.PaymentList.Single().Sum);
         }
 
         [Fact]
