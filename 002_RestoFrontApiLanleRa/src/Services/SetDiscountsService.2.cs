@@ -226,7 +226,7 @@ namespace Resto.Front.Api.LanleRa.Services
                     session.ChangePaymentItemSum(sum, min, max, payment, order);
                 }
 
-                operations.SubmitChanges(session, operations.AuthenticateByPin("<PIN>"));
+                operations.SubmitChanges(session, operations.AuthenticateByPin(SettingsService.DefaultPin));
             }
             else if (sum != 0)
             {
@@ -235,7 +235,7 @@ namespace Resto.Front.Api.LanleRa.Services
                 // does not take.
                 var newPaymentItemStub = session.AddPaymentItem(sum, null, type, order, null);
                 session.ChangePaymentItemSum(sum, min, max, newPaymentItemStub, order);
-                operations.SubmitChanges(session, operations.AuthenticateByPin("<PIN>"));
+                operations.SubmitChanges(session, operations.AuthenticateByPin(SettingsService.DefaultPin));
             }
             PluginLog.FinishMethod(PluginContext.Log);
         }

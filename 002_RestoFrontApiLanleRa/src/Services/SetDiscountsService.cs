@@ -292,7 +292,7 @@ namespace Resto.Front.Api.LanleRa.Services
                     session.ChangePaymentItemSum(sum, min, max, paymentItem, order);
                 }
 
-                operations.SubmitChanges(session, operations.AuthenticateByPin("12344321"));
+                operations.SubmitChanges(session, operations.AuthenticateByPin(SettingsService.DefaultPin));
             }
             else
             {
@@ -304,7 +304,7 @@ namespace Resto.Front.Api.LanleRa.Services
                     // The new item's sum is set again so that the min and max bounds also apply to
                     // it.
                     session.ChangePaymentItemSum(sum, min, max, newPaymentItemStub, order);
-                    operations.SubmitChanges(session, operations.AuthenticateByPin("12344321"));
+                    operations.SubmitChanges(session, operations.AuthenticateByPin(SettingsService.DefaultPin));
                 }
             }
 
