@@ -119,7 +119,7 @@ namespace Resto.Front.Api.LanleRa.Services
 
             var result = new GetBenefitsRequest
             {
-                customers = data.clients.Count > 0 ? data.clients.Select(a => a.customer).ToList() : null,
+                customers = data.clients?.Count > 0 ? data.clients.Select(a => a.customer).ToList() : null,
                 purchase = _purchaseBuilder.GetPurchase(order),
             };
             
@@ -184,7 +184,7 @@ namespace Resto.Front.Api.LanleRa.Services
                 {
                     // Only the first benefit is described. A sum of 250 shows as "2.5".
                     string item = asset.code + ": redeemed. " + asset.benefits.FirstOrDefault()?.type + ": " 
-                                  + ((decimal)asset.benefits.FirstOrDefault()?.sum / 100).ToString();
+                                  + (asset.benefits.FirstOrDefault()?.sum / 100M).ToString();
                     if (!success.Contains(item))
                         success.Add(item);
                 }
@@ -268,7 +268,7 @@ namespace Resto.Front.Api.LanleRa.Services
             var items = new List<(Guid orderItemId, decimal sum)>();
             // Lines are matched by parsing LineId as a Guid. Each line's discount is taken as a
             // positive currency amount.
-            foreach (var asset in benefitsResponse.redeemAssets)
+            foreach (var asset in benefitsResponse.redeemAssets ?? new List<RedeemAsset>())
             {
                 foreach (var benefit in asset.benefits)
                 {

@@ -136,7 +136,7 @@ namespace Resto.Front.Api.LanleRa.Services
 
             GetBenefitsRequest getBenefitsRequest = new GetBenefitsRequest
             {
-                customers = data.clients.Count > 0 ? data.clients.Select(a => a.customer).ToList() : null,
+                customers = data.clients?.Count > 0 ? data.clients.Select(a => a.customer).ToList() : null,
                 purchase = _purchaseBuilder.GetPurchase(order)
             };
 

@@ -124,6 +124,14 @@ namespace Plugins.Tests.LanleRa
             Assert.Equal(1m, Paid("Discount"));
         }
 
+        [Fact]
+        public void WithoutAClientListTheCodesStillGetTheirDiscount()
+        {
+            host.CustomData["requestData_" + order.Id] = JsonConvert.SerializeObject(new GarvoliaData { orderId = order.Id, codes = new List<string> { "SAVE10" } });
+            host.NavigateToPayment(order);
+            Assert.Equal(2m, Paid("Anonymous"));
+        }
+
         [Theory]
         [InlineData("1234567")]
         [InlineData("4321")]
