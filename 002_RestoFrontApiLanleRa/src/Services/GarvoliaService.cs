@@ -30,7 +30,9 @@ namespace Resto.Front.Api.LanleRa.Services
         /// <summary>
         /// Returns the raw response body. For an HTTP error it returns the error response body, so
         /// callers can still read status and errors. It returns null when there is no body or on
-        /// any other exception.
+        /// any other exception. Deserializing an empty string in its place gives null; Submit,
+        /// CancelPayment and GetMemberDetails still throw on it, which their callers take as the
+        /// failure.
         /// </summary>
         private string Send(object request, string path, string query = null)
         {
@@ -40,6 +42,8 @@ namespace Resto.Front.Api.LanleRa.Services
             {
                 using (var client = new WebClient())
                 {
+                    // The body is sent and read as UTF-8, as the header says.
+                    client.Encoding = System.Text.Encoding.UTF8;
                     client.Headers.Add("Content-Type", "application/json;charset=UTF-8");
                     client.Headers.Add("X-Api-Key", _settings.ApiKey);
                     client.Headers.Add("X-Branch-Id", _settings.BranchId);
@@ -138,12 +142,12 @@ namespace Resto.Front.Api.LanleRa.Services
                 customer = customer,
                 quickRegistrationCode = quickRegistrationCode
             };
-            return JsonConvert.DeserializeObject<BaseResponse>(Send(request, "/advanced/registration/quick", ""));
+            return JsonConvert.DeserializeObject<BaseResponse>(Send(request, "/advanced/registration/quick", "") ?? "");
         }
 
         public PaymentResponse Payment(PaymentRequest request)
         {
-            return JsonConvert.DeserializeObject<PaymentResponse>(Send(request, "/payment"));
+            return JsonConvert.DeserializeObject<PaymentResponse>(Send(request, "/payment") ?? "");
         }
 
         public SubmitPurchaseResponse Submit(SubmitPurchaseRequest request)
@@ -153,7 +157,7 @@ namespace Resto.Front.Api.LanleRa.Services
 
         public GetBenefitsResponse GetBenefits(GetBenefitsRequest request)
         {
-            return JsonConvert.DeserializeObject<GetBenefitsResponse>(Send(request, "/getBenefits", "expand=discountByDiscount"));
+            return JsonConvert.DeserializeObject<GetBenefitsResponse>(Send(request, "/getBenefits", "expand=discountByDiscount") ?? "");
         }
 
         /// <summary>
@@ -168,7 +172,7 @@ namespace Resto.Front.Api.LanleRa.Services
             submitData.purchase = data?.request?.purchase;
             string responseString = Send(submitData, "/cancelPurchase");
             PluginContext.Log.DebugInfo("CancelPurchase request", submitData);
-            BaseResponse response = JsonConvert.DeserializeObject<BaseResponse>(responseString);
+            BaseResponse response = JsonConvert.DeserializeObject<BaseResponse>(responseString ?? "");
             PluginContext.Log.FinishMethod();
             return response;
         }
@@ -179,7 +183,7 @@ namespace Resto.Front.Api.LanleRa.Services
             var request = new VoidPurchaseRequest() { Purchase = purchase };
             string responseString = Send(request, "/voidPurchase");
             PluginContext.Log.DebugInfo("Request", request);
-            BaseResponse response = JsonConvert.DeserializeObject<BaseResponse>(responseString);
+            BaseResponse response = JsonConvert.DeserializeObject<BaseResponse>(responseString ?? "");
             PluginContext.Log.FinishMethod();
             return response;
         }

@@ -132,6 +132,14 @@ namespace Plugins.Tests.LanleRa
             Assert.Equal(2m, Paid("Anonymous"));
         }
 
+        [Fact]
+        public void AnUnreachableServiceIsReportedAsANetworkError()
+        {
+            External("Checkin", Anna);
+            Set("server", "http://127.0.0.1:" + Harness.FreePort());
+            Assert.Contains("Something went wrong", (string)External("CalculateAndSetDiscount")["error"]);
+        }
+
         [Theory]
         [InlineData("1234567")]
         [InlineData("4321")]
