@@ -180,6 +180,19 @@ namespace Plugins.Tests.LanleRa
         }
 
         [Fact]
+        public void CashChequeListsTheCouponsWhenAGuestHasNoAssets()
+        {
+            Set("print_guest_name", true);
+            External("Checkin", Anna);
+            var data = Data();
+            data.clients.Add(new Membership { phoneNumber = "0509876543" });
+            data.giftCodes = new List<string> { "gift_coffee" };
+            host.CustomData["requestData_" + order.Id] = JsonConvert.SerializeObject(data);
+            host.PrintCashCheque(order);
+            Assert.Contains("right=\"Coffee voucher\"", host.Output.Last(l => l.StartsWith("print after cheque")));
+        }
+
+        [Fact]
         public void CafeSessionClosingClearsAllData()
         {
             External("Checkin", Anna);

@@ -151,7 +151,7 @@ namespace Resto.Front.Api.LanleRa.Services.NotificationsHandlers
 
             foreach (var client in data?.clients)
             {
-                var assetsByClient = client?.assets?.Where(assetByClient => data.giftCodes.Contains(assetByClient.key));
+                var assetsByClient = client?.assets?.Where(assetByClient => data.giftCodes.Contains(assetByClient.key)) ?? Enumerable.Empty<Asset>();
                 foreach (var assetByClient in assetsByClient)
                 {
                     doc.Add(new XElement("pair", new XAttribute("left", _settings.DefaultCouponName),
