@@ -247,13 +247,16 @@ namespace Resto.Front.Api.LanleRa.Services
                 // Only the phone number and customer are kept. Other fields stay empty until
                 // UpdateData re-queries by customer.
                 var newMember = new Membership { phoneNumber = client.phoneNumber, customer = client.customer, main = true };
+                // The client list may be null, as the check above allows.
+                oldData.clients ??= new System.Collections.Generic.List<Membership>();
                 oldData.clients.Add(newMember);
                 _storage.AddOrUpdateData(oldData);
             }
             else
             {
                 PluginContext.Log.DebugInfo($"Old is null, adding {client.phoneNumber}" + $" orderId {result.orderId} ");
-                // First member for this order: stored as returned. Its main flag is not set here.
+                // First member for this order: stored as returned, flagged main.
+                client.main = true;
                 _storage.AddOrUpdateData(result);
             }
 
