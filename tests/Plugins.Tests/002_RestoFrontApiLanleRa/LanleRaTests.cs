@@ -30,6 +30,7 @@ namespace Plugins.Tests.LanleRa
             Set("NameOfficeDiscount", "Loyalty");
             Set("PrintQRseparately", false);
             Set("print_guest_name", false);
+            Set("VatIncluded", true);
             host = new StandInHost(Harness.NewDataFolder()) { Pin = "12344321" };
             host.AddPaymentType("Bonus", paymentSystemKey: "Garvolia Bonus");
             host.AddPaymentType("Discount", paymentSystemKey: "Garvolia Discount");
@@ -230,6 +231,17 @@ namespace Plugins.Tests.LanleRa
             host.PrintCashCheque(order, true);
             Assert.True(Data().canceled);
             Assert.Equal(5000, service.Members[0].Points);
+        }
+
+        [Fact]
+        public void SaleSendsWholeLineAmountsForEveryQuantity()
+        {
+            Set("VatIncluded", false);
+            host.AddItem(order, "Pizza", 0.5m);
+            host.PrintCashCheque(order);
+            var items = Data().request.purchase.items;
+            Assert.Equal(new[] { 2000, 500 }, items.Select(i => i.GrossAmount));
+            Assert.Equal(new[] { 2000, 500 }, items.Select(i => i.NetAmount));
         }
 
         [Fact]

@@ -66,7 +66,7 @@ namespace Resto.Front.Api.LanleRa.Services.ItemFactory
             var grossAmount = ItemCalculator.GrossAmount(component.Price, amount);
             
             var (netAmount, taxAmount) = ItemCalculator.NetAmounts(
-                component.Id, component.Price, component.ResultSum, component.TaxPercent, 
+                component.Id, component.Price, amount, component.ResultSum, component.TaxPercent, 
                 appliedDiscounts, _settings.VatIncluded);
             
             var garvoliaDiscount = ItemCalculator.GarvoliaDiscount(lineId, response);

@@ -12,7 +12,7 @@ namespace Resto.Front.Api.LanleRa.Services.ItemFactory
     /// </summary>
     internal static partial class ItemCalculator
     {
-        internal static int GrossAmount(decimal price, int quantity)
+        internal static int GrossAmount(decimal price, decimal quantity)
         {
             // Example: 12.345 × 2 × 100 = 2469 after truncation.
             return (int)((price * quantity) * 100);
@@ -21,6 +21,7 @@ namespace Resto.Front.Api.LanleRa.Services.ItemFactory
         internal static (int netAmount, int? taxAmount) NetAmounts(
             Guid lineId, 
             decimal price, 
+            decimal quantity,
             decimal resultSum, 
             decimal? taxPercent,
             IReadOnlyList<IAppliedDiscountItem> appliedDiscounts, 
@@ -44,11 +45,11 @@ namespace Resto.Front.Api.LanleRa.Services.ItemFactory
                     .Sum(x => x.Value);
             }
             
-            // Net is the unit price minus this line's discounts, not multiplied by quantity.
-            // Example: (10.00 − 1.50) × 100 = 850.
+            // Net is the price times the quantity minus this line's discounts, like gross.
+            // Example: (2 × 10.00 − 1.50) × 100 = 1850.
             return (
-                (int)((price - discountAmount) * 100), 
-                TaxAmount(price, taxPercent, discountAmount)
+                (int)((price * quantity - discountAmount) * 100), 
+                TaxAmount(price * quantity, taxPercent, discountAmount)
             );
         }
         

@@ -11,7 +11,7 @@ namespace Resto.Front.Api.LanleRa.Services.ItemFactory
     /// </summary>
     internal static partial class ItemCalculator
     {
-        internal static (int amount, int? nds) NetAmounts(System.Guid lineId, decimal price,
+        internal static (int amount, int? nds) NetAmounts(System.Guid lineId, decimal price, decimal quantity,
             decimal resultSum, decimal? taxPercent, OrderDiscountContext discounts, bool vatIncluded)
         {
             // With VAT included no tax is reported (nds is null). The amount is the line result
@@ -30,8 +30,8 @@ namespace Resto.Front.Api.LanleRa.Services.ItemFactory
                     .Where(x => x.Key == lineId)
                     .Sum(x => x.Value);
 
-            var amount = (int)((price - foreignDiscount) * 100m);
-            var nds = TaxAmount(price, taxPercent, foreignDiscount);
+            var amount = (int)((price * quantity - foreignDiscount) * 100m);
+            var nds = TaxAmount(price * quantity, taxPercent, foreignDiscount);
             return (amount, nds);
         }
     }

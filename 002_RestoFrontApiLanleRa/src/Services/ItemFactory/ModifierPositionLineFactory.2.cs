@@ -27,19 +27,18 @@ namespace Resto.Front.Api.LanleRa.Services.ItemFactory
             foreach (var modifier in modifiers.Where(m => !m.Deleted))
             {
                 var lineId = modifier.Id.ToString();
-                // Fractional modifier amounts are truncated; 0.5 becomes 0, which gives a gross
-                // amount of 0.
+                // Fractional modifier amounts are truncated for the quantity only; 0.5 is sent as
+                // 0, while the gross and net amounts take the whole amount.
                 var quantity = (int)modifier.Amount;
-                var grossAmount = ItemCalculator.GrossAmount(modifier.Price, quantity);
+                var grossAmount = ItemCalculator.GrossAmount(modifier.Price, modifier.Amount);
                 
                 var (netAmount, taxAmount) = ItemCalculator.NetAmounts(
-                    modifier.Id, modifier.Price, modifier.ResultSum, modifier.TaxPercent, 
+                    modifier.Id, modifier.Price, modifier.Amount, modifier.ResultSum, modifier.TaxPercent, 
                     appliedDiscounts, _settings.VatIncluded);
                 
                 var garvoliaDiscount = ItemCalculator.GarvoliaDiscount(lineId, response);
                 
-                // Net and tax are per unit price, not scaled by quantity; see
-                // ItemCalculator.NetAmounts.
+                // Net and tax cover the whole line, as gross does; see ItemCalculator.NetAmounts.
                 yield return new Item(lineId,
                     modifier.Product.Number,
                     modifier.Product.Name,

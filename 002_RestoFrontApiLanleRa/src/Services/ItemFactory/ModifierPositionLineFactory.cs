@@ -23,10 +23,10 @@ namespace Resto.Front.Api.LanleRa.Services.ItemFactory
             foreach (var m in modifiers.Where(m => !m.Deleted))
             {
                 var lineId = m.Id.ToString();
-                // Fractional amounts are truncated, so 1.5 becomes 1.
+                // Fractional amounts are truncated for the quantity only, so 1.5 is sent as 1.
                 var quantity = (int)m.Amount;
-                var grossAmount = ItemCalculator.GrossAmount(m.Price, quantity);
-                var (amount, nds) = ItemCalculator.NetAmounts(m.Id, m.Price, m.ResultSum, m.TaxPercent, discounts,
+                var grossAmount = ItemCalculator.GrossAmount(m.Price, m.Amount);
+                var (amount, nds) = ItemCalculator.NetAmounts(m.Id, m.Price, m.Amount, m.ResultSum, m.TaxPercent, discounts,
                     _settings.VatIncluded);
 
                 // This is lazy, so nothing is computed until the caller enumerates the result.

@@ -27,13 +27,13 @@ namespace Resto.Front.Api.LanleRa.Services.ItemFactory
             var productItem = (IOrderProductItem)item;
             
             var lineId = productItem.Id.ToString();
-            // Quantity is truncated, so weighed amounts such as 0.35 kg become 0 and give a gross
-            // amount of 0.
+            // Quantity is sent as a whole number, so weighed amounts such as 0.35 kg are sent as 0;
+            // the gross and net amounts take the whole amount.
             var quantity = (int)productItem.Amount;
-            var grossAmount = ItemCalculator.GrossAmount(productItem.Price, quantity);
+            var grossAmount = ItemCalculator.GrossAmount(productItem.Price, productItem.Amount);
             
             var (netAmount, taxAmount) = ItemCalculator.NetAmounts(
-                productItem.Id, productItem.Price, productItem.ResultSum, productItem.TaxPercent, 
+                productItem.Id, productItem.Price, productItem.Amount, productItem.ResultSum, productItem.TaxPercent, 
                 appliedDiscounts, _settings.VatIncluded);
             
             // The result is zero or negative; subtracting it below raises the net amount.

@@ -24,11 +24,11 @@ namespace Resto.Front.Api.LanleRa.Services.ItemFactory
             // InvalidCastException.
             var productItem = (IOrderProductItem) item;
             var lineId = productItem.Id.ToString();
-            // A fractional amount is truncated, so quantity and gross amount use the whole part
-            // only.
+            // A fractional amount is truncated for the quantity only; the gross and net amounts
+            // take the whole amount.
             var quantity = (int) productItem.Amount;
-            var grossAmount = ItemCalculator.GrossAmount(productItem.Price, quantity);
-            var (amount, nds) = ItemCalculator.NetAmounts(productItem.Id, productItem.Price, productItem.ResultSum,
+            var grossAmount = ItemCalculator.GrossAmount(productItem.Price, productItem.Amount);
+            var (amount, nds) = ItemCalculator.NetAmounts(productItem.Id, productItem.Price, productItem.Amount, productItem.ResultSum,
                 productItem.TaxPercent, discounts, _settings.VatIncluded);
 
             // The product line is always yielded before its modifiers, so in the output each

@@ -29,7 +29,7 @@ namespace Resto.Front.Api.LanleRa.Services.ItemFactory
             var grossAmount = ItemCalculator.GrossAmount(serviceItem.Price, 1);
             
             var (netAmount, taxAmount) = ItemCalculator.NetAmounts(
-                serviceItem.Id, serviceItem.Price, serviceItem.ResultSum, serviceItem.TaxPercent, 
+                serviceItem.Id, serviceItem.Price, 1, serviceItem.ResultSum, serviceItem.TaxPercent, 
                 appliedDiscounts, _settings.VatIncluded);
             
             var garvoliaDiscount = ItemCalculator.GarvoliaDiscount(lineId, response);

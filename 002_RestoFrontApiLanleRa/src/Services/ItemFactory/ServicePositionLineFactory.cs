@@ -24,7 +24,7 @@ namespace Resto.Front.Api.LanleRa.Services.ItemFactory
             // A service always counts as quantity 1, so its gross amount is its price in minor
             // units.
             var grossAmount = ItemCalculator.GrossAmount(s.Price, 1);
-            var (amount, nds) = ItemCalculator.NetAmounts(s.Id, s.Price, s.ResultSum, s.TaxPercent, discounts,
+            var (amount, nds) = ItemCalculator.NetAmounts(s.Id, s.Price, 1, s.ResultSum, s.TaxPercent, discounts,
                 _settings.VatIncluded);
 
             // The code comes from the service's fast code and the name from its custom name, not
