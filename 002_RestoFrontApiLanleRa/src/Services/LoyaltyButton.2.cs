@@ -134,12 +134,14 @@ namespace Resto.Front.Api.LanleRa.Services
             var options = new List<string>();
 
             // The label prefers the client flagged main, otherwise the first client, and shows its
-            // first name. If that first name is null, it falls back to the last client's phone
-            // number, not the chosen client's.
+            // first name. If that first name is null, it falls back to that client's phone number.
             if (data == null || data.clients.Count == 0)
                 options.Add(strings.Check_in);
             else
-                options.Add((data.clients.FirstOrDefault(a => a.main) ?? data.clients.FirstOrDefault())?.firstName ?? data.clients.LastOrDefault()?.phoneNumber);
+            {
+                var client = data.clients.FirstOrDefault(a => a.main) ?? data.clients.FirstOrDefault();
+                options.Add(client.firstName ?? client.phoneNumber);
+            }
 
             options.Add(strings.Add_coupon);
 

@@ -226,12 +226,10 @@ namespace Resto.Front.Api.LanleRa.Services
             }
             else
             {
-                // Uses the main client's first name, or the first client's first name when no
-                // client is main. If that name is null, it falls back to the last client's phone
-                // number.
-                result.Add((data.clients.FirstOrDefault(a => a.main)
-                            ?? data.clients.FirstOrDefault())?.firstName
-                           ?? data.clients.LastOrDefault()?.phoneNumber);
+                // Uses the main client, or the first client when no client is main: its first
+                // name, or its phone number when the name is null.
+                var client = data.clients.FirstOrDefault(a => a.main) ?? data.clients.FirstOrDefault();
+                result.Add(client.firstName ?? client.phoneNumber);
             }
             result.Add(strings.Add_coupon);
             return result;

@@ -70,8 +70,8 @@ namespace Resto.Front.Api.LanleRa.Storages
 
         public void Dispose()
         {
-            // Throws if StartAsync never ran, since the button is only set there.
-            button.Dispose();
+            // The button is only set in StartAsync, so it is null if that never ran.
+            button?.Dispose();
         }
 
         public Task StartAsync(CancellationToken cancellationToken)
