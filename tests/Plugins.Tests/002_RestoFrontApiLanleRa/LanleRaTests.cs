@@ -30,6 +30,7 @@ namespace Plugins.Tests.LanleRa
             Set("NameOfficeDiscount", "Loyalty");
             Set("PrintQRseparately", false);
             Set("print_guest_name", false);
+            Set("VatIncluded", true);
             host = new StandInHost(Harness.NewDataFolder()) { Pin = "12344321" };
             host.AddPaymentType("Bonus", paymentSystemKey: "Garvolia Bonus");
             host.AddPaymentType("Discount", paymentSystemKey: "Garvolia Discount");
@@ -124,6 +125,22 @@ namespace Plugins.Tests.LanleRa
             Assert.Equal(1m, Paid("Discount"));
         }
 
+        [Fact]
+        public void WithoutAClientListTheCodesStillGetTheirDiscount()
+        {
+            host.CustomData["requestData_" + order.Id] = JsonConvert.SerializeObject(new GarvoliaData { orderId = order.Id, codes = new List<string> { "SAVE10" } });
+            host.NavigateToPayment(order);
+            Assert.Equal(2m, Paid("Anonymous"));
+        }
+
+        [Fact]
+        public void AnUnreachableServiceIsReportedAsANetworkError()
+        {
+            External("Checkin", Anna);
+            Set("server", "http://127.0.0.1:" + Harness.FreePort());
+            Assert.Contains("Something went wrong", (string)External("CalculateAndSetDiscount")["error"]);
+        }
+
         [Theory]
         [InlineData("1234567")]
         [InlineData("4321")]
@@ -164,6 +181,19 @@ namespace Plugins.Tests.LanleRa
         }
 
         [Fact]
+        public void CashChequeListsTheCouponsWhenAGuestHasNoAssets()
+        {
+            Set("print_guest_name", true);
+            External("Checkin", Anna);
+            var data = Data();
+            data.clients.Add(new Membership { phoneNumber = "0509876543" });
+            data.giftCodes = new List<string> { "gift_coffee" };
+            host.CustomData["requestData_" + order.Id] = JsonConvert.SerializeObject(data);
+            host.PrintCashCheque(order);
+            Assert.Contains("right=\"Coffee voucher\"", host.Output.Last(l => l.StartsWith("print after cheque")));
+        }
+
+        [Fact]
         public void CafeSessionClosingClearsAllData()
         {
             External("Checkin", Anna);
@@ -201,6 +231,17 @@ namespace Plugins.Tests.LanleRa
             host.PrintCashCheque(order, true);
             Assert.True(Data().canceled);
             Assert.Equal(5000, service.Members[0].Points);
+        }
+
+        [Fact]
+        public void SaleSendsWholeLineAmountsForEveryQuantity()
+        {
+            Set("VatIncluded", false);
+            host.AddItem(order, "Pizza", 0.5m);
+            host.PrintCashCheque(order);
+            var items = Data().request.purchase.items;
+            Assert.Equal(new[] { 2000, 500 }, items.Select(i => i.GrossAmount));
+            Assert.Equal(new[] { 2000, 500 }, items.Select(i => i.NetAmount));
         }
 
         [Fact]
