@@ -9,8 +9,8 @@ using Resto.Front.Api.UI;
 
 namespace Resto.Front.Api.LanleRa {
     /// <summary>
-    /// Cheque hook that stamps fixed text after bills and logs each bill task before printing; the
-    /// other hooks do nothing.
+    /// Cheque hook that stamps fixed text after bills and logs each cheque task before printing;
+    /// the other hooks do nothing.
     /// </summary>
     class ChequeTaskProcessor : IChequeTaskProcessor {
         #region Открытые методы
@@ -30,10 +30,10 @@ namespace Resto.Front.Api.LanleRa {
         public void AfterZReport(ICashRegisterInfo device, PostResult result, IUser authUser, IViewManager viewManager) { }
 
         public BeforeDoCheckActionResult BeforeDoCheckAction(ChequeTask chequeTask, ICashRegisterInfo device, CashRegisterChequeExtensions chequeExtensions, IViewManager viewManager) {
-            // The casts assume every cheque task here is a BillTask; any other task type yields
-            // null and this line throws.
-            if (string.IsNullOrEmpty((chequeTask as BillTask).TextAfterCheque)) {
-                (chequeTask as BillTask).TextAfterCheque = "Иван Иванов хороший тестировщик";
+            // Only bill tasks get the text; other cheque tasks, such as sales or refunds, pass
+            // through unchanged.
+            if (chequeTask is BillTask billTask && string.IsNullOrEmpty(billTask.TextAfterCheque)) {
+                billTask.TextAfterCheque = "Иван Иванов хороший тестировщик";
             }
             // ReferenceLoopHandling.Ignore keeps the serializer from throwing on object graphs
             // that point back to themselves.
