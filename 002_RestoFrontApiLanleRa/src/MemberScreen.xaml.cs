@@ -209,10 +209,10 @@ namespace Resto.Front.Api.LanleRa
         private bool SetActive(Button button)
         {
             var grid = button.Content as Grid;
-            var color = (Brush)converter.ConvertFromString("#d9e083");
+            var color = (SolidColorBrush)converter.ConvertFromString("#d9e083");
             // Returns false when the tab is already active, so a repeated click does not swap the
-            // visible list. This relies on the brush comparison matching.
-            if (grid.Background == color) return false;
+            // visible list. The colors are compared, since the brush is a new object each time.
+            if ((grid.Background as SolidColorBrush)?.Color == color.Color) return false;
             grid.Background = color;
             (grid.Children[0] as Label).Foreground = Brushes.Black;
             return true;
@@ -295,13 +295,12 @@ namespace Resto.Front.Api.LanleRa
 
         private void DeleteGuest(object sender, RoutedEventArgs e)
         {
-            // A non-null result means other guests remain, and the view is rebuilt. Null closes
-            // the window.
+            // A non-null result is the remaining guest DeleteGuest made main, and the view is
+            // rebuilt for it. Null closes the window.
             var garvoliaData = _garvoliaOps.DeleteGuest(order);
             if (garvoliaData != null)
             {
-                // The current info object is flagged main again and shown, even though DeleteGuest
-                // may have replaced the list.
+                info = garvoliaData;
                 info.main = true;
                 Init();
                 return;
