@@ -118,7 +118,9 @@ namespace Resto.Front.Api.LanleRa
 
                     parsedAmount = decimal.Round(parsedAmount, 2);
 
-                    if (parsedAmount == 0)
+                    // A zero typed with decimals, such as "0.0", is kept as typed so an amount
+                    // below one can still be entered.
+                    if (parsedAmount == 0 && !amount.Text.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator))
                     {
                         amount.Text = "0";
                     }
@@ -247,6 +249,12 @@ namespace Resto.Front.Api.LanleRa
                 Payments.Add(pay);
                 _storage.AddPayment(order.Id, Payments);
                 Next();
+            }
+            catch (Exception ex)
+            {
+                // An async void handler must not let a failed call escape to the application.
+                PluginContext.Log.Error(ex.ToString());
+                PluginContext.Operations.AddErrorMessage(ex.Message, "Garvolia");
             }
             finally
             {
