@@ -142,13 +142,13 @@ namespace Resto.Front.Api.LanleRa
                 // then is handled as a track even if no newline arrives. Empty input after the
                 // delay leaves started set, so later keystrokes append to the same buffer until a
                 // newline ends it.
-                Task.Run(async () =>
+                Dispatcher.InvokeAsync(async () =>
                 {
                     await Task.Delay(1000);
                     if (this.started)
                     {
-                        // This runs on a pool thread, so any field writes go through the
-                        // dispatcher in HandleTrack rather than touching controls here.
+                        // This runs on the window's dispatcher thread, like the keystrokes, so
+                        // buffer, started and Track are never touched by two threads at once.
                         this.Track = this.buffer.ToString();
 
                         if(!string.IsNullOrEmpty(this.Track))

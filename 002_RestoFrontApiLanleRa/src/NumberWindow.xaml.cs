@@ -116,7 +116,7 @@ namespace Resto.Front.Api.LanleRa
 
         private void Card_TextInput(object sender, TextCompositionEventArgs e)
         {
-            if (e.Text == Environment.NewLine)
+            if (e.Text == "\r")
             {
                 OnButtonClose(null, null);
             }

@@ -95,9 +95,8 @@ namespace Resto.Front.Api.LanleRa
 
         private void Card_TextInput(object sender, TextCompositionEventArgs e)
         {
-            // Enter confirms as yes; this matches only when the input text equals
-            // Environment.NewLine.
-            if (e.Text == Environment.NewLine)
+            // Enter confirms as yes; it arrives as a bare carriage return.
+            if (e.Text == "\r")
             {
                 OnButtonClose(null, null);
             }
