@@ -177,6 +177,7 @@ namespace Resto.Front.Api.LanleRa.Storages
                     }
 
                     garvoliaData.clients[index].main = true;
+                    data.BytesData = garvoliaData.AsString();
                     db.SaveChanges();
                 }
             });
@@ -191,6 +192,11 @@ namespace Resto.Front.Api.LanleRa.Storages
                 using (PluginDbContext db = new PluginDbContext())
                 {
                     var data = db.GarvoliaData.FirstOrDefault(e => e.Id == OrderId);
+                    if (data == null)
+                    {
+                        return;
+                    }
+
                     db.GarvoliaData.Remove(data);
                     db.SaveChanges();
                 }
@@ -253,9 +259,10 @@ namespace Resto.Front.Api.LanleRa.Storages
                         return new List<GarvoliaData>();
                     }
 
-                    // Each row is deserialized into a separate model. Changes to these objects are
-                    // not saved unless they are passed back to a Store method.
-                    return data.Select(d => d.AsGarvoliaData()).ToList();
+                    // The rows are read first, since LINQ to Entities cannot run AsGarvoliaData. Each
+                    // row is deserialized into a separate model. Changes to these objects are not
+                    // saved unless they are passed back to a Store method.
+                    return data.AsEnumerable().Select(d => d.AsGarvoliaData()).ToList();
                 }
             });
         }
