@@ -19,13 +19,13 @@ namespace Resto.Front.Api.LanleRa.Service
         private static Timer timer = null;
         public static void Start()
         {
-            // First run one minute after Start, then every minute; ticks run on pool threads and
-            // can overlap if one takes longer.
+            // First run one minute after Start; each tick arms the next one a minute after it
+            // ends, so ticks never overlap even when one takes longer.
             timer = new Timer(
                                     callback: new TimerCallback(Callback),
                                     state: null,
                                     dueTime: TimeSpan.FromMinutes(1),
-                                    period: TimeSpan.FromMinutes(1)
+                                    period: Timeout.InfiniteTimeSpan
                                  );
 
         }
@@ -95,6 +95,7 @@ namespace Resto.Front.Api.LanleRa.Service
             {
                 PluginContext.Log.Error(ex.ToString());
             }
+            timer.Change(TimeSpan.FromMinutes(1), Timeout.InfiniteTimeSpan);
         }
     }
 }
