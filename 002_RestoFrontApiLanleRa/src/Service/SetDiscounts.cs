@@ -136,10 +136,10 @@ namespace Resto.Front.Api.LanleRa.Service
             PluginLog.StartMethod();
             foreach (var deal in response.deals)
             {
-                if (deal.nonRedeemableCause != null)
+                // ContainsKey keeps the first message for a repeated deal name, since
+                // Dictionary.Add would throw and stop the whole discount run.
+                if (deal.nonRedeemableCause != null && !errors.ContainsKey(deal.name))
                 {
-                    // Dictionary.Add throws on a repeated deal name, and the outer catch then
-                    // stops the whole discount run.
                     errors.Add(deal.name, deal.nonRedeemableCause.message);
                 }
             }
@@ -169,8 +169,8 @@ namespace Resto.Front.Api.LanleRa.Service
                 else
                 {
                     // Only the first benefit is reported; its sum is in minor units, so 500 shows
-                    // as 5.
-                    var successMessage = redeemAsset.code + ": redeemed. " + redeemAsset.benefits.FirstOrDefault()?.type + ": " + ((decimal)redeemAsset.benefits.FirstOrDefault()?.sum / 100m);
+                    // as 5, and an empty benefit list shows no sum.
+                    var successMessage = redeemAsset.code + ": redeemed. " + redeemAsset.benefits.FirstOrDefault()?.type + ": " + (redeemAsset.benefits.FirstOrDefault()?.sum / 100m);
                     if (!success.Contains(successMessage))
                     {
                         success.Add(successMessage);
@@ -250,7 +250,8 @@ namespace Resto.Front.Api.LanleRa.Service
             operations.AddFlexibleSumDiscount(discount, discountType, order, PluginContext.Operations.GetDefaultCredentials());
 
             var discounts = new List<(Guid, decimal)>();
-            foreach (var redeemAsset in benefitsResponse.redeemAssets)
+            // Without entered codes the response may hold deals but no redeem assets.
+            foreach (var redeemAsset in benefitsResponse.redeemAssets ?? new List<RedeemAsset>())
             {
                 foreach (var benefit in redeemAsset.benefits)
                 {
