@@ -245,12 +245,18 @@ namespace Resto.Front.Api.LanleRa.Service
                         membership.main = false;
                     }
                 }
+                else
+                {
+                    data.clients = new List<Membership>();
+                }
 
-                // Only the phone number and the main flag are copied into the stored entry. The
-                // full membership found by the dialog is still returned to the caller.
+                // Only the phone number, the customer and the main flag are copied into the stored
+                // entry; the customer lets a refresh query this member again. The full membership
+                // found by the dialog is still returned to the caller.
                 var temp = new Membership
                 {
                     phoneNumber = newMembership.phoneNumber,
+                    customer = newMembership.customer,
                     main = true
                 };
 
