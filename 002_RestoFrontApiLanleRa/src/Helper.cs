@@ -135,21 +135,20 @@ namespace Resto.Front.Api.LanleRa
                         foreach (var a in old.clients)
                         {
                             // Duplicates are detected only by phone number. When a duplicate is
-                            // found, a warning is shown and null is returned. Members already
-                            // demoted to main = false earlier in the loop stay demoted.
+                            // found, a warning is shown and null is returned before any member
+                            // is demoted.
                             if (a.phoneNumber == client.phoneNumber)
                             {
                                 PluginContext.Operations.AddWarningMessage("Dupplicate client", "Garvolia");
                                 return null;
                             }
-                            else
-                                a.main = false;
                         }
+                    else
+                        old.clients = new List<Membership>();
                     // The newest member always becomes the main one, and every earlier member is
                     // set to main = false.
+                    old.clients.ForEach(a => a.main = false);
                     client.main = true;
-                    // old.clients is only checked for null in the loop above, so a stored record
-                    // with null clients reaches this Add call.
                     old.clients.Add(client);
                     Storage.Save();
                 }
