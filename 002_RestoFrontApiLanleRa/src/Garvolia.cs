@@ -18,6 +18,8 @@ namespace Resto.Front.Api.LanleRa {
         static string Send(object request, string path, string query = null) {
             try {
                 var wc = new WebClient();
+                // The body is sent and read as UTF-8, as the Content-Type header says.
+                wc.Encoding = System.Text.Encoding.UTF8;
                 wc.Headers.Add("Content-Type", "application/json;charset=UTF-8");
                 wc.Headers.Add("X-Api-Key", Properties.Settings.Default.api_key);
                 wc.Headers.Add("X-Branch-Id", Properties.Settings.Default.branch_id);

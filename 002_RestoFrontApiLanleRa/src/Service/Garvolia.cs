@@ -22,6 +22,8 @@ namespace Resto.Front.Api.LanleRa.Service
             try
             {
                 WebClient client = new WebClient();
+                // The body is sent and read as UTF-8, as the Content-Type header says.
+                client.Encoding = System.Text.Encoding.UTF8;
                 client.Headers.Add("Content-Type", "application/json;charset=UTF-8");
                 client.Headers.Add("X-Api-Key", Properties.Settings.Default.api_key);
                 client.Headers.Add("X-Branch-Id", Properties.Settings.Default.branch_id);
