@@ -13,12 +13,14 @@ namespace Resto.Front.Api.LanleRa {
 
         /// <summary>
         /// Posts request as JSON with the configured key, branch and POS headers; returns the body
-        /// text, or null when no response is available.
+        /// text, or null when no response is available. Deserializing an empty string in its place
+        /// gives null; Submit, CancelPayment and GetMemberDetails still throw on it, which their
+        /// callers take as the failure.
         /// </summary>
         static string Send(object request, string path, string query = null) {
             try {
                 var wc = new WebClient();
-                // The body is sent and read as UTF-8, as the Content-Type header says.
+                // The body is sent and read as UTF-8, as the header says.
                 wc.Encoding = System.Text.Encoding.UTF8;
                 wc.Headers.Add("Content-Type", "application/json;charset=UTF-8");
                 wc.Headers.Add("X-Api-Key", Properties.Settings.Default.api_key);
@@ -72,8 +74,8 @@ namespace Resto.Front.Api.LanleRa {
 
         public static MemberDetailsResponse GetMemberDetails(MemberDetailesRequest request) {
             var response = Send(request, "/getMemberDetails", "returnAssets=all&expand=assets.redeemable");
-            // A null body from Send makes DeserializeObject return null, so callers must check for
-            // null.
+            // A null body from Send makes DeserializeObject throw, which UpdateData takes as the
+            // failure and keeps the stored members.
             return JsonConvert.DeserializeObject<MemberDetailsResponse>(response);
 
         }
@@ -83,18 +85,18 @@ namespace Resto.Front.Api.LanleRa {
                 customer = customer,
                 quickRegistrationCode = quickRegistrationCode,
             };
-            return JsonConvert.DeserializeObject<BaseResponse>(Send(rq, "/advanced/registration/quick", ""));
+            return JsonConvert.DeserializeObject<BaseResponse>(Send(rq, "/advanced/registration/quick", "") ?? "");
         }
         public static PaymentResponse Payment(PaymentRequest request) {
             var response = Send(request, "/payment");
-            return JsonConvert.DeserializeObject<PaymentResponse>(response);
+            return JsonConvert.DeserializeObject<PaymentResponse>(response ?? "");
         }
         public static SumbitPurchaseResponse Submit(SubmitPurchaseRequest request) {
             return JsonConvert.DeserializeObject<SumbitPurchaseResponse>(Send(request, "/submitPurchase"));
         }
 
         public static GetBenefitsResponse GetBenefits(GetBenefitsRequest request) {
-            return JsonConvert.DeserializeObject<GetBenefitsResponse>(Send(request, "/getBenefits", "expand=discountByDiscount"));
+            return JsonConvert.DeserializeObject<GetBenefitsResponse>(Send(request, "/getBenefits", "expand=discountByDiscount") ?? "");
         }
 
         /// <summary>
@@ -102,7 +104,7 @@ namespace Resto.Front.Api.LanleRa {
         /// to cancel.
         /// </summary>
         internal static BaseResponse CancelPurchase(SumbitPurchaseResponse request) {
-            return JsonConvert.DeserializeObject<BaseResponse>(Send(request, "/cancelPurchase"));
+            return JsonConvert.DeserializeObject<BaseResponse>(Send(request, "/cancelPurchase") ?? "");
         }
 
         internal static BaseResponse CancelPayment(SumbitPurchaseResponse request) {

@@ -14,7 +14,9 @@ namespace Resto.Front.Api.LanleRa.Service
 
         /// <summary>
         /// Returns the body on success, the server's error body on an HTTP error, and null when no
-        /// response exists; callers deserialize all three the same way.
+        /// response exists. Deserializing an empty string in its place gives null; Submit,
+        /// CancelPayment and GetMemberDetails still throw on it, which their callers take as the
+        /// failure.
         /// </summary>
         private static string Send(object request, string path, string query = null)
         {
@@ -22,7 +24,7 @@ namespace Resto.Front.Api.LanleRa.Service
             try
             {
                 WebClient client = new WebClient();
-                // The body is sent and read as UTF-8, as the Content-Type header says.
+                // The body is sent and read as UTF-8, as the header says.
                 client.Encoding = System.Text.Encoding.UTF8;
                 client.Headers.Add("Content-Type", "application/json;charset=UTF-8");
                 client.Headers.Add("X-Api-Key", Properties.Settings.Default.api_key);
@@ -80,8 +82,7 @@ namespace Resto.Front.Api.LanleRa.Service
                     return err_txt;
                 }
 
-                // A timeout or DNS failure has no response, so callers get null and deserializing
-                // null yields null.
+                // A timeout or DNS failure has no response, so callers get null.
                 return null;
             }
             catch (Exception e)
@@ -121,12 +122,12 @@ namespace Resto.Front.Api.LanleRa.Service
             {
                 customer = customer,
                 registrationCode = quickRegistrationCode
-            }, "/advanced/registration/quick", ""));
+            }, "/advanced/registration/quick", "") ?? "");
         }
 
         public static PaymentResponse Payment(PaymentRequest request)
         {
-            return JsonConvert.DeserializeObject<PaymentResponse>(Send(request, "/payment"));
+            return JsonConvert.DeserializeObject<PaymentResponse>(Send(request, "/payment") ?? "");
         }
 
         public static SumbitPurchaseResponse Submit(SubmitPurchaseRequest request)
@@ -136,7 +137,7 @@ namespace Resto.Front.Api.LanleRa.Service
 
         public static GetBenefitsResponse GetBenefits(GetBenefitsRequest request)
         {
-            return JsonConvert.DeserializeObject<GetBenefitsResponse>(Send(request, "/getBenefits", "expand=discountByDiscount"));
+            return JsonConvert.DeserializeObject<GetBenefitsResponse>(Send(request, "/getBenefits", "expand=discountByDiscount") ?? "");
         }
 
         internal static BaseResponse CancelPurchase(GarvoliaData data)
@@ -148,7 +149,7 @@ namespace Resto.Front.Api.LanleRa.Service
             request.purchase = data?.request?.purchase;
             var response_string = Send(request, "/cancelPurchase");
             PluginContext.Log.DebugInfo("CancelPurchase request", request);
-            var response = JsonConvert.DeserializeObject<BaseResponse>(response_string);
+            var response = JsonConvert.DeserializeObject<BaseResponse>(response_string ?? "");
             PluginContext.Log.FinishMethod();
             return response;
         }
@@ -160,7 +161,7 @@ namespace Resto.Front.Api.LanleRa.Service
             var request = new VoidPurchaseRequest { Purchase = purchase };
             var response_string = Send(request, "/voidPurchase");
             PluginContext.Log.DebugInfo("Request", request);
-            var response = JsonConvert.DeserializeObject<BaseResponse>(response_string);
+            var response = JsonConvert.DeserializeObject<BaseResponse>(response_string ?? "");
             PluginContext.Log.FinishMethod();
             return response;
         }
