@@ -143,8 +143,8 @@ namespace Resto.Front.Api.LanleRa
                                 return null;
                             }
                         }
-                    else
-                        old.clients = new List<Membership>();
+                    // The client list may be null, as the check above allows.
+                    old.clients ??= new List<Membership>();
                     // The newest member always becomes the main one, and every earlier member is
                     // set to main = false.
                     old.clients.ForEach(a => a.main = false);

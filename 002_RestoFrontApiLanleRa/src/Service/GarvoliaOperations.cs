@@ -47,7 +47,8 @@ namespace Resto.Front.Api.LanleRa.Service
 
         public static Membership DeleteGuest(IOrder order)
         {
-            List<Membership> members = Storage.GetData(order.Id).clients;
+            GarvoliaData data = Storage.GetData(order.Id);
+            List<Membership> members = data.clients;
 
             // Dropping the main member leaves the others in the order they were added. The last
             // one that remains becomes the new main member.
@@ -72,7 +73,8 @@ namespace Resto.Front.Api.LanleRa.Service
             else
             {
                 member.main = true;
-                Storage.UpdateMembershipData(order.Id);
+                // The list was changed on a copy read from storage, so it is written back whole.
+                Storage.AddOrUpdateData(data);
             }
 
             return member;
@@ -245,10 +247,6 @@ namespace Resto.Front.Api.LanleRa.Service
                         membership.main = false;
                     }
                 }
-                else
-                {
-                    data.clients = new List<Membership>();
-                }
 
                 // Only the phone number, the customer and the main flag are copied into the stored
                 // entry; the customer lets a refresh query this member again. The full membership
@@ -260,6 +258,8 @@ namespace Resto.Front.Api.LanleRa.Service
                     main = true
                 };
 
+                // The client list may be null, as the check above allows.
+                data.clients ??= new List<Membership>();
                 data.clients.Add(temp);
 
                 Storage.AddOrUpdateData(data);
@@ -270,7 +270,8 @@ namespace Resto.Front.Api.LanleRa.Service
                                         $"orderId {result.orderId} ");
 
                 // With no stored data for the order, the new result is stored as it is, with its
-                // single membership.
+                // single membership flagged main.
+                newMembership.main = true;
                 Storage.AddOrUpdateData(result);
             }
 

@@ -225,6 +225,8 @@ namespace Resto.Front.Api.LanleRa.Service
             else
             {
                 PluginContext.Log.DebugInfo("Old is null, adding " + client.phoneNumber + $" orderId {result.orderId} ");
+                // First member for this order: stored as returned, flagged main.
+                client.main = true;
                 Storage.AddOrUpdateData(result);
             }
             PluginContext.Log.FinishMethod();
