@@ -105,7 +105,7 @@ namespace Resto.Front.Api.LanleRa
 	[Serializable]
 	sealed class GarvoliaBonusPaymentProcessor : IPaymentProcessor
 	{
-        const string Pin = Services.Cfg.SettingsService.DefaultPin;
+        static string Pin => Services.Cfg.SettingsService.DefaultPin;
 
         /// <summary>
         /// Runs before the payment is added and makes sure the order has at least one loyalty

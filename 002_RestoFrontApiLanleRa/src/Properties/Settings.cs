@@ -38,6 +38,7 @@ namespace Resto.Front.Api.LanleRa.Properties
         [UserScopedSetting, DefaultSettingValue("")] public string phone_description { get => (string)this["phone_description"]; set => this["phone_description"] = value; }
         [UserScopedSetting, DefaultSettingValue("")] public string phone_prefix { get => (string)this["phone_prefix"]; set => this["phone_prefix"] = value; }
         [UserScopedSetting, DefaultSettingValue("")] public string BusinessId { get => (string)this["BusinessId"]; set => this["BusinessId"] = value; }
+        [UserScopedSetting, DefaultSettingValue("12344321")] public string pin { get => (string)this["pin"]; set => this["pin"] = value; }
         [UserScopedSetting, DefaultSettingValue("<?xml version=\"1.0\" encoding=\"utf-16\"?><ArrayOfString xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" />")]
         public StringCollection excluded_order_sources { get => (StringCollection)this["excluded_order_sources"]; set => this["excluded_order_sources"] = value; }
     }

@@ -20,9 +20,9 @@ namespace Resto.Front.Api.LanleRa.Service
     internal static class SetDiscounts
     {
         /// <summary>
-        /// The PIN is passed to AuthenticateByPin whenever SetType submits a payment edit session.
+        /// The PIN setting is passed to AuthenticateByPin whenever SetType submits a payment edit session.
         /// </summary>
-        private const string _authenticatePin = "<authentication-pin>";
+        private static string _authenticatePin => Settings.Default.pin;
 
         /// <summary>
         /// Returns early with empty errors when no data is stored for the order; a null benefits

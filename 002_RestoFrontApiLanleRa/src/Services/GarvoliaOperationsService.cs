@@ -84,7 +84,8 @@ namespace Resto.Front.Api.LanleRa.Services
         /// </summary>
         public Membership DeleteGuest(IOrder order)
         {
-            var clients = _storage.GetData(order.Id).clients;
+            var data = _storage.GetData(order.Id);
+            var clients = data.clients;
             clients.RemoveAll(a => a.main);
             var newMain = clients.LastOrDefault();
             
@@ -105,8 +106,8 @@ namespace Resto.Front.Api.LanleRa.Services
             else
             {
                 newMain.main = true;
-                // newMain was changed in place, so the stored list is written back for this order.
-                _storage.UpdateMembershipData(order.Id);
+                // The shortened list, with newMain flagged, is written back for this order.
+                _storage.AddOrUpdateData(data);
             }
 
             return newMain;

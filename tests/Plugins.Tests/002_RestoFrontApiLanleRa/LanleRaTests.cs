@@ -31,6 +31,7 @@ namespace Plugins.Tests.LanleRa
             Set("PrintQRseparately", false);
             Set("print_guest_name", false);
             Set("VatIncluded", true);
+            Set("pin", "12344321");
             host = new StandInHost(Harness.NewDataFolder()) { Pin = "12344321" };
             host.AddPaymentType("Bonus", paymentSystemKey: "Garvolia Bonus");
             host.AddPaymentType("Discount", paymentSystemKey: "Garvolia Discount");
@@ -122,6 +123,15 @@ namespace Plugins.Tests.LanleRa
             host.NavigateToPayment(order);
             Assert.Equal(1m, Paid("Discount"));
             Assert.Equal(JTokenType.Null, External("CalculateAndSetDiscount")["error"].Type);
+            Assert.Equal(1m, Paid("Discount"));
+        }
+
+        [Fact]
+        public void DiscountPaymentIsSubmittedUnderThePinSetting()
+        {
+            Set("pin", host.Pin = "2468");
+            External("Checkin", Anna);
+            host.NavigateToPayment(order);
             Assert.Equal(1m, Paid("Discount"));
         }
 
@@ -242,6 +252,17 @@ namespace Plugins.Tests.LanleRa
             var items = Data().request.purchase.items;
             Assert.Equal(new[] { 2000, 500 }, items.Select(i => i.GrossAmount));
             Assert.Equal(new[] { 2000, 500 }, items.Select(i => i.NetAmount));
+        }
+
+        [Fact]
+        public void SaleSendsTheMemberDiscountOffTheNetAmount()
+        {
+            External("Checkin", Anna);
+            host.NavigateToPayment(order);
+            host.PrintCashCheque(order);
+            var item = Data().request.purchase.items.Single();
+            Assert.Equal(2000, item.GrossAmount);
+            Assert.Equal(1900, item.NetAmount);
         }
 
         [Fact]

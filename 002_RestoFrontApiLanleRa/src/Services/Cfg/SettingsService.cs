@@ -11,7 +11,7 @@ namespace Resto.Front.Api.LanleRa.Services.Cfg
     internal class SettingsService : ISettingsService
     {
         internal const int ModuleId = 21040718;
-        internal const string DefaultPin = "12344321";
+        internal static string DefaultPin => Settings.Default.pin;
 
         internal static readonly TimeSpan TrialPeriod = TimeSpan.FromDays(7);
 

@@ -62,11 +62,11 @@ namespace Resto.Front.Api.LanleRa.Services.ItemFactory
             
             var discount = 0;
             
-            // Benefits add up to a total that is then negated, so the result is zero or negative.
-            discount -= response.deals?.Sum(
+            // Benefits add up to the line's discount, zero or positive; callers subtract it.
+            discount += response.deals?.Sum(
                 deal => BenefitsDiscount(lineId, deal.benefits)) ?? 0;
             
-            discount -= response.redeemAssets?.Sum(
+            discount += response.redeemAssets?.Sum(
                 asset => BenefitsDiscount(lineId, asset.benefits)) ?? 0;
 
             return discount;

@@ -36,7 +36,7 @@ namespace Resto.Front.Api.LanleRa.Services.ItemFactory
                 productItem.Id, productItem.Price, productItem.Amount, productItem.ResultSum, productItem.TaxPercent, 
                 appliedDiscounts, _settings.VatIncluded);
             
-            // The result is zero or negative; subtracting it below raises the net amount.
+            // The result is zero or positive; subtracting it below lowers the net amount.
             var garvoliaDiscount = ItemCalculator.GarvoliaDiscount(lineId, response);
             
             // product
