@@ -311,8 +311,11 @@ namespace Resto.Front.Api.MindBoxPlugin
                     _logger.Error("Error response: " + error, null, "Send");
                     // A JSON error body is reduced to its "error" property. If that property is
                     // missing, the whole body is kept. A non-JSON body is passed through as it is.
+                    // An empty body or an empty "error" leaves the exception text as the message.
                     if (error.StartsWith("{"))
-                        error = JObject.Parse(error).GetValue("error")?.ToString() ?? error;
+                        try { error = JObject.Parse(error).GetValue("error")?.ToString() ?? error; } catch (JsonReaderException) { }
+                    if (string.IsNullOrEmpty(error))
+                        error = ex.Message;
                     return null;
                 }
                 // No response was received, for example on a timeout or a name-resolution failure,

@@ -500,6 +500,7 @@ namespace Resto.Front.Api.MindBoxPlugin
 
                                             if (!string.IsNullOrEmpty(error))
                                             {
+                                                SendAnswer(response, 500, new { value = error });
                                                 return;
                                             }
 

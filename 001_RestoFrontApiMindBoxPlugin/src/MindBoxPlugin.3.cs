@@ -374,12 +374,18 @@ namespace Resto.Front.Api.MindBoxPlugin
                     PluginContext.Log.Error(error);
                     // A JSON error body is reduced to its "error" property when that property
                     // exists. Any other body, such as HTML or plain text, is passed on whole as
-                    // the error text.
+                    // the error text. An empty body or an empty "error" leaves the exception text.
                     if (error.StartsWith("{"))
                     {
-                        var json = JObject.Parse(error);
-                        error = json.GetValue("error")?.ToString() ?? error;
+                        try
+                        {
+                            var json = JObject.Parse(error);
+                            error = json.GetValue("error")?.ToString() ?? error;
+                        }
+                        catch (JsonReaderException) { }
                     }
+                    if (string.IsNullOrEmpty(error))
+                        error = ex.Message;
                     return null;
                 }
 

@@ -693,6 +693,10 @@ namespace Resto.Front.Api.MindBoxPlugin
 
                                         if (!string.IsNullOrEmpty(error))
                                         {
+                                            SendAnswer(response, 500, new
+                                            {
+                                                error
+                                            });
                                             return;
                                         }
                                         if (customer.status != "Success" || customer.customer?.processingStatus == "NotFound")

@@ -45,6 +45,8 @@ namespace Services
         public string NextCode { get; set; }
         /// <summary>Rows of the last product import, header first.</summary>
         public List<string[]> Products { get; } = new List<string[]>();
+        /// <summary>While set, every request is answered 503 with an empty body, as a gateway does while the service is down.</summary>
+        public bool Unavailable { get; set; }
         private readonly Random random = new Random();
 
         public MindBox(int port) : base(port)
@@ -65,6 +67,8 @@ namespace Services
 
         protected override (int status, string body) Handle(string method, string path, string query, WebHeaderCollection headers, string body)
         {
+            if (Unavailable)
+                return (503, "");
             var q = HttpUtility.ParseQueryString(query);
             if (headers["Authorization"] != $"Mindbox secretKey=\"{SecretKey}\"")
                 return Error(401, "Неверный секретный ключ");

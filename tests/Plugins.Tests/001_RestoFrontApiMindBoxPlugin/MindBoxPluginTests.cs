@@ -88,6 +88,10 @@ namespace Plugins.Tests.Part001
             Assert.Contains(host.Output, l => l.StartsWith("popup: Не найден клиент"));
             host.Answer(Phone);
             Assert.Throws<FileNotFoundException>(() => host.PressButton("Mindbox - поиск пользователя")); // UserWindow is WPF
+            service.Unavailable = true; // an error status with an empty body
+            host.Answer(Phone);
+            host.PressButton("Mindbox - поиск пользователя");
+            Assert.Contains(host.Output, l => l.StartsWith("popup: Ошибка: ") && l.Contains("503"));
         }
 
         [Fact]
@@ -260,12 +264,15 @@ namespace Plugins.Tests.Part001
             Assert.Null(Data());
             Assert.Empty(order.Clients);
             Assert.Equal(400, Send("GET", url + "unknown").code);
+            service.Unavailable = true;
+            Assert.Equal(500, Send("POST", url + "checkin", "{\"Value\":\"" + Card + "\"}").code); // answered, not left open
         }
 
         private static (int code, string body) Send(string method, string url, string body = null)
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
+            request.Timeout = 10000;
             if (body != null)
                 using (var writer = new StreamWriter(request.GetRequestStream()))
                     writer.Write(body);
