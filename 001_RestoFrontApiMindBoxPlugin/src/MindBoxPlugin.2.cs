@@ -807,7 +807,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                 return;
             }
 
-            if (customer_result.customer.processingStatus == "NotFound")
+            if (customer_result.customer?.processingStatus == "NotFound")
             {
                 if(RegisterCustomer(number, ctx.Item1))
                 {

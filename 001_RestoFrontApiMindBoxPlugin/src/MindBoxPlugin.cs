@@ -258,7 +258,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                 }
                 Helper.FindClient(request.orderId, null, PluginContext.Operations, false, send, number);
                 var data = Storage.GetData(request.orderId);
-                if (data == null)
+                if (data?.customer == null)
                 {
                     return JsonConvert.SerializeObject(new
                     {
@@ -287,8 +287,8 @@ namespace Resto.Front.Api.MindBoxPlugin
                 {
                     client = new
                     {
-                        surname = data.customer.firstName,
-                        name = data.customer.lastName,
+                        surname = data.customer.lastName,
+                        name = data.customer.firstName,
                         birthday = data.customer.birthDate,
                         phone = data.customer.mobilePhone
                     },
@@ -1005,7 +1005,7 @@ namespace Resto.Front.Api.MindBoxPlugin
             {
                 return;
             }
-            if (customer.customer.processingStatus == "NotFound")
+            if (customer.customer?.processingStatus == "NotFound")
             {
                 if (RegisterCustomer(phone, ctx.Item1))
                 {

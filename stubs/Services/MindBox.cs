@@ -81,6 +81,8 @@ namespace Services
             switch (q["operation"])
             {
                 case "Offline.CheckCustomer":
+                    if (request["customer"]?["mobilePhone"] != null && Phone((string)request["customer"]["mobilePhone"]).Length != 11)
+                        return Ok(new { status = "ValidationError", validationMessages = new[] { new { message = "Некорректный телефон" } } });
                     return Ok(new { status = "Success", customer = CustomerJson(customer, "Found"), balances = Balances(customer) });
                 case "Offline.RegisterCustomer":
                     var phone = Phone((string)request["customer"]?["mobilePhone"]);

@@ -78,6 +78,9 @@ namespace Plugins.Tests.Part001
             Assert.True(service.Customers.Single(c => c.Phone == "79990000123").Confirmed);
             Assert.Contains(host.Output, l => l.StartsWith("popup: Неверный код"));
             Assert.Contains("notification: Mindbox: Пользователь успешно зарегистрирован", host.Output);
+            host.Answer("123");
+            host.PressButton("Mindbox - регистрация пользователя"); // the service refuses the phone without a customer
+            Assert.Contains("popup: Ошибка: ValidationError", host.Output);
         }
 
         [Fact]
@@ -245,6 +248,8 @@ namespace Plugins.Tests.Part001
         {
             var answer = JObject.Parse(CheckinByPhone());
             Assert.Equal(Phone, (string)answer["client"]["phone"]);
+            Assert.Equal("Петров", (string)answer["client"]["surname"]);
+            Assert.Equal("Иван", (string)answer["client"]["name"]);
             Assert.Equal(1000m, (decimal)answer["balance"]["bonus"]);
             Assert.Equal(300m, (decimal)answer["balance"]["max_to_apply"]);
             var unknown = JObject.Parse(host.CallExternalOperation("LoyaltyExchange", "Checkin", $"{{\"orderId\":\"{host.CreateOrder().Id}\",\"type\":\"phone\",\"identifier\":\"79990009999\"}}"));
