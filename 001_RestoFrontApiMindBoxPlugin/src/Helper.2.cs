@@ -291,10 +291,11 @@ namespace Resto.Front.Api.MindBoxPlugin {
             }
             var res = order.AppliedDiscounts.Where(x => x.DiscountSumByOrderItemId == null).ToList();
             foreach (var dis in res) {
+                var share = dis.DiscountSum * item.Cost / order.FullSum / res.Count;
                 if (dis.Discount.DiscountType.Id != MindBoxPlugin.DiscountType.Id) {
                     list.Add(new RequestedPromotion {
                         type = "discount",
-                        amount = dis.DiscountSum * item.Cost / order.FullSum / res.Count,
+                        amount = share,
                         promotion = new Promotion {
                             name = dis.Discount.DiscountType.Name,
                             ids = new Ids {
@@ -303,10 +304,9 @@ namespace Resto.Front.Api.MindBoxPlugin {
                         }
                     });
                 }
-                // Runs for every order-wide discount, even when the one just read is the plugin's
-                // own and nothing was added; then it subtracts the amount of whatever entry was
-                // added last, or throws if none has been added yet.
-                alreadyDiscounted -= list.LastOrDefault().amount;
+                // Runs for every order-wide discount: the item's share is taken off the remainder,
+                // the plugin's own included, as in the per-item loop above.
+                alreadyDiscounted -= share;
             }
             // The leftover from rounding and the proportional split goes onto the last promotion,
             // so the amounts add up to Cost minus ResultSum. Example: Cost 300, ResultSum 250 and
@@ -345,10 +345,11 @@ namespace Resto.Front.Api.MindBoxPlugin {
             }
             var res = order.AppliedDiscounts.Where(x => x.DiscountSumByOrderItemId == null).ToList();
             foreach (var dis in res) {
+                var share = dis.DiscountSum * item.Cost / order.FullSum / res.Count;
                 if (dis.Discount.DiscountType.Id != MindBoxPlugin.DiscountType.Id) {
                     list.Add(new RequestedPromotion {
                         type = "discount",
-                        amount = dis.DiscountSum * item.Cost / order.FullSum / res.Count,
+                        amount = share,
                         promotion = new Promotion {
                             name = dis.Discount.DiscountType.Name,
                             ids = new Ids {
@@ -357,9 +358,8 @@ namespace Resto.Front.Api.MindBoxPlugin {
                         }
                     });
                 }
-                // Same ordering as in the product overload: this subtracts the last entry in the
-                // list, which may belong to an earlier discount or throw when the list is empty.
-                alreadyDiscounted -= list.LastOrDefault().amount;
+                // Same as in the product overload: the item's share of every order-wide discount.
+                alreadyDiscounted -= share;
             }
             // The rounding remainder goes onto the last entry, so the list totals Cost minus
             // ResultSum.

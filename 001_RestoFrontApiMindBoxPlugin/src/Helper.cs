@@ -542,13 +542,14 @@ namespace Resto.Front.Api.MindBoxPlugin
             var orderDiscounts = order.AppliedDiscounts.Where(x => x.DiscountSumByOrderItemId == null).ToList();
             foreach (var orderDiscount in orderDiscounts)
             {
+                var share = orderDiscount.DiscountSum * item.Cost / order.FullSum / orderDiscounts.Count;
                 if (orderDiscount.Discount.DiscountType.Id != MindBoxPlugin.DiscountType.Id)
                 {
                     r.Add(new RequestedPromotion
                     {
                         //придуманное мной значение
                         type = "discount",
-                        amount = orderDiscount.DiscountSum * item.Cost / order.FullSum / orderDiscounts.Count,
+                        amount = share,
                         promotion = new Promotion
                         {
                             name = orderDiscount.Discount.DiscountType.Name,
@@ -559,7 +560,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                         }
                     });
                 }
-                sum -= r.LastOrDefault().amount;
+                sum -= share;
             }
 
             // Whatever remains in sum is added to the last promotion, so the promotions on the
@@ -615,13 +616,14 @@ namespace Resto.Front.Api.MindBoxPlugin
             var orderDiscounts = order.AppliedDiscounts.Where(x => x.DiscountSumByOrderItemId == null).ToList();
             foreach (var orderDiscount in orderDiscounts)
             {
+                var share = orderDiscount.DiscountSum * item.Cost / order.FullSum / orderDiscounts.Count;
                 if (orderDiscount.Discount.DiscountType.Id != MindBoxPlugin.DiscountType.Id)
                 {
                     r.Add(new RequestedPromotion
                     {
                         //придуманное мной значение
                         type = "discount",
-                        amount = orderDiscount.DiscountSum * item.Cost / order.FullSum / orderDiscounts.Count,
+                        amount = share,
                         promotion = new Promotion
                         {
                             name = orderDiscount.Discount.DiscountType.Name,
@@ -632,7 +634,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                         }
                     });
                 }
-                sum -= r.LastOrDefault().amount;
+                sum -= share;
             }
 
             if (sum != 0 && r.Count > 0)
