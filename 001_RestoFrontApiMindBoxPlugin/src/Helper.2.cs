@@ -60,8 +60,8 @@ namespace Resto.Front.Api.MindBoxPlugin {
                     response = MindBox.AnonymousPreorder(request, out string error);
                 }
                 // When the coupon is not CanBeUsed, the error is shown on the UI thread, the promo
-                // code is dropped from the stored data and the precheque is asked for again. That
-                // second request is the same request object, so it still carries the coupon.
+                // code is dropped from the stored data and from the request, and the precheque is
+                // asked for again without the coupon.
                 if (show_promocode_error && !string.IsNullOrEmpty(data?.promocode)) {
                     // A null response or a missing couponsInfo also counts as unusable and goes
                     // into the error branch, where GetError returns the fallback message.
@@ -70,6 +70,7 @@ namespace Resto.Front.Api.MindBoxPlugin {
                             new OkWindow("Ошибка", GetError(response?.order.couponsInfo?.FirstOrDefault()?.coupon?.status)).ShowDialog();
                         });
                         data.promocode = null;
+                        request.order.coupons = null;
                         if (request.customer != null) {
                             response = MindBox.AuthorizedPreorder(request, out string error);
                         } else {
@@ -733,11 +734,11 @@ namespace Resto.Front.Api.MindBoxPlugin {
                             data.response = UpdatePrecheque(data, PluginContext.Operations.GetOrderById(orderId));
                             // When the platform allows less than was asked for, the request is cut
                             // down to what it allows and asked again, so the stored amount matches
-                            // what will be spent. A response with no entry for the configured
-                            // balance throws NullReferenceException.
-                            if (data.withdrawamount != data.response.order.bonusPointsInfoPerBalanceType.FirstOrDefault(x => x.balanceType?.ids.systemName == Properties.Settings.Default.balance_name).spentAmountForCurrentOrder) {
-                                data.withdrawamount = data.response.order.bonusPointsInfoPerBalanceType.FirstOrDefault(x => x.balanceType?.ids.systemName == Properties.Settings.Default.balance_name).spentAmountForCurrentOrder;
-                                PluginContext.Log.Info($"Withraw amount {data.withdrawamount}!= data.response.order.totalBonusPointsInfo.spentAmountForCurrentOrder {data.response.order.bonusPointsInfoPerBalanceType.FirstOrDefault(x => x.balanceType?.ids.systemName == Properties.Settings.Default.balance_name).spentAmountForCurrentOrder}");
+                            // what will be spent. Without a response or an entry for the configured
+                            // balance the amount asked for stays.
+                            if (data.response?.order?.bonusPointsInfoPerBalanceType?.FirstOrDefault(x => x.balanceType?.ids.systemName == Properties.Settings.Default.balance_name) is BonusPointsInfo info && data.withdrawamount != info.spentAmountForCurrentOrder) {
+                                data.withdrawamount = info.spentAmountForCurrentOrder;
+                                PluginContext.Log.Info($"Withraw amount {data.withdrawamount}!= data.response.order.totalBonusPointsInfo.spentAmountForCurrentOrder {info.spentAmountForCurrentOrder}");
                                 data.response = UpdatePrecheque(data, PluginContext.Operations.GetOrderById(orderId));
                             }
                             break;

@@ -113,8 +113,9 @@ namespace Resto.Front.Api.MindBoxPlugin
                         // Invoke blocks the calling thread until the dialog is closed.
                         ShowPromocodeError(response);
                         // Clearing promocode changes the caller's StorageData, so later requests
-                        // built from it carry no coupon.
+                        // built from it carry no coupon; the repeat below drops it as well.
                         data.promocode = null;
+                        request.order.coupons = null;
                         if (request.customer != null)
                         {
                             response = MindBox.AuthorizedPreorder(request, out error);
@@ -1150,10 +1151,10 @@ namespace Resto.Front.Api.MindBoxPlugin
                             // amount is then stored and pricing is requested again, so the stored
                             // response matches it. Example: 500 asked and 320 spent give
                             // withdrawamount 320 and a second pricing with 320.
-                            if (data.withdrawamount != (data.response.order.bonusPointsInfoPerBalanceType.FirstOrDefault(x => x.balanceType?.ids.systemName == Settings.Default.balance_name).spentAmountForCurrentOrder))
+                            if (data.response?.order?.bonusPointsInfoPerBalanceType?.FirstOrDefault(x => x.balanceType?.ids.systemName == Settings.Default.balance_name) is BonusPointsInfo info && data.withdrawamount != info.spentAmountForCurrentOrder)
                             {
-                                data.withdrawamount = data.response.order.bonusPointsInfoPerBalanceType.FirstOrDefault(x => x.balanceType?.ids.systemName == Settings.Default.balance_name).spentAmountForCurrentOrder;
-                                _logger.InfoOrder($"Withdraw amount {data.withdrawamount} != data.response.order.totalBonusPointsInfo.spentAmountForCurrentOrder {data.response.order.bonusPointsInfoPerBalanceType.FirstOrDefault(x => x.balanceType?.ids.systemName == Settings.Default.balance_name).spentAmountForCurrentOrder}", order, nameof(ShowMemberInfo));
+                                data.withdrawamount = info.spentAmountForCurrentOrder;
+                                _logger.InfoOrder($"Withdraw amount {data.withdrawamount} != data.response.order.totalBonusPointsInfo.spentAmountForCurrentOrder {info.spentAmountForCurrentOrder}", order, nameof(ShowMemberInfo));
                                 data.response = UpdatePrecheque(data, PluginContext.Operations.GetOrderById(orderId));
                             }
 
