@@ -142,10 +142,11 @@ namespace Resto.Front.Api.MindBoxPlugin
             {
                 StorageData storagedata = Storage.GetData(orderId.Value);
                 // The flag is cleared before rollback and recalculation, so the precheque is
-                // rebuilt without a write-off.
+                // rebuilt without a write-off and stored.
                 storagedata.withdraw = false;
                 Helper.Rollback(orderId.Value);
-                Helper.UpdatePrecheque(storagedata, PluginContext.Operations.GetOrderById(orderId.Value), false);
+                storagedata.response = Helper.UpdatePrecheque(storagedata, PluginContext.Operations.GetOrderById(orderId.Value), false);
+                Storage.Save(orderId.Value);
             }
             catch (PaymentActionFailedException e)
             {
@@ -264,6 +265,10 @@ namespace Resto.Front.Api.MindBoxPlugin
                                 NumericInputMode = NumericInputMode.NumericString,
                                 TabTitleNumericString = "Код подтверждения"
                             }) as StringInputDialogResult)?.Result);
+                        if (chargeConfirmationCode == null)
+                        {
+                            throw new PaymentActionCancelledException("Код подтверждения не введен");
+                        }
                         BaseResponse response = MindBox.CheckMobilePhoneAuthorizationCode(storagedata.customer.mobilePhone, chargeConfirmationCode.ToString(), out status);
                         // Both the response and the separate status must pass for the code to
                         // count.
@@ -329,6 +334,10 @@ namespace Resto.Front.Api.MindBoxPlugin
         public void ReturnPaymentWithoutOrder(decimal sum, Guid? orderId, Guid paymentTypeId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IViewManager viewManager)
         {
             _logger.InfoOrder($"ReturnPaymentWithoutOrder on sum: {sum}", orderId, nameof(ReturnPaymentWithoutOrder));
+            if (orderId == null)
+            {
+                throw new PaymentActionFailedException("Возврат без заказа невозможен");
+            }
             Helper.ReturnPayment(orderId.Value);
         }
     }

@@ -622,7 +622,8 @@ namespace Resto.Front.Api.MindBoxPlugin
                 var data = Storage.GetData(orderId.Value);
                 data.withdraw = false;
                 Helper.Rollback(orderId.Value);
-                Helper.UpdatePrecheque(data, PluginContext.Operations.GetOrderById(orderId.Value),false);
+                data.response = Helper.UpdatePrecheque(data, PluginContext.Operations.GetOrderById(orderId.Value),false);
+                Storage.Save(orderId.Value);
 
             }
             catch (PaymentActionFailedException ex)
@@ -734,12 +735,14 @@ namespace Resto.Front.Api.MindBoxPlugin
                 // off, the guest is marked authorized right after the code is sent.
                 if (Resto.Front.Api.MindBoxPlugin.Properties.Settings.Default.send_sms_confirm)
                 {
-                    var number = ((StringInputDialogResult)viewManager.ShowExtendedInputDialog("Введите код подтверждения", "",
+                    var number = (viewManager.ShowExtendedInputDialog("Введите код подтверждения", "",
                         new ExtendedInputDialogSettings()
                         {
                             NumericInputMode = NumericInputMode.Real,
                             TabTitleNumericString = "Код подтверждения"
-                        })).Result;
+                        }) as StringInputDialogResult)?.Result;
+                    if (number == null)
+                        throw new PaymentActionCancelledException("Код подтверждения не введен");
 
                     var result = MindBox.CheckMobilePhoneAuthorizationCode(data.customer.mobilePhone, number.ToString(), out error);
                     // Both the response status and the transport error are checked. A reply with
@@ -805,6 +808,8 @@ namespace Resto.Front.Api.MindBoxPlugin
         }
         public void ReturnPaymentWithoutOrder(decimal sum, Guid? orderId, Guid paymentTypeId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IViewManager viewManager)
         {
+            if (orderId == null)
+                throw new PaymentActionFailedException("Возврат без заказа невозможен");
             Helper.ReturnPayment(orderId.Value);
         }
     }

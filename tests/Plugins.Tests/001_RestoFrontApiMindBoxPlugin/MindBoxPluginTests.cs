@@ -5,6 +5,7 @@ using System.Net;
 using System.Reflection;
 using System.Threading;
 using Newtonsoft.Json.Linq;
+using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.StandIn;
@@ -321,7 +322,10 @@ namespace Plugins.Tests.Part001
             Assert.Equal(1000 - 300 + 15, Balance);
             host.CancelPayment(order, item);
             Assert.Equal(1000, Balance);
+            Assert.Equal(0, Data().response.order.bonusPointsChanges.Single().spentAmount); // the fresh answer without the write-off
             Assert.Throws<PaymentActionFailedException>(() => host.ReturnPayment(order, item)); // nothing left to return
+            var processor = (IPaymentProcessor)typeof(Plugin.MindBoxPlugin).GetField("bonusPaymentProcessor", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.Throws<PaymentActionFailedException>(() => processor.ReturnPaymentWithoutOrder(100, null, item.Type.Id, host.PointOfSale, host.Cashier, host.Printer, host.View));
         }
 
         [Fact]
