@@ -609,13 +609,13 @@ namespace Resto.Front.Api.MindBoxPlugin {
                                     // the external delete below is also skipped for this one. Any
                                     // other failure is only logged, and the external delete is
                                     // still tried.
-                                    operations.DeletePaymentItem(payment, PluginContext.Operations.GetDeliveryOrderById(order2.Id), PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+                                    operations.DeletePaymentItem(payment, PluginContext.Operations.GetDeliveryOrderById(order2.Id), PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
                                 } catch (EntityAlreadyInUseException) { continue; } catch (Exception ex) {
                                     PluginContext.Log.Error(ex.ToString());
                                 }
                                 try {
                                     PluginContext.Log.Info("DeleteExternalPaymentItem " + payment.Type.Name);
-                                    operations.DeleteExternalPaymentItem(payment, PluginContext.Operations.GetDeliveryOrderById(order2.Id), PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+                                    operations.DeleteExternalPaymentItem(payment, PluginContext.Operations.GetDeliveryOrderById(order2.Id), PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
                                 } catch (EntityAlreadyInUseException) { } catch (Exception ex) {
                                     PluginContext.Log.Error(ex.ToString());
                                 }
@@ -750,7 +750,7 @@ namespace Resto.Front.Api.MindBoxPlugin {
                             var order = PluginContext.Operations.GetOrderById(orderId);
                             if (data.client != Guid.Empty) {
                                 PluginContext.Log.Info("Remove client");
-                                operations.RemoveOrderClient(PluginContext.Operations.GetOrderById(orderId), PluginContext.Operations.GetClientById(data.client), PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+                                operations.RemoveOrderClient(PluginContext.Operations.GetOrderById(orderId), PluginContext.Operations.GetClientById(data.client), PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
                                 PluginContext.Log.Info("Remove client success");
                             }
                             ClearDiscount(operations, order);
@@ -849,16 +849,16 @@ namespace Resto.Front.Api.MindBoxPlugin {
                         // A POS client is found by phone, or made as "Гость" when the name is
                         // blank, and then added to the order. A failure here is only logged and
                         // the platform data is still stored, with an empty client id.
-                        var cl = PluginContext.Operations.TryGetClientByPhone(customer.mobilePhone, PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+                        var cl = PluginContext.Operations.TryGetClientByPhone(customer.mobilePhone, PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
                         if (cl == null) {
                             string name = (customer.lastName + " " + customer.firstName + " " + customer.middleName).Trim();
                             if (string.IsNullOrWhiteSpace(name))
                                 name = "Гость";
-                            cl = PluginContext.Operations.CreateClient(Guid.NewGuid(), name, new List<PhoneDto>() { new PhoneDto { IsMain = true, PhoneValue = customer.mobilePhone } }, null, DateTime.Now, PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+                            cl = PluginContext.Operations.CreateClient(Guid.NewGuid(), name, new List<PhoneDto>() { new PhoneDto { IsMain = true, PhoneValue = customer.mobilePhone } }, null, DateTime.Now, PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
                         }
                         
                         client_id = cl.Id;
-                        operations.AddClientToOrder(PluginContext.Operations.GetOrderById(orderId), cl, PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+                        operations.AddClientToOrder(PluginContext.Operations.GetOrderById(orderId), cl, PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
                     } catch (Exception ex) {
                         PluginContext.Log.Error(ex.ToString());
                     }
@@ -987,10 +987,10 @@ namespace Resto.Front.Api.MindBoxPlugin {
             PluginContext.Log.Info("DiscountType: " + MindBoxPlugin.DiscountType?.Name);
             try {
                 if (discount_sum > 0) {
-                    os.AddFlexibleSumDiscount(discount_sum, MindBoxPlugin.DiscountType, PluginContext.Operations.GetOrderById(order.Id), os.AuthenticateByPin("PIN_PLACEHOLDER"));
+                    os.AddFlexibleSumDiscount(discount_sum, MindBoxPlugin.DiscountType, PluginContext.Operations.GetOrderById(order.Id), os.AuthenticateByPin(Properties.Settings.Default.default_pin));
                     // The sum is added first, then limited to the lines the platform discounted;
                     // lines with 0 are dropped from the selection.
-                    os.ChangeSelectiveDiscount((from id in itemsIdWithSum where id.Item2 > 0 select id).ToList(), PluginContext.Operations.GetOrderById(order.Id), MindBoxPlugin.DiscountType, os.AuthenticateByPin("PIN_PLACEHOLDER"));
+                    os.ChangeSelectiveDiscount((from id in itemsIdWithSum where id.Item2 > 0 select id).ToList(), PluginContext.Operations.GetOrderById(order.Id), MindBoxPlugin.DiscountType, os.AuthenticateByPin(Properties.Settings.Default.default_pin));
                 }
 
 
@@ -1014,9 +1014,9 @@ namespace Resto.Front.Api.MindBoxPlugin {
                 // An applied discount is removed first; a discount that is attached but not
                 // applied is the fallback.
                 if (order.AppliedDiscounts.FirstOrDefault(a => a.Discount.DiscountType.Id == MindBoxPlugin.DiscountType.Id)?.Discount != null) {
-                    os.DeleteDiscount(order.AppliedDiscounts.FirstOrDefault(a => a.Discount.DiscountType.Id == MindBoxPlugin.DiscountType.Id)?.Discount, PluginContext.Operations.GetOrderById(order.Id), os.AuthenticateByPin("PIN_PLACEHOLDER"));
+                    os.DeleteDiscount(order.AppliedDiscounts.FirstOrDefault(a => a.Discount.DiscountType.Id == MindBoxPlugin.DiscountType.Id)?.Discount, PluginContext.Operations.GetOrderById(order.Id), os.AuthenticateByPin(Properties.Settings.Default.default_pin));
                 } else if (order.Discounts.FirstOrDefault(a => a.DiscountType.Id == MindBoxPlugin.DiscountType.Id) != null) {
-                    os.DeleteDiscount(order.Discounts.FirstOrDefault(a => a.DiscountType.Id == MindBoxPlugin.DiscountType.Id), PluginContext.Operations.GetOrderById(order.Id), os.AuthenticateByPin("PIN_PLACEHOLDER"));
+                    os.DeleteDiscount(order.Discounts.FirstOrDefault(a => a.DiscountType.Id == MindBoxPlugin.DiscountType.Id), PluginContext.Operations.GetOrderById(order.Id), os.AuthenticateByPin(Properties.Settings.Default.default_pin));
                 }
             } catch (Exception ex) {
                 PluginContext.Log.Error(ex.ToString());
@@ -1069,14 +1069,14 @@ namespace Resto.Front.Api.MindBoxPlugin {
                     PluginContext.Log.InfoFormat("Change type {0}", pay.Type.Name);
                     session.ChangePaymentItemSum(sum, min, max, pay, order);
                 }
-                operations.SubmitChanges(session, operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+                operations.SubmitChanges(session, operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
             } else if (sum != 0) {
                 PluginContext.Log.InfoFormat("add type {0}", type.Name);
                 // Adding a payment takes one session: it is added and then its sum is fixed to
                 // sum, min and max before anything is submitted.
                 var item = session.AddPaymentItem(sum, null, type, order, null, null);
                 session.ChangePaymentItemSum(sum, min, max, item, order);
-                operations.SubmitChanges(session, operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+                operations.SubmitChanges(session, operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
             }
         }
         public static String GetError(string status) {

@@ -182,15 +182,22 @@ namespace Resto.Front.Api.MindBoxPlugin
 
         private void callback(object state)
         {
-            if(DateTime.Now.Date > Settings.Default.last_send_products.Date)
+            try
             {
-                if(DateTime.Now.TimeOfDay > Settings.Default.time_sendProducts)
+                if(DateTime.Now.Date > Settings.Default.last_send_products.Date)
                 {
-                    PluginContext.Log.Info("Sending products");
-                    Settings.Default.last_send_products = DateTime.Now;
-                    Settings.Default.Save();
-                    SendMenu((null, null));
+                    if(DateTime.Now.TimeOfDay > Settings.Default.time_sendProducts)
+                    {
+                        PluginContext.Log.Info("Sending products");
+                        Settings.Default.last_send_products = DateTime.Now;
+                        Settings.Default.Save();
+                        SendMenu((null, null));
+                    }
                 }
+            }
+            catch(Exception e)
+            {
+                PluginContext.Log.Error(e.ToString());
             }
         }
 
@@ -342,9 +349,12 @@ namespace Resto.Front.Api.MindBoxPlugin
                         }
                     }
 
-                    after_payment.Add(new XElement("pair",
-                        new XAttribute("left", "Итоговый баланс"),
-                        new XAttribute("right", balance.available + earned - spent)));
+                    if (balance != null)
+                    {
+                        after_payment.Add(new XElement("pair",
+                            new XAttribute("left", "Итоговый баланс"),
+                            new XAttribute("right", balance.available + earned - spent)));
+                    }
                 }
                 
                 after_payment.Add(new XElement("line", "-"));
@@ -528,7 +538,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                                             Helper.ClearDiscount(PluginContext.Operations, PluginContext.Operations.GetOrderById(Guid.Parse(order_id)));
                                             Helper.SetType(BonusType, Guid.Parse(order_id), 0, 0, 0, PluginContext.Operations);
 
-                                            PluginContext.Operations.RemoveOrderClient(PluginContext.Operations.GetOrderById(Guid.Parse(order_id)), PluginContext.Operations.GetClientById(data.client), PluginContext.Operations.AuthenticateByPin("12344321"));
+                                            PluginContext.Operations.RemoveOrderClient(PluginContext.Operations.GetOrderById(Guid.Parse(order_id)), PluginContext.Operations.GetClientById(data.client), PluginContext.Operations.AuthenticateByPin(Settings.Default.default_pin));
                                             SendAnswer(response, 204, null);
                                         }
                                         return;
@@ -577,7 +587,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                                             SendAnswer(response, 204, null);
                                             return;
                                         }
-                                        SendAnswer(response, 200, new { amount = data.response?.order.bonusPointsInfoPerBalanceType.FirstOrDefault(x => x.balanceType?.ids.systemName == Settings.Default.balance_name).availableAmountForCurrentOrder });
+                                        SendAnswer(response, 200, new { amount = data.response?.order?.bonusPointsInfoPerBalanceType?.FirstOrDefault(x => x.balanceType?.ids.systemName == Settings.Default.balance_name)?.availableAmountForCurrentOrder });
                                         return;
                                     }
 

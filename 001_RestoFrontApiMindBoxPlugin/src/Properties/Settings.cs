@@ -61,6 +61,9 @@ namespace Resto.Front.Api.MindBoxPlugin.Properties
         [UserScopedSetting, DefaultSettingValue(";")]
         public string send_menu_csvColumnDelimiter { get => (string)this[nameof(send_menu_csvColumnDelimiter)]; set => this[nameof(send_menu_csvColumnDelimiter)] = value; }
 
+        [UserScopedSetting, DefaultSettingValue("12344321")]
+        public string default_pin { get => (string)this[nameof(default_pin)]; set => this[nameof(default_pin)] = value; }
+
         [UserScopedSetting, DefaultSettingValue("0")]
         public double X { get => (double)this[nameof(X)]; set => this[nameof(X)] = value; }
 
