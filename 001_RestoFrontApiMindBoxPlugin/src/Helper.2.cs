@@ -60,8 +60,8 @@ namespace Resto.Front.Api.MindBoxPlugin {
                     response = MindBox.AnonymousPreorder(request, out string error);
                 }
                 // When the coupon is not CanBeUsed, the error is shown on the UI thread, the promo
-                // code is dropped from the stored data and the precheque is asked for again. That
-                // second request is the same request object, so it still carries the coupon.
+                // code is dropped from the stored data and from the request, and the precheque is
+                // asked for again without the coupon.
                 if (show_promocode_error && !string.IsNullOrEmpty(data?.promocode)) {
                     // A null response or a missing couponsInfo also counts as unusable and goes
                     // into the error branch, where GetError returns the fallback message.
@@ -70,6 +70,7 @@ namespace Resto.Front.Api.MindBoxPlugin {
                             new OkWindow("Ошибка", GetError(response?.order.couponsInfo?.FirstOrDefault()?.coupon?.status)).ShowDialog();
                         });
                         data.promocode = null;
+                        request.order.coupons = null;
                         if (request.customer != null) {
                             response = MindBox.AuthorizedPreorder(request, out string error);
                         } else {
@@ -291,10 +292,11 @@ namespace Resto.Front.Api.MindBoxPlugin {
             }
             var res = order.AppliedDiscounts.Where(x => x.DiscountSumByOrderItemId == null).ToList();
             foreach (var dis in res) {
+                var share = dis.DiscountSum * item.Cost / order.FullSum / res.Count;
                 if (dis.Discount.DiscountType.Id != MindBoxPlugin.DiscountType.Id) {
                     list.Add(new RequestedPromotion {
                         type = "discount",
-                        amount = dis.DiscountSum * item.Cost / order.FullSum / res.Count,
+                        amount = share,
                         promotion = new Promotion {
                             name = dis.Discount.DiscountType.Name,
                             ids = new Ids {
@@ -303,10 +305,9 @@ namespace Resto.Front.Api.MindBoxPlugin {
                         }
                     });
                 }
-                // Runs for every order-wide discount, even when the one just read is the plugin's
-                // own and nothing was added; then it subtracts the amount of whatever entry was
-                // added last, or throws if none has been added yet.
-                alreadyDiscounted -= list.LastOrDefault().amount;
+                // Runs for every order-wide discount: the item's share is taken off the remainder,
+                // the plugin's own included, as in the per-item loop above.
+                alreadyDiscounted -= share;
             }
             // The leftover from rounding and the proportional split goes onto the last promotion,
             // so the amounts add up to Cost minus ResultSum. Example: Cost 300, ResultSum 250 and
@@ -345,10 +346,11 @@ namespace Resto.Front.Api.MindBoxPlugin {
             }
             var res = order.AppliedDiscounts.Where(x => x.DiscountSumByOrderItemId == null).ToList();
             foreach (var dis in res) {
+                var share = dis.DiscountSum * item.Cost / order.FullSum / res.Count;
                 if (dis.Discount.DiscountType.Id != MindBoxPlugin.DiscountType.Id) {
                     list.Add(new RequestedPromotion {
                         type = "discount",
-                        amount = dis.DiscountSum * item.Cost / order.FullSum / res.Count,
+                        amount = share,
                         promotion = new Promotion {
                             name = dis.Discount.DiscountType.Name,
                             ids = new Ids {
@@ -357,9 +359,8 @@ namespace Resto.Front.Api.MindBoxPlugin {
                         }
                     });
                 }
-                // Same ordering as in the product overload: this subtracts the last entry in the
-                // list, which may belong to an earlier discount or throw when the list is empty.
-                alreadyDiscounted -= list.LastOrDefault().amount;
+                // Same as in the product overload: the item's share of every order-wide discount.
+                alreadyDiscounted -= share;
             }
             // The rounding remainder goes onto the last entry, so the list totals Cost minus
             // ResultSum.
@@ -608,13 +609,13 @@ namespace Resto.Front.Api.MindBoxPlugin {
                                     // the external delete below is also skipped for this one. Any
                                     // other failure is only logged, and the external delete is
                                     // still tried.
-                                    operations.DeletePaymentItem(payment, PluginContext.Operations.GetDeliveryOrderById(order2.Id), PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+                                    operations.DeletePaymentItem(payment, PluginContext.Operations.GetDeliveryOrderById(order2.Id), PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
                                 } catch (EntityAlreadyInUseException) { continue; } catch (Exception ex) {
                                     PluginContext.Log.Error(ex.ToString());
                                 }
                                 try {
                                     PluginContext.Log.Info("DeleteExternalPaymentItem " + payment.Type.Name);
-                                    operations.DeleteExternalPaymentItem(payment, PluginContext.Operations.GetDeliveryOrderById(order2.Id), PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+                                    operations.DeleteExternalPaymentItem(payment, PluginContext.Operations.GetDeliveryOrderById(order2.Id), PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
                                 } catch (EntityAlreadyInUseException) { } catch (Exception ex) {
                                     PluginContext.Log.Error(ex.ToString());
                                 }
@@ -733,11 +734,11 @@ namespace Resto.Front.Api.MindBoxPlugin {
                             data.response = UpdatePrecheque(data, PluginContext.Operations.GetOrderById(orderId));
                             // When the platform allows less than was asked for, the request is cut
                             // down to what it allows and asked again, so the stored amount matches
-                            // what will be spent. A response with no entry for the configured
-                            // balance throws NullReferenceException.
-                            if (data.withdrawamount != data.response.order.bonusPointsInfoPerBalanceType.FirstOrDefault(x => x.balanceType?.ids.systemName == Properties.Settings.Default.balance_name).spentAmountForCurrentOrder) {
-                                data.withdrawamount = data.response.order.bonusPointsInfoPerBalanceType.FirstOrDefault(x => x.balanceType?.ids.systemName == Properties.Settings.Default.balance_name).spentAmountForCurrentOrder;
-                                PluginContext.Log.Info($"Withraw amount {data.withdrawamount}!= data.response.order.totalBonusPointsInfo.spentAmountForCurrentOrder {data.response.order.bonusPointsInfoPerBalanceType.FirstOrDefault(x => x.balanceType?.ids.systemName == Properties.Settings.Default.balance_name).spentAmountForCurrentOrder}");
+                            // what will be spent. Without a response or an entry for the configured
+                            // balance the amount asked for stays.
+                            if (data.response?.order?.bonusPointsInfoPerBalanceType?.FirstOrDefault(x => x.balanceType?.ids.systemName == Properties.Settings.Default.balance_name) is BonusPointsInfo info && data.withdrawamount != info.spentAmountForCurrentOrder) {
+                                data.withdrawamount = info.spentAmountForCurrentOrder;
+                                PluginContext.Log.Info($"Withraw amount {data.withdrawamount}!= data.response.order.totalBonusPointsInfo.spentAmountForCurrentOrder {info.spentAmountForCurrentOrder}");
                                 data.response = UpdatePrecheque(data, PluginContext.Operations.GetOrderById(orderId));
                             }
                             break;
@@ -749,7 +750,7 @@ namespace Resto.Front.Api.MindBoxPlugin {
                             var order = PluginContext.Operations.GetOrderById(orderId);
                             if (data.client != Guid.Empty) {
                                 PluginContext.Log.Info("Remove client");
-                                operations.RemoveOrderClient(PluginContext.Operations.GetOrderById(orderId), PluginContext.Operations.GetClientById(data.client), PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+                                operations.RemoveOrderClient(PluginContext.Operations.GetOrderById(orderId), PluginContext.Operations.GetClientById(data.client), PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
                                 PluginContext.Log.Info("Remove client success");
                             }
                             ClearDiscount(operations, order);
@@ -848,16 +849,16 @@ namespace Resto.Front.Api.MindBoxPlugin {
                         // A POS client is found by phone, or made as "Гость" when the name is
                         // blank, and then added to the order. A failure here is only logged and
                         // the platform data is still stored, with an empty client id.
-                        var cl = PluginContext.Operations.TryGetClientByPhone(customer.mobilePhone, PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+                        var cl = PluginContext.Operations.TryGetClientByPhone(customer.mobilePhone, PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
                         if (cl == null) {
                             string name = (customer.lastName + " " + customer.firstName + " " + customer.middleName).Trim();
                             if (string.IsNullOrWhiteSpace(name))
                                 name = "Гость";
-                            cl = PluginContext.Operations.CreateClient(Guid.NewGuid(), name, new List<PhoneDto>() { new PhoneDto { IsMain = true, PhoneValue = customer.mobilePhone } }, null, DateTime.Now, PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+                            cl = PluginContext.Operations.CreateClient(Guid.NewGuid(), name, new List<PhoneDto>() { new PhoneDto { IsMain = true, PhoneValue = customer.mobilePhone } }, null, DateTime.Now, PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
                         }
                         
                         client_id = cl.Id;
-                        operations.AddClientToOrder(PluginContext.Operations.GetOrderById(orderId), cl, PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+                        operations.AddClientToOrder(PluginContext.Operations.GetOrderById(orderId), cl, PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
                     } catch (Exception ex) {
                         PluginContext.Log.Error(ex.ToString());
                     }
@@ -986,10 +987,10 @@ namespace Resto.Front.Api.MindBoxPlugin {
             PluginContext.Log.Info("DiscountType: " + MindBoxPlugin.DiscountType?.Name);
             try {
                 if (discount_sum > 0) {
-                    os.AddFlexibleSumDiscount(discount_sum, MindBoxPlugin.DiscountType, PluginContext.Operations.GetOrderById(order.Id), os.AuthenticateByPin("PIN_PLACEHOLDER"));
+                    os.AddFlexibleSumDiscount(discount_sum, MindBoxPlugin.DiscountType, PluginContext.Operations.GetOrderById(order.Id), os.AuthenticateByPin(Properties.Settings.Default.default_pin));
                     // The sum is added first, then limited to the lines the platform discounted;
                     // lines with 0 are dropped from the selection.
-                    os.ChangeSelectiveDiscount((from id in itemsIdWithSum where id.Item2 > 0 select id).ToList(), PluginContext.Operations.GetOrderById(order.Id), MindBoxPlugin.DiscountType, os.AuthenticateByPin("PIN_PLACEHOLDER"));
+                    os.ChangeSelectiveDiscount((from id in itemsIdWithSum where id.Item2 > 0 select id).ToList(), PluginContext.Operations.GetOrderById(order.Id), MindBoxPlugin.DiscountType, os.AuthenticateByPin(Properties.Settings.Default.default_pin));
                 }
 
 
@@ -1013,9 +1014,9 @@ namespace Resto.Front.Api.MindBoxPlugin {
                 // An applied discount is removed first; a discount that is attached but not
                 // applied is the fallback.
                 if (order.AppliedDiscounts.FirstOrDefault(a => a.Discount.DiscountType.Id == MindBoxPlugin.DiscountType.Id)?.Discount != null) {
-                    os.DeleteDiscount(order.AppliedDiscounts.FirstOrDefault(a => a.Discount.DiscountType.Id == MindBoxPlugin.DiscountType.Id)?.Discount, PluginContext.Operations.GetOrderById(order.Id), os.AuthenticateByPin("PIN_PLACEHOLDER"));
+                    os.DeleteDiscount(order.AppliedDiscounts.FirstOrDefault(a => a.Discount.DiscountType.Id == MindBoxPlugin.DiscountType.Id)?.Discount, PluginContext.Operations.GetOrderById(order.Id), os.AuthenticateByPin(Properties.Settings.Default.default_pin));
                 } else if (order.Discounts.FirstOrDefault(a => a.DiscountType.Id == MindBoxPlugin.DiscountType.Id) != null) {
-                    os.DeleteDiscount(order.Discounts.FirstOrDefault(a => a.DiscountType.Id == MindBoxPlugin.DiscountType.Id), PluginContext.Operations.GetOrderById(order.Id), os.AuthenticateByPin("PIN_PLACEHOLDER"));
+                    os.DeleteDiscount(order.Discounts.FirstOrDefault(a => a.DiscountType.Id == MindBoxPlugin.DiscountType.Id), PluginContext.Operations.GetOrderById(order.Id), os.AuthenticateByPin(Properties.Settings.Default.default_pin));
                 }
             } catch (Exception ex) {
                 PluginContext.Log.Error(ex.ToString());
@@ -1068,14 +1069,14 @@ namespace Resto.Front.Api.MindBoxPlugin {
                     PluginContext.Log.InfoFormat("Change type {0}", pay.Type.Name);
                     session.ChangePaymentItemSum(sum, min, max, pay, order);
                 }
-                operations.SubmitChanges(session, operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+                operations.SubmitChanges(session, operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
             } else if (sum != 0) {
                 PluginContext.Log.InfoFormat("add type {0}", type.Name);
                 // Adding a payment takes one session: it is added and then its sum is fixed to
                 // sum, min and max before anything is submitted.
                 var item = session.AddPaymentItem(sum, null, type, order, null, null);
                 session.ChangePaymentItemSum(sum, min, max, item, order);
-                operations.SubmitChanges(session, operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+                operations.SubmitChanges(session, operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
             }
         }
         public static String GetError(string status) {

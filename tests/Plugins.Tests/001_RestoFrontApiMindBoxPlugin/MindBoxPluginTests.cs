@@ -5,6 +5,7 @@ using System.Net;
 using System.Reflection;
 using System.Threading;
 using Newtonsoft.Json.Linq;
+using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.StandIn;
@@ -78,6 +79,9 @@ namespace Plugins.Tests.Part001
             Assert.True(service.Customers.Single(c => c.Phone == "79990000123").Confirmed);
             Assert.Contains(host.Output, l => l.StartsWith("popup: Неверный код"));
             Assert.Contains("notification: Mindbox: Пользователь успешно зарегистрирован", host.Output);
+            host.Answer("123");
+            host.PressButton("Mindbox - регистрация пользователя"); // the service refuses the phone without a customer
+            Assert.Contains("popup: Ошибка: ValidationError", host.Output);
         }
 
         [Fact]
@@ -88,6 +92,10 @@ namespace Plugins.Tests.Part001
             Assert.Contains(host.Output, l => l.StartsWith("popup: Не найден клиент"));
             host.Answer(Phone);
             Assert.Throws<FileNotFoundException>(() => host.PressButton("Mindbox - поиск пользователя")); // UserWindow is WPF
+            service.Unavailable = true; // an error status with an empty body
+            host.Answer(Phone);
+            host.PressButton("Mindbox - поиск пользователя");
+            Assert.Contains(host.Output, l => l.StartsWith("popup: Ошибка: ") && l.Contains("503"));
         }
 
         [Fact]
@@ -241,6 +249,8 @@ namespace Plugins.Tests.Part001
         {
             var answer = JObject.Parse(CheckinByPhone());
             Assert.Equal(Phone, (string)answer["client"]["phone"]);
+            Assert.Equal("Петров", (string)answer["client"]["surname"]);
+            Assert.Equal("Иван", (string)answer["client"]["name"]);
             Assert.Equal(1000m, (decimal)answer["balance"]["bonus"]);
             Assert.Equal(300m, (decimal)answer["balance"]["max_to_apply"]);
             var unknown = JObject.Parse(host.CallExternalOperation("LoyaltyExchange", "Checkin", $"{{\"orderId\":\"{host.CreateOrder().Id}\",\"type\":\"phone\",\"identifier\":\"79990009999\"}}"));
@@ -260,12 +270,15 @@ namespace Plugins.Tests.Part001
             Assert.Null(Data());
             Assert.Empty(order.Clients);
             Assert.Equal(400, Send("GET", url + "unknown").code);
+            service.Unavailable = true;
+            Assert.Equal(500, Send("POST", url + "checkin", "{\"Value\":\"" + Card + "\"}").code); // answered, not left open
         }
 
         private static (int code, string body) Send(string method, string url, string body = null)
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
+            request.Timeout = 10000;
             if (body != null)
                 using (var writer = new StreamWriter(request.GetRequestStream()))
                     writer.Write(body);
@@ -309,7 +322,10 @@ namespace Plugins.Tests.Part001
             Assert.Equal(1000 - 300 + 15, Balance);
             host.CancelPayment(order, item);
             Assert.Equal(1000, Balance);
+            Assert.Equal(0, Data().response.order.bonusPointsChanges.Single().spentAmount); // the fresh answer without the write-off
             Assert.Throws<PaymentActionFailedException>(() => host.ReturnPayment(order, item)); // nothing left to return
+            var processor = (IPaymentProcessor)typeof(Plugin.MindBoxPlugin).GetField("bonusPaymentProcessor", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.Throws<PaymentActionFailedException>(() => processor.ReturnPaymentWithoutOrder(100, null, item.Type.Id, host.PointOfSale, host.Cashier, host.Printer, host.View));
         }
 
         [Fact]
