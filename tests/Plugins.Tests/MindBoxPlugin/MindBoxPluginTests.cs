@@ -12,7 +12,7 @@ using Resto.Front.Api.StandIn;
 using Xunit;
 using Plugin = Resto.Front.Api.MindBoxPlugin;
 
-namespace Plugins.Tests.Part001
+namespace Plugins.Tests.MindBoxPlugin
 {
     public class MindBoxPluginTests : IDisposable
     {
