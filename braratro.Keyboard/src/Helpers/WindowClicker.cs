@@ -19,9 +19,9 @@ namespace braratro.Keyboard.Helpers
             // window never fails because of this helper.
             try
             {
-                var windowHandler = new WindowInteropHelper(wnd);
+                var interopHelper = new WindowInteropHelper(wnd);
                 WinApi.RECT rect;
-                WinApi.GetWindowRect(new System.Runtime.InteropServices.HandleRef(wnd, windowHandler.Handle), out rect);
+                WinApi.GetWindowRect(new System.Runtime.InteropServices.HandleRef(wnd, interopHelper.Handle), out rect);
                 // The click point is centred horizontally and placed a quarter of the way down
                 // from the top, e.g. a window at top 0 and bottom 768 is clicked at y 192.
                 int x = rect.Left + (rect.Right - rect.Left) / 2;

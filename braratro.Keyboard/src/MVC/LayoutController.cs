@@ -154,8 +154,8 @@ namespace braratro.Keyboard.MVC
         private static KeyboardLayout[] LoadKeyboardLayouts()
         {
             InputLanguage defaultInputLanguage = InputLanguage.DefaultInputLanguage;
-            var installedLayoutIds = GetInputLanguageCollection(defaultInputLanguage);
-            return installedLayoutIds.Select(inputLanguage => LoadKeyboardLayout(inputLanguage, defaultInputLanguage.Equals(inputLanguage))).ToArray();
+            var inputLanguages = GetInputLanguageCollection(defaultInputLanguage);
+            return inputLanguages.Select(inputLanguage => LoadKeyboardLayout(inputLanguage, defaultInputLanguage.Equals(inputLanguage))).ToArray();
         }
 
         private static IEnumerable<InputLanguage> GetInputLanguageCollection(InputLanguage defaultInputLanguage)
