@@ -439,7 +439,7 @@ namespace Resto.Front.Api.GazeWalletPlugin
         }
         public static List<Product> GetProducts(IOrder order)
         {
-            List<Product> products1 = new List<Product>();
+            List<Product> products = new List<Product>();
             foreach (IOrderRootItem rootItem in order.Items)
             {
                 if (rootItem is IOrderProductItem)
@@ -448,11 +448,11 @@ namespace Resto.Front.Api.GazeWalletPlugin
                     // Modifier lines are sent flat next to their parent product with their own
                     // amount, so the service gets one entry per product or modifier rather than a
                     // nested structure.
-                    products1.Add(new Product() { count = product.Amount,id= product.Product.Id.ToString(),title=product.Product.Name,unit_cost=product.Price });
+                    products.Add(new Product() { count = product.Amount,id= product.Product.Id.ToString(),title=product.Product.Name,unit_cost=product.Price });
 
                     foreach (IOrderModifierItem modif in product.AssignedModifiers)
                     {
-                        products1.Add(new Product() { count = modif.Amount,id= modif.Product.Id.ToString(),title=modif.Product.Name,unit_cost=modif.Price });
+                        products.Add(new Product() { count = modif.Amount,id= modif.Product.Id.ToString(),title=modif.Product.Name,unit_cost=modif.Price });
 
                     }
                 }
@@ -466,26 +466,26 @@ namespace Resto.Front.Api.GazeWalletPlugin
                         // Both components of a compound item use the compound's amount, not a
                         // per-component amount; a half-and-half pizza of amount 2 yields two
                         // component lines each with count 2.
-                        products1.Add(new Product() { count = compound.Amount, id = component.Product.Id.ToString(), title = component.Product.Name, unit_cost = component.Price });
+                        products.Add(new Product() { count = compound.Amount, id = component.Product.Id.ToString(), title = component.Product.Name, unit_cost = component.Price });
 
                         foreach (IOrderModifierItem modif in component.Modifiers)
                         {
-                            products1.Add(new Product() { count = modif.Amount, id = modif.Product.Id.ToString(), title = modif.Product.Name, unit_cost = modif.Price });
+                            products.Add(new Product() { count = modif.Amount, id = modif.Product.Id.ToString(), title = modif.Product.Name, unit_cost = modif.Price });
                         }
                     }
                     if (compound.SecondaryComponent != null)
                     {
                         IOrderCompoundItemComponent component = compound.SecondaryComponent;
-                        products1.Add(new Product() { count = compound.Amount, id = component.Product.Id.ToString(), title = component.Product.Name, unit_cost = component.Price });
+                        products.Add(new Product() { count = compound.Amount, id = component.Product.Id.ToString(), title = component.Product.Name, unit_cost = component.Price });
 
                         foreach (IOrderModifierItem modif in component.Modifiers)
                         {
-                            products1.Add(new Product() { count = modif.Amount, id = modif.Product.Id.ToString(), title = modif.Product.Name, unit_cost = modif.Price });
+                            products.Add(new Product() { count = modif.Amount, id = modif.Product.Id.ToString(), title = modif.Product.Name, unit_cost = modif.Price });
                         }
                     }
                     foreach (IOrderModifierItem modif in compound.CommonModifiers)
                     {
-                        products1.Add(new Product() { count = modif.Amount, id = modif.Product.Id.ToString(), title = modif.Product.Name, unit_cost = modif.Price });
+                        products.Add(new Product() { count = modif.Amount, id = modif.Product.Id.ToString(), title = modif.Product.Name, unit_cost = modif.Price });
 
                     }
                 }
@@ -494,7 +494,7 @@ namespace Resto.Front.Api.GazeWalletPlugin
             // Lines whose unit price is zero or below are dropped, so free items and free
             // modifiers never reach the wallet service; removing the filter changes the basket
             // every calc and pay call sees.
-            return products1.Where(a => a.unit_cost > 0).ToList();
+            return products.Where(a => a.unit_cost > 0).ToList();
         }
         public void OnNext(EntityChangedEventArgs<IOrder> entity)
         {
