@@ -238,7 +238,7 @@ namespace Resto.Front.Api.GazeWalletPlugin
                         {
                             // Payment items are added under a user authenticated by the PIN of
                             // the Pin setting rather than the cashier in the current session.
-                            operations.AddPaymentItem(data.sum, null, this.PaymentType as IPaymentType, order, operations.AuthenticateByPin(Settings.Default.Pin));
+                            operations.AddPaymentItem(data.sum, null, this.PaymentType, order, operations.AuthenticateByPin(Settings.Default.Pin));
                         }
                     }
                     // Every type except plain BONUS gets a discount computed by the service on
