@@ -294,16 +294,16 @@ namespace Resto.Front.Api.GazeWalletPlugin
                     if (storage.client.type == "BONUS")
                     {
                         
-                        var bonus_pay = GazeWallet.BonusPay(storage.client.number, order.ResultSum, storage.sum,GetProducts(order));
+                        GazeWallet.BonusPay(storage.client.number, order.ResultSum, storage.sum,GetProducts(order));
                     }
                     else if (storage.client.type == "BONUS_DISCOUNT")
                     {
                        
-                        var bonus_discount = GazeWallet.BonusDiscountPay(storage.client.number, order.ResultSum, storage.sum,GetProducts(order));
+                        GazeWallet.BonusDiscountPay(storage.client.number, order.ResultSum, storage.sum,GetProducts(order));
                     }
                     else
                     {
-                        var discount = GazeWallet.DiscountPay(storage.client.number, order.ResultSum, GetProducts(order));
+                        GazeWallet.DiscountPay(storage.client.number, order.ResultSum, GetProducts(order));
                     }
 
                 }
