@@ -39,7 +39,7 @@ namespace Services
 
         private static int Level(Client client) => Array.FindLastIndex(Levels, l => client.spent >= l.from);
 
-        private static int R(decimal value) => (int)Math.Round(value);
+        private static int ToInt(decimal value) => (int)Math.Round(value);
 
         protected override (int status, string body) Handle(string method, string path, string query, WebHeaderCollection headers, string body)
         {
@@ -82,7 +82,7 @@ namespace Services
             int now = Level(client);
             return (200, JsonConvert.SerializeObject(new
             {
-                sum = R(sum), bonuses_used = R(use), discount = R(discount), total = R(total), bonuses_added = R(added), bonuses_all = R(client.bonuses),
+                sum = ToInt(sum), bonuses_used = ToInt(use), discount = ToInt(discount), total = ToInt(total), bonuses_added = ToInt(added), bonuses_all = ToInt(client.bonuses),
                 current_loyalty_name = Levels[now].name, current_loyalty_level = now + 1, bonus_percent = bonus ? Levels[now].percent : 0,
                 discount_percent = discounted ? Levels[now].percent : 0, was_level_up = now > level,
             }));
