@@ -226,7 +226,6 @@ namespace Resto.Front.Api.ElveZo
             try
             {
                 var order = PluginContext.Operations.GetOrderById(orderId);
-                var disc = order.AppliedDiscounts;
 
                 var doc = new Rkeeper
                 {
@@ -520,7 +519,7 @@ namespace Resto.Front.Api.ElveZo
                                 session.Creator = new Creator()
                                 {
                                     Id = selectedOrder.Waiter?.Id.ToString(),
-                                    Name = selectedOrder.Waiter?.Name.ToString()
+                                    Name = selectedOrder.Waiter?.Name
                                 };
 
                                 session.Dish = new List<Dish>();
