@@ -172,7 +172,7 @@ namespace Resto.Front.Api.ElveZo
                             
                             Payments.Add(order.Id, new PaymentInfo
                             {
-                                card_name = data.CardNumber,
+                                card_number = data.CardNumber,
                                 type = "1",
                                 sum = final_sum
                             });
@@ -192,7 +192,7 @@ namespace Resto.Front.Api.ElveZo
                         );
                         Payments.Add(order.Id, new PaymentInfo
                         {
-                            card_name = data.CardNumber,
+                            card_number = data.CardNumber,
                             type = "0",
                             sum = final_sum
                         });
@@ -342,8 +342,8 @@ namespace Resto.Front.Api.ElveZo
                 {
                     doc.RKTransactInfoEx.Add(new RKTransactInfoEx()
                     {
-                        CardNumber = Payments[order.Id].card_name,
-                        Card = Payments[order.Id].card_name,
+                        CardNumber = Payments[order.Id].card_number,
+                        Card = Payments[order.Id].card_number,
                         Kind = Payments[order.Id].type,
                         Summa = ((int)(-Payments[order.Id].sum * 100)).ToString()
                     });

@@ -2,7 +2,7 @@ namespace Resto.Front.Api.ElveZo
 {
     public class PaymentInfo
     {
-        public string card_name { get; set; }
+        public string card_number { get; set; }
 
         // "0" - оплата картой, "1" - скидка
         public string type { get; set; }
