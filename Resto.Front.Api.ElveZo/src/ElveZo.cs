@@ -293,7 +293,7 @@ namespace Resto.Front.Api.ElveZo
                     {
                         foreach (var mod in modifiers)
                         {
-                            var line2 = new LINE
+                            var modifierLine = new LINE
                             {
                                 Id = mod.Product.Id.ToString(),
                                 Code = mod.Product.Number.ToString(),
@@ -302,7 +302,7 @@ namespace Resto.Front.Api.ElveZo
                                 Quantity = mod.Amount.ToString(),
                                 Sum = ((int)(mod.ResultSum * 100)).ToString()
                             };
-                            doc.CHECK.CHECKDATA.CHECKLINES.LINE.Add(line2);
+                            doc.CHECK.CHECKDATA.CHECKLINES.LINE.Add(modifierLine);
                         }
                     }
                 }
@@ -545,7 +545,7 @@ namespace Resto.Front.Api.ElveZo
                                     {
                                         foreach (var mod in modifiers)
                                         {
-                                            var dish2 = new Dish
+                                            var modifierDish = new Dish
                                             {
                                                 Id = mod.Product.Id.ToString(),
                                                 Guid = mod.Product.Id.ToString(),
@@ -555,7 +555,7 @@ namespace Resto.Front.Api.ElveZo
                                                 Quantity = mod.Amount.ToString(),
                                                 Amount = ((int)(100 * mod.ResultSum)).ToString()
                                             };
-                                            session.Dish.Add(dish2);
+                                            session.Dish.Add(modifierDish);
                                         }
                                     }
                                 }
