@@ -363,10 +363,10 @@ namespace Resto.Front.Api.ElveZo
                     { "RequestData", xml }
                 };
 
-                var isBonusPayment = order.Payments.Where(x => x.Type.Id == PluginContext.Operations.GetPaymentTypes()
+                var bonusPayment = order.Payments.Where(x => x.Type.Id == PluginContext.Operations.GetPaymentTypes()
                     .FirstOrDefault(a => a.Name == Settings.Default.payment_type).Id).FirstOrDefault();
                 // если все оплаты выполнены не по карте,а есть оплата сертификатом
-                if(isBonusPayment == null && Payments.ContainsKey(orderId) && Payments[orderId].type == "0")
+                if(bonusPayment == null && Payments.ContainsKey(orderId) && Payments[orderId].type == "0")
                 {
                     PluginContext.Log.Info("Продажа сертификата");
                     return null;
