@@ -423,9 +423,9 @@ namespace Resto.Front.Api.ElveZo
                                 {
                                     string pin = query?.RK7CMD.RefName;
                                     PluginContext.Log.Info("Checking pin");
-                                    ICredentials result_pin = PluginContext.Operations.AuthenticateByPin(pin);
+                                    ICredentials credentials = PluginContext.Operations.AuthenticateByPin(pin);
                                     result.Status = "Ok";
-                                    var user = PluginContext.Operations.GetUser(result_pin);
+                                    var user = PluginContext.Operations.GetUser(credentials);
                                     PluginContext.Log.InfoFormat("Auth - "+ user.Name);
                                     result.Order = new Order()
                                     {
