@@ -172,7 +172,7 @@ namespace Resto.Front.Api.ElveZo
                             
                             Payments.Add(order.Id, new PaymentInfo
                             {
-                                card_name = data.CardNumber,
+                                card_number = data.CardNumber,
                                 type = "1",
                                 sum = final_sum
                             });
@@ -192,7 +192,7 @@ namespace Resto.Front.Api.ElveZo
                         );
                         Payments.Add(order.Id, new PaymentInfo
                         {
-                            card_name = data.CardNumber,
+                            card_number = data.CardNumber,
                             type = "0",
                             sum = final_sum
                         });
@@ -226,7 +226,6 @@ namespace Resto.Front.Api.ElveZo
             try
             {
                 var order = PluginContext.Operations.GetOrderById(orderId);
-                var disc = order.AppliedDiscounts;
 
                 var doc = new Rkeeper
                 {
@@ -294,7 +293,7 @@ namespace Resto.Front.Api.ElveZo
                     {
                         foreach (var mod in modifiers)
                         {
-                            var line2 = new LINE
+                            var modifierLine = new LINE
                             {
                                 Id = mod.Product.Id.ToString(),
                                 Code = mod.Product.Number.ToString(),
@@ -303,7 +302,7 @@ namespace Resto.Front.Api.ElveZo
                                 Quantity = mod.Amount.ToString(),
                                 Sum = ((int)(mod.ResultSum * 100)).ToString()
                             };
-                            doc.CHECK.CHECKDATA.CHECKLINES.LINE.Add(line2);
+                            doc.CHECK.CHECKDATA.CHECKLINES.LINE.Add(modifierLine);
                         }
                     }
                 }
@@ -343,8 +342,8 @@ namespace Resto.Front.Api.ElveZo
                 {
                     doc.RKTransactInfoEx.Add(new RKTransactInfoEx()
                     {
-                        CardNumber = Payments[order.Id].card_name,
-                        Card = Payments[order.Id].card_name,
+                        CardNumber = Payments[order.Id].card_number,
+                        Card = Payments[order.Id].card_number,
                         Kind = Payments[order.Id].type,
                         Summa = ((int)(-Payments[order.Id].sum * 100)).ToString()
                     });
@@ -364,10 +363,10 @@ namespace Resto.Front.Api.ElveZo
                     { "RequestData", xml }
                 };
 
-                var isBonusPayment = order.Payments.Where(x => x.Type.Id == PluginContext.Operations.GetPaymentTypes()
+                var bonusPayment = order.Payments.Where(x => x.Type.Id == PluginContext.Operations.GetPaymentTypes()
                     .FirstOrDefault(a => a.Name == Settings.Default.payment_type).Id).FirstOrDefault();
                 // если все оплаты выполнены не по карте,а есть оплата сертификатом
-                if(isBonusPayment == null && Payments.ContainsKey(orderId) && Payments[orderId].type == "0")
+                if(bonusPayment == null && Payments.ContainsKey(orderId) && Payments[orderId].type == "0")
                 {
                     PluginContext.Log.Info("Продажа сертификата");
                     return null;
@@ -424,9 +423,9 @@ namespace Resto.Front.Api.ElveZo
                                 {
                                     string pin = query?.RK7CMD.RefName;
                                     PluginContext.Log.Info("Checking pin");
-                                    ICredentials result_pin = PluginContext.Operations.AuthenticateByPin(pin);
+                                    ICredentials credentials = PluginContext.Operations.AuthenticateByPin(pin);
                                     result.Status = "Ok";
-                                    var user = PluginContext.Operations.GetUser(result_pin);
+                                    var user = PluginContext.Operations.GetUser(credentials);
                                     PluginContext.Log.InfoFormat("Auth - "+ user.Name);
                                     result.Order = new Order()
                                     {
@@ -520,7 +519,7 @@ namespace Resto.Front.Api.ElveZo
                                 session.Creator = new Creator()
                                 {
                                     Id = selectedOrder.Waiter?.Id.ToString(),
-                                    Name = selectedOrder.Waiter?.Name.ToString()
+                                    Name = selectedOrder.Waiter?.Name
                                 };
 
                                 session.Dish = new List<Dish>();
@@ -546,7 +545,7 @@ namespace Resto.Front.Api.ElveZo
                                     {
                                         foreach (var mod in modifiers)
                                         {
-                                            var dish2 = new Dish
+                                            var modifierDish = new Dish
                                             {
                                                 Id = mod.Product.Id.ToString(),
                                                 Guid = mod.Product.Id.ToString(),
@@ -556,7 +555,7 @@ namespace Resto.Front.Api.ElveZo
                                                 Quantity = mod.Amount.ToString(),
                                                 Amount = ((int)(100 * mod.ResultSum)).ToString()
                                             };
-                                            session.Dish.Add(dish2);
+                                            session.Dish.Add(modifierDish);
                                         }
                                     }
                                 }
