@@ -103,7 +103,7 @@ namespace Resto.Front.Api.GarvaVex
                                 phoneNumber = data.client.phoneNumber,
                             } : null,
                             rows = rows,
-                            applyBonuses = (int)((int)order.Payments.Where((IPaymentItem a) => a.Type.Id == Bonus.Id).Sum((IPaymentItem a) => a.Sum)),
+                            applyBonuses = (int)order.Payments.Where((IPaymentItem a) => a.Type.Id == Bonus.Id).Sum((IPaymentItem a) => a.Sum),
                             promocode = data.promocode,
                             executedAt = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz")
                         }
@@ -137,7 +137,7 @@ namespace Resto.Front.Api.GarvaVex
                         // The bonus amount is recomputed from the order's bonus payment items,
                         // truncated to a whole number, so it matches what was sent as applyBonuses
                         // in the request.
-                        Storage.SetPurchase(order.Id, response, data.promocode, (int)((int)order.Payments.Where((IPaymentItem a) => a.Type.Id == Bonus.Id).Sum((IPaymentItem a) => a.Sum)));
+                        Storage.SetPurchase(order.Id, response, data.promocode, (int)order.Payments.Where((IPaymentItem a) => a.Type.Id == Bonus.Id).Sum((IPaymentItem a) => a.Sum));
                         Storage.SetPaid(order.Id);
 
                         // The ticket is confirmed only when this payment covers the whole order
@@ -213,12 +213,12 @@ namespace Resto.Front.Api.GarvaVex
                             itemTitle = a.product.title,
                             price = a.product.blackPrice,
                         }).ToList(),
-                        refundAmount = (decimal)((int)sum),
+                        refundAmount = (int)sum,
                     }
                 });
                 // A confirmation with a positive refund amount counts as success and clears the
                 // stored data; other outcomes leave it in place.
-                if (return_response != null && return_response.Confirmation != null && return_response.Confirmation.refundAmount > (decimal)0)
+                if (return_response != null && return_response.Confirmation != null && return_response.Confirmation.refundAmount > 0)
                 {
                     Storage.RemoveData(orderId.Value);
                     return;

@@ -199,7 +199,7 @@ namespace Resto.Front.Api.GarvaVex.Helpers {
 				if(item is IOrderProductItem) {
 					orderPrice = (item as IOrderProductItem).Price;
 					Row singleRow = new Row {
-						qty = ((item as IOrderProductItem) as IOrderCookingItem).Amount,
+						qty = (item as IOrderProductItem).Amount,
 						Id = item.Id,
 						product = new CloudDataRowProduct {
 							blackPrice = orderPrice,
@@ -211,7 +211,7 @@ namespace Resto.Front.Api.GarvaVex.Helpers {
 						},
 						manualDiscount =
 							(item as IOrderProductItem).Price 
-							* ((item as IOrderProductItem) as IOrderCookingItem).Amount 
+							* (item as IOrderProductItem).Amount 
 							- (item as IOrderProductItem).ResultSum
 					};
 
@@ -252,7 +252,7 @@ namespace Resto.Front.Api.GarvaVex.Helpers {
 						var primaryPrice = compoundItem.PrimaryComponent.Price;
 						rows.Add(new Row {
 							Id = compoundItem.PrimaryComponent.Id,
-							qty = (compoundItem as IOrderCookingItem).Amount,
+							qty = compoundItem.Amount,
 							product = new CloudDataRowProduct {
 								title = compoundItem.PrimaryComponent.Product.Name,
 								blackPrice = compoundItem.PrimaryComponent.Price,
@@ -278,7 +278,7 @@ namespace Resto.Front.Api.GarvaVex.Helpers {
 						var secondaryPrice = compoundItem.SecondaryComponent.Price;
 						rows.Add(new Row {
 							Id = compoundItem.SecondaryComponent.Id,
-							qty = (compoundItem as IOrderCookingItem).Amount,
+							qty = compoundItem.Amount,
 							product = new CloudDataRowProduct {
 								title = compoundItem.SecondaryComponent.Product.Name,
 								blackPrice = compoundItem.SecondaryComponent.Price,
