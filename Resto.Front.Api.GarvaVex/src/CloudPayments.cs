@@ -271,10 +271,9 @@ namespace Resto.Front.Api.GarvaVex
             try
             {
                 _logger.SignedInfo($"Type {type?.Name} order {orderId} sum {sum} min {min} max {max}", nameof(AddPaymentTypeToOrder));
-                var originOrder = PluginContext.Operations.GetOrderById(orderId);
-                var order = originOrder;
+                var order = PluginContext.Operations.GetOrderById(orderId);
 
-                var item = GarvaVexPlugin.FoundPaymentTypeInOrder(type, originOrder);
+                var item = GarvaVexPlugin.FoundPaymentTypeInOrder(type, order);
                 if (item != null)
                 {
                     if (sum == decimal.Zero)

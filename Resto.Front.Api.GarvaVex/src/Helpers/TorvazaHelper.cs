@@ -122,7 +122,7 @@ namespace Resto.Front.Api.GarvaVex.Helpers {
 		}
 
 		internal static CashOperationData GetCashOperationData(CloudData cloud_data) {
-			CashOperationData data =
+			return
 				new CashOperationData() {
 					cardString = cloud_data?.client?.cardString,
 					collectBonuses = cloud_data?.purchase?.calculationResult?.bonuses?.collected ?? 0,
@@ -130,8 +130,6 @@ namespace Resto.Front.Api.GarvaVex.Helpers {
 					deviceId = Settings.Default.deviceId,
 					sum = cloud_data?.purchase?.calculationResult?.total ?? 0
 				};
-
-			return data;
 		}
 
 		internal static PurchaseRequest GetPurchaseRequest(IOrder order, Client client, CloudData cloud_data, DateTime dateTime) {
@@ -156,13 +154,11 @@ namespace Resto.Front.Api.GarvaVex.Helpers {
 					applyBonuses = cloud_data?.bonus ?? 0
 				};
 
-			var request =
+			return
 				new PurchaseRequest() {
 					txid = order.Id.ToString(),
 					calculationQuery = calculationQuery
 				};
-
-			return request;
 		}
 
 		/// <summary>
@@ -228,7 +224,6 @@ namespace Resto.Front.Api.GarvaVex.Helpers {
 					rows.Add(singleRow);
 
 					foreach(var modifier in ((item as IOrderProductItem).AssignedModifiers)) {
-						var modifierPrice = modifier.Price;
 						Row modifierRow = new Row {
 							Id = modifier.Id,
 							qty = modifier.Amount,
@@ -249,7 +244,6 @@ namespace Resto.Front.Api.GarvaVex.Helpers {
 				if(item is IOrderCompoundItem) {
 					var compoundItem = item as IOrderCompoundItem;
 					if(compoundItem.PrimaryComponent != null) {
-						var primaryPrice = compoundItem.PrimaryComponent.Price;
 						rows.Add(new Row {
 							Id = compoundItem.PrimaryComponent.Id,
 							qty = compoundItem.Amount,
@@ -261,7 +255,6 @@ namespace Resto.Front.Api.GarvaVex.Helpers {
 						});
 						if(compoundItem.PrimaryComponent.Modifiers.Count > 0) {
 							foreach(var modifier in compoundItem.PrimaryComponent.Modifiers) {
-								var modifierPrice = modifier.Price;
 								rows.Add(new Row {
 									Id = modifier.Id,
 									qty = modifier.Amount,
@@ -275,7 +268,6 @@ namespace Resto.Front.Api.GarvaVex.Helpers {
 						}
 					}
 					if(compoundItem.SecondaryComponent != null) {
-						var secondaryPrice = compoundItem.SecondaryComponent.Price;
 						rows.Add(new Row {
 							Id = compoundItem.SecondaryComponent.Id,
 							qty = compoundItem.Amount,
@@ -287,10 +279,6 @@ namespace Resto.Front.Api.GarvaVex.Helpers {
 						});
 						if(compoundItem.SecondaryComponent.Modifiers.Count > 0) {
 							foreach(var modifier in compoundItem.SecondaryComponent.Modifiers) {
-								var modifierPrice = modifier.Price;
-								var resultSum = modifier.Price * modifier.Amount;
-								var discountSum = modifier.ResultSum;
-								var taxPercent = modifier.TaxPercent ?? 0;
 								rows.Add(new Row {
 									Id = modifier.Id,
 									qty = modifier.Amount,
@@ -304,10 +292,6 @@ namespace Resto.Front.Api.GarvaVex.Helpers {
 						}
 					}
 					foreach(var modifier in compoundItem.CommonModifiers) {
-						var modifierPrice = modifier.Price;
-						var resultSum = modifier.Price * modifier.Amount;
-						var discountSum = modifier.ResultSum;
-						var taxPercent = modifier.TaxPercent ?? 0;
 						rows.Add(new Row {
 							Id = modifier.Id,
 							qty = modifier.Amount,
