@@ -323,7 +323,7 @@ namespace Resto.Front.Api.GarvaVex
         {
             _logger.SignedInfo($"Order '{order.Id}'", nameof(OnPaymentAdded));
             PurchaseResponse response = null;
-            string error_mesasge = null;
+            string error_message = null;
             BonusWindow window = null;
             int sum = 0;
             try
@@ -387,14 +387,14 @@ namespace Resto.Front.Api.GarvaVex
                             text = "0";
                         }
                         response = window?.Response ?? data?.purchase;
-                        error_mesasge = window.ErrorMessage;
+                        error_message = window.ErrorMessage;
                         sum = int.Parse(text);
                     });
                 }
 
                 // No response and no error means the dialog was cancelled, so the payment item
                 // just added is removed by setting its sum to zero.
-                if (response == null && string.IsNullOrEmpty(error_mesasge))
+                if (response == null && string.IsNullOrEmpty(error_message))
                 {
                     AddPaymentTypeToOrder(paymentItem.Type, order.Id, decimal.Zero, decimal.Zero, decimal.Zero, operationService);
                 }
@@ -402,7 +402,7 @@ namespace Resto.Front.Api.GarvaVex
                 {
                     if (response == null)
                     {
-                        throw new PaymentActionFailedException(error_mesasge ?? "Операция отменена");
+                        throw new PaymentActionFailedException(error_message ?? "Операция отменена");
                     }
                     var rows = TorvazaHelper.GetRows(order, order.Items, true);
                     TorvazaHelper.AddPaymentTypesToOrder(response, rows, operationService, order.Id);
