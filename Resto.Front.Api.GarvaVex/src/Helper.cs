@@ -1,4 +1,4 @@
-using braratroKeyboard;
+using braratro.Keyboard;
 using Resto.Front.Api.Data.Orders;
 using System;
 using System.Collections.Generic;
