@@ -103,7 +103,7 @@ namespace Resto.Front.Api.GarvaVex
                                 phoneNumber = data.client.phoneNumber,
                             } : null,
                             rows = rows,
-                            applyBonuses = (int)((int)order.Payments.Where((IPaymentItem a) => a.Type.Id == Bonus.Id).Sum((IPaymentItem a) => a.Sum)),
+                            applyBonuses = (int)order.Payments.Where((IPaymentItem a) => a.Type.Id == Bonus.Id).Sum((IPaymentItem a) => a.Sum),
                             promocode = data.promocode,
                             executedAt = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz")
                         }
@@ -137,7 +137,7 @@ namespace Resto.Front.Api.GarvaVex
                         // The bonus amount is recomputed from the order's bonus payment items,
                         // truncated to a whole number, so it matches what was sent as applyBonuses
                         // in the request.
-                        Storage.SetPurchase(order.Id, response, data.promocode, (int)((int)order.Payments.Where((IPaymentItem a) => a.Type.Id == Bonus.Id).Sum((IPaymentItem a) => a.Sum)));
+                        Storage.SetPurchase(order.Id, response, data.promocode, (int)order.Payments.Where((IPaymentItem a) => a.Type.Id == Bonus.Id).Sum((IPaymentItem a) => a.Sum));
                         Storage.SetPaid(order.Id);
 
                         // The ticket is confirmed only when this payment covers the whole order
@@ -213,12 +213,12 @@ namespace Resto.Front.Api.GarvaVex
                             itemTitle = a.product.title,
                             price = a.product.blackPrice,
                         }).ToList(),
-                        refundAmount = (decimal)((int)sum),
+                        refundAmount = (int)sum,
                     }
                 });
                 // A confirmation with a positive refund amount counts as success and clears the
                 // stored data; other outcomes leave it in place.
-                if (return_response != null && return_response.Confirmation != null && return_response.Confirmation.refundAmount > (decimal)0)
+                if (return_response != null && return_response.Confirmation != null && return_response.Confirmation.refundAmount > 0)
                 {
                     Storage.RemoveData(orderId.Value);
                     return;
@@ -271,10 +271,9 @@ namespace Resto.Front.Api.GarvaVex
             try
             {
                 _logger.SignedInfo($"Type {type?.Name} order {orderId} sum {sum} min {min} max {max}", nameof(AddPaymentTypeToOrder));
-                var originOrder = PluginContext.Operations.GetOrderById(orderId);
-                var order = originOrder;
+                var order = PluginContext.Operations.GetOrderById(orderId);
 
-                var item = GarvaVexPlugin.FoundPaymentTypeInOrder(type, originOrder);
+                var item = GarvaVexPlugin.FoundPaymentTypeInOrder(type, order);
                 if (item != null)
                 {
                     if (sum == decimal.Zero)
@@ -324,7 +323,7 @@ namespace Resto.Front.Api.GarvaVex
         {
             _logger.SignedInfo($"Order '{order.Id}'", nameof(OnPaymentAdded));
             PurchaseResponse response = null;
-            string error_mesasge = null;
+            string error_message = null;
             BonusWindow window = null;
             int sum = 0;
             try
@@ -388,14 +387,14 @@ namespace Resto.Front.Api.GarvaVex
                             text = "0";
                         }
                         response = window?.Response ?? data?.purchase;
-                        error_mesasge = window.ErrorMessage;
+                        error_message = window.ErrorMessage;
                         sum = int.Parse(text);
                     });
                 }
 
                 // No response and no error means the dialog was cancelled, so the payment item
                 // just added is removed by setting its sum to zero.
-                if (response == null && string.IsNullOrEmpty(error_mesasge))
+                if (response == null && string.IsNullOrEmpty(error_message))
                 {
                     AddPaymentTypeToOrder(paymentItem.Type, order.Id, decimal.Zero, decimal.Zero, decimal.Zero, operationService);
                 }
@@ -403,7 +402,7 @@ namespace Resto.Front.Api.GarvaVex
                 {
                     if (response == null)
                     {
-                        throw new PaymentActionFailedException(error_mesasge ?? "Операция отменена");
+                        throw new PaymentActionFailedException(error_message ?? "Операция отменена");
                     }
                     var rows = TorvazaHelper.GetRows(order, order.Items, true);
                     TorvazaHelper.AddPaymentTypesToOrder(response, rows, operationService, order.Id);
