@@ -783,7 +783,7 @@ namespace Resto.Front.Api.MindBoxPlugin {
                 PluginContext.Log.Info("Find client");
                 if (string.IsNullOrEmpty(card)) {
 
-                    var res = Dialog.ShowPhonerDialog(vm, "Поиск клиента", "Введите номер телефона или номер карты", Properties.Settings.Default.disable_manual_input);
+                    var res = Dialog.ShowPhoneDialog(vm, "Поиск клиента", "Введите номер телефона или номер карты", Properties.Settings.Default.disable_manual_input);
                     phone = res.Item1;
                     card = res.Item2;
                 }

@@ -65,7 +65,7 @@ namespace Resto.Front.Api.MindBoxPlugin
 
                 subscriptions.Push(PluginContext.Notifications.CafeSessionClosing.Subscribe(ctx =>
                 {
-                    Storage.RemoveAllata();
+                    Storage.RemoveAllData();
 
                     Storage.Save();
                 }));
@@ -779,7 +779,7 @@ namespace Resto.Front.Api.MindBoxPlugin
 
         public void FindClient((IViewManager, IReceiptPrinter) ctx)
         {
-            var result = Dialog.ShowPhonerDialog(ctx.Item1, "Регистрация", "Введите номер телефона");
+            var result = Dialog.ShowPhoneDialog(ctx.Item1, "Регистрация", "Введите номер телефона");
             if(result.Phone == null)
             {
                 return;
@@ -803,7 +803,7 @@ namespace Resto.Front.Api.MindBoxPlugin
 
         public void RegisterAction((IViewManager, IReceiptPrinter) ctx)
         {
-            var result = Dialog.ShowPhonerDialog(ctx.Item1, "Регистрация", "Введите номер телефона");
+            var result = Dialog.ShowPhoneDialog(ctx.Item1, "Регистрация", "Введите номер телефона");
             var number = result.Phone;
             if (number == null)
             {

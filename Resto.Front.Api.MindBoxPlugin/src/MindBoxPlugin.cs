@@ -71,7 +71,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                 subscriptions.Push(PluginContext.Notifications.OrderChanged.Subscribe(this));
                 subscriptions.Push(PluginContext.Notifications.CafeSessionClosing.Subscribe(ctx =>
                 {
-                    Storage.RemoveAllata();
+                    Storage.RemoveAllData();
                     Storage.Save();
                 }));
 
@@ -976,7 +976,7 @@ namespace Resto.Front.Api.MindBoxPlugin
 
         public void FindClient((IViewManager, IReceiptPrinter) ctx)
         {
-            var phone = Dialog.ShowPhonerDialog(ctx.Item1, "Регистрация", "Введите номер телефона");
+            var phone = Dialog.ShowPhoneDialog(ctx.Item1, "Регистрация", "Введите номер телефона");
             if (phone == null)
             {
                 return;
@@ -995,7 +995,7 @@ namespace Resto.Front.Api.MindBoxPlugin
         }
         public void RegisterAction((IViewManager, IReceiptPrinter) ctx)
         {
-            var phone = Dialog.ShowPhonerDialog(ctx.Item1, "Регистрация", "Введите номер телефона");
+            var phone = Dialog.ShowPhoneDialog(ctx.Item1, "Регистрация", "Введите номер телефона");
             if (phone == null)
             {
                 return;

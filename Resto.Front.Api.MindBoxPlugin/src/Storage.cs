@@ -95,7 +95,7 @@ namespace Resto.Front.Api.MindBoxPlugin
             }
         }
 
-        public static void RemoveAllata()
+        public static void RemoveAllData()
         {
             lock (locker)
             {

@@ -8,7 +8,7 @@ namespace Resto.Front.Api.MindBoxPlugin.Helpers
     /// </summary>
     public static class Dialog
     {
-        public static string ShowPhonerDialog(IViewManager vm, string title, string text)
+        public static string ShowPhoneDialog(IViewManager vm, string title, string text)
         {
             if (vm == null)
             {
