@@ -290,9 +290,9 @@ namespace Resto.Front.Api.MindBoxPlugin {
                     alreadyDiscounted -= dis.DiscountSumByOrderItemId[item.Id];
                 }
             }
-            var res = order.AppliedDiscounts.Where(x => x.DiscountSumByOrderItemId == null).ToList();
-            foreach (var dis in res) {
-                var share = dis.DiscountSum * item.Cost / order.FullSum / res.Count;
+            var orderDiscounts = order.AppliedDiscounts.Where(x => x.DiscountSumByOrderItemId == null).ToList();
+            foreach (var dis in orderDiscounts) {
+                var share = dis.DiscountSum * item.Cost / order.FullSum / orderDiscounts.Count;
                 if (dis.Discount.DiscountType.Id != MindBoxPlugin.DiscountType.Id) {
                     list.Add(new RequestedPromotion {
                         type = "discount",
@@ -344,9 +344,9 @@ namespace Resto.Front.Api.MindBoxPlugin {
                     alreadyDiscounted -= dis.DiscountSumByOrderItemId[item.Id];
                 }
             }
-            var res = order.AppliedDiscounts.Where(x => x.DiscountSumByOrderItemId == null).ToList();
-            foreach (var dis in res) {
-                var share = dis.DiscountSum * item.Cost / order.FullSum / res.Count;
+            var orderDiscounts = order.AppliedDiscounts.Where(x => x.DiscountSumByOrderItemId == null).ToList();
+            foreach (var dis in orderDiscounts) {
+                var share = dis.DiscountSum * item.Cost / order.FullSum / orderDiscounts.Count;
                 if (dis.Discount.DiscountType.Id != MindBoxPlugin.DiscountType.Id) {
                     list.Add(new RequestedPromotion {
                         type = "discount",
@@ -593,13 +593,13 @@ namespace Resto.Front.Api.MindBoxPlugin {
         }
         internal static void HandleDelivery(IOrder order, IOperationService operations, IViewManager vm) {
             if (order is IDeliveryOrder) {
-                var order2 = order as IDeliveryOrder;
+                var deliveryOrder = order as IDeliveryOrder;
                 // The payment type is matched by name from settings, not by id.
-                if (order2.Payments.Any(a => a.Type.Name == Properties.Settings.Default.payment_type)) {
+                if (deliveryOrder.Payments.Any(a => a.Type.Name == Properties.Settings.Default.payment_type)) {
                     PluginContext.Log.Info("Match success");
                     try {
                         decimal bonus = 0;
-                        foreach (var payment in order2.Payments) {
+                        foreach (var payment in deliveryOrder.Payments) {
                             if (payment.Type.Name == Properties.Settings.Default.payment_type) {
                                 // Only the last matching payment's sum is kept as the bonus.
                                 bonus = payment.Sum;
@@ -609,13 +609,13 @@ namespace Resto.Front.Api.MindBoxPlugin {
                                     // the external delete below is also skipped for this one. Any
                                     // other failure is only logged, and the external delete is
                                     // still tried.
-                                    operations.DeletePaymentItem(payment, PluginContext.Operations.GetDeliveryOrderById(order2.Id), PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
+                                    operations.DeletePaymentItem(payment, PluginContext.Operations.GetDeliveryOrderById(deliveryOrder.Id), PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
                                 } catch (EntityAlreadyInUseException) { continue; } catch (Exception ex) {
                                     PluginContext.Log.Error(ex.ToString());
                                 }
                                 try {
                                     PluginContext.Log.Info("DeleteExternalPaymentItem " + payment.Type.Name);
-                                    operations.DeleteExternalPaymentItem(payment, PluginContext.Operations.GetDeliveryOrderById(order2.Id), PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
+                                    operations.DeleteExternalPaymentItem(payment, PluginContext.Operations.GetDeliveryOrderById(deliveryOrder.Id), PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
                                 } catch (EntityAlreadyInUseException) { } catch (Exception ex) {
                                     PluginContext.Log.Error(ex.ToString());
                                 }
@@ -624,19 +624,19 @@ namespace Resto.Front.Api.MindBoxPlugin {
                         string error = null;
                         // Only the leading plus is removed; this phone is not run through
                         // PhoneValidator.FormatPhoneNumber.
-                        var customer_result = MindBox.CheckCustomer(order2.Phone.TrimStart('+'), out error);
+                        var customer_result = MindBox.CheckCustomer(deliveryOrder.Phone.TrimStart('+'), out error);
                         if (!CheckError(vm, error)) return;
                         if (!CheckError(vm, customer_result) || customer_result.customer.processingStatus == "NotFound") {
                             return;
                         }
-                        AddOrReplaceStorageData(customer_result.customer, customer_result.balances, order2.Id, true, operations);
-                        var data = Storage.GetData(order2.Id);
+                        AddOrReplaceStorageData(customer_result.customer, customer_result.balances, deliveryOrder.Id, true, operations);
+                        var data = Storage.GetData(deliveryOrder.Id);
                         // The bonus taken off the delivery's own payment becomes a requested
                         // write-off in the precheque.
                         data.withdraw = bonus > 0;
                         data.withdrawamount = bonus;
-                        data.response = UpdatePrecheque(data, PluginContext.Operations.GetOrderById(order2.Id), false);
-                        Storage.Save(order2.Id);
+                        data.response = UpdatePrecheque(data, PluginContext.Operations.GetOrderById(deliveryOrder.Id), false);
+                        Storage.Save(deliveryOrder.Id);
                         PluginContext.Log.Info("Success");
                     } catch (Exception ex) {
                         PluginContext.Log.Error(ex.ToString());
@@ -840,7 +840,7 @@ namespace Resto.Front.Api.MindBoxPlugin {
             return false;
         }
 
-        public static void AddOrReplaceStorageData(Customer customer, List<Balance> balances, Guid orderId, bool autirized, IOperationService operations) {
+        public static void AddOrReplaceStorageData(Customer customer, List<Balance> balances, Guid orderId, bool authorized, IOperationService operations) {
             var client_id = Guid.Empty;
             if (operations != null) {
                 if (!string.IsNullOrEmpty(customer?.mobilePhone)) {
@@ -869,7 +869,7 @@ namespace Resto.Front.Api.MindBoxPlugin {
                     customer = customer,
                     balances = balances,
                     orderId = orderId,
-                    authorized = autirized,
+                    authorized = authorized,
                     client = client_id
                 });
             } else {
@@ -877,7 +877,7 @@ namespace Resto.Front.Api.MindBoxPlugin {
                 // customer fields are replaced.
                 Storage.GetData(orderId).customer = customer;
                 Storage.GetData(orderId).balances = balances;
-                Storage.GetData(orderId).authorized = autirized;
+                Storage.GetData(orderId).authorized = authorized;
                 Storage.GetData(orderId).client = client_id;
             }
             Storage.Save(orderId);
@@ -966,8 +966,8 @@ namespace Resto.Front.Api.MindBoxPlugin {
             }
         }
 
-        private static void SetType(IDiscountType discountType, Guid orderId, decimal discount1, decimal discount2, decimal discount3, IOperationService operations, List<(Guid, decimal)> itemsIdWithSum) {
-            SetDiscount(discount1, PluginContext.Operations.GetOrderById(orderId), operations, itemsIdWithSum);
+        private static void SetType(IDiscountType discountType, Guid orderId, decimal sum, decimal min, decimal max, IOperationService operations, List<(Guid, decimal)> itemsIdWithSum) {
+            SetDiscount(sum, PluginContext.Operations.GetOrderById(orderId), operations, itemsIdWithSum);
         }
         public static void SetDiscount(decimal discount_sum, IOrder order, IOperationService os, List<(Guid, decimal)> itemsIdWithSum) {
             PluginContext.Log.Info("Discounts: " + JsonConvert.SerializeObject(order.AppliedDiscounts, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore }));

@@ -1166,14 +1166,14 @@ namespace Resto.Front.Api.MindBoxPlugin
                             // the plugin discount.
                             Storage.RemoveData(orderId, true);
 
-                            var order1 = PluginContext.Operations.GetOrderById(orderId);
+                            var currentOrder = PluginContext.Operations.GetOrderById(orderId);
                             if (data.client != Guid.Empty)
                             {
-                                _logger.InfoOrder($"Remove client", order1, nameof(ShowMemberInfo));
+                                _logger.InfoOrder($"Remove client", currentOrder, nameof(ShowMemberInfo));
                                 operations.RemoveOrderClient(PluginContext.Operations.GetOrderById(orderId), PluginContext.Operations.GetClientById(data.client), CredentialsHelper.GetCredentials());
-                                _logger.InfoOrder($"Remove client success", order1, nameof(ShowMemberInfo));
+                                _logger.InfoOrder($"Remove client success", currentOrder, nameof(ShowMemberInfo));
                             }
-                            ClearDiscount(operations, order1);
+                            ClearDiscount(operations, currentOrder);
 
                             break;
                         case Actions.Cancel:
@@ -1558,8 +1558,8 @@ namespace Resto.Front.Api.MindBoxPlugin
             }
         }
 
-        private static void SetType(IDiscountType discountType, Guid orderId, decimal discount1, decimal discount2, decimal discount3, IOperationService operations, List<(Guid, decimal)> itemsIdWithSum) {
-            SetDiscount(discount1, PluginContext.Operations.GetOrderById(orderId), operations, itemsIdWithSum);
+        private static void SetType(IDiscountType discountType, Guid orderId, decimal sum, decimal min, decimal max, IOperationService operations, List<(Guid, decimal)> itemsIdWithSum) {
+            SetDiscount(sum, PluginContext.Operations.GetOrderById(orderId), operations, itemsIdWithSum);
         }
 
         public static void SetDiscount(decimal discount_sum, IOrder order, IOperationService os, List<(Guid itemId, decimal sum)> itemsIdWithSum)

@@ -355,7 +355,7 @@ namespace Resto.Front.Api.MindBoxPlugin
         /// Unlike Send, this reports nothing back. Failures are only logged, and the caller cannot
         /// tell whether the upload succeeded.
         /// </summary>
-        internal static void SendMenu(string filename)
+        internal static void SendMenu(string csv)
         {
             try
             {
@@ -383,7 +383,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                 _logger.Info("URL: " + url, "SendMenu");
 
                 // The string argument is uploaded unchanged as the request body.
-                var result = web.UploadString(url, filename);
+                var result = web.UploadString(url, csv);
 
                 _logger.Info("Response: " + result, "SendMenu");
             }

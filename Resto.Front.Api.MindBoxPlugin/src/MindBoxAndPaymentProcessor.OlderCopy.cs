@@ -429,7 +429,7 @@ namespace Resto.Front.Api.MindBoxPlugin
         /// <summary>
         /// Отправить меню
         /// </summary>
-        internal static void SendMenu(string filename)
+        internal static void SendMenu(string csv)
         {
             try
             {
@@ -453,7 +453,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                 PluginContext.Log.Info(url);
 
                 // The string argument itself is uploaded as the request body.
-                var result = client.UploadString(url, filename);
+                var result = client.UploadString(url, csv);
                 PluginContext.Log.Info(result);
 
             }
@@ -556,7 +556,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                 }
                 if (MindBoxPlugin.CurrentScreen is IOrderPayScreen)
                 {
-                    var id = viewManager.ShowInputDialog
+                    var inputResult = viewManager.ShowInputDialog
                     (
                           "Введите сумму к списанию. "+ Environment.NewLine + "Нажмите отмена для начисления",
                           InputDialogTypes.Number,
@@ -564,7 +564,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                     );
                     // Cancelling the dialog means no points are spent (accrual only). The amount
                     // is reset to 0 so an earlier value is not reused.
-                    if (id == null)
+                    if (inputResult == null)
                     {
                         data.withdraw = false;
                         data.withdrawamount = 0;
@@ -575,7 +575,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                         // as available for this order. For example, with 300 available, an entry
                         // of 500 becomes 300. A missing balance entry gives 0.
                         data.withdrawamount = Math.Min(
-                            data.response.order.bonusPointsInfoPerBalanceType.FirstOrDefault(x => x.balanceType?.ids.systemName == Resto.Front.Api.MindBoxPlugin.Properties.Settings.Default.balance_name)?.availableAmountForCurrentOrder ?? 0, (decimal)((NumberInputDialogResult)id).Number);
+                            data.response.order.bonusPointsInfoPerBalanceType.FirstOrDefault(x => x.balanceType?.ids.systemName == Resto.Front.Api.MindBoxPlugin.Properties.Settings.Default.balance_name)?.availableAmountForCurrentOrder ?? 0, (decimal)((NumberInputDialogResult)inputResult).Number);
                         data.withdraw = true;
                     }
 

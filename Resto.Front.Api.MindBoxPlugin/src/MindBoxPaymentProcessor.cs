@@ -252,10 +252,10 @@ namespace Resto.Front.Api.MindBoxPlugin
                 {
                     // The code is sent whenever a phone exists, even with confirmation off. Only
                     // the code check depends on the setting.
-                    MindBox.SendMobilePhoneAuthorizationCode(storagedata.customer.mobilePhone, out string status);
-                    if (!Helper.CheckError(viewManager, status))
+                    MindBox.SendMobilePhoneAuthorizationCode(storagedata.customer.mobilePhone, out string error);
+                    if (!Helper.CheckError(viewManager, error))
                     {
-                        throw new PaymentActionFailedException(status);
+                        throw new PaymentActionFailedException(error);
                     }
                     if (Properties.Settings.Default.send_sms_confirm)
                     {
@@ -269,16 +269,16 @@ namespace Resto.Front.Api.MindBoxPlugin
                         {
                             throw new PaymentActionCancelledException("Код подтверждения не введен");
                         }
-                        BaseResponse response = MindBox.CheckMobilePhoneAuthorizationCode(storagedata.customer.mobilePhone, chargeConfirmationCode.ToString(), out status);
+                        BaseResponse response = MindBox.CheckMobilePhoneAuthorizationCode(storagedata.customer.mobilePhone, chargeConfirmationCode.ToString(), out error);
                         // Both the response and the separate status must pass for the code to
                         // count.
                         if (!Helper.CheckError(viewManager, response))
                         {
                             throw new PaymentActionFailedException(response.validationMessages?.FirstOrDefault()?.message ?? response?.status);
                         }
-                        if (!Helper.CheckError(viewManager, status))
+                        if (!Helper.CheckError(viewManager, error))
                         {
-                            throw new PaymentActionFailedException(status);
+                            throw new PaymentActionFailedException(error);
                         }
                     }
                 }

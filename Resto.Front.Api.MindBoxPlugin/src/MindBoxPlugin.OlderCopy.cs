@@ -263,7 +263,7 @@ namespace Resto.Front.Api.MindBoxPlugin
 
                 if (data.response != null)
                 {
-                    var spent = data.response?.order?.bonusPointsInfoPerBalanceType?.FirstOrDefault(x => x.balanceType.ids.systemName == Settings.Default.balance_name)?.availableAmountForCurrentOrder ?? 0;
+                    var canBeWithdraw = data.response?.order?.bonusPointsInfoPerBalanceType?.FirstOrDefault(x => x.balanceType.ids.systemName == Settings.Default.balance_name)?.availableAmountForCurrentOrder ?? 0;
                     var earned = data.response?.order?.bonusPointsChanges?.FirstOrDefault(x => x.balanceType.ids.systemName == Settings.Default.balance_name)?.earnedAmount ?? 0;
 
                     after_bill.Add(new XElement("pair",
@@ -272,7 +272,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                     
                     after_bill.Add(new XElement("pair",
                         new XAttribute("left", "Доступно к списанию"),
-                        new XAttribute("right", spent)));
+                        new XAttribute("right", canBeWithdraw)));
                 }
 
                 after_bill.Add(new XElement("line", "-"));

@@ -246,17 +246,17 @@ namespace Resto.Front.Api.MindBoxPlugin
             try
             {
                 var request = JsonConvert.DeserializeObject<LoyaltyCheckinRequest>(ctx.Item1);
-                string number = null;
-                string send = null;
+                string phone = null;
+                string card = null;
                 if (request.type == "phone")
                 {
-                    number = request.identifier;
+                    phone = request.identifier;
                 }
                 else
                 {
-                    send = request.identifier;
+                    card = request.identifier;
                 }
-                Helper.FindClient(request.orderId, null, PluginContext.Operations, false, send, number);
+                Helper.FindClient(request.orderId, null, PluginContext.Operations, false, card, phone);
                 var data = Storage.GetData(request.orderId);
                 if (data?.customer == null)
                 {
@@ -489,16 +489,16 @@ namespace Resto.Front.Api.MindBoxPlugin
                 }
                 if (data.response != null && data.customer != null)
                 {
-                    var wfrAmount = data.response?.order?.bonusPointsChanges?.FirstOrDefault(x => x.balanceType.ids.systemName == Properties.Settings.Default.balance_name)?.earnedAmount ?? 0;
-                    var wfAmount = data.response?.order?.bonusPointsChanges?.FirstOrDefault(x => x.balanceType.ids.systemName == Properties.Settings.Default.balance_name)?.spentAmount ?? 0;
+                    var earned = data.response?.order?.bonusPointsChanges?.FirstOrDefault(x => x.balanceType.ids.systemName == Properties.Settings.Default.balance_name)?.earnedAmount ?? 0;
+                    var spent = data.response?.order?.bonusPointsChanges?.FirstOrDefault(x => x.balanceType.ids.systemName == Properties.Settings.Default.balance_name)?.spentAmount ?? 0;
 
                     after.Add(new XElement("pair",
                         new XAttribute("left", "Начислено"),
-                        new XAttribute("right", wfrAmount)));
+                        new XAttribute("right", earned)));
 
                     after.Add(new XElement("pair",
                         new XAttribute("left", "Списано"),
-                        new XAttribute("right", wfAmount)));
+                        new XAttribute("right", spent)));
 
                     var balance = data.response?.balances?.FirstOrDefault(x => x.systemName == Properties.Settings.Default.balance_name) ??
                         data.response?.balances?.FirstOrDefault() ??
@@ -508,7 +508,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                     {
                         after.Add(new XElement("pair",
                             new XAttribute("left", "Итоговый баланс"),
-                            new XAttribute("right", balance.available + wfrAmount - wfAmount)));
+                            new XAttribute("right", balance.available + earned - spent)));
                     }
                 }
                 after.Add(new XElement("line", "-"));
@@ -571,10 +571,10 @@ namespace Resto.Front.Api.MindBoxPlugin
                 bool shouldShowWindow = CPQRPaymentType == null;
                 var viewManager = shouldShowWindow ? ctx.Item4 : null;
                 _logger.InfoOrder($"OrderEditCardSlided: {ctx.Item1.Track2}. Windows will be {(shouldShowWindow ? "shown" : "not shown")}", ctx.Item2);
-                bool send = Helper.FindClient(ctx.Item2.Id, viewManager, ctx.Item3, true, ctx.Item1.Track2, null);
-                if (send)
+                bool found = Helper.FindClient(ctx.Item2.Id, viewManager, ctx.Item3, true, ctx.Item1.Track2, null);
+                if (found)
                 {
-                    return send;
+                    return found;
                 }
                 return Helper.FindClient(ctx.Item2.Id, viewManager, ctx.Item3, true, null, ctx.Item1.Track2);
             }
@@ -651,8 +651,8 @@ namespace Resto.Front.Api.MindBoxPlugin
                         _logger.Info($"Request body: {req}", nameof(Server_ProcessRequest));
                         if (path.StartsWith("orders"))
                         {
-                            var actions = path.Split('/');
-                            if (actions.Length != 3)
+                            var segments = path.Split('/');
+                            if (segments.Length != 3)
                             {
                                 SendAnswer(response, 400, new
                                 {
@@ -660,8 +660,8 @@ namespace Resto.Front.Api.MindBoxPlugin
                                 });
                                 return;
                             }
-                            var orderId = actions[1];
-                            var action = actions[2];
+                            var orderId = segments[1];
+                            var action = segments[2];
 
                             if (Guid.TryParse(orderId, out var order))
                             {
@@ -729,19 +729,19 @@ namespace Resto.Front.Api.MindBoxPlugin
                                         return;
                                     }
                                 case "loyalty":
-                                    var data1 = Storage.GetData(Guid.Parse(orderId));
-                                    if (data1 == null)
+                                    var loyaltyData = Storage.GetData(Guid.Parse(orderId));
+                                    if (loyaltyData == null)
                                     {
                                         SendAnswer(response, 204, null);
                                         return;
                                     }
-                                    data1.response = Helper.UpdatePrecheque(data1, PluginContext.Operations.GetOrderById(Guid.Parse(orderId)), false);
+                                    loyaltyData.response = Helper.UpdatePrecheque(loyaltyData, PluginContext.Operations.GetOrderById(Guid.Parse(orderId)), false);
                                     Helper.SetPaymentTypes(PluginContext.Operations, Guid.Parse(orderId));
                                     Storage.Save(Guid.Parse(orderId));
-                                    var balance = data1.response?.balances?.FirstOrDefault(x => x.systemName == Properties.Settings.Default.balance_name) ??
-                                        data1.response?.balances?.FirstOrDefault() ??
-                                        data1.balances?.FirstOrDefault(x => x.systemName == Properties.Settings.Default.balance_name) ??
-                                        data1.balances?.FirstOrDefault();
+                                    var balance = loyaltyData.response?.balances?.FirstOrDefault(x => x.systemName == Properties.Settings.Default.balance_name) ??
+                                        loyaltyData.response?.balances?.FirstOrDefault() ??
+                                        loyaltyData.balances?.FirstOrDefault(x => x.systemName == Properties.Settings.Default.balance_name) ??
+                                        loyaltyData.balances?.FirstOrDefault();
                                     if (balance == null)
                                     {
                                         _logger.InfoOrder("Balance not found: " + Properties.Settings.Default.balance_name, Guid.Parse(orderId));
@@ -770,15 +770,15 @@ namespace Resto.Front.Api.MindBoxPlugin
 
                                     return;
                                 case "paymentLimits":
-                                    var data2 = Storage.GetData(Guid.Parse(orderId));
-                                    if (data2 == null)
+                                    var limitsData = Storage.GetData(Guid.Parse(orderId));
+                                    if (limitsData == null)
                                     {
                                         SendAnswer(response, 204, null);
                                         return;
                                     }
                                     SendAnswer(response, 200, new
                                     {
-                                        BonusSum = data2.response?.order?.bonusPointsInfoPerBalanceType?.FirstOrDefault(x => x.balanceType?.ids.systemName == Properties.Settings.Default.balance_name)?.availableAmountForCurrentOrder
+                                        BonusSum = limitsData.response?.order?.bonusPointsInfoPerBalanceType?.FirstOrDefault(x => x.balanceType?.ids.systemName == Properties.Settings.Default.balance_name)?.availableAmountForCurrentOrder
                                     });
                                     return;
                                 default:
