@@ -988,8 +988,7 @@ namespace Resto.Front.Api.MindBoxPlugin
 
                         // Pricing is requested against a freshly fetched order, without the promo
                         // code dialog.
-                        var response = UpdatePrecheque(data, PluginContext.Operations.GetOrderById(delivery_order.Id), false);
-                        data.response = response;
+                        data.response = UpdatePrecheque(data, PluginContext.Operations.GetOrderById(delivery_order.Id), false);
                         Storage.Save(delivery_order.Id);
 
                         _logger.InfoOrder($"Success", order, nameof(HandleDelivery));

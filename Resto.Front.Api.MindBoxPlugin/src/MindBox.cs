@@ -106,7 +106,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                 },
                 smsConfirmation = new SmsConfirmation
                 {
-                    code = number.ToString()
+                    code = number
                 },
                 pointOfContact = PointId
             }, out error);
@@ -164,7 +164,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                 {
                     mobilePhone = phone
                 },
-                authentificationCode = number.ToString(),
+                authentificationCode = number,
                 pointOfContact = PointId
             }, out error);
 

@@ -130,7 +130,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                 pointOfContact = MindBox.PointId,
                 smsConfirmation = new SmsConfirmation()
                 {
-                    code = number.ToString()
+                    code = number
                 }
             }, out error);
             if (!string.IsNullOrEmpty(error))
@@ -198,7 +198,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                     mobilePhone = phone
                 },
                 pointOfContact = MindBox.PointId,
-                authentificationCode = number.ToString()
+                authentificationCode = number
             }, out error);
             if (!string.IsNullOrEmpty(error))
                 return null;
@@ -744,7 +744,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                     if (number == null)
                         throw new PaymentActionCancelledException("Код подтверждения не введен");
 
-                    var result = MindBox.CheckMobilePhoneAuthorizationCode(data.customer.mobilePhone, number.ToString(), out error);
+                    var result = MindBox.CheckMobilePhoneAuthorizationCode(data.customer.mobilePhone, number, out error);
                     // Both the response status and the transport error are checked. A reply with
                     // validation messages fails with the first message, or with the status if
                     // there are none.

@@ -269,7 +269,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                         {
                             throw new PaymentActionCancelledException("Код подтверждения не введен");
                         }
-                        BaseResponse response = MindBox.CheckMobilePhoneAuthorizationCode(storagedata.customer.mobilePhone, chargeConfirmationCode.ToString(), out error);
+                        BaseResponse response = MindBox.CheckMobilePhoneAuthorizationCode(storagedata.customer.mobilePhone, chargeConfirmationCode, out error);
                         // Both the response and the separate status must pass for the code to
                         // count.
                         if (!Helper.CheckError(viewManager, response))

@@ -150,7 +150,6 @@ namespace Resto.Front.Api.MindBoxPlugin
                     PluginContext.Log.Info("Got data from " + term.Name + ": " + a.Item1);
 
                     var orderId = Guid.Parse(a.Item1);
-                    var data = Storage.GetData(orderId);
                     Storage.RemoveData(orderId);
                     Storage.Save();
                     return "";

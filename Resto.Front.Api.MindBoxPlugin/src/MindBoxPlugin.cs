@@ -160,7 +160,6 @@ namespace Resto.Front.Api.MindBoxPlugin
                     var terminal = PluginContext.Operations.GetTerminalById(args.Item4);
                     var id = Guid.Parse(args.Item1);
                     _logger.InfoOrder($"Got data from {terminal.Name}: {args.Item1}", id);
-                    Storage.GetData(id);
                     Storage.RemoveData(id, false);
                     Storage.Save();
                     return "";
