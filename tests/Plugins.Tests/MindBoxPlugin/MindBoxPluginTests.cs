@@ -69,7 +69,7 @@ namespace Plugins.Tests.MindBoxPlugin
             return answer;
         }
 
-        // Job 1: plugins menu.
+        // Plugins menu.
         [Fact]
         public void RegistrationConfirmsThePhoneAndAsksAgainAfterAWrongCode()
         {
@@ -125,7 +125,7 @@ namespace Plugins.Tests.MindBoxPlugin
             }
         }
 
-        // Job 2: order edit buttons.
+        // Order edit buttons.
         [Fact]
         public void MindboxButtonAttachesTheCustomerBeforeItsWindow()
         {
@@ -151,7 +151,7 @@ namespace Plugins.Tests.MindBoxPlugin
             Assert.Equal("PROMO10", Data().promocode);
         }
 
-        // Job 3: card swipe.
+        // Card swipe.
         [Fact]
         public void SwipedCardAuthorizesItsCustomer()
         {
@@ -160,7 +160,7 @@ namespace Plugins.Tests.MindBoxPlugin
             Assert.True(Data().authorized);
         }
 
-        // Job 4: payment screen and cheques.
+        // Payment screen and cheques.
         [Fact]
         public void PaymentScreenSetsTheDiscountAndTheBonusWriteOff()
         {
@@ -194,7 +194,7 @@ namespace Plugins.Tests.MindBoxPlugin
             Assert.Contains(host.Output, l => l.StartsWith("print after cheque") && l.Contains("Итоговый баланс"));
         }
 
-        // Job 5: order life.
+        // Order life.
         [Fact]
         public void ClosedOrderIsCreatedAtTheServiceAndStornReturnsIt()
         {
@@ -234,7 +234,7 @@ namespace Plugins.Tests.MindBoxPlugin
             Assert.Empty(Directory.GetFiles(Path.Combine(host.GetDataStorageDirectoryPath(), "MindBox")));
         }
 
-        // Job 6: external operations.
+        // External operations.
         [Fact]
         public void SyncOperationsStoreAndDeleteRecords()
         {
@@ -258,7 +258,7 @@ namespace Plugins.Tests.MindBoxPlugin
             Assert.Null(unknown["client"]);
         }
 
-        // Job 7: local HTTP API.
+        // Local HTTP API.
         [Fact]
         public void HttpApiChecksInAnswersLoyaltyAndLimitsAndChecksOut()
         {
@@ -293,7 +293,7 @@ namespace Plugins.Tests.MindBoxPlugin
             }
         }
 
-        // Job 8: payment systems.
+        // Payment systems.
         [Fact]
         public void BonusPaymentAsksTheSmsCodeOfAnUnauthorizedGuest()
         {
