@@ -65,7 +65,7 @@ namespace Resto.Front.Api.MindBoxPlugin
 
                 subscriptions.Push(PluginContext.Notifications.CafeSessionClosing.Subscribe(ctx =>
                 {
-                    Storage.RemoveAllata();
+                    Storage.RemoveAllData();
 
                     Storage.Save();
                 }));
@@ -150,7 +150,6 @@ namespace Resto.Front.Api.MindBoxPlugin
                     PluginContext.Log.Info("Got data from " + term.Name + ": " + a.Item1);
 
                     var orderId = Guid.Parse(a.Item1);
-                    var data = Storage.GetData(orderId);
                     Storage.RemoveData(orderId);
                     Storage.Save();
                     return "";
@@ -263,7 +262,7 @@ namespace Resto.Front.Api.MindBoxPlugin
 
                 if (data.response != null)
                 {
-                    var spent = data.response?.order?.bonusPointsInfoPerBalanceType?.FirstOrDefault(x => x.balanceType.ids.systemName == Settings.Default.balance_name)?.availableAmountForCurrentOrder ?? 0;
+                    var canBeWithdraw = data.response?.order?.bonusPointsInfoPerBalanceType?.FirstOrDefault(x => x.balanceType.ids.systemName == Settings.Default.balance_name)?.availableAmountForCurrentOrder ?? 0;
                     var earned = data.response?.order?.bonusPointsChanges?.FirstOrDefault(x => x.balanceType.ids.systemName == Settings.Default.balance_name)?.earnedAmount ?? 0;
 
                     after_bill.Add(new XElement("pair",
@@ -272,7 +271,7 @@ namespace Resto.Front.Api.MindBoxPlugin
                     
                     after_bill.Add(new XElement("pair",
                         new XAttribute("left", "Доступно к списанию"),
-                        new XAttribute("right", spent)));
+                        new XAttribute("right", canBeWithdraw)));
                 }
 
                 after_bill.Add(new XElement("line", "-"));
@@ -779,7 +778,7 @@ namespace Resto.Front.Api.MindBoxPlugin
 
         public void FindClient((IViewManager, IReceiptPrinter) ctx)
         {
-            var result = Dialog.ShowPhonerDialog(ctx.Item1, "Регистрация", "Введите номер телефона");
+            var result = Dialog.ShowPhoneDialog(ctx.Item1, "Регистрация", "Введите номер телефона");
             if(result.Phone == null)
             {
                 return;
@@ -803,7 +802,7 @@ namespace Resto.Front.Api.MindBoxPlugin
 
         public void RegisterAction((IViewManager, IReceiptPrinter) ctx)
         {
-            var result = Dialog.ShowPhonerDialog(ctx.Item1, "Регистрация", "Введите номер телефона");
+            var result = Dialog.ShowPhoneDialog(ctx.Item1, "Регистрация", "Введите номер телефона");
             var number = result.Phone;
             if (number == null)
             {
