@@ -15,7 +15,7 @@ namespace Resto.Front.Api.VelreNex
         /// </summary>
         public static void AddOrDeleteUserInOrder(TallavanUploader uploader, IOrder order, IOperationService os, IViewManager vm, bool fromPayment = false)
         {
-            var client = GetCustomerIdFromOrder(order);
+            var client = GetClientFromOrder(order);
             if (client != null)
             {
                 if (vm.ShowYesNoPopup(PluginHelpers.FrontName, $"Remove guest {client.Name} from the order?"))
@@ -83,7 +83,7 @@ namespace Resto.Front.Api.VelreNex
 
                 if (fromPayment)
                 {
-                    var response = uploader.PostBasketRedeemBenefit(PluginHelpers.PrepareBasket(order.Id, code, GetCustomerIdFromOrder(order)?.CustomerId, uploader.LocationID));
+                    var response = uploader.PostBasketRedeemBenefit(PluginHelpers.PrepareBasket(order.Id, code, GetClientFromOrder(order)?.CustomerId, uploader.LocationID));
                     if (response == null || !response.Response)
                     {
                         PluginHelpers.TallavanStorage.DeleteVoucher(order.Id, code);
@@ -99,7 +99,7 @@ namespace Resto.Front.Api.VelreNex
             PluginHelpers.RecalculateVoucherSum(order.Id, os);
         }
 
-        public static Clients GetCustomerIdFromOrder(IOrder order)
+        public static Clients GetClientFromOrder(IOrder order)
         {
             return PluginHelpers.TallavanStorage.GetClient(order.Id);
         }
@@ -109,13 +109,13 @@ namespace Resto.Front.Api.VelreNex
         /// </summary>
         public static long GetPointsReservationCodeFromOrder(IOrder order, long customerId)
         {
-            var client = GetCustomerIdFromOrder(order);
+            var client = GetClientFromOrder(order);
             return client != null && client.CustomerId == customerId ? client.PointsReservationCode ?? 0 : 0;
         }
 
         public static void DeletePointsReservationCodeFromOrder(IOrder order, long customerId)
         {
-            var client = GetCustomerIdFromOrder(order);
+            var client = GetClientFromOrder(order);
             if (client == null || client.CustomerId != customerId) return;
             client.PointsReservationCode = null;
             PluginHelpers.TallavanStorage.SaveClient(client);

@@ -565,18 +565,18 @@ namespace Resto.Front.Api.VelreNex
             {
                 PluginContext.Operations.TryEditCurrentOrder(obj =>
                 {
-                    Clients clients = MenuHelper.GetCustomerIdFromOrder(obj.Item1);
+                    Clients client = MenuHelper.GetClientFromOrder(obj.Item1);
 
-                    if (clients != null)
+                    if (client != null)
                     {
-                        long code = MenuHelper.GetPointsReservationCodeFromOrder(obj.Item1, clients.CustomerId);
+                        long code = MenuHelper.GetPointsReservationCodeFromOrder(obj.Item1, client.CustomerId);
 
                         // A code of zero or less means no reservation exists.
                         if (code > 0)
                         {
                             if (uploader.LoyaltyCancelReservePoints(code))
                             {
-                                MenuHelper.DeletePointsReservationCodeFromOrder(obj.Item1, clients.CustomerId);
+                                MenuHelper.DeletePointsReservationCodeFromOrder(obj.Item1, client.CustomerId);
 
                                 PluginContext.Log.Info($@"ScreenChangedSubscribe.TryEditCurrentOrder :: Remove reservation code {code} from order #{obj.Item1.Number} ({obj.Item1.Id}) completed.");
                             }

@@ -43,7 +43,7 @@ namespace Resto.Front.Api.VelreNex.PaymentProcessors
 
         public void Pay(decimal sum, IOrder order, Guid paymentTypeId, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IOperationService operationService, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
         {
-            var client = MenuHelper.GetCustomerIdFromOrder(order);
+            var client = MenuHelper.GetClientFromOrder(order);
             if (client == null)
                 throw new PaymentActionFailedException("No guest is checked in to the order.");
 
