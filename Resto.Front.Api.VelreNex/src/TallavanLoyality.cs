@@ -380,7 +380,7 @@ namespace Resto.Front.Api.VelreNex
             #region Level 1
 
             obj.Item1.ChangeProgressBarMessage(Language.LoadProductsToTallavan_GetDataFromBraratro);
-            var productsList = new List<TallavanGroups>
+            var groupsList = new List<TallavanGroups>
             {
                 new TallavanGroups(0, Settings.Default.FirstLevelMenu)
             };
@@ -394,7 +394,7 @@ namespace Resto.Front.Api.VelreNex
                     {
                         // AddRange enumerates the iterator and triggers the uploads. The collected
                         // list is not used afterwards.
-                        productsList.AddRange(GetAndAddGroupsTreeAsString(menuProductGroup));
+                        groupsList.AddRange(GetAndAddGroupsTreeAsString(menuProductGroup));
                     }
 
                     var tallavanGroups = uploader.GetProductGroups(new ApiProductGetProductGroupsRequest(Settings.Default.FirstLevelMenu));
@@ -428,29 +428,29 @@ namespace Resto.Front.Api.VelreNex
         /// Only products included in a menu section of this terminal's group are sent. If none
         /// qualify, no request is made.
         /// </summary>
-        private void SendProductsToTallavan(IReadOnlyList<IProduct> products, ListProductGroup tallavanGroups)
+        private void SendProductsToTallavan(IReadOnlyList<IProduct> products, ListProductGroup tallavanGroup)
         {
             var request = new ApiProductPostRequest();
             var terminalsGroup = PluginContext.Operations.GetHostTerminalsGroup();
             foreach (var product in products)
             {
                 var includedInMenuSectionsByProduct = PluginContext.Operations.GetIncludedInMenuSectionsByProduct(product);
-                var isContinue = false;
+                var isInTerminalsGroup = false;
                 foreach (var s in includedInMenuSectionsByProduct)
                 {
                     if (s.TerminalsGroup.Id == terminalsGroup.Id)
                     {
-                        isContinue = true;
+                        isInTerminalsGroup = true;
                         break;
                     }
                 }
-                if (!isContinue) continue;
+                if (!isInTerminalsGroup) continue;
 
                 request.ProductsList.Add(new ProductsList
                 {
                     Description = product.Name,
-                    GroupId = tallavanGroups.GroupId,
-                    GroupName = tallavanGroups.GroupName,
+                    GroupId = tallavanGroup.GroupId,
+                    GroupName = tallavanGroup.GroupName,
                     Price = product.Price,
                     ProductCode = product.Number
                 });
