@@ -477,21 +477,21 @@ namespace Resto.Front.Api.VelreNex
             {
                 obj.Item4.ChangeProgressBarMessage(Language.NavigatingToPaymentScreenSubscribe_WorkingWithVouchers);
 
-                foreach (var vouchers in vouchersInOrder)
+                foreach (var voucher in vouchersInOrder)
                 {
                     // Vouchers that already have a RedemptionID are skipped, so returning to this
                     // screen does not redeem them again.
-                    if (string.IsNullOrEmpty(vouchers.RedemptionID))
+                    if (string.IsNullOrEmpty(voucher.RedemptionID))
                     {
                         var id = default(long?);
-                        if (vouchers.Clients != null) id = vouchers.Clients.CustomerId;
+                        if (voucher.Clients != null) id = voucher.Clients.CustomerId;
 
-                        ApiBasketRedeemBenefitRequest postRequest = PluginHelpers.PrepareBasket(obj.Item1.Id, vouchers.Voucher, id, uploader.LocationID);
+                        ApiBasketRedeemBenefitRequest postRequest = PluginHelpers.PrepareBasket(obj.Item1.Id, voucher.Voucher, id, uploader.LocationID);
                         ApiBasketRedeemBenefitResponse response = uploader.PostBasketRedeemBenefit(postRequest);
 
                         if (response == null || !response.Response)
                         {
-                            PluginHelpers.TallavanStorage.DeleteVoucher(obj.Item1.Id, vouchers.Voucher);
+                            PluginHelpers.TallavanStorage.DeleteVoucher(obj.Item1.Id, voucher.Voucher);
                         }
                         else
                         {
