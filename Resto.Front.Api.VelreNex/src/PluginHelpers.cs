@@ -275,13 +275,13 @@ namespace Resto.Front.Api.VelreNex
                     decimal size = compoundItem.SecondaryComponent == null ? 1m : 0.5m;
                     if (compoundItem.PrimaryComponent != null)
                     {
-                        var comp = compoundItem.PrimaryComponent;
+                        var primary = compoundItem.PrimaryComponent;
                         items.Add(new BasketItem()
                         {
                             CustomerId = CtcId,
-                            Name = comp.Product.Name,
-                            ProductCode = comp.Product.Number,
-                            TotalAmount = comp.ResultSum,
+                            Name = primary.Product.Name,
+                            ProductCode = primary.Product.Number,
+                            TotalAmount = primary.ResultSum,
                             Quantity = size
                         });
                         // Common modifiers are sent only once, under the primary component, so
@@ -298,7 +298,7 @@ namespace Resto.Front.Api.VelreNex
                             });
                         }
 
-                        foreach (var modifier in comp.Modifiers?.Where(m => !m.Deleted))
+                        foreach (var modifier in primary.Modifiers?.Where(m => !m.Deleted))
                         {
                             items.Add(new BasketItem()
                             {
@@ -313,16 +313,16 @@ namespace Resto.Front.Api.VelreNex
 
                     if (compoundItem.SecondaryComponent != null)
                     {
-                        var comp2 = compoundItem.SecondaryComponent;
+                        var secondary = compoundItem.SecondaryComponent;
                         items.Add(new BasketItem()
                         {
                             CustomerId = CtcId,
-                            Name = comp2.Product.Name,
-                            ProductCode = comp2.Product.Number,
-                            TotalAmount = comp2.ResultSum,
+                            Name = secondary.Product.Name,
+                            ProductCode = secondary.Product.Number,
+                            TotalAmount = secondary.ResultSum,
                             Quantity = size
                         });
-                        foreach (var modifier in comp2.Modifiers?.Where(m => !m.Deleted))
+                        foreach (var modifier in secondary.Modifiers?.Where(m => !m.Deleted))
                         {
                             items.Add(new BasketItem()
                             {
