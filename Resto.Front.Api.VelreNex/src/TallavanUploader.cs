@@ -333,12 +333,12 @@ namespace Resto.Front.Api.VelreNex
         /// </summary>
         public string DownloadImage(string url, string voucherCode)
         {
-            string tempFile = System.IO.Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), voucherCode + ".png");
-            if (System.IO.File.Exists(tempFile))
-                return tempFile;
+            string imageFile = System.IO.Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), voucherCode + ".png");
+            if (System.IO.File.Exists(imageFile))
+                return imageFile;
 
             IRestResponse response;
-            using (var fs = System.IO.File.OpenWrite(tempFile))
+            using (var fs = System.IO.File.OpenWrite(imageFile))
             {
                 var request = new RestRequest(url);
                 // The response stream is copied straight into the open file instead of being
@@ -348,7 +348,7 @@ namespace Resto.Front.Api.VelreNex
                     using (responseStream)
                     {
                         responseStream.CopyTo(fs);
-                        PluginContext.Log.Debug("Saved to : " + tempFile);
+                        PluginContext.Log.Debug("Saved to : " + imageFile);
                     }
                 };
                 response = restClient.Execute(request);
@@ -356,10 +356,10 @@ namespace Resto.Front.Api.VelreNex
             // A failed or timed-out download leaves no file behind, so the next call tries again.
             if (response.StatusCode != HttpStatusCode.OK)
             {
-                System.IO.File.Delete(tempFile);
+                System.IO.File.Delete(imageFile);
                 return null;
             }
-            return tempFile;
+            return imageFile;
         }
 
         public ApiBasketConfirmRedeemBenefitResponse BasketConfirmRedeemBenefit(string redemptionId)
@@ -439,11 +439,11 @@ namespace Resto.Front.Api.VelreNex
             return result;
         }
 
-        public ApiVoucherGetResponse VoucherGet(String voucherGet)
+        public ApiVoucherGetResponse VoucherGet(String voucherCode)
         {
             PluginContext.Log.Debug("Uploader.VoucherGet :: started.");
 
-            var request = new ApiVoucherGetRequest(voucherGet);
+            var request = new ApiVoucherGetRequest(voucherCode);
             var result = default(ApiVoucherGetResponse);
             var response = DirectRequest<ApiVoucherGetRequest, ApiVoucherGetResponse>(request);
             if (response != null)
