@@ -36,7 +36,7 @@ namespace Resto.Front.Api.VelreNex
     {
         private CompositeDisposable subscriptions;
 
-        private readonly Func<PluginMenu, string> pluginMenu = item => item.Name;
+        private readonly Func<PluginMenu, string> pluginMenuName = item => item.Name;
 
         #region Constructor
 
@@ -277,7 +277,7 @@ namespace Resto.Front.Api.VelreNex
         {
             PluginContext.Log.Debug("AddButtonToOrderEditScreen  started.");
 
-            var menu = obj.Item3.ShowChooserPopup(Language.AddButtonToOrderEditScreen_DoAction, PluginMenu.PluginOrderScreenMenu, pluginMenu, null);
+            var menu = obj.Item3.ShowChooserPopup(Language.AddButtonToOrderEditScreen_DoAction, PluginMenu.PluginOrderScreenMenu, pluginMenuName, null);
 
             if (menu == null) return;
 
@@ -303,7 +303,7 @@ namespace Resto.Front.Api.VelreNex
         {
             PluginContext.Log.Debug("AddButtonToPaymentScreen  started.");
 
-            var menu = obj.Item3.ShowChooserPopup(Language.AddButtonToOrderEditScreen_DoAction, PluginMenu.PluginOrderScreenMenu, pluginMenu, null);
+            var menu = obj.Item3.ShowChooserPopup(Language.AddButtonToOrderEditScreen_DoAction, PluginMenu.PluginOrderScreenMenu, pluginMenuName, null);
 
             if (menu == null) return;
 
