@@ -165,8 +165,7 @@ namespace Resto.Front.Api.VelreNex
         {
             // A null result from storage and an empty voucher list both give a sum of 0, which
             // leads to the removal branch below.
-            var vouchers = TallavanStorage.GetAllVouchersInOrder(orderId)?.Sum(sm => sm.VoucherSum);
-            decimal sumPayment = vouchers ?? 0m;
+            decimal sumPayment = TallavanStorage.GetAllVouchersInOrder(orderId)?.Sum(sm => sm.VoucherSum) ?? 0m;
 
             var currentOrder = os.GetOrderById(orderId);
             // Only the first payment of the plugin's payment type is looked at. The order is

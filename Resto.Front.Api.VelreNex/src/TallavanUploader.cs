@@ -127,7 +127,7 @@ namespace Resto.Front.Api.VelreNex
 
                     foreach (var item in PluginHelpers.QueueStorage.GetQueue())
                     {
-                        var data = Encoding.UTF8.GetString(item.Data.ToArray());
+                        var data = Encoding.UTF8.GetString(item.Data);
                         var request = JsonConvert.DeserializeObject<ApiTransactionPostRequest>(data);
                         if (PostTransaction(request))
                         {
