@@ -36,7 +36,7 @@ namespace Resto.Front.Api.VelreNex
     {
         private CompositeDisposable subscriptions;
 
-        private readonly Func<PluginMenu, string> pluginMenu = item => item.Name;
+        private readonly Func<PluginMenu, string> pluginMenuName = item => item.Name;
 
         #region Constructor
 
@@ -277,7 +277,7 @@ namespace Resto.Front.Api.VelreNex
         {
             PluginContext.Log.Debug("AddButtonToOrderEditScreen  started.");
 
-            var menu = obj.Item3.ShowChooserPopup(Language.AddButtonToOrderEditScreen_DoAction, PluginMenu.PluginOrderScreenMenu, pluginMenu, null);
+            var menu = obj.Item3.ShowChooserPopup(Language.AddButtonToOrderEditScreen_DoAction, PluginMenu.PluginOrderScreenMenu, pluginMenuName, null);
 
             if (menu == null) return;
 
@@ -303,7 +303,7 @@ namespace Resto.Front.Api.VelreNex
         {
             PluginContext.Log.Debug("AddButtonToPaymentScreen  started.");
 
-            var menu = obj.Item3.ShowChooserPopup(Language.AddButtonToOrderEditScreen_DoAction, PluginMenu.PluginOrderScreenMenu, pluginMenu, null);
+            var menu = obj.Item3.ShowChooserPopup(Language.AddButtonToOrderEditScreen_DoAction, PluginMenu.PluginOrderScreenMenu, pluginMenuName, null);
 
             if (menu == null) return;
 
@@ -380,7 +380,7 @@ namespace Resto.Front.Api.VelreNex
             #region Level 1
 
             obj.Item1.ChangeProgressBarMessage(Language.LoadProductsToTallavan_GetDataFromBraratro);
-            var productsList = new List<TallavanGroups>
+            var groupsList = new List<TallavanGroups>
             {
                 new TallavanGroups(0, Settings.Default.FirstLevelMenu)
             };
@@ -394,7 +394,7 @@ namespace Resto.Front.Api.VelreNex
                     {
                         // AddRange enumerates the iterator and triggers the uploads. The collected
                         // list is not used afterwards.
-                        productsList.AddRange(GetAndAddGroupsTreeAsString(menuProductGroup));
+                        groupsList.AddRange(GetAndAddGroupsTreeAsString(menuProductGroup));
                     }
 
                     var tallavanGroups = uploader.GetProductGroups(new ApiProductGetProductGroupsRequest(Settings.Default.FirstLevelMenu));
@@ -428,29 +428,29 @@ namespace Resto.Front.Api.VelreNex
         /// Only products included in a menu section of this terminal's group are sent. If none
         /// qualify, no request is made.
         /// </summary>
-        private void SendProductsToTallavan(IReadOnlyList<IProduct> products, ListProductGroup tallavanGroups)
+        private void SendProductsToTallavan(IReadOnlyList<IProduct> products, ListProductGroup tallavanGroup)
         {
             var request = new ApiProductPostRequest();
             var terminalsGroup = PluginContext.Operations.GetHostTerminalsGroup();
             foreach (var product in products)
             {
                 var includedInMenuSectionsByProduct = PluginContext.Operations.GetIncludedInMenuSectionsByProduct(product);
-                var isContinue = false;
+                var isInTerminalsGroup = false;
                 foreach (var s in includedInMenuSectionsByProduct)
                 {
                     if (s.TerminalsGroup.Id == terminalsGroup.Id)
                     {
-                        isContinue = true;
+                        isInTerminalsGroup = true;
                         break;
                     }
                 }
-                if (!isContinue) continue;
+                if (!isInTerminalsGroup) continue;
 
                 request.ProductsList.Add(new ProductsList
                 {
                     Description = product.Name,
-                    GroupId = tallavanGroups.GroupId,
-                    GroupName = tallavanGroups.GroupName,
+                    GroupId = tallavanGroup.GroupId,
+                    GroupName = tallavanGroup.GroupName,
                     Price = product.Price,
                     ProductCode = product.Number
                 });
@@ -477,21 +477,21 @@ namespace Resto.Front.Api.VelreNex
             {
                 obj.Item4.ChangeProgressBarMessage(Language.NavigatingToPaymentScreenSubscribe_WorkingWithVouchers);
 
-                foreach (var vouchers in vouchersInOrder)
+                foreach (var voucher in vouchersInOrder)
                 {
                     // Vouchers that already have a RedemptionID are skipped, so returning to this
                     // screen does not redeem them again.
-                    if (string.IsNullOrEmpty(vouchers.RedemptionID))
+                    if (string.IsNullOrEmpty(voucher.RedemptionID))
                     {
                         var id = default(long?);
-                        if (vouchers.Clients != null) id = vouchers.Clients.CustomerId;
+                        if (voucher.Clients != null) id = voucher.Clients.CustomerId;
 
-                        ApiBasketRedeemBenefitRequest postRequest = PluginHelpers.PrepareBasket(obj.Item1.Id, vouchers.Voucher, id, uploader.LocationID);
+                        ApiBasketRedeemBenefitRequest postRequest = PluginHelpers.PrepareBasket(obj.Item1.Id, voucher.Voucher, id, uploader.LocationID);
                         ApiBasketRedeemBenefitResponse response = uploader.PostBasketRedeemBenefit(postRequest);
 
                         if (response == null || !response.Response)
                         {
-                            PluginHelpers.TallavanStorage.DeleteVoucher(obj.Item1.Id, vouchers.Voucher);
+                            PluginHelpers.TallavanStorage.DeleteVoucher(obj.Item1.Id, voucher.Voucher);
                         }
                         else
                         {
@@ -565,18 +565,18 @@ namespace Resto.Front.Api.VelreNex
             {
                 PluginContext.Operations.TryEditCurrentOrder(obj =>
                 {
-                    Clients clients = MenuHelper.GetCustomerIdFromOrder(obj.Item1);
+                    Clients client = MenuHelper.GetClientFromOrder(obj.Item1);
 
-                    if (clients != null)
+                    if (client != null)
                     {
-                        long code = MenuHelper.GetPointsReservationCodeFromOrder(obj.Item1, clients.CustomerId);
+                        long code = MenuHelper.GetPointsReservationCodeFromOrder(obj.Item1, client.CustomerId);
 
                         // A code of zero or less means no reservation exists.
                         if (code > 0)
                         {
                             if (uploader.LoyaltyCancelReservePoints(code))
                             {
-                                MenuHelper.DeletePointsReservationCodeFromOrder(obj.Item1, clients.CustomerId);
+                                MenuHelper.DeletePointsReservationCodeFromOrder(obj.Item1, client.CustomerId);
 
                                 PluginContext.Log.Info($@"ScreenChangedSubscribe.TryEditCurrentOrder :: Remove reservation code {code} from order #{obj.Item1.Number} ({obj.Item1.Id}) completed.");
                             }
