@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.LanleRa.Extensions;
+using Resto.Front.Api.LanleRa.PaymentProcessor;
 
 namespace Resto.Front.Api.LanleRa.Services
 {
@@ -17,9 +18,9 @@ namespace Resto.Front.Api.LanleRa.Services
         /// <summary>
         /// ??= caches only a non-null result, so a missing type is looked up again on every access.
         /// </summary>
-        public IPaymentType? Bonus => _bonus ??= GetPaymentType("Garvolia Bonus");
-        public IPaymentType? Discount => _discount ??= GetPaymentType("Garvolia Discount");
-        public IPaymentType? DiscountAnonymous => _discountAnonymous ??= GetPaymentType("Garvolia Discount Anonymous");
+        public IPaymentType? Bonus => _bonus ??= GetPaymentType(GarvoliaBonusPaymentProcessor.SystemKey);
+        public IPaymentType? Discount => _discount ??= GetPaymentType(GarvoliaDiscountPaymentProcessor.SystemKey);
+        public IPaymentType? DiscountAnonymous => _discountAnonymous ??= GetPaymentType(GarvoliaDiscountAnonymousPaymentProcessor.SystemKey);
 
         private static IPaymentType? GetPaymentType(string systemKey)
         {

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Hosting;
+using Resto.Front.Api.LanleRa.DAL.Entities;
 using Resto.Front.Api.LanleRa.Extensions;
 using Resto.Front.Api.UI;
 using System;
@@ -54,7 +55,7 @@ namespace Resto.Front.Api.LanleRa.Storages
 
             // The excluded ids are a deferred query, so orders are read again for each key
             // checked.
-            return PluginContext.Operations.GetAllCustomData().Keys.Where(i => i.StartsWith("requestData_") && excludeOrderIds.All(o => !i.EndsWith(o.ToString())));
+            return PluginContext.Operations.GetAllCustomData().Keys.Where(i => i.StartsWith(GarvoliaDataEntity.RequestDataKeyPrefix) && excludeOrderIds.All(o => !i.EndsWith(o.ToString())));
         }
 
         /// <summary>
