@@ -145,12 +145,12 @@ namespace Resto.Front.Api.LanleRa
             var parent = (FrameworkElement)textBox.Parent;
             // Walks up to the nearest focusable ancestor and moves logical focus there, so the box
             // does not keep focus and raise GotFocus again after the keyboard closes.
-            while (parent != null && parent is IInputElement && !((IInputElement)parent).Focusable)
+            while (parent != null && parent is IInputElement && !parent.Focusable)
             {
                 parent = (FrameworkElement)parent.Parent;
             }
 
-            System.Windows.Input.FocusManager.SetFocusedElement(System.Windows.Input.FocusManager.GetFocusScope(textBox), (IInputElement)parent);
+            System.Windows.Input.FocusManager.SetFocusedElement(System.Windows.Input.FocusManager.GetFocusScope(textBox), parent);
             if (textBox != null && !textBox.IsReadOnly)
             {
                 var initValue = textBox.Text ?? "";
@@ -297,10 +297,10 @@ namespace Resto.Front.Api.LanleRa
         {
             // A non-null result is the remaining guest DeleteGuest made main, and the view is
             // rebuilt for it. Null closes the window.
-            var garvoliaData = _garvoliaOps.DeleteGuest(order);
-            if (garvoliaData != null)
+            var remainingGuest = _garvoliaOps.DeleteGuest(order);
+            if (remainingGuest != null)
             {
-                info = garvoliaData;
+                info = remainingGuest;
                 info.main = true;
                 Init();
                 return;
@@ -314,17 +314,17 @@ namespace Resto.Front.Api.LanleRa
             infos = garvoliaData.clients;
             // Keeps the same guest by phone number after a refresh, falling back to the first one;
             // the window closes when no guest is left.
-            var info_ = infos?.FirstOrDefault(a => a.phoneNumber == info.phoneNumber) ?? infos?.FirstOrDefault();
-            if (info_ == null)
+            var sameGuest = infos?.FirstOrDefault(a => a.phoneNumber == info.phoneNumber) ?? infos?.FirstOrDefault();
+            if (sameGuest == null)
             {
                 Close();
                 return;
             }
-            info_.main = true;
+            sameGuest.main = true;
             // The main flag is set before storage is updated, so the stored data records the
             // chosen guest.
             _storage.UpdateMembershipData(order.Id);
-            info = info_;
+            info = sameGuest;
             Init();
         }
     }

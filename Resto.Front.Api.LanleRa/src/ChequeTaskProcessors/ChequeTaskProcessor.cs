@@ -62,7 +62,7 @@ namespace Resto.Front.Api.LanleRa.ChequeTaskProcessors
 			}
 			// The transaction id is null when Submit threw. PrintQr then logs and returns without
 			// printing.
-			var (transactionId, customers) = SubminPurchase(orderId);
+			var (transactionId, customers) = SubmitPurchase(orderId);
 			// The QR code is printed only for guests with no attached customers. A failed submit
 			// gives null customers, so it also reaches PrintQr, which then stops on the null id.
 			if ((customers is null || customers.Count() == 0))
@@ -75,11 +75,9 @@ namespace Resto.Front.Api.LanleRa.ChequeTaskProcessors
 			return null;
 		}
 
-		private (string?, IEnumerable<Customer>?) SubminPurchase(Guid orderId)
+		private (string?, IEnumerable<Customer>?) SubmitPurchase(Guid orderId)
 		{
-			// The stored object is cast with "as", so a missing record and a record of another
-			// type both give null.
-			GarvoliaData? data = _storage.GetData(orderId) as GarvoliaData;
+			GarvoliaData? data = _storage.GetData(orderId);
 			SubmitPurchaseRequest request = new()
 			{
 				customers = [],

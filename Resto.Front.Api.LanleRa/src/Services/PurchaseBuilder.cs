@@ -73,12 +73,7 @@ namespace Resto.Front.Api.LanleRa.Services
         public Purchase GetPurchase(IOrder order, GetBenefitsResponse response = null)
         {
             PluginLog.StartMethod(PluginContext.Log);
-            Purchase purchase;
-            {
-                var transactionId = order.Id.ToString();
-                var openTime = order.OpenTime;
-                purchase = new Purchase { transactionId = transactionId, openTime = openTime };
-            }
+            var purchase = new Purchase { transactionId = order.Id.ToString(), openTime = order.OpenTime };
             // With the office discount setting, the total is the full sum less every discount
             // applied to the order. Otherwise the order's result sum is used.
             if (_settings.UseOfficeDiscount)

@@ -77,7 +77,7 @@ namespace Resto.Front.Api.LanleRa.Services.NotificationsHandlers
             }
 
             // Discounts are applied every time, whether or not a member was identified.
-            _setDiscounts.Invoke(ctx.order, ctx.operationService, out var errors, out var notRedeemAssets);
+            _setDiscounts.Invoke(ctx.order, ctx.operationService, out var errors, out var success);
 
             // Redeem errors are shown only when the setting allows it; otherwise they are dropped.
             if (errors.Count > 0 && _settings.ShowViolationOfAssetsWindow)
@@ -106,9 +106,8 @@ namespace Resto.Front.Api.LanleRa.Services.NotificationsHandlers
                                                         "#32CD32");
                             window.ShowDialog();
 
-                            var res = window.Result;
                             // A false result starts the check-in flow.
-                            if (!res)
+                            if (!window.Result)
                             {
                                 _checkIn.Invoke((ctx.order, ctx.operationService, ctx.viewManager));
                             }
