@@ -23,11 +23,11 @@ namespace Resto.Front.Api.LanleRa
             Number = null;
             Loaded += CardWindow_Loaded;
             // These focus handlers only write to the log and change no state.
-            LostFocus += (object e, RoutedEventArgs o) =>
+            LostFocus += (object sender, RoutedEventArgs args) =>
             {
                 PluginContext.Log.InfoFormat("LostFocus: {0}", IsFocused);
             };
-            GotFocus += (object e, RoutedEventArgs o) =>
+            GotFocus += (object sender, RoutedEventArgs args) =>
             {
                 PluginContext.Log.InfoFormat("GotFocus: {0}", IsFocused);
             };

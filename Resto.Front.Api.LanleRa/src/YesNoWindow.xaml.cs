@@ -60,11 +60,11 @@ namespace Resto.Front.Api.LanleRa
 
             Loaded += CardWindow_Loaded;
             // These focus handlers only log; they do not change the result.
-            LostFocus += (object e, RoutedEventArgs o) =>
+            LostFocus += (object sender, RoutedEventArgs args) =>
             {
                 PluginContext.Log.InfoFormat("LostFocus: {0}", IsFocused);
             };
-            GotFocus += (object e, RoutedEventArgs o) =>
+            GotFocus += (object sender, RoutedEventArgs args) =>
             {
                 PluginContext.Log.InfoFormat("GotFocus: {0}", IsFocused);
             };

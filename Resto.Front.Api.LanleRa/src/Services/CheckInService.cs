@@ -45,27 +45,27 @@ namespace Resto.Front.Api.LanleRa.Services
 
                 // The main client is taken before the refresh, so the choice carries over to the
                 // updated list.
-                var _client = garvoliaData.clients.FirstOrDefault(a => a.main) ?? garvoliaData.clients.FirstOrDefault();
-                var tmp = _garvoliaOps.UpdateData(ctx.order);
+                var mainClient = garvoliaData.clients.FirstOrDefault(a => a.main) ?? garvoliaData.clients.FirstOrDefault();
+                var updatedData = _garvoliaOps.UpdateData(ctx.order);
                 // Refreshed data replaces the old only when it has clients; otherwise the earlier
                 // data stays.
-                if (tmp?.clients?.Count > 0)
+                if (updatedData?.clients?.Count > 0)
                 {
-                    garvoliaData = tmp;
+                    garvoliaData = updatedData;
                 }
                 
-                if (_client != null)
+                if (mainClient != null)
                 {
-                    PluginContext.Log.DebugInfo("_client != null");
+                    PluginContext.Log.DebugInfo("mainClient != null");
                     // The previous main client is found in the new list by phone number.
-                    var client = garvoliaData.clients.FirstOrDefault(a => a.phoneNumber == _client.phoneNumber);
+                    var client = garvoliaData.clients.FirstOrDefault(a => a.phoneNumber == mainClient.phoneNumber);
                     if (client != null)
                     {
                         client.main = true;
                     }
                     else
                     {
-                        _client.main = true;
+                        mainClient.main = true;
                     }
                 }
                 
@@ -94,15 +94,15 @@ namespace Resto.Front.Api.LanleRa.Services
                     {
                         // On redeem, codes and gift codes from every client are stored, not just
                         // the main one.
-                        var c = new System.Collections.Generic.List<string>();
-                        var c2 = new System.Collections.Generic.List<string>();
+                        var codes = new System.Collections.Generic.List<string>();
+                        var giftCodes = new System.Collections.Generic.List<string>();
                         foreach (var client in garvoliaData.clients)
                         {
-                            c.AddRange(client.Codes);
-                            c2.AddRange(client.GiftCodes);
+                            codes.AddRange(client.Codes);
+                            giftCodes.AddRange(client.GiftCodes);
                         }
                         
-                        _storage.AddRedeem(ctx.order.Id, c, c2);
+                        _storage.AddRedeem(ctx.order.Id, codes, giftCodes);
                     }
                 });
         }

@@ -137,7 +137,7 @@ namespace Resto.Front.Api.LanleRa.Services
             _subscriptions.Add(PluginContext.Operations.AddButtonToOrderEditScreen(_settingsService.LoyaltyName, GarvoliaButton, IconGeometry));
             // The delivery-screen registration returns a tuple, and only its Item2 is the
             // disposable that removes the button.
-            _subscriptions.Add(PluginContext.Operations.AddButtonToDeliveryOrderEditScreen(_settingsService.LoyaltyName, false, true, x => dg(x), IconGeometry).Item2);
+            _subscriptions.Add(PluginContext.Operations.AddButtonToDeliveryOrderEditScreen(_settingsService.LoyaltyName, false, true, x => DeliveryGarvoliaButton(x), IconGeometry).Item2);
             return Task.CompletedTask;
         }
 
@@ -158,21 +158,21 @@ namespace Resto.Front.Api.LanleRa.Services
             // Read before the chooser opens so the first entry can show the checked-in member
             // instead of the check-in label.
             var data = _storage.GetData(ctx.Order.Id);
-            var choise = ctx.ViewManager.ShowChooserPopup(
+            var choice = ctx.ViewManager.ShowChooserPopup(
                 strings.Choose,
                 Options(data),
                 -1,
                 ButtonWidth.Default);
             // The indexes match the order Options builds: 0 is check-in or the member entry, 1 is
             // add coupon.
-            if (choise == 0)
+            if (choice == 0)
             {
-                PluginLog.DebugInfo(PluginContext.Log, "choise == 0");
+                PluginLog.DebugInfo(PluginContext.Log, "choice == 0");
                 _checkIn.Invoke(ctx);
             }
-            if (choise == 1)
+            if (choice == 1)
             {
-                PluginLog.DebugInfo(PluginContext.Log, "choise == 1");
+                PluginLog.DebugInfo(PluginContext.Log, "choice == 1");
                 AddCoupon(ctx);
             }
             // Runs after check-in or coupon entry so the discounts reflect the member or codes
@@ -286,7 +286,7 @@ namespace Resto.Front.Api.LanleRa.Services
         /// <summary>
         /// Adapts the delivery-screen context to GarvoliaButton. The payment-type tuple is ignored.
         /// </summary>
-        private void dg((IDeliveryOrder Order, IOperationService OperationService, IViewManager ViewManager, (Guid PaymentType, string? Code, bool CanDelete, string Title) tuple) x)
+        private void DeliveryGarvoliaButton((IDeliveryOrder Order, IOperationService OperationService, IViewManager ViewManager, (Guid PaymentType, string? Code, bool CanDelete, string Title) tuple) x)
         {
             GarvoliaButton((x.Order, x.OperationService, x.ViewManager));
         }

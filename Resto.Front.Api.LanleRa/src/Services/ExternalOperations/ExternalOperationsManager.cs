@@ -85,11 +85,11 @@ namespace Resto.Front.Api.LanleRa.Services.ExternalOperations
         /// lookup runs first, and stored data changes only after the loyalty service returns a
         /// membership.
         /// </summary>
-        private string CheckIn((string request, string language, int apiVersion, Guid deviceId) a)
+        private string CheckIn((string request, string language, int apiVersion, Guid deviceId) args)
         {
             try
             {
-                var request = JsonConvert.DeserializeObject<Request>(a.request);
+                var request = JsonConvert.DeserializeObject<Request>(args.request);
                 var data = _storage.GetData(request.order);
                 // A second check-in of the same phone number on one order is refused before any
                 // call to the loyalty service.
@@ -143,11 +143,11 @@ namespace Resto.Front.Api.LanleRa.Services.ExternalOperations
         /// Registration runs before the duplicate check, so an already added phone number is still
         /// sent for registration before the request is refused.
         /// </summary>
-        private string Register((string request, string language, int apiVersion, Guid deviceId) a)
+        private string Register((string request, string language, int apiVersion, Guid deviceId) args)
         {
             try
             {
-                var request = JsonConvert.DeserializeObject<Request>(a.request);
+                var request = JsonConvert.DeserializeObject<Request>(args.request);
                 _garvolia.Register(request.customer, request.quickRegistrationCode);
                 var data = _storage.GetData(request.order);
                 if (data != null && data.clients.Any(c => c.phoneNumber == request.customer.phoneNumber))
@@ -189,11 +189,11 @@ namespace Resto.Front.Api.LanleRa.Services.ExternalOperations
         /// <summary>
         /// Removes all stored member data for the order, so every guest on it is detached at once.
         /// </summary>
-        private string CheckOut((string request, string language, int apiVersion, Guid deviceId) a)
+        private string CheckOut((string request, string language, int apiVersion, Guid deviceId) args)
         {
             try
             {
-                var request = JsonConvert.DeserializeObject<Request>(a.request);
+                var request = JsonConvert.DeserializeObject<Request>(args.request);
                 _storage.RemoveData(request.order);
                 return JsonConvert.SerializeObject(new Response());
             }
@@ -206,11 +206,11 @@ namespace Resto.Front.Api.LanleRa.Services.ExternalOperations
         /// <summary>
         /// Data is null when the order has no stored member data; it is serialized as is.
         /// </summary>
-        private string GetInfo((string request, string language, int apiVersion, Guid deviceId) a)
+        private string GetInfo((string request, string language, int apiVersion, Guid deviceId) args)
         {
             try
             {
-                var request = JsonConvert.DeserializeObject<Request>(a.request);
+                var request = JsonConvert.DeserializeObject<Request>(args.request);
                 var data = _storage.GetData(request.order);
                 return JsonConvert.SerializeObject(new Response { data = data });
             }
@@ -224,7 +224,7 @@ namespace Resto.Front.Api.LanleRa.Services.ExternalOperations
         /// Gathers the asset images of every stored order for the till screens, together with phone
         /// settings and interface texts localized by the resource culture.
         /// </summary>
-        private string GetImages((string request, string language, int apiVersion, Guid deviceId) a)
+        private string GetImages((string request, string language, int apiVersion, Guid deviceId) args)
         {
             try
             {
@@ -302,11 +302,11 @@ namespace Resto.Front.Api.LanleRa.Services.ExternalOperations
         /// reported through the error field as "key: value" lines, and error is null when there are
         /// none.
         /// </summary>
-        private string CalculateAndSetDiscount((string request, string language, int apiVersion, Guid deviceId) a)
+        private string CalculateAndSetDiscount((string request, string language, int apiVersion, Guid deviceId) args)
         {
             try
             {
-                var request = JsonConvert.DeserializeObject<Request>(a.request);
+                var request = JsonConvert.DeserializeObject<Request>(args.request);
                 _setDiscounts.Invoke(PluginContext.Operations.GetOrderById(request.order), PluginContext.Operations, out var results, out _);
                 string text = null;
                 if (results.Count > 0)
@@ -324,7 +324,7 @@ namespace Resto.Front.Api.LanleRa.Services.ExternalOperations
             }
         }
 
-        private string GetGarvoliaOrders((string request, string language, int apiVersion, Guid deviceId) a)
+        private string GetGarvoliaOrders((string request, string language, int apiVersion, Guid deviceId) args)
         {
             try
             {
@@ -341,11 +341,11 @@ namespace Resto.Front.Api.LanleRa.Services.ExternalOperations
         /// Makes the client with the request's phone number the main one. When no phone matches,
         /// the first client becomes main.
         /// </summary>
-        private string GuestSelection((string request, string language, int apiVersion, Guid deviceId) a)
+        private string GuestSelection((string request, string language, int apiVersion, Guid deviceId) args)
         {
             try
             {
-                var request = JsonConvert.DeserializeObject<Request>(a.request);
+                var request = JsonConvert.DeserializeObject<Request>(args.request);
                 var data = _storage.GetData(request.order);
 
                 // Fails through the catch when the order has no stored data, and also when it has
@@ -369,11 +369,11 @@ namespace Resto.Front.Api.LanleRa.Services.ExternalOperations
         /// Stores redeemed gift codes for the order. The codes arrive as a JSON string array placed
         /// in customer.phoneNumber, not as a phone number.
         /// </summary>
-        private string GiftCodes((string request, string language, int apiVersion, Guid deviceId) a)
+        private string GiftCodes((string request, string language, int apiVersion, Guid deviceId) args)
         {
             try
             {
-                var request = JsonConvert.DeserializeObject<Request>(a.request);
+                var request = JsonConvert.DeserializeObject<Request>(args.request);
                 if (request != null && request.customer?.phoneNumber != null)
                 {
                     var list = JsonConvert.DeserializeObject<List<string>>(request.customer.phoneNumber);

@@ -71,34 +71,34 @@ namespace Resto.Front.Api.LanleRa.Services.NotificationsHandlers
                     if (data.giftCodes != null)
                         assets.AddRange(data.giftCodes.Select(a => new Asset() { key = a }));
 
-                    var requestCoseData = new GetBenefitsRequest()
+                    var benefitsRequest = new GetBenefitsRequest()
                     {
                         customers = data.clients.Select(a => a.customer).ToList()
                     };
 
-                    if (requestCoseData.customers.Count == 0)
-                        requestCoseData.customers = null;
+                    if (benefitsRequest.customers.Count == 0)
+                        benefitsRequest.customers = null;
 
-                    requestCoseData.purchase = _purchaseBuilder.GetPurchase(order, null);
+                    benefitsRequest.purchase = _purchaseBuilder.GetPurchase(order, null);
 
                     if (assets.Count > 0)
-                        requestCoseData.redeemAssets = assets;
+                        benefitsRequest.redeemAssets = assets;
 
-                    var benefits = _garvolia.GetBenefits(requestCoseData);
+                    var benefits = _garvolia.GetBenefits(benefitsRequest);
 
                     // Discounts come back as a negative sum in hundredths; zero or positive means
                     // no discount, so the bill is left unchanged.
                     if (benefits != null && benefits.status == "ok" && benefits.totalDiscountsSum < 0)
                     {
                         // Example: totalDiscountsSum of -1250 gives a discount of 12.5.
-                        decimal rez = (decimal)(-benefits.totalDiscountsSum) / 100;
+                        decimal discount = (decimal)(-benefits.totalDiscountsSum) / 100;
 
                         // The footer is added only when a discount payment type is configured.
                         if (_paymentTypes.Discount != null || _paymentTypes.DiscountAnonymous != null)
                         {
                             XElement docDiscount = new XElement("doc");
-                            docDiscount.Add(new XElement("pair", new XAttribute("left", _settings.DiscountText), new XAttribute("right", rez)));
-                            docDiscount.Add(new XElement("pair", new XAttribute("left", "Total to pay:"), new XAttribute("right", order.ResultSum - rez)));                                   
+                            docDiscount.Add(new XElement("pair", new XAttribute("left", _settings.DiscountText), new XAttribute("right", discount)));
+                            docDiscount.Add(new XElement("pair", new XAttribute("left", "Total to pay:"), new XAttribute("right", order.ResultSum - discount)));                                   
                             docDiscount.Add(new XElement("np"));
 
                             return new BillCheque

@@ -105,7 +105,7 @@ namespace Resto.Front.Api.LanleRa.Services.NotificationsHandlers
             int OLD_CONVERTER = 100;
             // Uses the first payment whose type is either configured discount type; its Sum is the
             // amount redeemed.
-            var resulDiscount = order.Payments.FirstOrDefault(a => _paymentTypes.Discount?.Id == a.Type.Id || _paymentTypes.DiscountAnonymous?.Id == a.Type.Id);
+            var discountPayment = order.Payments.FirstOrDefault(a => _paymentTypes.Discount?.Id == a.Type.Id || _paymentTypes.DiscountAnonymous?.Id == a.Type.Id);
 
             XElement doc = new XElement("left");
             doc.Add(new XElement("center", _settings.DiscountText));
@@ -120,10 +120,10 @@ namespace Resto.Front.Api.LanleRa.Services.NotificationsHandlers
                 doc.Add(new XElement("pair", new XAttribute("left", _settings.BeforeOperationText),
                                                             new XAttribute("right", old_balance / OLD_CONVERTER)));
                 // Redemption is printed only together with a known balance.
-                if (resulDiscount != null)
+                if (discountPayment != null)
                 {
                     doc.Add(new XElement("pair", new XAttribute("left", _settings.RedemptionText),
-                                                            new XAttribute("right", resulDiscount.Sum)));
+                                                            new XAttribute("right", discountPayment.Sum)));
                 }
             }
 
