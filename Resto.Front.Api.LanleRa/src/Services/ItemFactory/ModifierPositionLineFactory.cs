@@ -6,42 +6,48 @@ using Resto.Front.Api.Data.Orders;
 
 namespace Resto.Front.Api.LanleRa.Services.ItemFactory
 {
+    /// <summary>
+    /// Creates one line per modifier that is not deleted. It is evaluated lazily, so nothing is
+    /// computed until the result is enumerated.
+    /// </summary>
     internal sealed class ModifierPositionLineFactory : IModifierItemFactory
     {
         private readonly ISettingsService _settings;
-
+        
         public ModifierPositionLineFactory(ISettingsService settings)
         {
             _settings = settings;
         }
-
-        public IEnumerable<Item> Create(IReadOnlyList<IOrderModifierItem> modifiers,
-            GetBenefitsResponse? response,
-            OrderDiscountContext discounts)
+        
+        public IEnumerable<Item> Create(
+            IReadOnlyList<IOrderModifierItem> modifiers,
+            GetBenefitsResponse response, 
+            IReadOnlyList<IAppliedDiscountItem> appliedDiscounts)
         {
-            // Deleted modifiers are skipped here because the dispatcher only filters root lines.
-            foreach (var m in modifiers.Where(m => !m.Deleted))
+            foreach (var modifier in modifiers.Where(m => !m.Deleted))
             {
-                var lineId = m.Id.ToString();
-                // Fractional amounts are truncated for the quantity only, so 1.5 is sent as 1.
-                var quantity = (int)m.Amount;
-                var grossAmount = ItemCalculator.GrossAmount(m.Price, m.Amount);
-                var (amount, nds) = ItemCalculator.NetAmounts(m.Id, m.Price, m.Amount, m.ResultSum, m.TaxPercent, discounts,
-                    _settings.VatIncluded);
-
-                // This is lazy, so nothing is computed until the caller enumerates the result.
-                // Every modifier uses the same settings, benefits response and discount context as
-                // its parent line.
-                yield return new Item(
-                    id: lineId,
-                    code: m.Product.Number,
-                    name: m.Product.Name,
-                    quantity: quantity,
-                    gross_amount: grossAmount,
-                    amount: amount - ItemCalculator.GarvoliaDiscount(lineId, response),
-                    nds: nds,
-                    department_code: _settings.DepartmentCode,
-                    department_name: _settings.DepartmentName);
+                var lineId = modifier.Id.ToString();
+                // Fractional modifier amounts are truncated for the quantity only; 0.5 is sent as
+                // 0, while the gross and net amounts take the whole amount.
+                var quantity = (int)modifier.Amount;
+                var grossAmount = ItemCalculator.GrossAmount(modifier.Price, modifier.Amount);
+                
+                var (netAmount, taxAmount) = ItemCalculator.NetAmounts(
+                    modifier.Id, modifier.Price, modifier.Amount, modifier.ResultSum, modifier.TaxPercent, 
+                    appliedDiscounts, _settings.VatIncluded);
+                
+                var garvoliaDiscount = ItemCalculator.GarvoliaDiscount(lineId, response);
+                
+                // Net and tax cover the whole line, as gross does; see ItemCalculator.NetAmounts.
+                yield return new Item(lineId,
+                    modifier.Product.Number,
+                    modifier.Product.Name,
+                    quantity,
+                    grossAmount,
+                    netAmount - garvoliaDiscount,
+                    taxAmount,
+                    _settings.DepartmentCode,
+                    _settings.DepartmentName);
             }
         }
     }
