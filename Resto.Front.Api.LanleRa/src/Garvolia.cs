@@ -81,11 +81,11 @@ namespace Resto.Front.Api.LanleRa {
         }
 
         internal static BaseResponse Register(Customer customer, string quickRegistrationCode) {
-            var rq = new {
+            var request = new {
                 customer = customer,
                 quickRegistrationCode = quickRegistrationCode,
             };
-            return JsonConvert.DeserializeObject<BaseResponse>(Send(rq, "/advanced/registration/quick", "") ?? "");
+            return JsonConvert.DeserializeObject<BaseResponse>(Send(request, "/advanced/registration/quick", "") ?? "");
         }
         public static PaymentResponse Payment(PaymentRequest request) {
             var response = Send(request, "/payment");

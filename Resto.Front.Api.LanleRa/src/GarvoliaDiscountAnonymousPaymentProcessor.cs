@@ -35,7 +35,7 @@ namespace Resto.Front.Api.LanleRa
         /// Empty body: a payment of this type reaching Pay causes no loyalty call and no stored
         /// change.
         /// </summary>
-        public void Pay(decimal sum, IOrder order, IPaymentItem paymenItem, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IOperationService operationService, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
+        public void Pay(decimal sum, IOrder order, IPaymentItem paymentItem, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IOperationService operationService, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
         {
 
         }

@@ -290,7 +290,7 @@ namespace Resto.Front.Api.LanleRa
                     // attempt.
                     Service.SubmitPurchase.Submit(order.Id, purchaseRequest);
                     // The canceled flag is cleared only after a submit that succeeds.
-                    Storage.setCanceled(order.Id, false);
+                    Storage.SetCanceled(order.Id, false);
                 }
                 catch (Exception e)
                 {
@@ -351,7 +351,7 @@ namespace Resto.Front.Api.LanleRa
                 throw new Exceptions.PaymentActionFailedException("This payment type cannot be used", false);
             }
 
-            public void Pay(decimal sum, Data.Orders.IOrder order, Data.Payments.IPaymentItem paymenItem, Guid transactionId, Data.Organization.IPointOfSale pointOfSale,
+            public void Pay(decimal sum, Data.Orders.IOrder order, Data.Payments.IPaymentItem paymentItem, Guid transactionId, Data.Organization.IPointOfSale pointOfSale,
                 Data.Security.IUser cashier, IOperationService operationService, IReceiptPrinter printer, UI.IViewManager viewManager, IPaymentDataContext context)
             {
             }

@@ -106,7 +106,7 @@ namespace Resto.Front.Api.LanleRa
 			return data.Where(a => !canceled.HasValue || (a.canceled.HasValue == true && a.canceled.Value == canceled.Value)).ToList();
 		}
 
-		internal static void RemoveAllata()
+		internal static void RemoveAllData()
 		{
 			data = new List<GarvoliaData>();
 		}
@@ -171,7 +171,7 @@ namespace Resto.Front.Api.LanleRa
 				data.FirstOrDefault(a => a.orderId == id).response = response;
 			}
 		}
-		internal static void setCanceled(Guid id, bool canceled)
+		internal static void SetCanceled(Guid id, bool canceled)
 		{
 			if (data.FirstOrDefault(a => a.orderId == id) != null)
 			{

@@ -152,7 +152,7 @@ namespace Resto.Front.Api.LanleRa.Service
             // A fallback text is used when the response holds no error message.
             string text = findCard.Result?.errors?.FirstOrDefault()?.message ?? "Something wrong";
 
-            (bool re_try, bool register) = ShowMessage(caption, text, strings.Try_again, strings.Cancel, strings.Register);
+            (bool retry, bool register) = ShowMessage(caption, text, strings.Try_again, strings.Cancel, strings.Register);
 
             if (register)
             {
@@ -190,7 +190,7 @@ namespace Resto.Front.Api.LanleRa.Service
                     return true;
                 }
             }
-            else if (re_try)
+            else if (retry)
             {
                 PluginLog.FinishMethod(PluginContext.Log, "User wants to try again");
                 return true;
@@ -373,12 +373,12 @@ namespace Resto.Front.Api.LanleRa.Service
 
             if (Settings.Default.UseOfficeDiscount)
             {
-                decimal discount__ = order.AppliedDiscounts.Sum(x => x.DiscountSum);
+                decimal discountSum = order.AppliedDiscounts.Sum(x => x.DiscountSum);
 
                 // Amounts are sent in integer cents. For example, a full sum of 25.50 with 3.20 of
                 // applied discounts gives (25.50 - 3.20) * 100 = 2230. The cast truncates any
                 // fraction below one cent.
-                purchase.totalAmount = (int)((order.FullSum - discount__) * 100);
+                purchase.totalAmount = (int)((order.FullSum - discountSum) * 100);
             }
             else
             {

@@ -81,7 +81,7 @@ namespace Resto.Front.Api.LanleRa.Service
                             // Marked cancelled after the payment loop, so a failing payment cancel
                             // throws past this line and the whole cancellation is retried next
                             // minute.
-                            Storage.setCanceled(a.orderId, true);
+                            Storage.SetCanceled(a.orderId, true);
                             Storage.Save();
                         }
                     }
