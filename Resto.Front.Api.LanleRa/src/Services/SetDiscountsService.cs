@@ -234,11 +234,11 @@ namespace Resto.Front.Api.LanleRa.Services
                 }
                 else
                 {
-                    string temp = redeemAsset.code + ": redeemed. " + redeemAsset.benefits.FirstOrDefault()?.type + ": " + redeemAsset.benefits.FirstOrDefault()?.sum / 100m;
+                    string successLine = redeemAsset.code + ": redeemed. " + redeemAsset.benefits.FirstOrDefault()?.type + ": " + redeemAsset.benefits.FirstOrDefault()?.sum / 100m;
 
-                    if (!success.Contains(temp))
+                    if (!success.Contains(successLine))
                     {
-                        success.Add(temp);
+                        success.Add(successLine);
                     }
                 }
             }
