@@ -2,7 +2,7 @@ using Resto.Front.Api.LanleRa.Enums;
 using Resto.Front.Api.LanleRa.Extensions;
 using Resto.Front.Api.LanleRa.Model;
 using Resto.Front.Api.LanleRa.Properties;
-using Resto.Front.Api.LanleRa.Resorces;
+using Resto.Front.Api.LanleRa.Resources;
 using Resto.Front.Api.LanleRa.Service.ItemFactory;
 using Resto.Front.Api.LanleRa.Storages;
 using Resto.Front.Api.LanleRa.Subscriptions;
@@ -13,7 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using static Resto.Front.Api.LanleRa.Resorces.strings;
+using static Resto.Front.Api.LanleRa.Resources.strings;
 
 namespace Resto.Front.Api.LanleRa.Service
 {

@@ -6,7 +6,7 @@ using Resto.Front.Api.LanleRa.Exceptions;
 using Resto.Front.Api.LanleRa.Extensions;
 using Resto.Front.Api.LanleRa.Model;
 using Resto.Front.Api.LanleRa.Properties;
-using Resto.Front.Api.LanleRa.Resorces;
+using Resto.Front.Api.LanleRa.Resources;
 using Resto.Front.Api.LanleRa.Storages;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;

@@ -7,7 +7,7 @@ using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.OperationContexts;
 using Resto.Front.Api.UI;
 using Resto.Front.Api.LanleRa.Exceptions;
-using Resto.Front.Api.LanleRa.Resorces;
+using Resto.Front.Api.LanleRa.Resources;
 using System.Windows;
 using Resto.Front.Api.LanleRa.Properties;
 

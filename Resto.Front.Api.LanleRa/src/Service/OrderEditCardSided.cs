@@ -6,7 +6,7 @@ using Resto.Front.Api.LanleRa.Model;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.UI;
 using Resto.Front.Api.LanleRa.Exceptions;
-using Resto.Front.Api.LanleRa.Resorces;
+using Resto.Front.Api.LanleRa.Resources;
 using Resto.Front.Api.LanleRa.Storages;
 using Resto.Front.Api.Data.View;
 

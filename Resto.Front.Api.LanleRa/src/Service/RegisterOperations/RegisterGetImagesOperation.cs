@@ -1,6 +1,6 @@
 using Response;
 using Newtonsoft.Json;
-using Resto.Front.Api.LanleRa.Resorces;
+using Resto.Front.Api.LanleRa.Resources;
 using Resto.Front.Api.LanleRa.Storages;
 using System;
 using System.Collections.Generic;
