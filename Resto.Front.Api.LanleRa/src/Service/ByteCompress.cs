@@ -32,9 +32,9 @@ namespace Resto.Front.Api.LanleRa.Service
         {
             var compressStream = new MemoryStream(data);
             var decompressStream = new MemoryStream();
-            using (var app = new DeflateStream(compressStream, CompressionMode.Decompress))
+            using (var decompressor = new DeflateStream(compressStream, CompressionMode.Decompress))
             {
-                app.CopyTo(decompressStream);
+                decompressor.CopyTo(decompressStream);
             }
 
             // ToArray must come after the deflate stream is disposed, because disposing flushes
