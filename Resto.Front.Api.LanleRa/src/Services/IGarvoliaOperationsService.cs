@@ -9,7 +9,7 @@ namespace Resto.Front.Api.LanleRa.Services
 		Membership FindAndSelectNewMember(IOrder order);
 		void SelectMember(IOrder order, string phoneNumber);
 		Membership DeleteGuest(IOrder order);
-		(bool Yes, bool No) ShowMessage(string caption, string text, string yes_text, string no_text, string register_text = null);
+		(bool Yes, bool Register) ShowMessage(string caption, string text, string yes_text, string no_text, string register_text = null);
 		GarvoliaData UpdateData(IOrder order);
 	}
 }
