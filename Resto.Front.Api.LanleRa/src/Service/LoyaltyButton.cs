@@ -48,16 +48,16 @@ namespace Resto.Front.Api.LanleRa.Service
             var data = Storage.GetData(ctx.Item1.Id);
             // The returned index follows the order of the Options list: 0 is identification and 1
             // is coupon. Any other result skips both actions.
-            var choise = ctx.Item3.ShowChooserPopup(strings.Choose, Options(data), -1, ButtonWidth.Middle, null);
+            var choice = ctx.Item3.ShowChooserPopup(strings.Choose, Options(data), -1, ButtonWidth.Middle, null);
 
-            if (choise == 0)
+            if (choice == 0)
             {
-                PluginLog.DebugInfo(PluginContext.Log, $"choise == 0");
+                PluginLog.DebugInfo(PluginContext.Log, $"choice == 0");
                 CheckIn.Invoke(ctx);
             }
-            if (choise == 1)
+            if (choice == 1)
             {
-                PluginLog.DebugInfo(PluginContext.Log, $"choise == 1");
+                PluginLog.DebugInfo(PluginContext.Log, $"choice == 1");
                 AddCoupon(ctx);
             }
 

@@ -78,19 +78,19 @@ namespace Resto.Front.Api.LanleRa.Services
 
             // Passing -1 means no option is preselected. Indices 0 and 1 follow the order built in
             // Options, so the two must change together.
-            int choise = ctx.Item3.ShowChooserPopup(strings.Choose, Options(data), -1);
+            int choice = ctx.Item3.ShowChooserPopup(strings.Choose, Options(data), -1);
 
-            if (choise == 0)
+            if (choice == 0)
             {
-                PluginLog.DebugInfo("choise == 0");
+                PluginLog.DebugInfo("choice == 0");
                 _checkIn.Invoke(ctx);
             }
 
             // Any other result, such as a dismissed chooser, skips both actions but still falls
             // through to apply discounts.
-            if (choise == 1)
+            if (choice == 1)
             {
-                PluginLog.DebugInfo("choise == 1");
+                PluginLog.DebugInfo("choice == 1");
                 AddCoupon(ctx);
             }
                     
